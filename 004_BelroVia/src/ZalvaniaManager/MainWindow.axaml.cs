@@ -1,0 +1,885 @@
+using Avalonia.Controls;
+using System.Timers;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using SecureShell;
+using System.Security.Cryptography.X509Certificates;
+using Avalonia.Controls.Shapes;
+using Avalonia.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using SecureShell.ChilkatFileTransfer;
+using GuiMessageBox.MessageBox;
+using Avalonia.Media.Imaging;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Utilities;
+using ChilkatLinux64;
+using Avalonia.Controls.Converters;
+using System;
+using System.Security;
+using System.Configuration;
+using Avalonia.FreeDesktop;
+using ChilkatWin32;
+using PkiCache;
+using System.Runtime.Intrinsics.X86;
+using Avalonia.Styling;
+using System.IO;
+using Avalonia;
+using BelroVia.ViewModels;
+
+namespace ZalvaniaManager
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Stops the selected running application on every connected control. The stop privilege is
+        /// checked at level 11.
+        /// </summary>
+        public async void StopCommand(object sender, RoutedEventArgs e)
+        {
+            bool targetApplicationFound = false;
+            if (AnyApplicationIsActive)
+            {
+                string application = GetSelectedRunningApplication;
+                string operation = "Stop application";
+                if (string.IsNullOrEmpty(application) == false &&
+                    await CheckPrivilege(operation, 11))
+                {
+                    targetApplicationFound = true;
+                    MessageBoxResult result = await MessageBox.Show(this, $"Would you like to stop \"{ApplicationNameForDisplay(application)}\"?", operation,
+                            MessageBoxButtons.OkCancel, MessageBoxIcons.Question);
+                    if (result == MessageBoxResult.Ok)
+                    {
+                        // The null check only guards the first control interface; the stop is
+                        // still sent to every interface in the list.
+                        if (FirstLocalControlInterface == null)
+                        {
+                            AddTabWindowMessage($"Control interface is null!  Please reconnect.{Environment.NewLine}", DisplayMessageType.Replace, TargetWindow.Both, TextColorType.Error);
+                        }
+                        else
+                        {
+                            LocalControlInterfaces.ForEach(ci => ci.StopApplication(application));
+                        }
+                    }
+                }
+            }
+            // If no running application was chosen or permission was refused, a selected
+            // application that is not running still gets a stop request on every control, and no
+            // refresh follows.
+            if (targetApplicationFound == false)
+            {
+                string app = GetSelectedNotRunningApplication;
+                if (string.IsNullOrEmpty(app) == false)
+                {
+                    LocalControlInterfaces.ForEach(ci => ci.StopApplication(app));
+                    return;
+                }
+                string verb = "stop";
+                AddTabWindowMessage($"No suitable application found to {verb}.  Refreshing application list{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                RefreshApplicationsGrid();
+            }
+        }
+
+        /// <summary>
+        /// Restart acts on the first active application, not the grid selection.
+        /// </summary>
+        public async void RestartCommand(object sender, RoutedEventArgs e)
+        {
+            bool targetApplicationFound = false;
+            string operation = "Restart application";
+            if (AnyApplicationIsActive)
+            {
+                string application = FirstActiveApplication;
+                if (string.IsNullOrEmpty(application) == false &&
+                    await CheckPrivilege(operation, 11))
+                {
+                    targetApplicationFound = true;
+                    MessageBoxResult result = await MessageBox.Show(this, $"Would you like to restart \"{ApplicationNameForDisplay(application)}\"?", "Restart application",
+                        MessageBoxButtons.OkCancel, MessageBoxIcons.Question);
+                    if (result == MessageBoxResult.Ok)
+                    {
+                        // Without a window instance the restart is silently not sent after
+                        // confirmation.
+                        if (Instance != null)
+                        {
+                            LocalControlInterfaces.ForEach(ci => ci.RestartApplication(application));
+                            AddTabWindowMessage($"A restart has been requested for \"{application}\".  Please wait for the restart to complete before issuing another command.{Environment.NewLine}", DisplayMessageType.Append,
+                                TargetWindow.ApplicationsTabOnly, TextColorType.Attention);
+                        }
+                    }
+                }
+            }
+            if (targetApplicationFound == false)
+            {
+                string verb = "restart";
+                AddTabWindowMessage($"No suitable application found to {verb}.  Refreshing application list{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                RefreshApplicationsGrid();
+            }
+        }
+
+        /// <summary>
+        /// Double-click toggles. A running row is stopped, a row is refused while another
+        /// application is active, and with nothing active the row is started.
+        /// </summary>
+        public void OnDoubleClickedApplicationsGrid(object? sender, Avalonia.Input.TappedEventArgs e)
+        {
+            DataGrid? dataGrid;
+            if (ConnectedToControl && (dataGrid = sender as DataGrid) != null && dataGrid.SelectedItem != null &&
+                dataGrid.SelectedItem is ApplicationRow ar)
+            {
+                if (AnyApplicationIsActive)
+                {
+                    // The state is compared as strings, so the row's state text must match the
+                    // RUNNING name exactly.
+                    if (ar.AppStateString.ToString() == AMService.ApplicationState.RUNNING.ToString())
+                    {
+                        StopCommand(sender, e);
+                    }
+                    else
+                    {
+                        MessageBox.Show(this, $"\"{ApplicationNameForDisplay(ar.ApplicationName)}\" cannot be started because another application is already running!", "Start Application",
+                            MessageBoxButtons.Ok, MessageBoxIcons.Forbidden);
+                    }
+                }
+                else
+                {
+                    StartCommand(sender, e);
+                }
+            }
+        }
+
+        public void ClearAutostartCommand(object? sender, RoutedEventArgs e) => LocalControlInterfaces.ForEach(ci => ci.ClearAutostart());
+
+        public void ControlInfoCommand(object? sender, RoutedEventArgs e) => LocalControlInterfaces.ForEach(ci => ci.GetControlInfo(true, ci.IsLinuxControl, ""));
+
+        /// <summary>
+        /// Each control is checked and confirmed on its own, so with several controls selected the
+        /// user gets one prompt per control.
+        /// </summary>
+        public async void PromptReboot(ControlInterface ci, string prompt = "")
+        {
+            string operation = "Reboot control";
+            if (string.IsNullOrEmpty(prompt))
+            {
+                prompt = $"Would you like to reboot \"{ci.ControlName}\"?";
+            }
+            if (await CheckPrivilege(operation, 11, ci))
+            {
+                MessageBoxResult result = await MessageBox.Show(this, prompt, operation,
+                    MessageBoxButtons.YesNo, MessageBoxIcons.Reboot);
+                if (result == MessageBoxResult.Yes)
+                {
+                    ci.RebootControl();
+                }
+            }
+        }
+
+        public void RebootCommand(object? sender, RoutedEventArgs e) => LocalControlInterfaces.ForEach(ci => PromptReboot(ci));
+
+        /// <summary>
+        /// Returns the last line longer than two characters, with a newline added, or "" if there
+        /// is none. Index 0 is never checked, so text with a single line returns "". Example:
+        /// "A\r\nDone\r\n" splits into ["A", "Done", ""]; the trailing "" is skipped and "Done\r\n"
+        /// is returned.
+        /// </summary>
+        private static string LastLine(string text)
+        {
+            if (string.IsNullOrEmpty(text) == false)
+            {
+                string[] lines = text.Split(Environment.NewLine);
+                for (int l = lines.Length - 1; l > 0; l--)
+                {
+                    if (lines[l].Length > 2)
+                    {
+                        return lines[l] + Environment.NewLine;
+                    }
+                }
+            }
+            return "";
+        }
+
+        private void DoAddApplicationTabMessage(string message, DisplayMessageType type, TextColorType textColorType)
+        {
+            // The pane used depends on the current view mode.
+            TextBox? txtApplications = GuiView ? GuiApplicationTabMessages : ApplicationTabMessages;
+            if (txtApplications != null)
+            {
+                SetTabMessageColor(txtApplications, textColorType);
+                // Errors are also reported to RestoreDialog, whatever pane is used.
+                if (textColorType == TextColorType.Error)
+                {
+                    BelroVia.Views.RestoreDialog.ReportError();
+                }
+                if (type == DisplayMessageType.Replace || string.IsNullOrEmpty(txtApplications.Text))
+                {
+                    txtApplications.Text = message;
+                }
+                else
+                {
+                    // A message is dropped if it matches the last non-trivial line, so repeated
+                    // status lines do not pile up. This only works when the message ends in a
+                    // newline, as LastLine adds one.
+                    if (LastLine(txtApplications.Text) != message) { txtApplications.Text += message; }
+                }
+                ScrollToEnd(txtApplications);
+            }
+        }
+
+        /// <summary>
+        /// Writes to the panes only when a window exists, but logging happens even with no window.
+        /// An empty message updates the panes (for example, clears them with Replace) and is never
+        /// logged.
+        /// </summary>
+        public static void AddTabWindowMessage(string message, DisplayMessageType type = DisplayMessageType.Append,
+            TargetWindow targetWindow = TargetWindow.Both, TextColorType textColorType = TextColorType.Default, bool logToFile = true)
+        {
+            if (Instance != null)
+            {
+                // Both is not a case of its own; it falls to the default and updates both panes,
+                // the same as All.
+                switch (targetWindow)
+                {
+                    case TargetWindow.LogFileOnly:
+                        // LogFileOnly forces logging even when the caller passed false, and it
+                        // touches no pane.
+                        logToFile = true;
+                        break;
+                    case TargetWindow.ControlTabOnly:
+                        MainWindow? mw = Instance;
+                        if (mw != null)
+                        {
+                            // Pane updates are marshalled through DoInvoke because callers include
+                            // transfer callbacks and timers that run off the UI thread.
+                            DoInvoke(() => { if (mw != null) { mw.DoAddControlTabMessage(message, type, textColorType); } });
+                        }
+                        break;
+                    case TargetWindow.ApplicationsTabOnly:
+                        mw = Instance;
+                        if (mw != null)
+                        {
+                            DoInvoke(() => { if (mw != null) { mw.DoAddApplicationTabMessage(message, type, textColorType); } });
+                        }
+                        break;
+                    case TargetWindow.All:
+                    default:
+                        mw = Instance;
+                        if (mw != null)
+                        {
+                            DoInvoke(() => { if (mw != null) { mw.DoAddApplicationTabMessage(message, type, textColorType); } });
+                            DoInvoke(() => { if (mw != null) { mw.DoAddControlTabMessage(message, type, textColorType); } });
+                        }
+                        break;
+                }
+            }
+            if (string.IsNullOrEmpty(message) == false)
+            {
+                if (logToFile)
+                {
+                    Utility.AddToApplicationLog(message);
+                }
+                // During an archive run every message is also copied into the archive's log file.
+                // The directory check skips this once the temporary folder is gone.
+                if (CreatingSystemArchive && string.IsNullOrEmpty(LogFileForArchive) == false &&
+                    Directory.Exists(Utility.GetDirectoryName(LogFileForArchive)))
+                {
+                    File.AppendAllText(LogFileForArchive, message);
+                }
+            }
+        }
+
+        /// <summary>
+        /// An empty Replace clears both panes. The empty message is not logged.
+        /// </summary>
+        public static void ClearApplicationTabMessages() =>
+        AddTabWindowMessage("", DisplayMessageType.Replace, TargetWindow.Both, TextColorType.Default);
+
+        /// <summary>
+        /// The colour applies to the whole text box, so the most recent message sets the colour of
+        /// all the text shown.
+        /// </summary>
+        private static void SetTabMessageColor(TextBox tb, TextColorType textColorType) => tb.Foreground =
+                textColorType == TextColorType.Error ? Avalonia.Media.Brushes.Red :
+                (textColorType == TextColorType.Attention ? Avalonia.Media.Brushes.LightSalmon : ForegroundBrush);
+
+        private void DoAddControlTabMessage(string message, DisplayMessageType type, TextColorType textColorType)
+        {
+            SetTabMessageColor(ControlTabMessages, textColorType);
+            // A Replace does not scroll. Only appends move the view to the end.
+            if (type == DisplayMessageType.Replace)
+            {
+                ControlTabMessages.Text = message;
+            }
+            else
+            {
+                // A null Text is appended to directly. Otherwise a message equal to the last line
+                // is dropped, the same rule as the applications pane.
+                if (ControlTabMessages.Text == null || LastLine(ControlTabMessages.Text) != message) { ControlTabMessages.Text += message; }
+                ScrollToEnd(ControlTabMessages);
+            }
+        }
+
+        private void DoReportApplicationWarning(string warningMessage)
+        {
+            ControlWarningLabel.IsVisible = string.IsNullOrEmpty(warningMessage) == false;
+            ControlWarningLabel.Content = warningMessage ?? "";
+        }
+
+        private void ClearApplicationWarning() => DoReportApplicationWarning(null);
+
+        public static void ReportApplicationWarning(string warningMessage) => DoInvoke(() => { Instance?.DoReportApplicationWarning(warningMessage); });
+
+        private void DoClearCurrentApplicationList()
+        {
+            if (GuiView)
+            {
+                GuiApplicationList.Clear();
+                // The change flag tells the grid refresh logic that the list was emptied; the flag
+                // and list depend on the view mode.
+                _guiApplicationListChangeDetected = true;
+            }
+            else
+            {
+                ApplicationList.Clear();
+                _applicationListChangeDetected = true;
+            }
+        }
+
+        public static void ClearCurrentApplicationList() => DoInvoke(() => { Instance?.DoClearCurrentApplicationList(); });
+
+        public void RetrieveSystemLogfilesCommand(object? sender, RoutedEventArgs e) => LocalControlInterfaces.ForEach(ci => ci.RetrieveSystemLogfiles(true));
+
+        /// <summary>
+        /// Only non-Linux controls take part; others are skipped with no message.
+        /// </summary>
+        public void RetrieveSatCertificatesCommand(object? sender, RoutedEventArgs e) =>
+            LocalControlInterfaces.ForEach(ci => { if (ci.IsLinuxControl == false) { ci.RetrieveAefFile(true); } });
+
+        /// <summary>
+        /// With no interface given, a dialog opens only for Linux controls. Non-Linux controls get
+        /// nothing here.
+        /// </summary>
+        private void DoManageCertificates(ControlInterface? controlInterface = null)
+        {
+            if (controlInterface != null)
+            {
+                new BelroVia.Views.CertificatesDialog(controlInterface).ShowDialog(this);
+            }
+            else
+            {
+                LocalControlInterfaces.ForEach(ci =>
+                {
+                    if (ci.IsLinuxControl)
+                    {
+                        new BelroVia.Views.CertificatesDialog(ci).ShowDialog(this);
+                    }
+                });
+            }
+        }
+
+        /// <summary>
+        /// The timer fires on a thread-pool thread, so the dialog is opened through DoInvoke.
+        /// </summary>
+        public void ManageCertificates(object? sender, ElapsedEventArgs timerEvent)
+        {
+            DoInvoke(() => DoManageCertificates());
+        }
+        /// <summary>
+        /// The status text is set first and the work runs once, 100 ms later, because AutoReset is
+        /// false.
+        /// </summary>
+        public void ManageCertificates(object? sender, RoutedEventArgs menuEvent)
+        {
+            DoSetTaskStatus("Retrieving certificate files. Please wait...");
+            Timer timer = new Timer(100) { AutoReset = false };
+            timer.Elapsed += ManageCertificates;
+            timer.Start();
+        }
+
+        /// <summary>
+        /// Each invalid file name character becomes "___". For example, "Unit/1" becomes
+        /// "Unit___1". The invalid set depends on the operating system.
+        /// </summary>
+        public static string PathFriendly(string source) => string.Join("___", source.Split(System.IO.Path.GetInvalidFileNameChars()));
+
+        public static string ControlInfoFileName(ControlInterface ci) => $"{PathFriendly(ci.ControlName)}_Info.txt";
+
+        /// <summary>
+        /// Creates a new, randomly named folder under the system temporary path on each call.
+        /// </summary>
+        private static string GetTempFolder()
+        {
+            string result = SecureShell.Utility.CombinePath(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
+            Directory.CreateDirectory(result);
+            return result;
+        }
+
+        private static string MessagesFileName(ControlInterface ci) => $"{PathFriendly(ci.ControlName)}_Messages.txt";
+
+        private string TempConfigFolder => SecureShell.Utility.CombinePath(TempFolderForArchive, "Configuration files");
+
+        public static string AccountsConfigFileName(ControlInterface ci) => $"{PathFriendly(ci.ControlName)}_AccountConfiguration.xml";
+
+        public static string NetworkConfigFileName(ControlInterface ci) => $"{PathFriendly(ci.ControlName)}_NetworkConfiguration.xml";
+
+        /// <summary>
+        /// Advances the archive state machine by one step. Each step either calls this again
+        /// directly or hands it on as the completion callback for an asynchronous transfer. The
+        /// unused parameters give it the (string, int) shape that callback expects. The order comes
+        /// from the ArchiveFileSteps values, so reordering or inserting enum members changes the
+        /// collection order.
+        /// </summary>
+        private void PerformNextArchiveStep(string dummy1 = "", int dummy2 = 0)
+        {
+            // A step counter of None means no archive is in progress, so late callbacks from a
+            // finished or cancelled run do nothing.
+            if (FirstLocalControlInterface == null || _currentArchiveStep == ArchiveFileSteps.None)
+            {
+                return;
+            }
+            // The session is kept alive at each step because one archive run spans many separate
+            // transfers.
+            FirstLocalControlInterface.KeepAlive(true);
+
+            // The counter is incremented before the switch, so the first call after a run is set
+            // up executes the step that follows the starting value.
+            _currentArchiveStep += 1;
+            switch (_currentArchiveStep)
+            {
+                case ArchiveFileSteps.CreateInformationFiles:
+                    CreateInformationFilesForArchive();
+                    break;
+                case ArchiveFileSteps.CreateNetworkConfigurationFile:
+                    WriteNetworkConfigurationToFile();
+                    break;
+                case ArchiveFileSteps.CreateAccountsConfigurationFile:
+                    WriteAccountsConfigurationToFile();
+                    break;
+                case ArchiveFileSteps.CollectApplicationProgramFiles:
+                    CollectApplicationProgramFilesForArchive();
+                    break;
+                case ArchiveFileSteps.CollectApplicationDataFiles:
+                    CollectApplicationDataFilesForArchive();
+                    break;
+                case ArchiveFileSteps.CollectGuiApplicationFiles:
+                    CollectGuiApplicationFilesForArchive();
+                    break;
+                case ArchiveFileSteps.CollectMasterImageFiles:
+                    CollectMasterImageFilesForArchive();
+                    break;
+                case ArchiveFileSteps.CollectOwnerCertificateFiles:
+                    CollectOwnerCertificateFilesForArchive();
+                    break;
+                case ArchiveFileSteps.CollectOwnerPublicKeys:
+                    CollectOwnerPublicKeysForArchive();
+                    break;
+                case ArchiveFileSteps.CollectOwnerPrivateKeys:
+                    CollectOwnerPrivateKeysForArchive();
+                    break;
+                case ArchiveFileSteps.CollectSystemLogFiles:
+                    CollectSystemLogFilesForArchive();
+                    break;
+                case ArchiveFileSteps.BuildIntoArchive:
+                    BuildIntoArchive();
+                    break;
+                default:
+                    // Any value past BuildIntoArchive ends the run, so a stray extra call cannot
+                    // restart it.
+                    _currentArchiveStep = ArchiveFileSteps.None;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Completion hook for the network configuration write. WriteNetworkConfigurationToFile
+        /// does not advance on success, so the chain resumes here.
+        /// </summary>
+        public static void FinishedWritingNetworkConfigFile() => Instance?.PerformNextArchiveStep("", 0);
+
+        /// <summary>
+        /// Completion hook for the accounts configuration write. WriteAccountsConfigurationToFile
+        /// returns without advancing on success, so the chain resumes here.
+        /// </summary>
+        public static void FinishedWritingAccountConfigFile() => Instance?.PerformNextArchiveStep("", 0);
+
+        /// <summary>
+        /// Control information and message files go only into troubleshooting archives. With more
+        /// than one control the run stops here without advancing.
+        /// </summary>
+        public void CreateInformationFilesForArchive()
+        {
+            if (LocalControlInterfaces.Count > 1)
+            {
+                return; //Operations of this sort are only permitted for a single-selected control
+            }
+            if (_currentArchiveType == ArchiveType.TroubleshootingArchive &&
+                FirstLocalControlInterface != null)
+            {
+                ControlInterface ci = FirstLocalControlInterface;
+                string archiveFolder = SecureShell.Utility.CombinePath(TempFolderForArchive, "Information files");
+                Directory.CreateDirectory(archiveFolder);
+                try
+                {
+                    AddTabWindowMessage($"{BULLET}Writing control information file...{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.Both, TextColorType.Default);
+                    ci.GetControlInfo(false, false, archiveFolder);
+                }
+                catch (Exception e)
+                {
+                    AddTabWindowMessage($"Error preparing control information file for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                }
+                try
+                {
+                    AddTabWindowMessage($"{BULLET}Writing control messages file...{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.Both, TextColorType.Default);
+                    WriteMessageListToFile(SecureShell.Utility.CombinePath(archiveFolder, MessagesFileName(ci)));
+                }
+                catch (Exception e)
+                {
+                    AddTabWindowMessage($"Error preparing messages file for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                }
+            }
+            // This advances whether or not the files were written, so one failed file does not end
+            // the run.
+            PerformNextArchiveStep();
+        }
+
+        /// <summary>
+        /// This advances only on failure or when there is no control. On success the chain waits
+        /// for FinishedWritingNetworkConfigFile, and if that never comes the archive stalls at this
+        /// step.
+        /// </summary>
+        private void WriteNetworkConfigurationToFile()
+        {
+            if (FirstLocalControlInterface != null)
+            {
+                try
+                {
+                    ControlInterface ci = FirstLocalControlInterface;
+                    AddTabWindowMessage($"{BULLET}Writing network configuration file...{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.Both, TextColorType.Default);
+                    ci.GetNetworkConfiguration(ControlInterface.DIALOG_MODE.SaveToFile,
+                        SecureShell.Utility.CombinePath(TempConfigFolder, NetworkConfigFileName(ci)));
+                }
+                catch (Exception e)
+                {
+                    AddTabWindowMessage($"Error converting network configuration to file: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                    // The step is skipped after an error so the rest of the archive is still
+                    // collected.
+                    PerformNextArchiveStep();
+                }
+            }
+            else
+            {
+                PerformNextArchiveStep();
+            }
+        }
+
+        /// <summary>
+        /// This only runs for system backups, and only when the account level is at least 15.
+        /// Otherwise it falls through to the next step at once.
+        /// </summary>
+        private void WriteAccountsConfigurationToFile()
+        {
+            if (_currentArchiveType == ArchiveType.SystemBackup &&
+                FirstLocalControlInterface != null)
+            {
+                try
+                {
+                    ControlInterface ci = FirstLocalControlInterface;
+                    if (ci.AccountLevel >= 15)
+                    {
+                        AddTabWindowMessage($"{BULLET}Writing accounts configuration file...{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.Both, TextColorType.Default);
+                        ci.GetAccountsConfiguration(ControlInterface.DIALOG_MODE.SaveToFile,
+                           SecureShell.Utility.CombinePath(TempConfigFolder, AccountsConfigFileName(ci)));
+                        // This returns without advancing because FinishedWritingAccountConfigFile
+                        // continues the chain.
+                        return;
+                    }
+                }
+                catch (Exception e)
+                {
+                    AddTabWindowMessage($"Error converting accounts configuration to file: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                }
+            }
+            PerformNextArchiveStep();
+        }
+
+        public void CollectApplicationProgramFilesForArchive()
+        {
+            // Skipped steps still advance, so the chain always reaches BuildIntoArchive.
+            if (LocalControlInterfaces.Count != 1 || FirstLocalControlInterface == null) { PerformNextArchiveStep(); return; } //Operations of this sort are only permitted for a single-selected control
+            try
+            {
+                string message;
+                // When data and programs share a folder, this one retrieval covers both, and the
+                // data step is skipped.
+                if (FirstLocalControlInterface.ApplicationDataFolder == FirstLocalControlInterface.ApplicationProgramsFolder)
+                {
+                    message = $"{BULLET}Retrieving application program and data files...{Environment.NewLine}";
+                }
+                else
+                {
+                    message = $"{BULLET}Retrieving application program files...{Environment.NewLine}";
+                }
+                string targetFolder = SecureShell.Utility.CombinePath(TempFolderForArchive, "Application Backup", "Applications");
+                Directory.CreateDirectory(targetFolder);
+                FirstLocalControlInterface.RetrieveApplicationFolderFiles(
+                    FirstLocalControlInterface.ApplicationProgramsFolder, targetFolder,
+                    message, PerformNextArchiveStep);
+            }
+            catch (Exception e)
+            {
+                AddTabWindowMessage($"Error retrieving application program files for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                PerformNextArchiveStep();
+            }
+        }
+
+        public void CollectApplicationDataFilesForArchive()
+        {
+            // Skipped when the data folder is the programs folder, since its files were already
+            // retrieved.
+            if (LocalControlInterfaces.Count != 1 ||
+                FirstLocalControlInterface == null ||
+                FirstLocalControlInterface.ApplicationDataFolder == FirstLocalControlInterface.ApplicationProgramsFolder)
+            {
+                PerformNextArchiveStep();
+                return; //Operations of this sort are only permitted for a single-selected control
+            }
+            try
+            {
+                string message = $"{BULLET}Retrieving application data files...{Environment.NewLine}";
+                string targetFolder = SecureShell.Utility.CombinePath(TempFolderForArchive, "Application Backup", "Application Data");
+                Directory.CreateDirectory(targetFolder);
+                FirstLocalControlInterface.RetrieveApplicationFolderFiles(FirstLocalControlInterface.ApplicationDataFolder, targetFolder, message, PerformNextArchiveStep);
+            }
+            catch (Exception e)
+            {
+                AddTabWindowMessage($"Error retrieving application data files for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                PerformNextArchiveStep();
+            }
+        }
+
+        public void CollectGuiApplicationFilesForArchive()
+        {
+            // Skipped when the GUI folder is the programs folder, since its files were already
+            // retrieved.
+            if (LocalControlInterfaces.Count != 1 ||
+                FirstLocalControlInterface == null ||
+                FirstLocalControlInterface.GuiApplicationsFolder == FirstLocalControlInterface.ApplicationProgramsFolder)
+            {
+                PerformNextArchiveStep();
+                return; //Operations of this sort are only permitted for a single-selected control
+            }
+            try
+            {
+                string message = $"{BULLET}Retrieving GUI applications files ...{Environment.NewLine}";
+                string targetFolder = SecureShell.Utility.CombinePath(TempFolderForArchive, "Application Backup", GUI_APPLICATIONS);
+                Directory.CreateDirectory(targetFolder);
+                FirstLocalControlInterface.RetrieveApplicationFolderFiles(FirstLocalControlInterface.GuiApplicationsFolder, targetFolder, message, PerformNextArchiveStep);
+            }
+            catch (Exception e)
+            {
+                AddTabWindowMessage($"Error retrieving GUI application files for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                PerformNextArchiveStep();
+            }
+        }
+
+        public void CollectMasterImageFilesForArchive()
+        {
+            // Master image files are only collected from Linux controls, and not when their folder
+            // is the programs folder.
+            if (ConnectedControlIsLinux == false ||
+                LocalControlInterfaces.Count != 1 ||
+                FirstLocalControlInterface == null ||
+                FirstLocalControlInterface.MasterProgFileFolder == FirstLocalControlInterface.ApplicationProgramsFolder)
+            {
+                PerformNextArchiveStep();
+                return; //Operations of this sort are only permitted for a single-selected control
+            }
+            try
+            {
+                string message = $"{BULLET}Retrieving master installation file...{Environment.NewLine}";
+                string targetFolder = SecureShell.Utility.CombinePath(TempFolderForArchive, MASTERPROG_IMAGE_FILES);
+                Directory.CreateDirectory(targetFolder);
+                FirstLocalControlInterface.RetrieveApplicationFolderFiles(FirstLocalControlInterface.MasterProgFileFolder, targetFolder, message, PerformNextArchiveStep);
+            }
+            catch (Exception e)
+            {
+                AddTabWindowMessage($"Error retrieving master image files for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                PerformNextArchiveStep();
+            }
+        }
+
+        public void CollectOwnerCertificateFilesForArchive()
+        {
+            // Owner certificates and keys go only into system backups.
+            if (_currentArchiveType != ArchiveType.SystemBackup ||
+                LocalControlInterfaces.Count != 1 || FirstLocalControlInterface == null)
+            {
+                PerformNextArchiveStep();
+                return; //Operations of this sort are only permitted for a single-selected control
+            }
+            try
+            {
+                string message = $"{BULLET}Retrieving owner certificate files...{Environment.NewLine}";
+                string targetFolder = SecureShell.Utility.CombinePath(TempFolderForArchive, "Owner Certificates", "Certificate files");
+                Directory.CreateDirectory(targetFolder);
+                FirstLocalControlInterface.RetrieveApplicationFolderFiles(FirstLocalControlInterface.OwnerCertificatesFolder, targetFolder, message, PerformNextArchiveStep);
+            }
+            catch (Exception e)
+            {
+                AddTabWindowMessage($"Error retrieving owner certificate files for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                PerformNextArchiveStep();
+            }
+        }
+
+        public void CollectOwnerPublicKeysForArchive()
+        {
+            if (_currentArchiveType != ArchiveType.SystemBackup ||
+                LocalControlInterfaces.Count != 1 || FirstLocalControlInterface == null)
+            {
+                PerformNextArchiveStep();
+                return; //Operations of this sort are only permitted for a single-selected control
+            }
+            try
+            {
+                string message = $"{BULLET}Retrieving owner public key files...{Environment.NewLine}";
+                string targetFolder = SecureShell.Utility.CombinePath(TempFolderForArchive, "Owner Certificates", "Public keys");
+                Directory.CreateDirectory(targetFolder);
+                FirstLocalControlInterface.RetrieveApplicationFolderFiles(FirstLocalControlInterface.OwnerPublicKeyFolder, targetFolder, message, PerformNextArchiveStep);
+            }
+            catch (Exception e)
+            {
+                AddTabWindowMessage($"Error retrieving owner public key files for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                PerformNextArchiveStep();
+            }
+        }
+
+        public void CollectOwnerPrivateKeysForArchive()
+        {
+            if (_currentArchiveType != ArchiveType.SystemBackup ||
+                LocalControlInterfaces.Count != 1 || FirstLocalControlInterface == null)
+            {
+                PerformNextArchiveStep();
+                return; //Operations of this sort are only permitted for a single-selected control
+            }
+            try
+            {
+                string message = $"{BULLET}Retrieving owner private key files...{Environment.NewLine}";
+                string targetFolder = SecureShell.Utility.CombinePath(TempFolderForArchive, "Owner Certificates", "Private keys");
+                Directory.CreateDirectory(targetFolder);
+                FirstLocalControlInterface.RetrieveApplicationFolderFiles(FirstLocalControlInterface.OwnerPrivateKeyFolder, targetFolder, message, PerformNextArchiveStep);
+            }
+            catch (Exception e)
+            {
+                AddTabWindowMessage($"Error retrieving owner private key files for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                PerformNextArchiveStep();
+            }
+        }
+
+        public void CollectSystemLogFilesForArchive()
+        {
+            // System log files go only into troubleshooting archives.
+            if (_currentArchiveType != ArchiveType.TroubleshootingArchive ||
+                LocalControlInterfaces.Count != 1 ||
+                FirstLocalControlInterface == null)
+            {
+                PerformNextArchiveStep();
+                return; //Operations of this sort are only permitted for a single-selected control
+            }
+            string message = $"{BULLET}Retrieving system log files...{Environment.NewLine}";
+            string targetFolder = SecureShell.Utility.CombinePath(TempFolderForArchive, "System Log files");
+            try
+            {
+                Directory.CreateDirectory(targetFolder);
+                FirstLocalControlInterface.RetrieveApplicationFolderFiles(FirstLocalControlInterface.SystemLogsFolder, targetFolder, message, PerformNextArchiveStep);
+            }
+            catch (Exception e)
+            {
+                AddTabWindowMessage($"Error retrieving system log files for archive: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                PerformNextArchiveStep();
+            }
+        }
+
+        /// <summary>
+        /// Resets all run state, including the archive password, so the next run starts from None.
+        /// </summary>
+        private void FinishedCollectingArchive()
+        {
+            _currentArchiveType = ArchiveType.None;
+            _currentArchiveStep = ArchiveFileSteps.None;
+            TempFolderForArchive = "";
+            LogFileForArchive = "";
+            _passwordForArchive = "";
+            FirstLocalControlInterface?.SetWaitCursor(false);
+        }
+
+        /// <summary>
+        /// Last step: zips the temporary folder into the control's archive folder with the run's
+        /// password.
+        /// </summary>
+        public void BuildIntoArchive()
+        {
+            if (FirstLocalControlInterface != null)
+            {
+                string archiveName = _currentArchiveType == ArchiveType.SystemBackup ? "System backup archive" : "Troubleshooting archive";
+                try
+                {
+                    string targetFolder = FirstLocalControlInterface.RootApplicationsArchiveFolder;
+                    if (Directory.Exists(targetFolder) == false)
+                    {
+                        Directory.CreateDirectory(targetFolder);
+                    }
+
+                    AddTabWindowMessage($"{BULLET}Creating \"{_systemArchiveFileName}\"...{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.Both, TextColorType.Default);
+                    Utility.ZipDirectory(TempFolderForArchive, targetFolder, _systemArchiveFileName, _passwordForArchive);
+                    AddTabWindowMessage($"{ControlInterface.ControlInfoDividerString}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.Both, TextColorType.Default);
+
+                    // The dialog is shown on the UI thread, since this step can be reached from a
+                    // transfer callback.
+                    DoInvoke(() =>
+                    {
+                        FinishedCollectingArchive();
+                        BelroVia.Views.DisplayFilesRetrievedDialog displayFilesRetrievedDialog = new BelroVia.Views.DisplayFilesRetrievedDialog();
+                        displayFilesRetrievedDialog.Prepare($"{archiveName} created", $"A {archiveName.ToLower()} named \"{_systemArchiveFileName}\" has been created in{Environment.NewLine}\"{targetFolder}\".", targetFolder,
+                            BelroVia.Views.DisplayFilesRetrievedDialog.DisplayImage.Archive);
+                        displayFilesRetrievedDialog.ShowDialog(this);
+                    });
+
+                    if (Directory.Exists(TempFolderForArchive))
+                    {
+                        Directory.Delete(TempFolderForArchive, true);
+                    }
+                }
+                catch (Exception e)
+                {
+                    AddTabWindowMessage($"Error creating {archiveName.ToLower()}: {e.Message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly, TextColorType.Error);
+                }
+            }
+        }
+
+        public enum TextColorType
+        {
+            Default,
+            Error,
+            Attention
+        }
+
+        public enum DisplayMessageType
+        {
+            Append,
+            Replace
+        }
+
+        /// <summary>
+        /// Both and All give the same result in AddTabWindowMessage.
+        /// </summary>
+        public enum TargetWindow
+        {
+            LogFileOnly,
+            ControlTabOnly,
+            ApplicationsTabOnly,
+            Both,
+            All
+        }
+    }
+}

@@ -7,12 +7,10 @@ using Avalonia.Controls;
 using SecureShell;
 using System.Reflection;
 using AMService;
-using static AMService.AMService;
 using ZalvaniaManager.Models;
 using Avalonia;
 using BelroVia.Models;
 using Avalonia.Platform;
-using Chilkat;
 
 namespace ZalvaniaManager
 {

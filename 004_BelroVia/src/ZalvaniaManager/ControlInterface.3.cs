@@ -1,9 +1,6 @@
 using ZalvaniaManager.Models;
-using ZalvaniaManager.Properties;
 using BelroVia.Views;
 using Avalonia.Platform.Storage;
-using PluginControl;
-using ScottPlot;
 using SecureShell;
 using System;
 using System.Collections.Concurrent;

@@ -11,8 +11,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 
 using SecureShell;
-using Pki;
-using PkiCache;
 
 using ZalvaniaManager.Models;
 using BelroVia.Views;

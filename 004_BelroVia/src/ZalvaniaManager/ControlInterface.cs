@@ -12,7 +12,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using BelroVia.Views;
 using ZalvaniaManager.Models;
-using ZalvaniaManager.Support;
 using DynamicData;
 using ReactiveUI;
 using SecureShell;

@@ -7,7 +7,6 @@ using ZalvaniaManager.Models;
 using Avalonia.Controls;
 
 using ReactiveUI;
-using PkiLib;
 using System.Security.Cryptography.X509Certificates;
 using System.Net;
 using SecureShell;

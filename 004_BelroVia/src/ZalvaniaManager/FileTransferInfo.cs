@@ -1,6 +1,5 @@
 using System;
 using BelroVia.Views;
-using Avlnia.Util;
 using SecureShell;
 
 namespace ZalvaniaManager

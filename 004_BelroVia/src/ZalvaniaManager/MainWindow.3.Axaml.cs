@@ -98,19 +98,6 @@ namespace ZalvaniaManager
         static string LogFileForArchive = "";
 
         #region PROGRESSBAR
-        enum PROGRESSBAR_OPERATION
-        {
-            None,
-            Refreshing,
-            CheckingOut,
-            CheckedOut,
-            Modified,
-            CheckIn,
-            Backup,
-            Logs,
-            Servers
-        }
-
         /// <summary>
         /// None is the idle state and the enum's default value.
         /// </summary>

@@ -856,30 +856,5 @@ namespace ZalvaniaManager
                 }
             }
         }
-
-        public enum TextColorType
-        {
-            Default,
-            Error,
-            Attention
-        }
-
-        public enum DisplayMessageType
-        {
-            Append,
-            Replace
-        }
-
-        /// <summary>
-        /// Both and All give the same result in AddTabWindowMessage.
-        /// </summary>
-        public enum TargetWindow
-        {
-            LogFileOnly,
-            ControlTabOnly,
-            ApplicationsTabOnly,
-            Both,
-            All
-        }
     }
 }

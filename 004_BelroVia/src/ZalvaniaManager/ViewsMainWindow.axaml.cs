@@ -164,8 +164,6 @@ namespace ZalvaniaManager
             }
         }
 
-        public enum Visibility { Toggle, Hide, Show };
-
         private void ChangeColumnVisibility(string columnHeader, TAB tab, Visibility visibility)
         {
             if (!string.IsNullOrEmpty(columnHeader))

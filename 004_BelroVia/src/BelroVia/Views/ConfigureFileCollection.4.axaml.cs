@@ -18,14 +18,6 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Runtime.CompilerServices;
-using AppalousaMVVM.Framework.CoreClasses;
-using AppalousaMVVM.Framework.Dialogs;
-using AppalousaMVVM.Framework.Themes;
-using AppalousaMVVM.Framework.Utils;
-using AppioMVVM.Model.Entities;
-using AppioMVVM.Services;
-using static AppalousaMVVM.Framework.Utils.MessageBox;
-using static AppioMVVM.Model.Entities.ControlConfiguration;
 
 namespace BelroVia.Views;
 

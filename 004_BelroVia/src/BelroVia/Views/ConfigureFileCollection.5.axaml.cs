@@ -15,7 +15,6 @@ using Avalonia.Data;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using ZalvaniaManager;
-using ZalvaniaManager.SharedControls;
 using SecureShell;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;

@@ -16,10 +16,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 
 using ZalvaniaManager;
-using ScottPlot;
-using ScottPlot.Avalonia;
 using SecureShell;
-using SecureShell.FTP;
 
 #pragma warning disable CA1416
 

@@ -7,9 +7,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 
 using ZalvaniaManager;
-using ZalvaniaManager.WindowHelper;
 using BelroVia.Models;
-using BelroVia.Modules;
 
 
 namespace BelroVia.Views;

@@ -12,15 +12,9 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using BelroVia.ViewModels;
 
-using Avalonia.Avalonite.Chassis;
-using Avalonia.Avalonite.Module;
-using PKIModuleStatus = PkiCache.Core.PKIModuleStatus;
-using XTTSModInfo = Avalonia.Avalonite.XTTSModInfo;
 
 using Control = Avalonia.Controls.Control;
-using Avalonia.Avalonite;
 using Avalonia.Interactivity;
-using PkiCache.Core;
 using Avalonia.Threading;
 using Avalonia.Media.Imaging;
 using Tmds.DBus.Protocol;
@@ -31,10 +25,8 @@ using Avalonia.Platform.Storage;
 using Bitmap = Avalonia.Media.Imaging.Bitmap;
 using Button = Avalonia.Controls.Button;
 using Image = Avalonia.Controls.Image;
-using MessageBox = Avalonia.Avalonite.MessageBox;
 using Avalonia.Controls.Shapes;
 
-using SmartXTLib;
 using Avalonia.Platform;
 using System.Runtime.CompilerServices;
 using System.Net.NetworkInformation;

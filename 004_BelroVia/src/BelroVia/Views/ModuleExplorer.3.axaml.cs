@@ -13,7 +13,6 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using BelroVia.ViewModels;
-using AppManager.Services;
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;

@@ -14,8 +14,7 @@ using Avalonia.Media;
 using Avalonia.VisualTree;
 
 using ZalvaniaManager;
-using ZalvaniaManager.Classes;
-using ZalvaniaManager.ControlInterface;
+using static ZalvaniaManager.ControlInterface;
 
 namespace BelroVia.Views
 {

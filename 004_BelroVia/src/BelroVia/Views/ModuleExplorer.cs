@@ -10,10 +10,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Interactivity;
 using Avalonia.Data;
-using ChilkatApp;
 using DynamicData;
-using ErrorHandler;
-using PkiCache;
 using SecureShell;
 
 namespace BelroVia.Views

@@ -4,8 +4,8 @@ using System.Linq;
 using System.Threading;
 using System.Text;
 using AMService;
-using ControlInterface;
-using RequestTuple = System.Tuple<AMService.TRequest, byte[], ControlInterface.RequestAction, int, int>;
+using static ZalvaniaManager.ControlInterface;
+using RequestTuple = System.Tuple<AMService.TRequest, byte[], ZalvaniaManager.ControlInterface.RequestAction, int, int>;
 
 namespace ZalvaniaManager.Models;
 

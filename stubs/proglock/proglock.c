@@ -120,14 +120,15 @@ static void time_text(const ASN1_TIME *t, char *buf, size_t len)
     BIO_free(mem);
 }
 
-/* Appends text to a caller buffer of len bytes without overrunning it; 0 when it did not fit. */
-static int append(char *buf, int len, const char *text)
+/* Appends sep and text to a caller buffer of len bytes, both or neither; 0 when they did not fit. */
+static int append(char *buf, int len, const char *sep, const char *text)
 {
     size_t used = strlen(buf);
 
-    if (used + strlen(text) + 1 > (size_t)len)
+    if (used + strlen(sep) + strlen(text) + 1 > (size_t)len)
         return 0;
-    strcpy(buf + used, text);
+    strcpy(buf + used, sep);
+    strcat(buf + used, text);
     return 1;
 }
 
@@ -180,8 +181,7 @@ EXPORT tX509Validation_ErrorCodes ProgLockLoadTrustedCerts(const char *chainFile
             (*allCnt)++;
         name_text(X509_get_subject_name(cert), dn, sizeof dn);
         if (subDns != NULL && subDnsLen > 0
-            && (subDns[0] == '\0' || append(subDns, subDnsLen, "; "))
-            && append(subDns, subDnsLen, dn) && retCnt != NULL)
+            && append(subDns, subDnsLen, subDns[0] == '\0' ? "" : "; ", dn) && retCnt != NULL)
             (*retCnt)++;
     }
     sk_X509_pop_free(certs, X509_free);

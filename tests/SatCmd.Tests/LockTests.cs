@@ -11,7 +11,7 @@ namespace SatCmd.Tests;
 /// The lock job of sat_cmd through the stand-in libproglock.so: a root and an intermediate CA,
 /// device certificates named Device:SN..., an expired and a self-signed one, made fresh for each test.
 /// </summary>
-public class LockTests
+public class LockTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory().FullName;
     private readonly X509Certificate2 root, intermediate;
@@ -22,6 +22,16 @@ public class LockTests
         intermediate = Ca("CN=Test Intermediate CA, O=Obtanix", root);
         File.WriteAllText(Path.Combine(dir, "chain.crt"), intermediate.ExportCertificatePem() + "\n" + root.ExportCertificatePem() + "\n");
         File.WriteAllBytes(Path.Combine(dir, "app.prog"), RandomNumberGenerator.GetBytes(3000));
+    }
+
+    private string? cgTemp;
+
+    public void Dispose()
+    {
+        Directory.Delete(dir, true);
+        // ControlGroup.Import leaves its extraction folder behind, as the program does.
+        if (cgTemp != null && Directory.Exists(cgTemp))
+            Directory.Delete(cgTemp, true);
     }
 
     private static X509Certificate2 Ca(string subject, X509Certificate2? issuer)
@@ -117,6 +127,7 @@ public class LockTests
         File.Copy(Path.Combine(dir, "chain.crt"), Path.Combine(group, "TrustedCertificates", "chain.crt"));
         // Import extracts to a temp folder named after the group file: one name per test run.
         var cg = "group" + Guid.NewGuid().ToString("N") + ".cg";
+        cgTemp = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(cg) + "_ControlGroupTemp");
         ZipFile.CreateFromDirectory(group, Path.Combine(dir, cg));
 
         var output = SatCmd.Run(dir, "-input", "app.prog", "-output", "app_LOCKED.prog", "-device", "d1.crt", "-cg", cg);

@@ -12,5 +12,10 @@ namespace SAT.Views
             OkButton.Click += (s, e) => { Close(); };
 
         }
+
+        public AuthorizedControlsDialog(System.Collections.Generic.List<string> serialNumbers) : this()
+        {
+            ControlBoardSerialNums.ItemsSource = serialNumbers;
+        }
     }
 }

@@ -17,6 +17,13 @@ namespace SAT.Views
 
         }
 
+        public CertificatePropertiesDialog(System.Collections.Generic.List<CertificateWrapper> certs) : this()
+        {
+            foreach (var c in certs) CertList.Add(c);
+            DataContext = this;
+            CertDataGrid.SelectedIndex = 0;
+        }
+
         /// <summary>
         /// Each click flips the public key's visibility and sets the button label to the action the
         /// next click performs.
@@ -43,7 +50,7 @@ namespace SAT.Views
                 Subject_value.Content = selectedCert.Certificate.Subject;
                 // Trusted certificates carry no control board serial number, so placeholder text
                 // is shown instead.
-                Control_board_serial_number_value.Content = selectedCert.Type == CertType.Trusted ? selectedCert.ControlSerialNum : "(not applicable to trusted certificate)";
+                Control_board_serial_number_value.Content = selectedCert.Type == CertificateWrapper.CertType.Device ? selectedCert.ControlSerialNum : "(not applicable to trusted certificate)";
                 // The key text is refreshed on every selection even while hidden, so toggling
                 // shows the current certificate.
                 pub_key.Text = selectedCert.PublicKeyXMLString;

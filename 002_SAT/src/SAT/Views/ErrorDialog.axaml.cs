@@ -5,34 +5,20 @@ using Avalonia.Markup.Xaml;
 namespace SAT.Views;
 
 /// <summary>
-/// The caller fills ErrHeader and ErrMsg after construction, because the constructor only loads the
-/// layout.
+/// The (message, header) constructor fills ErrHeader and ErrMsg after the layout is loaded.
 /// </summary>
-public class ErrorDialog : Window
+public partial class ErrorDialog : Window
 {
-    internal Label ErrHeader;
-    internal Label ErrMsg;
-    internal Button OkButton;
-
     public ErrorDialog()
     {
         InitializeComponent();
     }
 
-    /// <summary>
-    /// When loadXaml is false, FindControl only finds controls that already exist. Otherwise the
-    /// fields stay null.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
+    public ErrorDialog(string errMsg, string errHeader) : this()
     {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        ErrHeader = this.FindControl<Label>("ErrHeader");
-        ErrMsg = this.FindControl<Label>("ErrMsg");
-        OkButton = this.FindControl<Button>("OkButton");
+        ErrHeader.Content = errHeader;
+        ErrMsg.Content = errMsg;
+        OkButton.IsDefault = true;
     }
 
     private void OkButton_Click(object? s, RoutedEventArgs e)

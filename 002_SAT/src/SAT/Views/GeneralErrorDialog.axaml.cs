@@ -5,34 +5,24 @@ using Avalonia.Markup.Xaml;
 namespace SAT.Views;
 
 /// <summary>
-/// The caller sets the header and message through the internal labels, because no constructor takes
-/// text.
+/// The constructors set the message; the header names it an error.
 /// </summary>
-public class GeneralErrorDialog : Window
+public partial class GeneralErrorDialog : Window
 {
-    internal Label ErrHeader;
-    internal Label ErrMsg;
-    internal Button OkButton;
-
     public GeneralErrorDialog()
     {
         InitializeComponent();
     }
 
-    /// <summary>
-    /// The fields are looked up by the names given in the XAML. Renaming a control there leaves its
-    /// field null.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
+    public GeneralErrorDialog(string msg) : this()
     {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
+        ErrHeader.Content = "An error occurred:";
+        ErrMsg.Content = msg;
+        OkButton.IsDefault = true;
+    }
 
-        ErrHeader = this.FindControl<Label>("ErrHeader");
-        ErrMsg = this.FindControl<Label>("ErrMsg");
-        OkButton = this.FindControl<Button>("OkButton");
+    public GeneralErrorDialog(System.Exception ex) : this(ex.Message)
+    {
     }
 
     private void OkButton_Click(object? s, RoutedEventArgs e)

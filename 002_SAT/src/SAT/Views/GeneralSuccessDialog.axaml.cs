@@ -4,11 +4,8 @@ using Avalonia.Markup.Xaml;
 
 namespace SAT.Views;
 
-public class GeneralSuccessDialog : Window
+public partial class GeneralSuccessDialog : Window
 {
-    internal Label SuccessMsg;
-    internal Button OkButton;
-
     public GeneralSuccessDialog()
     {
         InitializeComponent();
@@ -29,14 +26,4 @@ public class GeneralSuccessDialog : Window
         Close();
     }
 
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        SuccessMsg = this.FindControl<Label>("SuccessMsg");
-        OkButton = this.FindControl<Button>("OkButton");
-    }
 }

@@ -4,12 +4,8 @@ using Avalonia.Markup.Xaml;
 
 namespace SAT.Views;
 
-public class GeneralWarningDialog : Window
+public partial class GeneralWarningDialog : Window
 {
-    internal Label WarningMsg;
-    internal Button OkButton;
-    internal Button CancelButton;
-
     public GeneralWarningDialog()
     {
         InitializeComponent();
@@ -25,17 +21,6 @@ public class GeneralWarningDialog : Window
         OkButton.IsDefault = true;
     }
 
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        WarningMsg = this.FindControl<Label>("WarningMsg");
-        OkButton = this.FindControl<Button>("OkButton");
-        CancelButton = this.FindControl<Button>("CancelButton");
-    }
     private void OkButton_Click(object sender, RoutedEventArgs e)
     {
         // ShowDialog<bool> returns true for OK and false for Cancel. Closing from the title bar

@@ -4,11 +4,8 @@ using Avalonia.Markup.Xaml;
 
 namespace SAT.Views;
 
-public class GeneralWarningDialogOkOnly : Window
+public partial class GeneralWarningDialogOkOnly : Window
 {
-    internal Label WarningMsg;
-    internal Button OkButton;
-
     public GeneralWarningDialogOkOnly()
     {
         InitializeComponent();
@@ -31,14 +28,4 @@ public class GeneralWarningDialogOkOnly : Window
         Close();
     }
 
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        WarningMsg = this.FindControl<Label>("WarningMsg");
-        OkButton = this.FindControl<Button>("OkButton");
-    }
 }

@@ -280,7 +280,15 @@ namespace SAT.Views
             return dlg;
         }
 
-        private string getDefaultDir(OSPlatform platform, CertificateWrapper.CertType certType) 
+        // The default folder is given to a file dialog only when it exists; otherwise the dialog
+        // opens in its own start folder.
+        private string getDefaultDir(OSPlatform platform, CertificateWrapper.CertType certType)
+        {
+            string dir = defaultDir(platform, certType);
+            return Directory.Exists(dir) ? dir : null;
+        }
+
+        private string defaultDir(OSPlatform platform, CertificateWrapper.CertType certType) 
         {
             string defaultWin = "C:\\ProgramData\\Obtanix\\SAT\\";
             string defaultPosix = "/home/obtanix/ProgramData/SAT/";
@@ -678,7 +686,7 @@ namespace SAT.Views
                 throw new Exception("Project file path could not be established; configuration cannot be saved");
 
             using StreamWriter sw = new(File.Open(App.ProjectFile.FullName, FileMode.Create));
-            if (DeviceCertList.Items != null)
+            if (DeviceCertList.ItemsSource != null)
             {
                 foreach (CertificateWrapper cert in DeviceCertCollection)
                 {
@@ -754,7 +762,7 @@ namespace SAT.Views
         }
 
         // on EXIT
-        protected override async void OnClosing(CancelEventArgs e)
+        protected override async void OnClosing(WindowClosingEventArgs e)
         {
             // A second Close triggered below skips saving so it cannot loop. It also lets the
             // window close without another attempt.

@@ -6,20 +6,11 @@ using Avalonia.Platform;
 
 namespace SAT.Views
 {
-    public class PrelimDialog : Window
+    public partial class PrelimDialog : Window
     {
-        internal Button OkButton;
-
-        /// <summary>
-        /// When loadXaml is false, only the OkButton lookup runs, against whatever content the
-        /// window already has.
-        /// </summary>
-        public void InitializeComponent(bool loadXaml = true)
+        public PrelimDialog()
         {
-            if (loadXaml) {
-                AvaloniaXamlLoader.Load(this);
-            }
-            OkButton = this.FindControl<Button>("OkButton");
+            InitializeComponent();
         }
 
         private void OnOkBtnClick(object s, RoutedEventArgs e)

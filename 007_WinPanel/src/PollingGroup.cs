@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using WinPanel.ViewModels;
-using WinPanel.Views;
 
 namespace WinPanel;
 

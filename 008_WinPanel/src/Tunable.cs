@@ -15,6 +15,10 @@ namespace WinPanel
         /// </summary>
         Debug = 0x0,
         /// <summary>
+        /// The mode of a tunable that carries none of its own (retrieved from a control; "D" in a file).
+        /// </summary>
+        None = Debug,
+        /// <summary>
         /// Corresponds with the TUNE_SERVICE_RW mode of the Sys-Io systsem.
         /// </summary>
         Service,

@@ -235,13 +235,14 @@ namespace FileCollector
                 // Convert minimum free value from GB to bytes
                 ulong MIN_FREE_SPACE = (ulong)DefaultConfiguration.MinGBFreeForAutoPurging *  (ulong)(1024 * 1024 * 1024);
 
-                // Get the free space remaining on the C drive
+                // Get the free space remaining on the drive holding the collected files
                 UInt64 freeSpaceBytes = 0;
-                // Any ready drive whose name contains "C" is matched. The last match wins, and if
-                // none match, free space stays 0, which always counts as below the minimum.
+                // Any ready drive whose root starts the collection folder's path is matched. The
+                // last match (the innermost mount) wins, and if none match, free space stays 0,
+                // which always counts as below the minimum.
                 foreach (DriveInfo drive in DriveInfo.GetDrives())
                 {
-                    if (drive.IsReady && drive.Name.Contains("C"))
+                    if (drive.IsReady && FileCollectorService.PROGRAMDATA_FILECOLLECTOR.StartsWith(drive.Name, StringComparison.Ordinal))
                     {
                         freeSpaceBytes = (UInt64)drive.TotalFreeSpace;
                     }
@@ -282,7 +283,7 @@ namespace FileCollector
             {
                 // This static call is made once per courier, with the same arguments each time,
                 // and does not use c.
-                Courier.PurgeDatalogFiles(numToPurge: _numToPurge,
+                Courier.PurgeDatalogFiles(count: _numToPurge,
                                           DefaultConfiguration.PurgeFilePattern,
                                           DefaultConfiguration.PurgeFileMinDays);
             });

@@ -238,7 +238,7 @@ namespace FileCollector
             return didPurge;
         }
 
-        private int SecondsSinceLastCollection => (DateTime.Now - _lastCollectionTime).Seconds;
+        private double SecondsSinceLastCollection => (DateTime.Now - _lastCollectionTime).TotalSeconds;
 
         private int MinutesSinceLastControlInfoUpdate => (DateTime.Now - _lastControlInfoUpdate).Minutes;
 
@@ -293,7 +293,7 @@ namespace FileCollector
 
                 string message = "";
                 _protocolKey = ChilkatFileTransfer.Connect(Protocol, IP, ControlName, parameter, AccountName,
-                    AccountPassword, 3, ref message, useCredentials, _controlTimeIsUTC ?? true);
+                    AccountPassword, 3, ref message, useCredentials, _controlTimeIsUTC ?? true, null);
                 if (_protocolKey <= 0)
                 {
                     FileCollectorService.LogSystemEvent(
@@ -628,7 +628,7 @@ namespace FileCollector
                     fileTypes,
                     true,
                     ref fileOrFolderName,
-                    ref message, ref copied);
+                    ref message, ref copied, null);
                 if (!string.IsNullOrEmpty(message))
                 {
                     FileCollectorService.LogEvent(message);
@@ -783,9 +783,9 @@ namespace FileCollector
                 {
                     string installationPath = Utility.InstallationFolder();
                     string cliPath = Path.Combine(installationPath, "WinPanel");
-                    string winPanelCmd = Path.Combine(cliPath, "WinPanel_cmd") + ".exe";
+                    string winPanelCmd = Path.Combine(cliPath, "WinPanel_cmd") + (OperatingSystem.IsWindows() ? ".exe" : "");
                     string[] args =
-                        { "-rt", "-ip", IP, "-u", AccountName, "-p", AccountPasswordEncrypted };
+                        { "-rt", "-ip", IP, "-u", AccountName, "-p", WinPanel.CommandLineCredentialEncryption.Encrypt(AccountPassword) };
                     var output = "";
                     if (!File.Exists(winPanelCmd))
                     {
@@ -832,7 +832,7 @@ namespace FileCollector
                     {
                         FileCollectorService.LogSystemEvent(loggableResult,
                             FileCollectorService.MyEventLogEntryType.Error,
-                            FileCollectorService.MyEventLogCategory.Failed, CollectionHistoryPath, logFile: true);
+                            FileCollectorService.MyEventLogCategory.Failed, CollectionHistoryPath);
                     }
                     else
                     {
@@ -840,7 +840,7 @@ namespace FileCollector
                         {
                             FileCollectorService.LogSystemEvent(loggableResult,
                                 FileCollectorService.MyEventLogEntryType.Warning,
-                                FileCollectorService.MyEventLogCategory.Warning, CollectionHistoryPath, logFile: true);
+                                FileCollectorService.MyEventLogCategory.Warning, CollectionHistoryPath);
                         }
                         else // SUCCESS
                         {
@@ -848,15 +848,13 @@ namespace FileCollector
                             {
                                 FileCollectorService.LogSystemEvent(loggableResult,
                                     FileCollectorService.MyEventLogEntryType.Information,
-                                    FileCollectorService.MyEventLogCategory.Validated, CollectionHistoryPath,
-                                    logFile: true);
+                                    FileCollectorService.MyEventLogCategory.Validated, CollectionHistoryPath);
                             }
                             else
                             {
                                 FileCollectorService.LogSystemEvent(loggableResult,
                                     FileCollectorService.MyEventLogEntryType.Information,
-                                    FileCollectorService.MyEventLogCategory.Unexpected, CollectionHistoryPath,
-                                    logFile: true);
+                                    FileCollectorService.MyEventLogCategory.Unexpected, CollectionHistoryPath);
                             }
                         }
                     }
@@ -948,8 +946,9 @@ namespace FileCollector
             finally
             {
                 // The flag is cleared in finally, so ReadyToCollect becomes true again even after
-                // an exception.
+                // an exception, once UpdateIntervalSeconds have passed since this pass.
                 _collecting = false;
+                _lastCollectionTime = DateTime.Now;
             }
         }
 
@@ -1055,7 +1054,7 @@ namespace FileCollector
                 if (string.IsNullOrEmpty(_accountPassword))
                 {
                     _accountPassword = "";
-                    Utility.UnGarble(AccountPasswordEncrypted, "GARBLE_KEY_PLACEHOLDER", ref _accountPassword);
+                    Utility.UnGarble(AccountPasswordEncrypted, "PLACEHOLDER_KEY_", ref _accountPassword, true);
                 }
 
                 return _accountPassword;

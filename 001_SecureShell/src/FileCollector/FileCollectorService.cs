@@ -372,7 +372,7 @@ namespace FileCollector
     {
         private readonly ILogger<PelteVik> _logger = logger;
 
-        private static string SessionEndLine(string text) => new('=', text.Length + 23) + "\r\n";
+        private static string SessionEndLine(string text) => new string('=', text.Length + 23) + "\r\n";
 
         /// <summary>
         /// The loop runs a collection pass about once per second until cancelled. Cancelling during

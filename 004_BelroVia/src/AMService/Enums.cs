@@ -179,6 +179,16 @@ namespace AMService
         REQ_GetAccountLockoutSettings = 97,
         REQ_GetPasswordStrength = 98,
 
+        /// <summary>
+        /// Names the callers use for requests listed above under their wire names: the session
+        /// keep-alive (a Linux control is asked whether it is connected, another control for its
+        /// control information) and a module's description (info) or full details.
+        /// </summary>
+        REQ_KeepAlivePing = REQ_IsConnected,
+        REQ_GetControlInfoString = REQ_GetControlInfo,
+        REQ_GetVMEModuleDescription = REQ_GetIOModuleInfo,
+        REQ_GetVMEModuleDescriptionFull = REQ_GetIOModuleFullDetails,
+
         /* --------------------------------------------------------------------
            Allocate specific range of codes that can be user defined.
            ------------------------------------------------------------------ */
@@ -212,6 +222,8 @@ namespace AMService
         UserREQ_GetModuleID = 1118,
         UserREQ_GetModuleName = 1119,
         UserREQ_LoadMasterPROGFile = 1120,
+        UserREQ_GetModuleDescription = UserREQ_GetModuleInfo,
+        UserREQ_GetModuleDescriptionFull = UserREQ_GetModuleFullDetails,
 
         /* --------------------------------------------------------------------
            Allocate specific range of codes for Sam private requests.

@@ -1,6 +1,6 @@
 using Avalonia;
 using System;
-using Avalonia.ReactiveUI;
+using ReactiveUI.Avalonia;
 namespace BelroVia;
 
 /// <summary>
@@ -22,5 +22,5 @@ class Program
             .UsePlatformDetect()
             .With(new X11PlatformOptions { UseDBusFilePicker = false })
             .LogToTrace()
-            .UseReactiveUI();
+            .UseReactiveUI(_ => { });
 }

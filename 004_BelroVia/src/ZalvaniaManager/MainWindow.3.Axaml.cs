@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using BelroVia.Models;
-using BelroVia.Services;
 using BelroVia.ViewModels;
 using BelroVia.Views;
 using Avalonia.Input;
@@ -13,9 +12,6 @@ using Chilkat;
 using System.Collections.Generic;
 using Avalonia.Platform.Storage;
 using System.Buffers.Text;
-using static BelroVia.Services.Database;
-using BelroVia.Views.Avalonia.Core.Subpages;
-using AppManager.Models;
 
 namespace ZalvaniaManager
 {

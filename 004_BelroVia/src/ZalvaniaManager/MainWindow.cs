@@ -9,7 +9,6 @@ using Avalonia.Controls.Converters;
 using Avalonia.Media.TextFormatting;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using SimplSharpPro.ComConfigurationToolCommandLineInterface;
 using SecureShell;
 using Avalonia.Data;
 using System.Net.Sockets;
@@ -19,22 +18,17 @@ using System.Net.WebSockets;
 using System.Timers;
 using ControlInterface = ZalvaniaManager.ControlInterface;
 using Avalonia.Platform;
-using MessageBox.Avalonia;
-using MessageBox.Avalonia.DTO;
 using System.IO;
 using System.Linq;
 using Avalonia.Threading;
 using DataTable = System.Data.DataTable;
-using Microsoft.AspNetCore.SignalR.Protocol;
 using System.Runtime.Versioning;
 using System.Runtime.InteropServices;
-using Avalonia.Controls.DataGridSorting;
 using Avalonia.Collections;
 using ScottPlot;
 using ScottPlot.Plottables;
 using BelroVia.Views;
 using PkiCache;
-using SystemIcons = System.Drawing.SystemIcons;
 namespace ZalvaniaManager
 {
 	public partial class MainWindow : Window

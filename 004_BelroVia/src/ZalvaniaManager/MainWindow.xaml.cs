@@ -27,7 +27,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;  //      for InlineUIContainer
 using Avalonia.Layout;              //      for VerticalAlignment, HorizontalAlignment
 using Avalonia.Markup.Xaml;
-using Avalonia.ReactiveUI;
 
 namespace ZalvaniaManager;
 
@@ -848,15 +847,7 @@ public partial class MainWindow : Window
     {
         ReportMenuSelection(sender, e);
 
-        var dialog = new SaveFileDialog();
-
-        dialog.Filters?.Add(new FileDialogFilter() { Name = "AppManager control configuration files (*.cfg)", Extensions = { "cfg" } });
-        dialog.Filters?.Add(new FileDialogFilter() { Name = "All files (*.*)", Extensions = { "*" } });
-
-        dialog.Directory = Utility.AppManagerConfigurationFolder;
-        dialog.InitialFileName = DefaultConfigurationFileName;
-
-        var saveFile = await dialog.ShowAsync(this);
+        var saveFile = await SelectSaveFile(this, "Save configuration to file", ConfigurationFiles, Utility.AppManagerConfigurationFolder, DefaultConfigurationFileName);
 
         // An empty or null result means the dialog was cancelled, and nothing is written.
         if (!string.IsNullOrEmpty(saveFile))

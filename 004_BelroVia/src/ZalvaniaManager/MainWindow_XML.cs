@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using AppManager;
 using SecureShell;
-using ScottPlot;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -313,7 +313,24 @@ namespace ZalvaniaManager
         public static FilePickerFileType GuiApplicationFiles { get => new("GUI App. files") { Patterns = new[] { "*.wgui" } }; }
         public static FilePickerFileType CertificateFiles { get => new("Certificate/Key files") { Patterns = new[] { "*.crt", "*.key", "*.pem" } }; }
 
-        public static FileDialogFilter AllFileDialogFilter => new() { Name = "All files (*.*)", Extensions = { "*" } };
+        public static async Task<string?> SelectSaveFile(Window window, string title, FilePickerFileType? primaryFilter, string initialFolder = "", string initialFile = "")
+        {
+            // "All files" is always offered, after the primary type; a cancelled picker gives null.
+            var initialStorageFolder = string.IsNullOrEmpty(initialFolder) ? null : await window.StorageProvider.TryGetFolderFromPathAsync(initialFolder);
+            var filtersList = new List<FilePickerFileType>() { FilePickerFileTypes.All };
+            if (primaryFilter != null)
+            {
+                filtersList.Insert(0, primaryFilter);
+            }
+            var storageFile = await window.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions()
+            {
+                Title = title,
+                SuggestedStartLocation = initialStorageFolder,
+                SuggestedFileName = Path.GetFileName(initialFile),
+                FileTypeChoices = filtersList
+            });
+            return storageFile?.Path.LocalPath;
+        }
 
         public static async Task SelectFiles(List<FileInfo> selectedFiles, Window window, string title, FilePickerFileType? primaryFilter, string initialFolder = "", string initialFile = "", bool allowMultiple = true)
         {
@@ -322,49 +339,6 @@ namespace ZalvaniaManager
             selectedFiles.Clear();
             if (window != null)
             {
-                if (OperatingSystem.IsWindows())
-                {
-                    // "All files" is always offered; the primary filter is inserted in front of it
-                    // so it is selected by default.
-                    var filtersList = new List<FileDialogFilter>() { AllFileDialogFilter };
-                    if (primaryFilter != null)
-                    {
-                        // Converts picker patterns into extensions for the Windows dialog by
-                        // removing the leading "*.". For example "*.out.enc" becomes "out.enc".
-                        // This assumes every pattern starts with those two characters.
-                        filtersList.Insert(0, new() { Name = primaryFilter.Name + " (" + string.Join(", ", primaryFilter.Patterns) + ")", Extensions = primaryFilter.Patterns.Select(p => p[2..]).ToList() });
-                    }
-                    var dialog = new OpenFileDialog()
-                    {
-                        Title = title,
-                        AllowMultiple = allowMultiple,
-                        Filters = filtersList,
-                    };
-                    if (!string.IsNullOrEmpty(initialFile))
-                    {
-                        dialog.InitialFileName = initialFile;
-                    }
-
-                    // The start folder is only set when it exists, so a stale saved folder falls
-                    // back to the dialog's own default.
-                    if (!string.IsNullOrEmpty(initialFolder) && Directory.Exists(initialFolder))
-                    {
-                        dialog.Directory = initialFolder;
-                    }
-
-                    var filenames = await dialog.ShowAsync(window);
-                    if (filenames?.Any() == true)
-                    {
-                        selectedFiles.AddRange(filenames.Select(f => new FileInfo(f)).ToList());
-                        if (selectedFiles.Count > 0)
-                        {
-                            // LastSelectFilesFolder changes only when a file was picked; a
-                            // cancelled dialog keeps the earlier folder.
-                            LastSelectFilesFolder = selectedFiles.FirstOrDefault()?.Directory?.FullName ?? LastSelectFilesFolder;
-                        }
-                    }
-                }
-                else
                 {
                     // Here the suggested start location may be null if the folder cannot be
                     // resolved; the picker then uses its own default.

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Timers;
 using Avalonia;
 using Avalonia.Controls;
@@ -9,22 +8,11 @@ using System.Collections.Generic;
 
 namespace BelroVia.Views;
 
-public class AccountInfo :Window
+public partial class AccountInfo :Window
 {
     private readonly int _iNum;
     private const int C_INDENT = 16;
     private static readonly List<AccountInfo> Instances = [];
-
-    internal Border DialogBorder;
-    internal Label ControlName;
-    internal Label ControlType;
-    internal Label IPAddress;
-    internal Label Protocol;
-    internal Label AccountName;
-    internal Label PasswordType;
-    internal Label Expiration;
-    internal Label Level;
-    internal Button CloseButton;
 
     public AccountInfo()
     {
@@ -33,7 +21,7 @@ public class AccountInfo :Window
         _iNum = Instances.Count;
         if (Instances.Count > 1)
         {
-            var oPositionTimer = new Timer(500){AutoReset = false};
+            var oPositionTimer = new System.Timers.Timer(500){AutoReset = false};
             oPositionTimer.Elapsed += CascadeWindowPosition;
             oPositionTimer.Start();
         }
@@ -82,37 +70,5 @@ public class AccountInfo :Window
     {
         base.OnClosing(e);
         Instances.Remove(this);
-    }
-    
-    [MemberNotNull(nameof(DialogBorder))]
-    [MemberNotNull(nameof(ControlName))]
-    [MemberNotNull(nameof(ControlType))]
-    [MemberNotNull(nameof(IPAddress))]
-    [MemberNotNull(nameof(Protocol))]
-    [MemberNotNull(nameof(AccountName))]
-    [MemberNotNull(nameof(PasswordType))]
-    [MemberNotNull(nameof(Expiration))]
-    [MemberNotNull(nameof(Level))]
-    [MemberNotNull(nameof(CloseButton))]
-    public void InitializeComponent(bool loadXaml = true, bool attachDevTools = true)
-    {
-        #if DEBUG
-        if (attachDevTools)
-            this.AttachDevTools();
-        #endif
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        DialogBorder = this.FindNameScope()?.Find<Border>("DialogBorder");
-        ControlName = this.FindNameScope()?.Find<Label>("ControlName");
-        ControlType = this.FindNameScope()?.Find<Label>("ControlType");
-        IPAddress = this.FindNameScope()?.Find<Label>("IPAddress");
-        Protocol = this.FindNameScope()?.Find<Label>("Protocol");
-        AccountName = this.FindNameScope()?.Find<Label>("AccountName");
-        PasswordType = this.FindNameScope()?.Find<Label>("PasswordType");
-        Expiration = this.FindNameScope()?.Find<Label>("Expiration");
-        Level = this.FindNameScope()?.Find<Label>("Level");
-        CloseButton = this.FindNameScope()?.Find<Button>("CloseButton");
     }
 }

@@ -371,18 +371,9 @@ public partial class ConfigureFileCollection : Window
 
     public async void SaveAsFileCommand(object sender, RoutedEventArgs e)
     {
-        SaveFileDialog dialog = new()
-        {
-            Filters =
-            {
-                new FileDialogFilter { Name = "PelteVik configuration files (*.xml)", Extensions = { "xml" } },
-                new FileDialogFilter { Name = "All files (*.*)", Extensions = { "*" } }
-            },
-            Directory = GetDirectoryName(filepath),
-            InitialFileName = Path.GetFileName(filepath)
-        };
-
-        string saveFile = await dialog.ShowAsync(this);
+        string saveFile = await SelectSaveFile(this, "Save file collection configuration",
+            new Avalonia.Platform.Storage.FilePickerFileType("PelteVik configuration files") { Patterns = new[] { "*.xml" } },
+            GetDirectoryName(filepath), Path.GetFileName(filepath));
 
         // An empty or null result means the dialog was cancelled, and filepath keeps its old
         // value.

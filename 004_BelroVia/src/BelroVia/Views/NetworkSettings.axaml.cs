@@ -1310,15 +1310,9 @@ namespace BelroVia.Views
         #region Load and Save controls
         public static string NetworkConfigurationFolder => Utility.CombinePath(Utility.AppManagerProgramDataFolder, XmlNames.NETWORK_CONFIGURATIONS, "");
 
-        readonly FileDialogFilter NetworkConfigurationFiles = new()
+        readonly Avalonia.Platform.Storage.FilePickerFileType NetworkConfigurationFiles = new("AppManager network configuration files")
         {
-            Name = "AppManager network configuration files (*.xml)",
-            Extensions = { "xml" }
-        };
-        readonly FileDialogFilter AllFiles = new()
-        {
-            Name = "All files (*.*)",
-            Extensions = { "*" }
+            Patterns = new[] { "*.xml" }
         };
 
         //  SAVE
@@ -1332,13 +1326,7 @@ namespace BelroVia.Views
                 if (!System.IO.Directory.Exists(folder))
                     System.IO.Directory.CreateDirectory(folder);
 
-                var dialog = new SaveFileDialog();
-                dialog.Filters?.Add(NetworkConfigurationFiles);
-                dialog.Filters?.Add(AllFiles);
-                dialog.Directory = folder;
-                dialog.InitialFileName = filePath;
-
-                var saveFile = await dialog.ShowAsync(this);
+                var saveFile = await MainWindow.SelectSaveFile(this, "Save network configuration", NetworkConfigurationFiles, folder, filePath);
                 if (!string.IsNullOrEmpty(saveFile))
                 {
                     SaveConfigurationFile(saveFile, _controlInterface, this);
@@ -1460,16 +1448,11 @@ namespace BelroVia.Views
         //  LOAD
         public async void LoadConfiguration(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
-            var dialog = new OpenFileDialog();
-            dialog.Filters?.Add(NetworkConfigurationFiles);
-            dialog.Filters?.Add(AllFiles);
-            dialog.Directory = NetworkConfigurationFolder;
-            dialog.InitialFileName = "";
-            dialog.AllowMultiple = false;
-
-            var saveFiles = await dialog.ShowAsync(this);
-            // The picker returns null when cancelled.
-            if (saveFiles == null || saveFiles.Length != 1 || string.IsNullOrEmpty(saveFiles.First()))
+            var selectedFiles = new List<FileInfo>();
+            await MainWindow.SelectFiles(selectedFiles, this, "Load network configuration", NetworkConfigurationFiles, NetworkConfigurationFolder, "", false);
+            var saveFiles = selectedFiles.Select(f => f.FullName).ToArray();
+            // The picker gives no file when cancelled.
+            if (saveFiles.Length != 1 || string.IsNullOrEmpty(saveFiles.First()))
             {
                 if (MainWindow.VerboseMessages)
                 {

@@ -5,7 +5,6 @@ using System;
 using System.Formats.Asn1;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
@@ -178,7 +177,7 @@ namespace Chilkat
 		public int KeySize { get; private set; }
 
 		/// <summary>Version of this library (as in Chilkat, not a property of the key).</summary>
-		public string Version => typeof(PublicKey).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "";
+		public string Version => typeof(PublicKey).Assembly.GetName().Version?.ToString(3) ?? "";
 
 		public bool LoadFromFile(string path)
 		{

@@ -94,7 +94,7 @@ namespace Chilkat
 			{
 				var root = new XElement("root");
 				AddTree(root, _client.GetWorkingDirectory());
-				xml = root.ToString();
+				xml = root.ToString(SaveOptions.DisableFormatting);
 				return true;
 			});
 			return xml;

@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Stand-in control (a device that cannot be had here): starts it on this machine, as root.
+# Its SSH side is Debian's openssh-server on 127.0.0.1:22 with the configuration beside this script
+# (sshd_config), host keys, pid file and log in /tmp/stand-in-control, and one control account
+# (CONTROL_ACCOUNT / CONTROL_PASSWORD below) that logs in by password and may forward ports.
+# Running it again while the control runs changes nothing. stop.sh stops it.
+set -euo pipefail
+HERE="$(cd "$(dirname "$0")" && pwd)"
+RUN=/tmp/stand-in-control
+CONTROL_ACCOUNT=obtanix
+CONTROL_PASSWORD=control
+
+mkdir -p "$RUN"
+
+# --- SSH (127.0.0.1:22) ---
+if [ ! -x /usr/sbin/sshd ]; then
+	apt-get update
+	DEBIAN_FRONTEND=noninteractive apt-get install -y openssh-server
+fi
+if ! id "$CONTROL_ACCOUNT" >/dev/null 2>&1; then
+	useradd --create-home --shell /bin/bash "$CONTROL_ACCOUNT"
+fi
+echo "$CONTROL_ACCOUNT:$CONTROL_PASSWORD" | chpasswd
+for type in ed25519 rsa; do
+	[ -f "$RUN/ssh_host_${type}_key" ] || ssh-keygen -q -t "$type" -N "" -f "$RUN/ssh_host_${type}_key"
+done
+mkdir -p /run/sshd
+chmod 0755 /run/sshd
+if [ -f "$RUN/sshd.pid" ] && kill -0 "$(cat "$RUN/sshd.pid")" 2>/dev/null; then
+	echo "control: sshd already runs (pid $(cat "$RUN/sshd.pid"))"
+else
+	/usr/sbin/sshd -t -f "$HERE/sshd_config"
+	/usr/sbin/sshd -f "$HERE/sshd_config" -E "$RUN/sshd.log"
+	for _ in $(seq 50); do
+		(exec 3<>/dev/tcp/127.0.0.1/22) 2>/dev/null && break
+		sleep 0.1
+	done
+	(exec 3<>/dev/tcp/127.0.0.1/22) 2>/dev/null || { echo "control: sshd did not start, see $RUN/sshd.log" >&2; exit 1; }
+	echo "control: sshd on 127.0.0.1:22 (pid $(cat "$RUN/sshd.pid")), account $CONTROL_ACCOUNT"
+fi
+
+# --- services (one block each, started after SSH; keep each idempotent) ---

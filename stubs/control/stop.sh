@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Stand-in control (a device that cannot be had here): stops what start.sh started, as root.
+# The control account and the host keys stay, so a restart keeps the same host key fingerprint.
+set -uo pipefail
+RUN=/tmp/stand-in-control
+
+# --- services (one block each, stopped before SSH) ---
+
+# --- SSH (127.0.0.1:22) ---
+if [ -f "$RUN/sshd.pid" ]; then
+	pid="$(cat "$RUN/sshd.pid")"
+	kill "$pid" 2>/dev/null && echo "control: sshd (pid $pid) stopped"
+	for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+	rm -f "$RUN/sshd.pid"
+fi
+exit 0

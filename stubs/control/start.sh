@@ -40,3 +40,16 @@ else
 fi
 
 # --- services (one block each, started after SSH; keep each idempotent) ---
+
+# WinPanel service (127.0.0.1:666): winpanel_service.py; the control account has access level 3,
+# security levels 1-3 have the passwords service/configure/secure (SetSecurityLevel).
+if [ -f "$RUN/winpanel.pid" ] && kill -0 "$(cat "$RUN/winpanel.pid")" 2>/dev/null; then
+	echo "control: WinPanel service already runs (pid $(cat "$RUN/winpanel.pid"))"
+else
+	setsid python3 "$HERE/winpanel_service.py" --account "$CONTROL_ACCOUNT:$CONTROL_PASSWORD:3" \
+		--level 1:service --level 2:configure --level 3:secure --pidfile "$RUN/winpanel.pid" \
+		</dev/null >"$RUN/winpanel.log" 2>&1 &
+	for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/666) 2>/dev/null && break; sleep 0.1; done
+	(exec 3<>/dev/tcp/127.0.0.1/666) 2>/dev/null || { echo "control: WinPanel service did not start, see $RUN/winpanel.log" >&2; exit 1; }
+	echo "control: WinPanel service on 127.0.0.1:666 (pid $(cat "$RUN/winpanel.pid"))"
+fi

@@ -6,6 +6,14 @@ RUN=/tmp/stand-in-control
 
 # --- services (one block each, stopped before SSH) ---
 
+# WinPanel service (127.0.0.1:666)
+if [ -f "$RUN/winpanel.pid" ]; then
+	pid="$(cat "$RUN/winpanel.pid")"
+	kill "$pid" 2>/dev/null && echo "control: WinPanel service (pid $pid) stopped"
+	for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+	rm -f "$RUN/winpanel.pid"
+fi
+
 # --- SSH (127.0.0.1:22) ---
 if [ -f "$RUN/sshd.pid" ]; then
 	pid="$(cat "$RUN/sshd.pid")"

@@ -107,15 +107,24 @@ namespace Chilkat
 
 		public string GetFilename(int index) => Listing() && index >= 0 && index < _dirCache.Count ? _dirCache[index].Name : null;
 
-		public bool GetFile(string remoteFilePath, string localFilePath) => Try(() =>
+		/// <summary>Downloads to localFilePath; a failed or aborted download leaves no partial file.</summary>
+		public bool GetFile(string remoteFilePath, string localFilePath)
 		{
-			long size = _client.GetFileSize(remoteFilePath, -1);
-			using var local = new ProgressStream(File.Create(localFilePath), size, _percentDone);
-			if (_client.DownloadStream(local, remoteFilePath))
-				return true;
-			LastErrorText = $"Failed to download \"{remoteFilePath}\".";
-			return false;
-		});
+			bool created = false;
+			bool ok = Try(() =>
+			{
+				long size = _client.GetFileSize(remoteFilePath, -1);
+				using var local = new ProgressStream(File.Create(localFilePath), size, _percentDone);
+				created = true;
+				if (_client.DownloadStream(local, remoteFilePath))
+					return true;
+				LastErrorText = $"Failed to download \"{remoteFilePath}\".";
+				return false;
+			});
+			if (!ok && created)
+				File.Delete(localFilePath);
+			return ok;
+		}
 
 		public bool PutFile(string localFilePath, string remoteFilePath) => Try(() =>
 		{
@@ -201,6 +210,7 @@ namespace Chilkat
 				LastErrorText = "Not connected to an FTP server.";
 				return false;
 			}
+			LastErrorText = "";
 			try
 			{
 				return action();

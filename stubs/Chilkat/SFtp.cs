@@ -120,15 +120,26 @@ namespace Chilkat
 			return true;
 		});
 
-		public bool DownloadFileByName(string remoteFilePath, string localFilePath) => Try(() =>
+		/// <summary>Downloads to localFilePath; a failed or aborted download leaves no partial file.</summary>
+		public bool DownloadFileByName(string remoteFilePath, string localFilePath)
 		{
-			var attributes = _client.GetAttributes(remoteFilePath);
-			using (var local = new ProgressStream(File.Create(localFilePath), attributes.Size, _percentDone))
-				_client.DownloadFile(remoteFilePath, local);
-			if (PreserveDate)
-				File.SetLastWriteTimeUtc(localFilePath, attributes.LastWriteTimeUtc);
-			return true;
-		});
+			bool created = false;
+			bool ok = Try(() =>
+			{
+				var attributes = _client.GetAttributes(remoteFilePath);
+				using (var local = new ProgressStream(File.Create(localFilePath), attributes.Size, _percentDone))
+				{
+					created = true;
+					_client.DownloadFile(remoteFilePath, local);
+				}
+				if (PreserveDate)
+					File.SetLastWriteTimeUtc(localFilePath, attributes.LastWriteTimeUtc);
+				return true;
+			});
+			if (!ok && created)
+				File.Delete(localFilePath);
+			return ok;
+		}
 
 		public bool RemoveFile(string filePath) => Try(() => { _client.DeleteFile(filePath); return true; });
 
@@ -194,6 +205,7 @@ namespace Chilkat
 				LastErrorText = "Not connected and authenticated on an SFTP server.";
 				return false;
 			}
+			LastErrorText = "";
 			try
 			{
 				return action();

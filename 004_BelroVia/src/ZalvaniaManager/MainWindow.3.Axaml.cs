@@ -9,6 +9,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Platform;
 using Chilkat;
+using System;
 using System.Collections.Generic;
 using Avalonia.Platform.Storage;
 using System.Buffers.Text;
@@ -100,5 +101,41 @@ namespace ZalvaniaManager
         static PROGRESSBAR_OPERATION _currentOperation = PROGRESSBAR_OPERATION.None;
         #endregion
         static bool _abortFileTransfer = false;
+
+        #region SETTINGS
+        public const string BULLET = "  • ";
+        public const string WARNING = "Warning";
+        public const string ERROR = "Error";
+        public const string GUI_APPLICATIONS = "GUI Applications";
+        public const string MASTERPROG_IMAGE_FILES = "Master image files";
+        public const string CopyrightString = "Copyright © Obtanix, Inc.";
+        public const string ObtanixIncString = "Obtanix, Inc.";
+        public const string ADMINISTER_ACCOUNTS_MENU_TEXT = "Administer accounts";
+        public const string ExploreRTNMenuHeader = "Explore RTN";
+        public const string ExploreRTNMenuTooltip = "Connect to the RTN CPUs of the connected control and add a menu item for each of them.";
+        public const string DefaultConfigurationFileName = "AppManagerConfiguration.cfg";
+        /// <summary>
+        /// HelpFileViewerPath holds either a viewer executable or this marker for the system's own
+        /// PDF handler.
+        /// </summary>
+        public const string SYSTEM_PDF_VIEWER = "<system>";
+        public const string DEFAULT_CHROME_PATH = @"C:\Program Files\Google\Chrome\Application\chrome.exe";
+        public const string DEFAULT_EDGE_PATH = @"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe";
+        public static string HelpFileViewerPath = "";
+        public static string SPTempFolder = SecureShell.Utility.AppManagerSPTempFolder;
+        public const int MAX_REGISTER_PROGFILE_SECONDS = 60;
+        const int MIN_SESSION_TIMEOUT_MINUTES = 1;
+        const int MAX_SESSION_TIMEOUT_MINUTES = 120;
+        const int MAX_APPLIST_REFRESH_SECONDS = 60;
+
+        public static int ApplistRefreshSeconds { get => _applistRefreshSeconds; set => _applistRefreshSeconds = value; }
+        public static int ApplistRefreshMilliseconds => _applistRefreshSeconds * 1000;
+        public static int RegisterProgFileSeconds { get => _registerProgFileSeconds; set => _registerProgFileSeconds = value; }
+        public static int DefaultSessionTimeoutMinutes { get => _defaultSessionTimeoutMinutes; set => _defaultSessionTimeoutMinutes = value; }
+        public static int AdministratorSessionTimeoutMinutes { get => _administratorSessionTimeoutMinutes; set => _administratorSessionTimeoutMinutes = value; }
+
+        static int ClampSessionTimeoutMinutes(int minutes) => Math.Clamp(minutes, MIN_SESSION_TIMEOUT_MINUTES, MAX_SESSION_TIMEOUT_MINUTES);
+        static bool ValidAppListRefreshSeconds(int seconds) => seconds >= 1 && seconds <= MAX_APPLIST_REFRESH_SECONDS;
+        #endregion
     }
 }

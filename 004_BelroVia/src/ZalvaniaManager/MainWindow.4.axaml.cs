@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Collections;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
@@ -29,6 +30,15 @@ public partial class MainWindow : Window
         public const string IPAddress = "IPAddress";
         public const string Protocol = "Protocol";
     }
+
+    /// <summary>
+    /// Headers of the columns that the column-visibility menu items hide and show.
+    /// </summary>
+    static readonly string CRGroup = ControlGridColumnHeaders.Group;
+    static readonly string CRNickname = ControlGridColumnHeaders.Nickname;
+    static readonly string CRProtocol = ControlGridColumnHeaders.Protocol;
+    static readonly string ARSize = XmlNames.APPLICATION_SIZE;
+    static readonly string ARDate = XmlNames.APPLICATION_DATE;
 
     private class CachedCredentials
     {
@@ -424,5 +434,222 @@ public partial class MainWindow : Window
         // that are saved.
         image.Bind(Visual.IsVisibleProperty, new Binding(nameof(ControlRow.SerializeControlRow)));
         return image;
+    }
+
+    /// <summary>
+    /// Rows of the controls grid, in their display order; the grid shows them through a
+    /// collection view, so a column sort does not reorder the list itself.
+    /// </summary>
+    public List<ControlRow> ControlList { get; } = new();
+    public List<ApplicationRow> ApplicationList { get; } = new();
+    public List<ApplicationRow> GuiApplicationList { get; } = new();
+    DataGridCollectionView? _controlsView;
+    DataGridCollectionView? _applicationsView;
+    DataGridCollectionView? _guiApplicationsView;
+    bool _applicationListChangeDetected;
+    bool _guiApplicationListChangeDetected;
+    /// <summary>
+    /// Rows of a group being connected together, and the control-tab messages written while a
+    /// connection is set up; both are dropped on disconnect.
+    /// </summary>
+    readonly List<ControlRow> _controlGroupRows = new();
+    readonly List<string> _cachedControlMessages = new();
+
+    /// <summary>
+    /// Adds a control to the grid, or updates the row that already has its IP address. "added"
+    /// comes back true only for a new row. Rows read from a configuration file are serialized
+    /// again when the configuration is written; discovered ones only once connected.
+    /// </summary>
+    public ControlRow? AddControlToList(bool serialize, string group, string position, string name, string nickname, string ip, string protocol, ref bool added, bool refreshGrid = true)
+    {
+        if (string.IsNullOrEmpty(ip))
+        {
+            added = false;
+            return null;
+        }
+        ControlRow? row = ControlList.FirstOrDefault(r => r.IPAddress == ip);
+        if (row == null)
+        {
+            row = new ControlRow(serialize, group ?? "", position ?? "", name ?? "", nickname ?? "", ip, protocol ?? "");
+            ControlList.Add(row);
+            added = true;
+        }
+        else
+        {
+            // A discovered control keeps the nickname and the save mark of its existing row.
+            if (!string.IsNullOrEmpty(group)) row.Group = group;
+            if (!string.IsNullOrEmpty(position)) row.GroupPosition = position;
+            if (!string.IsNullOrEmpty(name)) row.Name = name;
+            if (!string.IsNullOrEmpty(nickname)) row.Nickname = nickname;
+            if (!string.IsNullOrEmpty(protocol)) row.Protocol = protocol;
+            row.SerializeControlRow |= serialize;
+            added = false;
+        }
+        if (refreshGrid)
+        {
+            RefreshControlsGrid(row);
+        }
+        return row;
+    }
+
+    public void RefreshControlsGrid(ControlRow? selectRow = null)
+    {
+        _controlsView ??= new DataGridCollectionView(ControlList);
+        if (ControlsGrid.ItemsSource != _controlsView)
+        {
+            ControlsGrid.ItemsSource = _controlsView;
+        }
+        _controlsView.Refresh();
+        ControlsGrid.RowBackground = RowBrush;
+        if (selectRow != null)
+        {
+            ControlsGrid.SelectedItem = selectRow;
+        }
+    }
+
+    /// <summary>
+    /// Rebuilds the application rows of the current view from the connected controls' lists.
+    /// A row whose state differs between controls is shown as a mismatch.
+    /// </summary>
+    public void RefreshApplicationsGrid()
+    {
+        bool gui = GuiView;
+        var list = gui ? GuiApplicationList : ApplicationList;
+        var grid = gui ? GuiApplicationsGrid : ApplicationsGrid;
+        var selected = (grid.SelectedItem as ApplicationRow)?.ApplicationName;
+        var startTime = DateTime.Now;
+        foreach (var ci in LocalControlInterfaces)
+        {
+            foreach (var application in ci.Applications)
+            {
+                var status = ci.ApplicationStatus(application);
+                var row = list.FirstOrDefault(r => r.ApplicationName == application);
+                if (row == null)
+                {
+                    list.Add(new ApplicationRow(application, ci.ApplicationSize(application), ci.ApplicationDate(application), status));
+                }
+                else if (row.IsFresh(startTime) && row.AppState != status)
+                {
+                    row.AppState = ApplicationRow.MISMATCH_STATE;
+                }
+                else if (!row.IsFresh(startTime))
+                {
+                    row.AppState = status;
+                    row.UnmatchedApplication = false;
+                    row.UpdateSizeAndDate(ci.ApplicationSize(application), ci.ApplicationDate(application));
+                    row.SetFresh = true;
+                }
+            }
+        }
+        // Rows no control reported this time are dropped.
+        list.RemoveAll(r => !r.IsFresh(startTime));
+        if (gui) _guiApplicationListChangeDetected = false; else _applicationListChangeDetected = false;
+
+        DataGridCollectionView view = gui ? (_guiApplicationsView ??= new DataGridCollectionView(GuiApplicationList))
+                                          : (_applicationsView ??= new DataGridCollectionView(ApplicationList));
+        if (grid.ItemsSource != view)
+        {
+            grid.ItemsSource = view;
+        }
+        view.Refresh();
+        grid.IsVisible = ConnectedToControl;
+        if (selected != null)
+        {
+            grid.SelectedItem = list.FirstOrDefault(r => r.ApplicationName == selected);
+        }
+        EnableStartStop();
+    }
+
+    /// <summary>
+    /// Re-sorts the grids with the sort columns the user last chose.
+    /// </summary>
+    void ApplyCachedSorting()
+    {
+        _controlsView?.Refresh();
+        _applicationsView?.Refresh();
+        _guiApplicationsView?.Refresh();
+    }
+
+    /// <summary>
+    /// Date cells are formatted once per row; a change of the localization option formats them
+    /// again from the raw text the control sent.
+    /// </summary>
+    void UncacheRawTimestampsInAppLists()
+    {
+        foreach (var row in ApplicationList.Concat(GuiApplicationList))
+        {
+            DateTime dt = DateTime.MinValue;
+            row.ApplicationDate = ControlInterface.FormatDateTime(row.RawDate, ref dt);
+        }
+        _applicationsView?.Refresh();
+        _guiApplicationsView?.Refresh();
+    }
+
+    List<ApplicationRow> CurrentApplicationList => GuiView ? GuiApplicationList : ApplicationList;
+    public ApplicationRow? SelectedApplicationRow => (GuiView ? GuiApplicationsGrid : ApplicationsGrid).SelectedItem as ApplicationRow;
+    public bool AnyApplicationIsActive => CurrentApplicationList.Any(r => r.IsActive && r.IsPrimary);
+    public static bool AnApplicationIsActive => Instance?.AnyApplicationIsActive ?? false;
+    public string FirstActiveApplication => CurrentApplicationList.FirstOrDefault(r => r.IsActive && r.IsPrimary)?.ApplicationName ?? "";
+    string GetSelectedRunningApplication => SelectedApplicationRow is ApplicationRow row && row.IsActive ? row.ApplicationName : FirstActiveApplication;
+    string GetSelectedNotRunningApplication => SelectedApplicationRow is ApplicationRow row && !row.IsActive ? row.ApplicationName : "";
+
+    public void RemoveSelectedControls()
+    {
+        var rows = ControlsGrid.SelectedItems.OfType<ControlRow>().ToList();
+        // A connected control stays in the list.
+        rows.RemoveAll(r => LocalControlInterfaces.Any(ci => ci.IPAddress == r.IPAddress));
+        rows.ForEach(r => ControlList.Remove(r));
+        if (rows.Count > 0)
+        {
+            AddTabWindowMessage($"Removed {rows.Count} control(s) from the control grid.{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ControlTabOnly);
+        }
+        RefreshControlsGrid();
+    }
+
+    void MoveSelectedControlRow(Move direction)
+    {
+        if (ControlsGrid.SelectedItem is ControlRow row)
+        {
+            int index = ControlList.IndexOf(row);
+            int target = index + (int)direction;
+            if (index >= 0 && target >= 0 && target < ControlList.Count)
+            {
+                ControlList.RemoveAt(index);
+                ControlList.Insert(target, row);
+                // Clearing the column sort shows the list order the move changed.
+                _controlsView?.SortDescriptions.Clear();
+                RefreshControlsGrid(row);
+            }
+        }
+    }
+
+    public void MoveRowUpClick(object sender, RoutedEventArgs e) => MoveSelectedControlRow(Move.UP);
+    public void MoveRowDownClick(object sender, RoutedEventArgs e) => MoveSelectedControlRow(Move.DOWN);
+
+    public static void ReplaceControlIPAddress(string oldIp, string newIp)
+    {
+        DoInvoke(() =>
+        {
+            if (Instance?.ControlList.FirstOrDefault(r => r.IPAddress == oldIp) is ControlRow row)
+            {
+                row.IPAddress = newIp;
+                Instance.RefreshControlsGrid(row);
+            }
+        });
+    }
+
+    public static bool IsOddNumber(int value) => value % 2 != 0;
+
+    /// <summary>
+    /// Writes the messages of both tabs, as shown, into one text file.
+    /// </summary>
+    void WriteMessageListToFile(string path)
+    {
+        var lines = new List<string>();
+        lines.AddRange(_cachedControlMessages);
+        lines.Add(ControlTabMessages.Text ?? "");
+        lines.Add(ApplicationTabMessages.Text ?? "");
+        lines.Add(GuiApplicationTabMessages.Text ?? "");
+        File.WriteAllText(path, string.Join(Environment.NewLine, lines));
     }
 }

@@ -143,4 +143,28 @@ public partial class MainWindow : Window
         Append,
         Replace,
     }
+
+    /// <summary>
+    /// Per-slot values of the module update reply, in the order of ControlInterface.UpdateStatus.
+    /// </summary>
+    public enum ModuleUpdateStatus
+    {
+        Unknown = 0,
+        UpToDate = 1,
+        NeedToBeUpdated = 2,
+        UpdateRequired = 3,
+        IrrelevantModule = 4,
+    }
+
+    /// <summary>
+    /// Help topics of the other windows; each value is the topic's page in the help document.
+    /// </summary>
+    public enum HelpType
+    {
+        AccountManager = HelpPages.ACCOUNT_MANAGEMENT,
+        ModuleExplorer = HelpPages.MODULE_EXPLORER,
+        NetworkConfiguration = HelpPages.NETWORK_CONFIGURATION,
+        FileCollection = HelpPages.FILE_COLLECTION,
+        CertificateManagement = HelpPages.CERTIFICATE_MANAGEMENT,
+    }
 }

@@ -1,5 +1,9 @@
 using Avalonia.Controls;
 using System.Timers;
+using Timer = System.Timers.Timer;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -853,5 +857,499 @@ namespace ZalvaniaManager
                 }
             }
         }
+
+        #region WINDOW
+        public static MainWindow? Instance { get; private set; }
+
+        readonly Timer _updateControlList;
+        readonly Timer? _dragDropIndicationTimeout = null;
+        readonly Timer _checkUpdateTransferredFiles;
+        readonly Timer _moduleExplorerButtonFlashTimer;
+        DateTime _lastSessionActiveTime = DateTime.Now;
+        bool _fileTransferClosed;
+
+        public MainWindow()
+        {
+            Instance = this;
+            InitializeComponent();
+
+            // The save mark of the first column is built in code, one image per row.
+            if (ControlsGrid.Columns[0] is DataGridTemplateColumn saveColumn)
+            {
+                saveColumn.CellTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ControlRow>((_, _) => BuildSaveIndicatorCell());
+            }
+            CertificateManagerMenuItem.Click += ManageCertificates;
+            PointerMoved += BaseHandlePointerMoved;
+            ToggleRtnConnectionMenuItem.Header = ExploreRTNMenuHeader;
+            ToolTip.SetTip(ToggleRtnConnectionMenuItem, ExploreRTNMenuTooltip);
+            InstallServicePackMenuItem.Header = ServicePackMenuItemHeader(false);
+
+            // The default configuration is read before the option boxes show their values.
+            if (!LoadConfiguration(DefaultConfigurationFile))
+            {
+                AddTabWindowMessage($"No configuration loaded from \"{DefaultConfigurationFile}\"; the defaults are in use.{Environment.NewLine}",
+                    DisplayMessageType.Append, TargetWindow.LogFileOnly);
+            }
+            ApplistRefreshSecondsTextBox.Text = ApplistRefreshSeconds.ToString();
+            RegisterProgFileSecondsTextBox.Text = RegisterProgFileSeconds.ToString();
+            DefaultSessionTimeoutMinutesTextBox.Text = DefaultSessionTimeoutMinutes.ToString();
+            AdministratorSessionTimeoutMinutesTextBox.Text = AdministratorSessionTimeoutMinutes.ToString();
+            IPAddressListBox.ItemsSource = _cachedIPs.ToArray();
+            UpdateHelpViewerMenuItem();
+            ConcurrentModuleUpdates = _concurrentModuleUpdates;
+            EstablishTheme();
+            RefreshControlsGrid();
+            UpdateConnectedVisibilityAndEnablement(true);
+            OpenedTab(Tabs, new RoutedEventArgs());
+
+            _updateControlList = new Timer(1000) { AutoReset = true };
+            _updateControlList.Elapsed += (_, _) => DoInvoke(OnUpdateControlList);
+            _updateControlList.Start();
+            _checkUpdateTransferredFiles = new Timer(500) { AutoReset = true };
+            _checkUpdateTransferredFiles.Elapsed += (_, _) => DoInvoke(OnCheckUpdateTransferredFiles);
+            _checkUpdateTransferredFiles.Start();
+            _moduleExplorerButtonFlashTimer = new Timer(600) { AutoReset = true };
+            _moduleExplorerButtonFlashTimer.Elapsed += (_, _) => DoInvoke(() =>
+                ModuleExplorerButton.Background = ModuleExplorerButton.Background == ObtanixGreenBrush ? null : ObtanixGreenBrush);
+        }
+
+        /// <summary>
+        /// Runs the action on the UI thread: at once when already there, otherwise queued.
+        /// </summary>
+        public static void DoInvoke(Action action)
+        {
+            if (Dispatcher.UIThread.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                Dispatcher.UIThread.Post(action);
+            }
+        }
+
+        /// <summary>
+        /// Once a second: application grids whose lists changed are redrawn, and the session
+        /// idle time is counted down; an idle session past its timeout is disconnected.
+        /// </summary>
+        void OnUpdateControlList()
+        {
+            if (_applicationListChangeDetected || _guiApplicationListChangeDetected)
+            {
+                RefreshApplicationsGrid();
+            }
+            if (ConnectedToControl && FirstLocalControlInterface != null)
+            {
+                int timeoutMinutes = MinAccountLevel() >= ControlInterface.SecurityLevels.AdministratorLevel ? AdministratorSessionTimeoutMinutes : DefaultSessionTimeoutMinutes;
+                int remainingSeconds = timeoutMinutes * 60 - (int)(DateTime.Now - _lastSessionActiveTime).TotalSeconds;
+                if (remainingSeconds <= 0)
+                {
+                    AddTabWindowMessage($"The session was idle for {timeoutMinutes} minute(s).{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ControlTabOnly, TextColorType.Attention);
+                    Disconnect(true);
+                }
+                else
+                {
+                    DoDisplaySessionTimeoutSeconds(remainingSeconds);
+                }
+            }
+        }
+
+        void OnCheckUpdateTransferredFiles()
+        {
+            if (_fileTransferClosed)
+            {
+                _fileTransferClosed = false;
+                HideFileTransferComponents();
+            }
+        }
+
+        public void ResetLastSessionActiveTime()
+        {
+            _lastSessionActiveTime = DateTime.Now;
+        }
+
+        /// <summary>
+        /// Pointer movement over any of the windows counts as session activity.
+        /// </summary>
+        public static void BaseHandlePointerMoved(object? sender, PointerEventArgs e)
+        {
+            var position = e.GetPosition(null);
+            if (position != _previousMousePosition)
+            {
+                _previousMousePosition = position;
+                Instance?.ResetLastSessionActiveTime();
+            }
+        }
+
+        public static void ShowMessage(string text, string title, Window parent, MessageBoxIcons icon)
+            => DoInvoke(() => MessageBox.Show(parent, text, title, MessageBoxButtons.Ok, icon));
+
+        Image GetIcon(string folder, string png)
+        {
+            var image = new Image { Width = 16, Height = 16 };
+            string path = SecureShell.Utility.CombinePath(folder, png, "");
+            if (File.Exists(path))
+            {
+                image.Source = new Bitmap(path);
+            }
+            return image;
+        }
+
+        static void ScrollToEnd(TextBox textBox)
+        {
+            textBox.CaretIndex = textBox.Text?.Length ?? 0;
+        }
+
+        void DoSetTaskStatus(string status)
+        {
+            TaskStatus.Text = status;
+        }
+
+        public void ClearStatusMessages(object sender, RoutedEventArgs e)
+        {
+            ControlTabMessages.Text = "";
+            ApplicationTabMessages.Text = "";
+            GuiApplicationTabMessages.Text = "";
+            TaskStatus.Text = "";
+        }
+
+        /// <summary>
+        /// The option boxes take a value when they lose focus; a value out of range is put back.
+        /// </summary>
+        public void OnSettingTextBoxLostFocus(object? sender, RoutedEventArgs e)
+        {
+            if (sender is not TextBox box) return;
+            bool valid = int.TryParse(box.Text, out int value);
+            if (box == ApplistRefreshSecondsTextBox)
+            {
+                if (valid && ValidAppListRefreshSeconds(value)) ApplistRefreshSeconds = value;
+                box.Text = ApplistRefreshSeconds.ToString();
+            }
+            else if (box == RegisterProgFileSecondsTextBox)
+            {
+                if (valid && value >= 1 && value <= MAX_REGISTER_PROGFILE_SECONDS) RegisterProgFileSeconds = value;
+                box.Text = RegisterProgFileSeconds.ToString();
+            }
+            else if (box == DefaultSessionTimeoutMinutesTextBox)
+            {
+                if (valid) DefaultSessionTimeoutMinutes = ClampSessionTimeoutMinutes(value);
+                box.Text = DefaultSessionTimeoutMinutes.ToString();
+            }
+            else if (box == AdministratorSessionTimeoutMinutesTextBox)
+            {
+                if (valid) AdministratorSessionTimeoutMinutes = ClampSessionTimeoutMinutes(value);
+                box.Text = AdministratorSessionTimeoutMinutes.ToString();
+            }
+        }
+
+        public void OnIPAddressListButton(object? sender, RoutedEventArgs e)
+        {
+            IPAddressListBox.ItemsSource = _cachedIPs.ToArray();
+            IPAddressListBox.IsVisible = !IPAddressListBox.IsVisible;
+        }
+
+        public void OnIPAddressListBoxSelectionChanged(object? sender, SelectionChangedEventArgs e)
+        {
+            if (IPAddressListBox.SelectedItem is string ip)
+            {
+                IPAddressTextBox.Text = ip;
+                IPAddressListBox.IsVisible = false;
+            }
+        }
+        #endregion
+
+        #region CONNECTIONS
+        public List<ControlInterface> LocalControlInterfaces { get; } = new();
+        public List<ControlInterface> RtnControlInterfaces { get; } = new();
+        public List<ControlInterface> AllControlInterfaces => LocalControlInterfaces.Concat(RtnControlInterfaces).ToList();
+        public ControlInterface? FirstLocalControlInterface => LocalControlInterfaces.FirstOrDefault();
+        public static bool ConnectedControlIsLinux => Instance?.FirstLocalControlInterface?.IsLinuxControl ?? false;
+        /// <summary>
+        /// The GUI applications tab is the one in view.
+        /// </summary>
+        public static bool GuiView => Instance?.Tabs.SelectedIndex == (int)TAB.GUI;
+        bool _connectedToControl;
+        public bool ConnectedToControl => _connectedToControl;
+        bool _rtnConnected;
+        bool _rtnConnectRequestPending;
+        bool _scanningNetwork;
+        int _maximumCachedIPs = 10;
+        string _schemaViolationMessage = "";
+        BelroVia.Models.MCListener? _multicastListener;
+        readonly Dictionary<string, CachedCredentials> _cachedCredentials = new();
+        public bool ConfiguringFileCollection { get; set; }
+        /// <summary>
+        /// While an archive is built the control information is written into it; otherwise a
+        /// user is waiting for it with the wait cursor on.
+        /// </summary>
+        public static bool WaitingForControlInfo => !CreatingSystemArchive;
+
+        string ApplicationsTabNameDisplay(string separator)
+            => string.Join(", ", LocalControlInterfaces.Select(ci => $"{ci.ControlName}{separator}{ci.IPAddress}"));
+
+        void UpdateConnectButtons()
+        {
+            ToggleConnectButton.Content = ConnectedToControl ? "Disconnect" : "Connect";
+            ConnectingLabel.IsVisible = LocalControlInterfaces.Count > 0 && !ConnectedToControl;
+            AppConnectingLabel.IsVisible = GuiConnectingLabel.IsVisible = false;
+        }
+
+        void UpdateConnectionMenuItems()
+        {
+            bool linux = ConnectedControlIsLinux;
+            int level = LocalControlInterfaces.Count > 0 ? MinAccountLevel() : 0;
+            ControlMenu.IsVisible = ConnectedToControl && Tabs.SelectedIndex != (int)TAB.Controls;
+            AccountsMenu.IsVisible = ConnectedToControl && Tabs.SelectedIndex != (int)TAB.Controls;
+            RtnMenu.IsVisible = ConnectedToControl && FirstLocalControlInterface?.IsLocalControlInterface == true && !(FirstLocalControlInterface?.IsBackup ?? true);
+            DisconnectMenuItem.IsEnabled = ConnectedToControl;
+            ControlInfoMenuItem.IsEnabled = ConnectedToControl;
+            ExploreFilesMenuItem.IsEnabled = ConnectedToControl;
+            RetrieveSystemLogsMenuItem.IsEnabled = ConnectedToControl;
+            RebootMenuItem.IsEnabled = ConnectedToControl && level >= ControlInterface.SecurityLevels.StartStopLevel;
+            InstallServicePackMenuItem.IsEnabled = ConnectedToControl && LocalControlInterfaces.Count == 1;
+            ManageModulesMenuItem.IsEnabled = ConnectedToControl && (FirstLocalControlInterface?.SupportsModuleExplorer ?? false);
+            ModuleExplorerButton.IsVisible = ManageModulesMenuItem.IsEnabled;
+            AdministerAccountsMenuItem.IsEnabled = ConnectedToControl && linux;
+            ManageNetworkSettingsMenuItem.IsEnabled = ConnectedToControl && LocalControlInterfaces.Count == 1;
+        }
+
+        /// <summary>
+        /// Start, stop and the other application commands follow the selected row, the connected
+        /// controls' account level and whether an application is active.
+        /// </summary>
+        void EnableStartStop()
+        {
+            bool connected = ConnectedToControl;
+            int level = LocalControlInterfaces.Count > 0 ? MinAccountLevel() : 0;
+            bool mayStartStop = connected && level >= ControlInterface.SecurityLevels.StartStopLevel;
+            bool mayWrite = connected && level >= ControlInterface.SecurityLevels.WriteLevel;
+            var row = SelectedApplicationRow;
+            bool active = AnyApplicationIsActive;
+
+            bool canStart = mayStartStop && row != null && row.StartableApplicationState && !(row.IsPrimary && active);
+            bool canStop = mayStartStop && active;
+            StartButton.IsEnabled = StartMenuItem.IsEnabled = StartApplicationContextMenuItem.IsEnabled = canStart;
+            StopButton.IsEnabled = StopMenuItem.IsEnabled = StopApplicationContextMenuItem.IsEnabled = canStop;
+            RestartMenuItem.IsEnabled = RestartApplicationContextMenuItem.IsEnabled = canStop && !GuiView;
+            GuiStartButton.IsEnabled = GuiStartApplicationContextMenuItem.IsEnabled = canStart;
+            GuiStopButton.IsEnabled = GuiStopApplicationContextMenuItem.IsEnabled = canStop;
+            ClearAutostartMenuItem.IsEnabled = mayStartStop;
+            SendFilesMenuItem.IsEnabled = SendFilesButton.IsEnabled = GuiSendFilesButton.IsEnabled = mayWrite && !active;
+            SendFilesCMenuItem.IsEnabled = GuiSendFilesCMenuItem.IsEnabled = mayWrite && !active;
+            DeleteApplicationsMenuItem.IsEnabled = DeleteFilesCMenuItem.IsEnabled = GuiDeleteFilesCMenuItem.IsEnabled = mayWrite && row != null && !row.IsActive;
+            ExploreFilesButton.IsEnabled = GuiExploreFilesButton.IsEnabled = connected;
+            InfoButton.IsEnabled = GuiInfoButton.IsEnabled = connected;
+            RefreshButton.IsEnabled = GuiRefreshButton.IsEnabled = connected;
+        }
+
+        void DoEnableGuiView(bool enable)
+        {
+            GuiApplicationsTab.IsVisible = enable;
+            GuiApplicationsTab.IsEnabled = enable;
+            GuiApplicationsGrid.IsVisible = enable;
+            GuiApplicationsTab.Header = enable ? GUI_APPLICATIONS_HDR : "";
+        }
+
+        void DoShowModuleUpdatesAvailable(bool available)
+        {
+            ToolTip.SetTip(ModuleExplorerButton, available ? "Module updates are available" : null);
+            if (available)
+            {
+                _moduleExplorerButtonFlashTimer.Start();
+            }
+            else
+            {
+                _moduleExplorerButtonFlashTimer.Stop();
+                ModuleExplorerButton.Background = null;
+            }
+        }
+
+        public static void ShowModuleUpdatesAvailable() => DoInvoke(() => Instance?.DoShowModuleUpdatesAvailable(true));
+
+        public void RefreshCommand(object sender, RoutedEventArgs e)
+        {
+            ReportMenuSelection(sender, e);
+            if (Tabs.SelectedIndex == (int)TAB.Controls)
+            {
+                RefreshControlsGrid();
+            }
+            else
+            {
+                LocalControlInterfaces.ForEach(ci => ci.RefreshApplications());
+            }
+        }
+
+        public void ManageModulesCommand(object sender, RoutedEventArgs e)
+        {
+            ReportMenuSelection(sender, e);
+            DoShowModuleUpdatesAvailable(false);
+            FirstLocalControlInterface?.ManageModules();
+        }
+
+        public void InstallServicepackCommand(ControlInterface ci) => PromptForSPAndInstall(ci);
+
+        public static void MainWindowInstallServicePack(ControlInterface ci) => DoInvoke(() => Instance?.InstallServicepackCommand(ci));
+
+        /// <summary>
+        /// An expanded VxWorks service pack is installed only after the user confirms the
+        /// control it goes to; an empty expansion is refused.
+        /// </summary>
+        async Task<bool> VxWorks_VerifyServicepackCompatibility(ControlInterface ci)
+        {
+            if (ci.IsLinuxControl || SecureShell.Utility.IsEmpty(SPTempFolder))
+            {
+                return false;
+            }
+            var result = await MessageBox.Show(this, $"Install the service pack on \"{ci.ControlName}\"?  Background tasks are suspended during the transfer.",
+                InstallServicePackMenuItem.Header as string ?? "", MessageBoxButtons.OkCancel, MessageBoxIcons.Question);
+            return result == MessageBoxResult.Ok;
+        }
+
+        async void VxWorks_TransferSPTempContentsToVxControl(ControlInterface ci, string servicePackName)
+        {
+            var files = new DirectoryInfo(SPTempFolder).GetFiles().ToList();
+            await Task.Run(() => ci.SendFiles(files, ci.VxServicePackFolder, true));
+            ci.RegisterServicepack(servicePackName);
+            AllControlInterfaces.ForEach(aci => aci.SuspendBackgroundTasks(false));
+        }
+
+        /// <summary>
+        /// Called by a control interface when its connection set-up ended; a failed one is
+        /// dropped from the local list.
+        /// </summary>
+        public static void FinishedInitializingControlInterface(ControlInterface ci, bool success) => DoInvoke(() =>
+        {
+            if (Instance is not MainWindow mw) return;
+            if (success)
+            {
+                mw.OnSuccessfulConnection(ci);
+                mw.ResetLastSessionActiveTime();
+            }
+            else
+            {
+                mw.LocalControlInterfaces.Remove(ci);
+                if (mw.LocalControlInterfaces.Count == 0)
+                {
+                    mw._connectedToControl = false;
+                }
+                mw.UpdateConnectButtons();
+            }
+        });
+
+        public static void ControlInterfaceUpdated(ControlInterface ci) => DoInvoke(() =>
+        {
+            if (Instance is not MainWindow mw || !mw.ConnectedToControl) return;
+            if (mw.LocalControlInterfaces.Contains(ci))
+            {
+                mw.ApplicationsTab.Header = mw.ApplicationsTabNameDisplay(Environment.NewLine);
+            }
+            mw.UpdateConnectedVisibilityAndEnablement(false);
+        });
+
+        public static void FinishedGetApplications(ControlInterface ci, string activeApplicationBaseName, int applicationCount, int childCount, bool fromGui) => DoInvoke(() =>
+        {
+            if (Instance is not MainWindow mw) return;
+            if (fromGui) mw._guiApplicationListChangeDetected = true; else mw._applicationListChangeDetected = true;
+            if (fromGui == GuiView)
+            {
+                mw.RefreshApplicationsGrid();
+            }
+        });
+
+        public static void AddApplicationCollectionMessage(int applicationCount, int childCount, bool fromGui)
+        {
+            string kind = fromGui ? GUI_APPLICATIONS.ToLower() : "applications";
+            string children = childCount > 0 ? $" ({childCount} child applications)" : "";
+            AddTabWindowMessage($"{(applicationCount == 0 ? "No" : applicationCount.ToString())} {kind} found{children}.{Environment.NewLine}",
+                DisplayMessageType.Append, TargetWindow.ApplicationsTabOnly);
+        }
+
+        public static void ClearApplicationWindows() => DoInvoke(() =>
+        {
+            if (Instance is not MainWindow mw) return;
+            mw.ApplicationList.Clear();
+            mw.GuiApplicationList.Clear();
+            mw._applicationsView?.Refresh();
+            mw._guiApplicationsView?.Refresh();
+            mw.ApplicationMessages.Text = "";
+        });
+
+        public static void ClearCredentialsCache(string ip) => DoInvoke(() => Instance?._cachedCredentials.Remove(ip));
+
+        public static void UpdateLoginCache(string ip, string account, string password) => DoInvoke(() =>
+        {
+            if (Instance != null && CacheLoginCredentials)
+            {
+                Instance._cachedCredentials[ip] = new CachedCredentials(account, password);
+            }
+        });
+
+        public static void GetConnectedControlInterface(out ControlInterface? ci)
+        {
+            ci = Instance?.FirstLocalControlInterface;
+        }
+        #endregion
+
+        #region FILE TRANSFER PROGRESS
+        public static bool FileXferAborted => _abortFileTransfer;
+
+        public static void StartFileTransferProgress(string file, string folder, PROGRESSBAR_OPERATION operation, string controlName) => DoInvoke(() =>
+        {
+            if (Instance is not MainWindow mw) return;
+            _currentOperation = operation;
+            _abortFileTransfer = false;
+            mw._fileTransferClosed = false;
+            string text = operation == PROGRESSBAR_OPERATION.Retrieve ? $"Retrieving \"{file}\" from {controlName} to \"{folder}\"" : $"Sending \"{file}\" to \"{folder}\" on {controlName}";
+            foreach (var (label, bar, abort) in new[] { (mw.AppTransferProgressText, mw.AppTransferProgressBar, mw.AbortAppFileXferButton), (mw.GuiTransferProgressText, mw.GuiTransferProgressBar, mw.AbortGuiAppFileXferButton) })
+            {
+                label.Text = text;
+                bar.Value = 0;
+                label.IsVisible = bar.IsVisible = abort.IsVisible = true;
+            }
+        });
+
+        public static void SetFileTransferProgress(int percent) => DoInvoke(() =>
+        {
+            if (Instance is not MainWindow mw) return;
+            mw.AppTransferProgressBar.Value = mw.GuiTransferProgressBar.Value = Math.Clamp(percent, 0, 100);
+        });
+
+        public static void CloseFileTransferProgress(bool success, string message = "") => DoInvoke(() =>
+        {
+            if (Instance is not MainWindow mw) return;
+            _currentOperation = PROGRESSBAR_OPERATION.None;
+            mw._fileTransferClosed = true;
+            if (!string.IsNullOrEmpty(message))
+            {
+                AddTabWindowMessage(message + Environment.NewLine, DisplayMessageType.Append, TargetWindow.Both, success ? TextColorType.Default : TextColorType.Error);
+            }
+        });
+
+        public static void DoneWithFileTransferComponents() => DoInvoke(() => Instance?.HideFileTransferComponents());
+
+        void HideFileTransferComponents()
+        {
+            AppTransferProgressText.IsVisible = AppTransferProgressBar.IsVisible = AbortAppFileXferButton.IsVisible = false;
+            GuiTransferProgressText.IsVisible = GuiTransferProgressBar.IsVisible = AbortGuiAppFileXferButton.IsVisible = false;
+        }
+
+        public void AbortFileTransfer(object? sender, RoutedEventArgs e)
+        {
+            _abortFileTransfer = true;
+            AddTabWindowMessage($"File transfer abort requested.{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.Both, TextColorType.Attention);
+        }
+
+        public static void RecordFileCollectionMessage(string controlName, string message)
+            => AddTabWindowMessage($"{controlName}: {message}", DisplayMessageType.Append, TargetWindow.LogFileOnly);
+        #endregion
+
+        #region ARCHIVE
+        ArchiveType _currentArchiveType = ArchiveType.None;
+        ArchiveFileSteps _currentArchiveStep = ArchiveFileSteps.None;
+        string TempFolderForArchive = "";
+        string _systemArchiveFileName = "";
+        string _passwordForArchive = "";
+        public static bool CreatingSystemArchive => Instance != null && Instance._currentArchiveStep != ArchiveFileSteps.None;
+        #endregion
     }
 }

@@ -107,7 +107,7 @@ namespace ZalvaniaManager
 				if (!found) RtnMenu.Items.Add(currentCpuMenu);
 
 				MenuItem menuItem = new() { Header = "Report control CPU information", Icon = GetIcon(pngPath, "ControlInfo.png") };
-				menuItem.Click += (s, e) => ci.GetControlInfo();
+				menuItem.Click += (s, e) => ci.GetControlInfo(true);
 				ToolTip.SetTip(menuItem, $"Report Control CPU information for \"{ci.ControlName}\"");
 				currentCpuMenu.Items.Add(menuItem);
 

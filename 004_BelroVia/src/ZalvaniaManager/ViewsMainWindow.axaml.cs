@@ -426,7 +426,7 @@ namespace ZalvaniaManager
         private async void QueryAndSend(ControlInterface? ci, bool allLocalControls)
         {
             if (ci != null)
-                if (await CheckPrivilege("Send files", AMService.TRequest.UserREQ_NewApplicationSetup, null))
+                if (await CheckPrivilege("Send files", ControlInterface.SecurityLevels.WriteLevel, null))
                 {
                     List<FileInfo> progFilesToSend = new();
                     List<FileInfo> otherFilesToSend = new();
@@ -460,7 +460,7 @@ namespace ZalvaniaManager
             if (grid.SelectedItems.Count > 0)
             {
                 var title = "Delete selected " + applications;
-                if (await CheckPrivilege(title, AMService.TRequest.UserREQ_NewApplicationSetup, null))
+                if (await CheckPrivilege(title, ControlInterface.SecurityLevels.WriteLevel, null))
                 {
                     List<string> filesToDelete = new();
                     string displayNames = Environment.NewLine;

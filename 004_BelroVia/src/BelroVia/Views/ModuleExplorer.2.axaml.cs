@@ -350,7 +350,6 @@ public partial class ModuleExplorer : Window {
 
     private void DisplayHistogramTable(List<double> runHours, List<Tick> allTicks, List<Color> colors)
     {
-        ScottPlot.Version.ShouldBe(5, 0, 21);
         var scottPlotForeground = ZalvaniaManager.MainWindow.Dark ? Colors.Gainsboro : Colors.Black;
         PlotPanel.Background = ZalvaniaManager.MainWindow.BackgroundBrush;
         PlotPanel.IsVisible = true;
@@ -409,7 +408,7 @@ public partial class ModuleExplorer : Window {
                 Value = runHours[i],
                 Size = 0.96,
                 FillColor = colors[i],
-                BorderColor = runHours[i] > 0 ? colors[i] : Colors.Transparent
+                LineColor = runHours[i] > 0 ? colors[i] : Colors.Transparent
             });
             if (runHours[i] > 0) {
                 var text = runHours[i].ToString();
@@ -428,27 +427,27 @@ public partial class ModuleExplorer : Window {
         TempHistPlot.Plot.XLabel("Temperature (°C)");
         TempHistPlot.Plot.Axes.Bottom.TickGenerator = new ScottPlot.TickGenerators.NumericManual(ticks.ToArray());
         TempHistPlot.Plot.Axes.Bottom.MajorTickStyle.Length = 5;
-        TempHistPlot.Plot.Style.ColorAxes(scottPlotForeground);
-        TempHistPlot.Plot.DataBackground = ZalvaniaManager.MainWindow.Dark ? Color.Gray(60) : Color.Gray(220);
-        TempHistPlot.Plot.FigureBackground = TempHistPlot.Plot.DataBackground;
+        TempHistPlot.Plot.Axes.Color(scottPlotForeground);
+        TempHistPlot.Plot.DataBackground.Color = ZalvaniaManager.MainWindow.Dark ? Color.Gray(60) : Color.Gray(220);
+        TempHistPlot.Plot.FigureBackground.Color = TempHistPlot.Plot.DataBackground.Color;
         // The plot is at least as wide as the window and grants 50 pixels per tick plus one, so 12
         // ticks need 650 pixels.
         TempHistPlot.Width = Math.Max(Width, 50 * (ticks.Count + 1));
         TempHistPlot.Height = 350;
         TempHistPlot.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
         if (ZalvaniaManager.MainWindow.Dark) {
-            TempHistPlot.Plot.Style.DarkMode();
+            TempHistPlot.Plot.SetStyle(new ScottPlot.PlotStyles.Dark());
         }
         labels.ForEach(t => {
             var add = TempHistPlot.Plot.Add.Text(t.Item1, t.Item2, t.Item3);
-            if (add?.Label is not null) {
-                add.Label.ForeColor = scottPlotForeground;
+            if (add is not null) {
+                add.LabelFontColor = scottPlotForeground;
             }
         });
         // The PNG is saved at the control's chosen size before the window is widened, so the file
         // and the on-screen plot have the same dimensions.
         TempHistPlot.Plot.SavePng(PlotImageFilePath, (int)TempHistPlot.Width, (int)TempHistPlot.Height);
-        TempHistPlot.Interaction.Disable();
+        TempHistPlot.UserInputProcessor.Disable();
         if (TempHistPlot.Width > Width) {
             Width = TempHistPlot.Width;
         }

@@ -34,7 +34,7 @@ namespace BelroVia.Views
 		//-------------------------------------------------------------------------------------------------------------
 		public PkiDialog()
 			{
-			InitializeComponent(true,true);
+			InitializeComponent(true);
 			}
 		//-------------------------------------------------------------------------------------------------------------
 		private void PrepareDialog(string messageText,bool warnAboutUncachedAcceptance)

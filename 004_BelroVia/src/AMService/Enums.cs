@@ -268,4 +268,17 @@ namespace AMService
         STOP_AM_BEACON = 2,
         ASK_AM_BEACON_STATUS = 3
     }
+
+    /// <summary>
+    /// Phase field of a module update status reply ([46] GetUpdateIOModuleStatus): the state
+    /// number that ModuleExplorer.UpdatePhases names for display.
+    /// </summary>
+    public enum UpdatePhase
+    {
+        Unknown = 0,
+        Reset = 1,
+        TransferingFiles = 2,
+        Completed = 3,
+        Failed = 4
+    }
 }

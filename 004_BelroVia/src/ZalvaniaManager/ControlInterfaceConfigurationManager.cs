@@ -406,7 +406,15 @@ public partial class ControlInterface : IDisposable
 		/// do not shift these values.
 		/// </summary>
 		VX_CPU = 20,
-		VX_PS = 21
+		VX_PS = 21,
+		// Module type numbers of an XT chassis as [1111] GetModules reports them per slot: the
+		// control (CPU) module, I/O modules, and the CG, CPT, IA and CP modules that carry a name.
+		Control = XT_CPU,
+		IO = XT_IO,
+		CG = 6,
+		CPT = 7,
+		IA = 8,
+		CP = 9
 	}
 	public enum ChassisClasses
 	{

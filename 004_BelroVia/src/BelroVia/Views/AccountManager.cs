@@ -59,8 +59,8 @@ namespace BelroVia.Views
 
         private bool _activated = false;
 
-        private readonly FileDialogFilter AccountConfigurationFiles = new FileDialogFilter { Name = "AppManager account configuration files (*.xml)", Extensions = { "xml" } };
-        private readonly FileDialogFilter AllFiles = new FileDialogFilter { Name = "All files (*.*)", Extensions = { "*" } };
+        private readonly Avalonia.Platform.Storage.FilePickerFileType AccountConfigurationFiles = new("AppManager account configuration files (*.xml)") { Patterns = new[] { "*.xml" } };
+        private readonly Avalonia.Platform.Storage.FilePickerFileType AllFiles = new("All files (*.*)") { Patterns = new[] { "*" } };
 
         public AccountRow SelectedAccountRow = null;
 
@@ -298,14 +298,13 @@ namespace BelroVia.Views
         public void ShowHelp(object sender, RoutedEventArgs e) => MainWindow.GlobalShowHelp((int)ZalvaniaManager.MainWindow.HelpType.AccountManager);
         public async void LoadConfiguration(object sender, RoutedEventArgs e)
         {
-            var dialog = new OpenFileDialog();
-            dialog.Filters?.Add(AccountConfigurationFiles);
-            dialog.Filters?.Add(AllFiles);
-            dialog.Directory = ConfigurationFolder;
-            dialog.InitialFileName = EMPTY;
-
-            dialog.AllowMultiple = false;
-            var result = await dialog.ShowAsync(this);
+            var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            {
+                FileTypeFilter = new[] { AccountConfigurationFiles, AllFiles },
+                SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(ConfigurationFolder),
+                AllowMultiple = false
+            });
+            var result = files?.Select(f => f.TryGetLocalPath()).Where(p => p != null).ToArray();
 
             // A cancelled dialog gives null. result?.Length is then null, which is not 1, so the
             // check short-circuits before First() is reached.

@@ -90,7 +90,7 @@ namespace BelroVia.Views
         {
             {
 				    if (loadXaml) {
-					    global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+					    BuildLayout();
 				}
             }
             var __found = this.FindNameScope();

@@ -732,7 +732,7 @@ namespace FileCollector
             // non-blank line, trimmed and followed by CRLF. Example: "Connecting\r\nSUCCESS 12
             // files\r\n" gives the keyword "SUCCESS 12 files\r\n". The method returns false when
             // the output is empty or all blank.
-            string[] lines = result.Split("\r\n", StringSplitOptions.None);
+            string[] lines = result.Split('\n', StringSplitOptions.None);
             // The last non-empty line holds the result keyword.
             foreach (var line in lines)
             {

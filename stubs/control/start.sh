@@ -53,3 +53,17 @@ else
 	(exec 3<>/dev/tcp/127.0.0.1/666) 2>/dev/null || { echo "control: WinPanel service did not start, see $RUN/winpanel.log" >&2; exit 1; }
 	echo "control: WinPanel service on 127.0.0.1:666 (pid $(cat "$RUN/winpanel.pid"))"
 fi
+
+# AMService (127.0.0.1:667): amservice.py; the control account is its administrator (level 15),
+# operator/Operate#11 (level 11) and viewer/Viewer#01 (level 1) are AMService accounts only. The
+# control's files: device paths below /home/$CONTROL_ACCOUNT/control. Beacon on.
+if [ -f "$RUN/amservice.pid" ] && kill -0 "$(cat "$RUN/amservice.pid")" 2>/dev/null; then
+	echo "control: AMService already runs (pid $(cat "$RUN/amservice.pid"))"
+else
+	setsid python3 "$HERE/amservice.py" --account "$CONTROL_ACCOUNT:$CONTROL_PASSWORD:15" --system-account "$CONTROL_ACCOUNT" \
+		--account "operator:Operate#11:11" --account "viewer:Viewer#01:1" --root "/home/$CONTROL_ACCOUNT/control" \
+		--pidfile "$RUN/amservice.pid" </dev/null >"$RUN/amservice.log" 2>&1 &
+	for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/667) 2>/dev/null && break; sleep 0.1; done
+	(exec 3<>/dev/tcp/127.0.0.1/667) 2>/dev/null || { echo "control: AMService did not start, see $RUN/amservice.log" >&2; exit 1; }
+	echo "control: AMService on 127.0.0.1:667 (pid $(cat "$RUN/amservice.pid")), files under /home/$CONTROL_ACCOUNT/control"
+fi

@@ -4,6 +4,7 @@ using Timer = System.Timers.Timer;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using BelroVia.Views;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -1350,6 +1351,187 @@ namespace ZalvaniaManager
         string _systemArchiveFileName = "";
         string _passwordForArchive = "";
         public static bool CreatingSystemArchive => Instance != null && Instance._currentArchiveStep != ArchiveFileSteps.None;
+        #endregion
+
+        #region CONNECT
+        /// <summary>
+        /// The protocol text of a control row chooses the channel, by the same rule as the
+        /// control's connection response: Linux, SSH or Cyber take SSH/SFTP, TCP or Hybrid take
+        /// TCP/FTP; an unknown protocol is left to the channel's default (SSH).
+        /// </summary>
+        static CS_CONNECT_TYPE ConnectTypeForProtocol(string protocol)
+        {
+            protocol ??= "";
+            if (protocol.Contains("Linux", StringComparison.OrdinalIgnoreCase) || protocol.Contains("SSH", StringComparison.OrdinalIgnoreCase) || protocol.Contains("Cyber", StringComparison.OrdinalIgnoreCase))
+                return CS_CONNECT_TYPE.SSH_SFTP;
+            if (protocol.Contains("TCP", StringComparison.OrdinalIgnoreCase) || protocol.Contains("Hybrid", StringComparison.OrdinalIgnoreCase))
+                return CS_CONNECT_TYPE.TCP_FTP;
+            return CS_CONNECT_TYPE.UNDECIDED;
+        }
+
+        /// <summary>
+        /// Cached credentials of the address are used while they last; otherwise the user is
+        /// asked. Null when the user cancels.
+        /// </summary>
+        async Task<CachedCredentials?> GetLoginCredentials(string ip, string controlName, Window owner)
+        {
+            if (CacheLoginCredentials && _cachedCredentials.TryGetValue(ip, out var cached) && !cached.Expired)
+            {
+                return cached;
+            }
+            var loginDialog = new LoginDialog();
+            var title = "Enter credentials for " + (string.IsNullOrEmpty(controlName) ? ip : controlName);
+            var result = await LoginDialog.Show(owner, loginDialog, title, true);
+            if (result != MessageBoxResult.Ok || string.IsNullOrEmpty(loginDialog.AccountName))
+            {
+                return null;
+            }
+            return new CachedCredentials(loginDialog.AccountName, loginDialog.Password ?? "");
+        }
+
+        /// <summary>
+        /// Connects to each row as one local control (a group is shown consolidated). The channel
+        /// is opened off the UI thread; the control interface reports the end of its set-up
+        /// through FinishedInitializingControlInterface. True when every channel opened.
+        /// </summary>
+        async Task<bool> ConnectControls(List<ControlRow> rows, Window owner)
+        {
+            if (LocalControlInterfaces.Count > 0)
+            {
+                Disconnect(false);
+            }
+            _controlGroupRows.Clear();
+            _controlGroupRows.AddRange(rows);
+            bool allConnected = rows.Count > 0;
+            foreach (var row in rows)
+            {
+                var credentials = await GetLoginCredentials(row.IPAddress, row.Name, owner);
+                if (credentials == null)
+                {
+                    allConnected = false;
+                    break;
+                }
+                var ci = new ControlInterface(this, row.IPAddress, ConnectTypeForProtocol(row.Protocol), 0, 0, credentials.AccountName, credentials.Password);
+                LocalControlInterfaces.Add(ci);
+                UpdateConnectButtons();
+                AddTabWindowMessage($"Connecting to {(string.IsNullOrEmpty(row.Name) ? "" : row.Name + " ")}({row.IPAddress})...{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ControlTabOnly);
+                string message = "";
+                bool connected = await Task.Run(() =>
+                {
+                    string m = "";
+                    bool ok = ci.Connect(ref m);
+                    message = m;
+                    return ok;
+                });
+                if (connected)
+                {
+                    AddToCachedIPs(row.IPAddress);
+                }
+                else
+                {
+                    allConnected = false;
+                    LocalControlInterfaces.Remove(ci);
+                    ClearCredentialsCache(row.IPAddress);
+                    AddTabWindowMessage($"{message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ControlTabOnly, TextColorType.Error);
+                }
+            }
+            UpdateConnectButtons();
+            return allConnected;
+        }
+
+        /// <summary>
+        /// Connects to the address in the IP address box (adding it to the grid when new), or
+        /// disconnects when connected.
+        /// </summary>
+        public async void ToggleConnect(object? sender, RoutedEventArgs e)
+        {
+            ReportMenuSelection(sender, e);
+            if (LocalControlInterfaces.Count > 0)
+            {
+                Disconnect();
+                return;
+            }
+            string ip = (IPAddressTextBox.Text ?? "").Trim();
+            if (!Utility.ValidIPAddress(ip))
+            {
+                AddTabWindowMessage($"\"{ip}\" is not a valid IP address.{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ControlTabOnly, TextColorType.Error);
+                return;
+            }
+            bool added = false;
+            var row = AddControlToList(false, "", "", "", "", ip, XmlNames.NOT_ESTABLISHED, ref added);
+            if (row != null)
+            {
+                await ConnectControls(new List<ControlRow> { row }, this);
+            }
+        }
+
+        public async void ConnectControlCommand(object? sender, RoutedEventArgs e)
+        {
+            if (ControlsGrid.SelectedItem is ControlRow row && LocalControlInterfaces.Count == 0)
+            {
+                IPAddressTextBox.Text = row.IPAddress;
+                await ConnectControls(new List<ControlRow> { row }, this);
+            }
+        }
+
+        /// <summary>
+        /// Connects every control of the selected row's group together.
+        /// </summary>
+        public async void ConnectControlGroupCommand(object? sender, RoutedEventArgs e)
+        {
+            if (ControlsGrid.SelectedItem is ControlRow row && LocalControlInterfaces.Count == 0)
+            {
+                var rows = string.IsNullOrEmpty(row.Group) ? new List<ControlRow> { row } : ControlList.Where(r => r.Group == row.Group).ToList();
+                await ConnectControls(rows, this);
+            }
+        }
+
+        /// <summary>
+        /// The file collection window connects through the main window, which stays on the
+        /// controls tab meanwhile.
+        /// </summary>
+        public static async Task<MessageBoxResult> EstablishCI_forFileCollector(string ip, Window owner)
+        {
+            if (Instance is not MainWindow mw)
+            {
+                return MessageBoxResult.Cancel;
+            }
+            mw.ConfiguringFileCollection = true;
+            try
+            {
+                bool added = false;
+                var row = mw.AddControlToList(false, "", "", "", "", ip, XmlNames.NOT_ESTABLISHED, ref added);
+                return row != null && await mw.ConnectControls(new List<ControlRow> { row }, owner) ? MessageBoxResult.Ok : MessageBoxResult.Cancel;
+            }
+            finally
+            {
+                mw.ConfiguringFileCollection = false;
+            }
+        }
+
+        /// <summary>
+        /// Opens an RTN CPU of the connected control through its NAT ports, as the RTN account.
+        /// </summary>
+        public static void ConnectRTN(ControlInterface.RTNDefinition rtn) => DoInvoke(async () =>
+        {
+            if (Instance is not MainWindow mw) return;
+            var ci = new ControlInterface(mw, rtn.IPAddress, rtn.ConnectType, rtn.NATPort, rtn.NATFilePort,
+                ControlInterface.RTN_ACCOUNT, ControlInterface.RTN_PASSWORD, false, rtn.Chassis, rtn.Position);
+            mw.RtnControlInterfaces.Add(ci);
+            string message = "";
+            bool connected = await Task.Run(() =>
+            {
+                string m = "";
+                bool ok = ci.Connect(ref m);
+                message = m;
+                return ok;
+            });
+            if (!connected)
+            {
+                mw.RtnControlInterfaces.Remove(ci);
+                AddTabWindowMessage($"RTN CPU (chassis {rtn.Chassis}, {rtn.Position}): {message}{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.Both, TextColorType.Error);
+            }
+        });
         #endregion
     }
 }

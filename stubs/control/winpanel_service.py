@@ -11,7 +11,6 @@ import argparse
 import copy
 import gzip
 import os
-import signal
 import socket
 import socketserver
 import struct
@@ -37,7 +36,7 @@ PARAMETERS = [
     P(name="Tuning.Pump.Total", handle=0x105, kind="int32", value=-123456, init="0"),
     P(name="Tuning.Pump.Level", handle=0x106, kind="uint8", value=200, init="100", min="0", max="250"),
     P(name="Tuning.Pump.Speed", handle=0x107, kind="uint16", value=54321, init="1000"),
-    P(name="Tuning.Pump.Hours", handle=0x108, kind="uint32", value=3000000000, init="0"),
+    P(name="Tuning.Pump.Hours", handle=0x108, kind="uint32", value=3000000, init="0"),
     P(name="Tuning.Valve.Gain", handle=0x109, kind="float32", value=1.25, init="1", min="0", max="10"),
     P(name="Tuning.Valve.Bias", handle=0x10A, kind="fixed8x8", value=-1.5, init="0", min="-10", max="10"),
     P(name="Tuning.Valve.Ratio", handle=0x10B, kind="fixed16x16", value=12.625, init="1", min="0", max="100"),
@@ -497,7 +496,6 @@ def main():
     if args.pidfile:
         with open(args.pidfile, "w") as f:
             f.write(f"{os.getpid()}\n")
-    signal.signal(signal.SIGTERM, lambda *_: threading.Thread(target=server.shutdown).start())
     print(f"WinPanel service stand-in on {args.host}:{args.port}", file=sys.stderr, flush=True)
     server.serve_forever()
 

@@ -1,8 +1,7 @@
+using Avalonia;
 using Avalonia.Styling;
 using DynamicData;
 using ReactiveUI;
-using Session;
-using status;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -18,7 +17,7 @@ namespace WinPanel.ViewModels
 	/// </summary>
 	public class BrowseTreeNode : ViewModelBase
 	{
-		private ConnectState? _sessionConnectState = null;
+		private Session.ConnectState? _sessionConnectState = null;
 		private string? _name;
 		private readonly string? _sidFileName;
 
@@ -51,7 +50,7 @@ namespace WinPanel.ViewModels
 		/// Sets both the status text and its color source, so both properties are raised after the
 		/// state changes.
 		/// </summary>
-		public void SetConnectState(ConnectState? connectState, string hostIP)
+		public void SetConnectState(Session.ConnectState? connectState, string hostIP)
 		{
 			_sessionConnectState = connectState;
 			ConnectState = _sessionConnectState switch
@@ -82,9 +81,9 @@ namespace WinPanel.ViewModels
 
 		private BrowseTreeNode? ParentNode { get; }
 
-		private ObservableCollection<BrowseTreeNode> ChildNodes { get; }
+		public ObservableCollection<BrowseTreeNode> ChildNodes { get; }
 
-		private bool IsExpanded { get; set; }
+		public bool IsExpanded { get; set; }
 
 		public string? KeyName { get; }
 

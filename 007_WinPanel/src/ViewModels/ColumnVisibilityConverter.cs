@@ -1,11 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Data.Converters;
 using DynamicData;
-using PassiveKnowledge;
 using System;
 using System.Collections.ObjectModel;
 using System.Xml.Linq;
-using static Content.ContentReader;
 
 namespace WinPanel.ViewModels;
 

@@ -11,7 +11,6 @@ using Avalonia.Controls;
 using ReactiveUI;
 using WinPanel.Models;
 using WinPanel.Views;
-using Message = status.Message;
 using Thickness = Avalonia.Thickness;
 
 namespace WinPanel.ViewModels
@@ -94,7 +93,7 @@ namespace WinPanel.ViewModels
 		private DatalogCfgViewModel(DatalogCfg cfg)
 		{
 			_cfg = cfg;
-			foreach (var parameter in _cfg)
+			foreach (DatalogCfgParameter parameter in _cfg)
 				DatalogCfgParameterViewModels.Add(new DatalogCfgParameterViewModel(parameter, this));
 			CloseTabCommand        = ReactiveCommand.CreateFromTask(Close);
 			SelectionChangedEvent  = ReactiveCommand.Create(SelectionChanged);

@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Reactive;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Platform.Storage;
@@ -14,7 +15,6 @@ using WinPanel.Models;
 using WinPanel.Views;
 using Obtanix.Sid;
 using Obtanix.Sid.Descriptors;
-using FilePath = Utility.FilePath;
 
 namespace WinPanel.ViewModels
 {
@@ -68,7 +68,7 @@ namespace WinPanel.ViewModels
 
         private static readonly FilePickerFileType SidFileFilter = new("Sid-file")
         {
-            Patterns = new[] { "*" + Obtanix.Sid.Sid.DOT_EXT }
+            Patterns = new[] { "*" + WinPanel.Sid.DOT_EXT }
         };
 
         private ObservableCollection<DatalogCfgViewModel> CfgViewModels { get; } = new();
@@ -520,6 +520,39 @@ namespace WinPanel.ViewModels
         // used by Avalonia.Windows.Closing, action to be taken when shutting down
         private bool _closeConfirmed = false;
 
+        /// <summary>
+        /// The window's shortcuts: Ctrl+N/O/S/F/W/T. Only Ctrl by itself matches; other keys
+        /// keep routing to other handlers.
+        /// </summary>
+        public async Task OnKeyDown(Avalonia.Input.KeyEventArgs e)
+        {
+            if (e.KeyModifiers != Avalonia.Input.KeyModifiers.Control) return;
+            switch (e.Key)
+            {
+                case Avalonia.Input.Key.N:
+                    NewCommand.Execute().Subscribe();
+                    break;
+                case Avalonia.Input.Key.O:
+                    await OpenCommand.Execute();
+                    break;
+                case Avalonia.Input.Key.S:
+                    await SaveCommand.Execute();
+                    break;
+                case Avalonia.Input.Key.F:
+                    FindCommand.Execute().Subscribe();
+                    break;
+                case Avalonia.Input.Key.W:
+                    ShowWinPanelCommand.Execute().Subscribe();
+                    break;
+                case Avalonia.Input.Key.T:
+                    ShowTunableWindowCommand.Execute().Subscribe();
+                    break;
+                default:
+                    return;
+            }
+            e.Handled = true;
+        }
+
         public async Task OnClosing(WindowClosingEventArgs e)
         {
             // The second Close call below raises Closing again; this flag lets it through without
@@ -670,7 +703,7 @@ namespace WinPanel.ViewModels
 
         private async Task OpenSidFile()
         {
-            IStorageFolder? startLocation = await DatalogCfgWindow.Instance.StorageProvider.TryGetFolderFromPathAsync(Obtanix.Sid.Sid.CacheDirectory);
+            IStorageFolder? startLocation = await DatalogCfgWindow.Instance.StorageProvider.TryGetFolderFromPathAsync(WinPanel.Sid.CacheDirectory);
             IReadOnlyList<IStorageFile> files = await DatalogCfgWindow.Instance.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = @"Open Sid-file",

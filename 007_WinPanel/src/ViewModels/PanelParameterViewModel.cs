@@ -248,7 +248,7 @@ namespace WinPanel.ViewModels
             }
         }
 
-        public void SpinValue(SpinDirection direction, bool fast)
+        public void SpinValue(SpinDirection direction, bool fast = false)
         {
             // Any direction other than Increase or Decrease is ignored.
             switch (direction)

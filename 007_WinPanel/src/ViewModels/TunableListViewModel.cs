@@ -93,7 +93,7 @@ namespace WinPanel.ViewModels {
         public bool IsEdited { get; private set; } = false;
         private TunableListViewModel(TunableList tunableList, string? extendedName = null, string? defaultFileName = null) {
             _tunableList = tunableList;
-            foreach(var item in _tunableList) {
+            foreach(Tunable item in _tunableList) {
                 TunableViewModels.Add(new TunableViewModel(item, OnEdited));
             }
             Warning = string.Empty;
@@ -394,7 +394,7 @@ namespace WinPanel.ViewModels {
         private void Compare(TunableList baseline, TunableList comparand) {
             // The first pass records baseline rows that are missing from the comparand or have a
             // different current value.
-            foreach(var tunable1 in baseline) {
+            foreach(Tunable tunable1 in baseline) {
                 var tunable2 = comparand.Find(tunable1);
                 if(tunable2 == null) {
                     Add(TunableViewModel.Comparison.CreateDeletion(tunable1));
@@ -404,7 +404,7 @@ namespace WinPanel.ViewModels {
             }
             // The second pass only adds rows that exist in the comparand alone; rows in both lists
             // were already handled by the first pass.
-            foreach(var tunable2 in comparand) {
+            foreach(Tunable tunable2 in comparand) {
                 var tunable1 = baseline.Find(tunable2);
                 if(tunable1 == null) {
                     Add(TunableViewModel.Comparison.CreateAddition(tunable2));

@@ -23,7 +23,7 @@ namespace WinPanel.Views
 				Center();
 			};
 			PositionChanged += (object sender, PixelPointEventArgs e) => Center();
-			GetObservable(WindowStateProperty).Subscribe(WindowStateChanged);
+			this.GetObservable(WindowStateProperty).Subscribe(WindowStateChanged);
 		}
 
 		private void Center()

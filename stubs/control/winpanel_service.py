@@ -18,7 +18,8 @@ import sys
 import threading
 from xml.sax.saxutils import quoteattr
 
-APPLICATION_ID = "WPDEMO 2024-05-17"      # = SID Identifier; WinPanel caches the SID under this name
+APPLICATION_ID = "WPDEMO 2024-05-17"      # = SID Identifier; WinPanel caches the SID under this name,
+                                           # so a changed parameter set needs a new one
 SCHEMA_VERSION = 21                        # > 20: string parameters are also polled by hash
 BUFFER_SIZE = 4096                         # device input and output buffer sizes
 SID_HANDLE = 0x7FFF0001

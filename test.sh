@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 # Debian packages the build, the stubs and the stand-in control need.
-packages=(make gcc libssl-dev openssl)
+packages=(make gcc libssl-dev openssl python3)
 missing=()
 for p in "${packages[@]}"; do
     dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
@@ -16,9 +16,15 @@ if ((${#missing[@]})); then
     DEBIAN_FRONTEND=noninteractive apt-get install -y "${missing[@]}"
 fi
 
+# A control that already runs (a developer's) is used and left running.
 if [ -x stubs/control/start.sh ]; then
-    stubs/control/start.sh
-    trap 'stubs/control/stop.sh || true' EXIT
+    pid=/tmp/stand-in-control/sshd.pid
+    if [ -f "$pid" ] && kill -0 "$(cat "$pid")" 2>/dev/null; then
+        stubs/control/start.sh
+    else
+        stubs/control/start.sh
+        trap 'stubs/control/stop.sh || true' EXIT
+    fi
 fi
 
 dotnet test FrontEnd.sln

@@ -908,7 +908,7 @@ namespace ZalvaniaManager
         /// <summary>
         /// Sends files to a control folder as they are (restore of an archive).
         /// </summary>
-        public void SendFiles(List<FileInfo> files, string destinationFolder, bool overwrite)
+        public void SendFiles(IEnumerable<FileInfo> files, string destinationFolder, bool overwrite)
         {
             var transfers = files.Select(f => new FileTransferInfo(f.FullName, f.Name, destinationFolder,
                 IsLinuxControl && f.Name.EndsWith(LINUX_APP_EXT, StringComparison.OrdinalIgnoreCase) && !UnsupportedFunction(_currentRegisterProgfileCommand), false)).ToList();

@@ -36,7 +36,7 @@ namespace BelroVia.Views
                 _duration = expire;
                 _password = password;
                 _fixedPassword = isFixed;
-                ChangeMarker = changeMarker;
+                _changeMarker = changeMarker;
                 Description = description;
                 OriginalAccountName = name;
                 OriginalPassword = password;
@@ -60,7 +60,15 @@ namespace BelroVia.Views
             public string DaysLeft { get; set; } = "";
             public string DaysLeftDisplay => string.IsNullOrEmpty(DaysLeft) ? NOT_APPLICABLE : DaysLeft;
             public bool FixedPassword { get => _fixedPassword; set { _fixedPassword = value; Changed(nameof(FixedPassword)); } }
-            public string ChangeMarker { get; set; }
+            string _changeMarker;
+            /// <summary>
+            /// "+" new, "✖" to be removed, "✱" changed, else the marker given at construction.
+            /// </summary>
+            public string ChangeMarker
+            {
+                get => MarkedForRemoval ? "✖" : IsNew ? "+" : Modified ? "✱" : _changeMarker;
+                set => _changeMarker = value;
+            }
             public string Description { get; set; }
             public bool IsNew { get; set; }
             public bool MarkedForRemoval { get; set; }

@@ -301,10 +301,10 @@ namespace BelroVia.Views
             var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
             {
                 FileTypeFilter = new[] { AccountConfigurationFiles, AllFiles },
-                SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(ConfigurationFolder),
+                SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(new Uri(ConfigurationFolder)),
                 AllowMultiple = false
             });
-            var result = files?.Select(f => f.TryGetLocalPath()).Where(p => p != null).ToArray();
+            var result = files?.Select(f => Avalonia.Platform.Storage.StorageProviderExtensions.TryGetLocalPath(f)).Where(p => p != null).ToArray();
 
             // A cancelled dialog gives null. result?.Length is then null, which is not 1, so the
             // check short-circuits before First() is reached.

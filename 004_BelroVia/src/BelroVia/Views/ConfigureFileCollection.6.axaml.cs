@@ -148,4 +148,19 @@ public partial class ConfigureFileCollection
         HideSystemLogsFolderColumn = scope.Find<MenuItem>("HideSystemLogsFolderColumn")!;
         HideSystemLogsFolderCheckMark = scope.Find<Image>("HideSystemLogsFolderCheckMark")!;
     }
+
+    // Cells of the configuration grid's template columns (BuildLayout), made by the icon builders
+    // and check-mark templates of this window.
+    private static Control BuildFavoriteCell() => BuildDefaultStarIcon();
+    private static Control BuildFingerprintCell() => BuildUncachedWarningIcon();
+    private static Control BuildCollectDatalogCell() => BuildCollectDatalogIcon();
+    private static Control BuildCollectSystemLogsCell() => BuildCollectSystemlogIcon();
+    private static Control BuildCollectAppFilesCell() => BuildCollectApplicationIcon();
+    private static Control BuildCollectSettingsCell() => BuildCollectSettingsIcon();
+    private static Control BuildPathIncludesGroupCell() => BuildIncludeGroupIcon();
+    private static Control BuildPathIncludesDateCell() => IncludeDateInPathTemplate.Build(null)!;
+    private static Control BuildDeleteDatalogsCell() => DatalogDeleteFilesTemplate.Build(null)!;
+    private static Control BuildNotifyControlCell() => NotifyControlUponCollectionTemplate.Build(null)!;
+    private static Control BuildControlTimeIsUtcCell() => ControlTimeIsUTCTemplate.Build(null)!;
+    private static Control BuildDatalogFilenamesNotLocalizedCell() => DatalogFilenamesNotLocalizedTemplate.Build(null)!;
 }

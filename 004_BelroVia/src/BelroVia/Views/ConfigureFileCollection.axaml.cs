@@ -199,7 +199,7 @@ public partial class ConfigureFileCollection : Window
 
         // An empty or null address is presumably rejected by this validity check before anything
         // else, so the IsNullOrEmpty test further down is only a second guard.
-        if (ipAddress.ValidIPAddress() == false)
+        if (SecureShell.Utility.ValidIPAddress(ipAddress) == false)
         {
             await MessageBox.Show(this, $"Invalid IP Address (\"{ipAddress}\")", "Add online", MessageBox.MessageBoxButtons.Ok, MessageBox.MessageBoxIcons.Error);
             return;
@@ -351,7 +351,7 @@ public partial class ConfigureFileCollection : Window
     {
         const string ENCRYPTION_KEY = "PLACEHOLDER_KEY_";
         
-        value.EncryptString(ENCRYPTION_KEY, out string encryptedPassword);
+        SecureShell.Utility.EncryptString(value, ENCRYPTION_KEY, out string encryptedPassword);
         return encryptedPassword;
     }
 

@@ -5,8 +5,9 @@
 # Framing: a request is NUL-terminated ASCII fields "<code>\0<param>\0...", a reply is
 # "<code>\0<result>\0<value>\0..." in one write. It keeps the control's state: its name, accounts
 # with levels, passwords, expiry and lockout, the applications in its program folder with their
-# states and autostart, GUI applications, folders, disk space, network settings, modules, the
-# beacon, and answers every request of the catalogue from that state and the request. While its
+# states and autostart (one application runs at a time), GUI applications, folders, disk space,
+# network settings, modules, the beacon, and answers every request of the catalogue from that
+# state and the request (levels: start/stop 11, accounts and beacon 15). While its
 # beacon is on it announces itself ("AMService ADD:<name>:<ip>:<protocol>:<description>") to
 # 224.25.25.50:5134 through the loopback interface only (TTL 0). Its files live in a folder tree
 # of its own (--root), the device paths below that root, owned by the control's SSH account.
@@ -56,10 +57,10 @@ OTHER_FOLDERS = ["/etc/ww-keys/", "/etc/ssl/certs/"]
 # Parameter field counts per request code: (fewest, most). Codes not listed take no parameter.
 PARAMETERS = {
     4: (1, 1), 5: (1, 1), 6: (1, 1), 9: (1, 1), 10: (0, 1), 12: (1, 1), 20: (1, 1), 21: (2, 2),
-    22: (1, 1), 23: (2, 2), 25: (1, 1), 26: (1, 1), 27: (2, 2), 32: (2, 2), 36: (1, 1), 37: (2, 2),
-    38: (1, 1), 39: (2, 2), 41: (1, 1), 43: (1, 1), 44: (1, 1), 45: (2, 2), 46: (1, 1), 47: (1, 1),
+    22: (1, 1), 23: (2, 2), 25: (1, 1), 26: (1, 1), 27: (1, 2), 32: (2, 2), 36: (1, 1), 37: (2, 2),
+    38: (1, 1), 39: (1, 2), 41: (1, 1), 43: (1, 1), 44: (1, 1), 45: (2, 2), 46: (1, 1), 47: (1, 1),
     48: (1, 1), 49: (1, 1), 54: (2, 2), 56: (5, 5), 57: (1, 1), 58: (1, 1), 75: (1, 1), 76: (0, 1),
-    86: (1, 1), 87: (1, 1), 88: (1, 1), 90: (5, 5), 94: (1, 1), 95: (3, 3), 96: (5, 5),
+    86: (1, 1), 87: (1, 1), 88: (1, 1), 90: (4, 4), 94: (1, 1), 95: (3, 3), 96: (5, 5),
     1003: (1, 1), 1004: (1, 1), 1005: (1, 1), 1100: (1, 1), 1101: (1, 1), 1105: (1, 1),
     1106: (1, 1), 1107: (1, 1), 1111: (1, 1), 1112: (1, 1), 1113: (2, 2), 1114: (2, 2),
     1115: (2, 2), 1116: (2, 2), 1117: (2, 2), 1118: (2, 2), 1119: (2, 2), 1120: (1, 1), 6001: (1, 1),
@@ -205,6 +206,7 @@ class Control:
             raise Refused(CMD_FAILED, f"No application \"{name}\"")
         if self.app_state(gui, name) != STOPPED:
             raise Refused(CMD_FAILED, f"\"{name}\" is already running")
+        self.check_only_one(gui, name)
         self.apps[(gui, name)] = dict(state=INITIALIZING, since=time.time())
         self.autostart[gui] = name
         self.changed()
@@ -217,9 +219,16 @@ class Control:
         self.apps[(gui, name)] = dict(state=STOPPED, since=time.time())
         self.changed()
 
+    def check_only_one(self, gui, name):
+        # One (non-GUI) application runs at a time; GUI applications run side by side.
+        active = [n for g, n in list(self.apps) if not g and n != name and self.app_state(g, n) != STOPPED]
+        if not gui and active:
+            raise Refused(CMD_FAILED, f"\"{active[0]}\" is running")
+
     def restart_app(self, name):
         if not self.app_exists(False, name):
             raise Refused(CMD_FAILED, f"No application \"{name}\"")
+        self.check_only_one(False, name)
         self.apps[(False, name)] = dict(state=INITIALIZING, since=time.time())
         self.autostart[False] = name
         self.changed()
@@ -677,18 +686,23 @@ def getter(field):
     return lambda s, c, p: (SUCCESS, [str(adapter(c, p)[field])])
 
 
-def setter(field, level=WRITE_LEVEL, value=None):
+def setter(field, value=None):
     def handle(s, c, p):
-        s.require(level, "Changing network settings")
-        adapter(c, p)[field] = value if value is not None else (int(p[1]) if field in ("dhcp", "enabled") else p[1])
+        s.require(WRITE_LEVEL, "Changing network settings")
+        if field == "gateway" and len(p) == 1:
+            p = ["0"] + p                  # the interface gateway alone is that of the first adapter
+        if field == "dhcp":
+            adapter(c, p)["dhcp"] = int(p[1]) if len(p) > 1 else 1
+        else:
+            adapter(c, p)[field] = value if value is not None else p[1]
         return SUCCESS, []
     return handle
 
 
 def h_set_interface(s, c, p):
     s.require(WRITE_LEVEL, "Changing network settings")
-    a = adapter(c, p)
-    a["dhcp"], a["ip"], a["mask"], a["gateway"] = int(p[1]), p[2], p[3], p[4]
+    a = adapter(c, p)                      # [adapter], [ip, mask, gateway]
+    a["dhcp"], a["enabled"], a["ip"], a["mask"], a["gateway"] = 0, 1, p[1], p[2], p[3]
     return SUCCESS, []
 
 
@@ -745,7 +759,7 @@ def h_browse_info(s, c, p):
     if not 0 <= index < len(BROWSE_FOLDERS):
         raise Refused(CMD_FAILED, f"No browse folder {index}")
     label, code = BROWSE_FOLDERS[index]
-    return SUCCESS, [f"{label}:{c.folder(code)}:{max(0, DISK_CAPACITY - c.used_bytes())}"]
+    return SUCCESS, [f"{label}:{c.folder(code)}"]
 
 
 def module(c, p, slot_field=1):

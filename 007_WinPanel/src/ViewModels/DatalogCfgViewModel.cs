@@ -49,7 +49,7 @@ namespace WinPanel.ViewModels
 
 		public string? Name => _cfg.Name;
 
-		private string? Revision
+		public string? Revision
 		{
 			get => _cfg.Revision;
 			set
@@ -62,9 +62,9 @@ namespace WinPanel.ViewModels
 
 		private bool HasNoRevision => string.IsNullOrWhiteSpace(Revision);
 
-		private string RevisionLabelColor => HasNoRevision ? "Red" : App.IsLightThemeSelected ? "Black" : "LightGray";
+		public string RevisionLabelColor => HasNoRevision ? "Red" : App.IsLightThemeSelected ? "Black" : "LightGray";
 
-		private string? Comments
+		public string? Comments
 		{
 			get => string.Join('\n', _cfg.Comments);
 			set
@@ -80,7 +80,7 @@ namespace WinPanel.ViewModels
 
 		public bool IsEdited { get; private set; } = false;
 
-		private DatalogCfgParameterViewModel? SelectedItem { get; set; }
+		public DatalogCfgParameterViewModel? SelectedItem { get; set; }
 
 		public int SelectedIndex { get; set; }
 

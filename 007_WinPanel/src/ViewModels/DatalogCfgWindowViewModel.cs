@@ -31,7 +31,7 @@ namespace WinPanel.ViewModels
 
         private BrowseTreeNode _selectedNode;
 
-        private BrowseTreeNode SelectedBrowseTreeNode
+        public BrowseTreeNode SelectedBrowseTreeNode
         {
             get => _selectedNode;
             set
@@ -46,9 +46,9 @@ namespace WinPanel.ViewModels
             }
         }
 
-        private ObservableCollection<BrowseTreeNode> BrowseTree { get; } = new();
+        public ObservableCollection<BrowseTreeNode> BrowseTree { get; } = new();
 
-        private double PercentProgress { get; set; }
+        public double PercentProgress { get; set; }
 
         public DatalogCfgViewModel SelectedCfgViewModel
         {
@@ -71,7 +71,7 @@ namespace WinPanel.ViewModels
             Patterns = new[] { "*" + WinPanel.Sid.DOT_EXT }
         };
 
-        private ObservableCollection<DatalogCfgViewModel> CfgViewModels { get; } = new();
+        public ObservableCollection<DatalogCfgViewModel> CfgViewModels { get; } = new();
 
         public static IList? SelectedItems => DatalogCfgDataGrid.Instance?.SelectedItems;
 
@@ -219,12 +219,12 @@ namespace WinPanel.ViewModels
             get => SelectedBrowseTreeNode?.IsRoot ?? false;
         }
 
-        private bool IsBranchNodeSelected
+        public bool IsBranchNodeSelected
         {
             get => SelectedBrowseTreeNode?.IsRoot == false && SelectedBrowseTreeNode?.IsLeaf == false;
         }
 
-        private bool IsLeafOrBranchNodeSelected
+        public bool IsLeafOrBranchNodeSelected
         {
             get => SelectedBrowseTreeNode?.IsRoot == false;
         }
@@ -416,12 +416,12 @@ namespace WinPanel.ViewModels
             return left ? idx > 0 : idx > -1 && idx < CfgViewModels.Count - 1;
         }
 
-        private bool CanMoveTabLeft
+        public bool CanMoveTabLeft
         {
             get => CheckMoveTab(true, out _);
         }
 
-        private bool CanMoveTabRight
+        public bool CanMoveTabRight
         {
             get => CheckMoveTab(false, out _);
         }
@@ -738,7 +738,7 @@ namespace WinPanel.ViewModels
             return SelectedCfgViewModel != null && node is { IsRoot: false };
         }
 
-        private bool CanAddToCfg
+        public bool CanAddToCfg
         {
             get => CanAddNodeToCfg(SelectedBrowseTreeNode);
         }
@@ -761,7 +761,7 @@ namespace WinPanel.ViewModels
             get => SelectedBrowseTreeNode == null ? new List<string>(0) : SelectedBrowseTreeNode.KeyNames.FindAll(n => n.EndsWith("_NAME"));
         }
 
-        private bool CanAddNamesToCfg
+        public bool CanAddNamesToCfg
         {
             // Adding names is limited to branch nodes that contain at least one name parameter.
             get => IsBranchNodeSelected && SelectionHasNameParameter && SelectedCfgViewModel != null;
@@ -808,12 +808,12 @@ namespace WinPanel.ViewModels
             return false;
         }
 
-        private static bool CanCommentOut
+        public static bool CanCommentOut
         {
             get => CanComment(true);
         }
 
-        private static bool CanUncomment
+        public static bool CanUncomment
         {
             get => CanComment(false);
         }
@@ -870,7 +870,7 @@ namespace WinPanel.ViewModels
             SelectedCfgViewModel?.Delete();
         }
 
-        private bool CanMoveUp
+        public bool CanMoveUp
         {
             get => SelectedCfgViewModel?.CanMoveUp ?? false;
         }
@@ -880,7 +880,7 @@ namespace WinPanel.ViewModels
             SelectedCfgViewModel?.MoveUp();
         }
 
-        private bool CanMoveDown
+        public bool CanMoveDown
         {
             get => SelectedCfgViewModel?.CanMoveDown ?? false;
         }
@@ -891,7 +891,7 @@ namespace WinPanel.ViewModels
         }
 
 
-        private static bool CanUnsort
+        public static bool CanUnsort
         {
             get => DatalogCfgDataGrid.Instance?.IsSorted ?? false;
         }
@@ -902,7 +902,7 @@ namespace WinPanel.ViewModels
             DatalogCfgDataGrid.Instance?.SetSorting(null);
         }
 
-        private static bool CanCaptureSort
+        public static bool CanCaptureSort
         {
             get => DatalogCfgDataGrid.Instance?.IsSorted ?? false;
         }
@@ -992,12 +992,12 @@ namespace WinPanel.ViewModels
         }
 
         // check selected parameters for valid names and report 
-        private bool CanCheckSid
+        public bool CanCheckSid
         {
             get => _sidParameterNames != null && SelectedCfgViewModel != null;
         }
 
-        private bool CheckSidSelected
+        public bool CheckSidSelected
         {
             get => SelectedCfgViewModel?.CheckSidSelected ?? false;
         }
@@ -1057,7 +1057,7 @@ namespace WinPanel.ViewModels
         private bool _findText;
 
         // property is 'bound' to a CheckBox (two-way)
-        private bool FindText
+        public bool FindText
         {
             get => _findText;
             set
@@ -1070,7 +1070,7 @@ namespace WinPanel.ViewModels
         private bool _findErrorOrWarning;
 
         // property is 'bound' to a CheckBox (two-way)
-        private bool FindErrorOrWarning
+        public bool FindErrorOrWarning
         {
             get => _findErrorOrWarning;
             set
@@ -1083,7 +1083,7 @@ namespace WinPanel.ViewModels
         private bool _findCommentedOut;
 
         // property is 'bound' to a CheckBox (two-way)
-        private bool FindCommentedOut
+        public bool FindCommentedOut
         {
             get => _findCommentedOut;
             set
@@ -1105,7 +1105,7 @@ namespace WinPanel.ViewModels
             }
         }
 
-        private bool CanFind
+        public bool CanFind
         {
             // Text search is available only with non-empty text; the other modes need no input.
             get => ((FindText && !String.IsNullOrEmpty(TextToFind)) || FindErrorOrWarning) || FindCommentedOut;
@@ -1122,7 +1122,7 @@ namespace WinPanel.ViewModels
 
         private bool _findInDetail;
 
-        private bool FindInDetail
+        public bool FindInDetail
         {
             get => _findInDetail;
             set
@@ -1136,7 +1136,7 @@ namespace WinPanel.ViewModels
 
         private bool _findInTag;
 
-        private bool FindInTag
+        public bool FindInTag
         {
             get => _findInTag;
             set
@@ -1153,7 +1153,7 @@ namespace WinPanel.ViewModels
 
         private bool _findError;
 
-        private bool FindError
+        public bool FindError
         {
             get => _findError;
             set
@@ -1167,7 +1167,7 @@ namespace WinPanel.ViewModels
 
         private bool _findWarning;
 
-        private bool FindWarning
+        public bool FindWarning
         {
             get => _findWarning;
             set
@@ -1177,7 +1177,7 @@ namespace WinPanel.ViewModels
             }
         }
 
-        private bool WrapAround { get; set; }
+        public bool WrapAround { get; set; }
 
         #endregion
 

@@ -21,7 +21,7 @@ public class DiagnosticLogViewModel : ReactiveObject
         DiagnosticLog.LogTextChanged += LogTextChanged;
     }
 
-    private static string LogText => DiagnosticLog.LogText;
+    public static string LogText => DiagnosticLog.LogText;
 
     public ReactiveCommand<Unit, Unit> ClearCommand { get; }
 

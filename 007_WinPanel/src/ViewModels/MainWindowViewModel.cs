@@ -37,9 +37,10 @@ namespace WinPanel.ViewModels
         private static readonly Property<string> IP_ADDRESS = new("IPAddress", string.Empty);
         /// <summary>
         /// Default visibility per panel grid column, in column order (IP, Control, Full name,
-        /// Category, Block, Field, *, Value, Low, High, R, W).
+        /// Category, Block, Field, *, Value, Low, High, R, W); as in the tunable window, only the
+        /// full name, which category, block and field spell out, is hidden.
         /// </summary>
-        private static readonly Property<bool[]> COLUMN_VISIBLITIES = new("ColumnVisibilities", new bool[] { false, false, true, false, false, false, true, true, true, true, true, true });
+        private static readonly Property<bool[]> COLUMN_VISIBLITIES = new("ColumnVisibilities", new bool[] { true, true, false, true, true, true, true, true, true, true, true, true });
         public static readonly PropertyGroup PROPERTIES = new("MainWindow", new IXmlSerializableProperty[]
         {
             RECENT_TUNABLE_FILES, RECENT_DATALOG_CFG_FILES, RECENT_PANEL_CFG_FILES, IP_ADDRESSES, IP_ADDRESS, COLUMN_VISIBLITIES
@@ -90,6 +91,7 @@ namespace WinPanel.ViewModels
             LoadPanelCfgCommand = ReactiveCommand.CreateFromTask(LoadPanelCfg);
             OpenRecentPanelCfgFileCommand = ReactiveCommand.CreateFromTask<string>(LoadPanelCfg);
             SavePanelCfgCommand = ReactiveCommand.CreateFromTask(SavePanelCfg);
+            EditPanelCfgIPCommand = ReactiveCommand.CreateFromTask(EditPanelCfgIP);
 
             AddPanelCommand = ReactiveCommand.Create(AddPanel);
             RenamePanelCommand = ReactiveCommand.CreateFromTask(RenamePanel);
@@ -969,6 +971,7 @@ namespace WinPanel.ViewModels
         public ReactiveCommand<Unit, Unit> LoadPanelCfgCommand { get; }
         public ReactiveCommand<string, Unit> OpenRecentPanelCfgFileCommand { get; }
         public ReactiveCommand<Unit, Unit> SavePanelCfgCommand { get; }
+        public ReactiveCommand<Unit, Unit> EditPanelCfgIPCommand { get; }
 
         private List<(string Name, List<string> ParameterNames)>? _pendingPanelCfg;
 
@@ -1049,19 +1052,43 @@ namespace WinPanel.ViewModels
             return (root, sessions.InnerText.Trim(), panels);
         }
 
-        private async Task LoadPanelCfg()
+        private static async Task<string?> QueryPanelConfigurationOpenFileName(string title)
         {
             Directory.CreateDirectory(PanelCfgDirectory);
             IStorageFolder? startLocation = await MainWindow.Instance.StorageProvider.TryGetFolderFromPathAsync(PanelCfgDirectory);
             var files = await MainWindow.Instance.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
-                Title = "Load panel configuration",
+                Title = title,
                 FileTypeFilter = new[] { PanelCfgFilter, FilePickerFileTypes.All },
                 SuggestedStartLocation = startLocation,
                 AllowMultiple = false,
             });
-            if (files is null || files.Count == 0) return;
-            await LoadPanelCfg(files[0].Path.LocalPath);
+            return files is null || files.Count == 0 ? null : files[0].Path.LocalPath;
+        }
+
+        /// <summary>
+        /// Opens a saved panel configuration to save it again with another IP address.
+        /// </summary>
+        private async Task EditPanelCfgIP()
+        {
+            string? fileName = await QueryPanelConfigurationOpenFileName("Edit panel configuration IP address");
+            if (fileName is null) return;
+            try
+            {
+                var cfg = ReadPanelCfg(fileName);
+                await EditPanelCfgIPWindow.ShowAsync(fileName, cfg.Document, cfg.IPAddress, IPAddressList);
+            }
+            catch (Exception ex)
+            {
+                ReportMessage($"Could not load panel configuration '{fileName}':\n{ex.Message}", Message.Category.Error, nameof(MainWindowViewModel), MainWindow.Instance);
+            }
+        }
+
+        private async Task LoadPanelCfg()
+        {
+            string? fileName = await QueryPanelConfigurationOpenFileName("Load panel configuration");
+            if (fileName is null) return;
+            await LoadPanelCfg(fileName);
         }
 
         private async Task LoadPanelCfg(string fileName)

@@ -26,7 +26,7 @@ namespace WinPanel.ViewModels
         /// Selection is shared from the main window, so this reflects the grid's current selection
         /// rather than a per-panel one.
         /// </summary>
-        private static bool IsParameterSelected => SelectedItems?.Count > 0;
+        public static bool IsParameterSelected => SelectedItems?.Count > 0;
 
         public bool CanTuneValue
         {
@@ -41,7 +41,7 @@ namespace WinPanel.ViewModels
 
         public bool IsLastTab => MainWindowViewModel.Instance.IsLastTab(this);
 
-        private string TabTitle => Name;
+        public string TabTitle => Name;
 
         public string Name
         {
@@ -169,7 +169,7 @@ namespace WinPanel.ViewModels
             }
         }
 
-        private PanelParameterViewModel SelectedItem { get; set; }
+        public PanelParameterViewModel SelectedItem { get; set; }
 
         public int SelectedIndex { get; set; }
 

@@ -51,7 +51,7 @@ namespace WinPanel.ViewModels {
         public string? GAPDate2 { get; private set; } // comparison comparand
         public bool IsCompareBaseline => TunableWindowViewModel.Instance.IsCompareBaseline(this);
         public bool IsCompareView { get; private set; } = false;
-        private TunableViewModel? SelectedItem { get; set; }
+        public TunableViewModel? SelectedItem { get; set; }
         public int SelectedIndex { get; set; }
         public bool HasTunable => TunableViewModels.Count > 0;
 
@@ -89,7 +89,7 @@ namespace WinPanel.ViewModels {
         /// </summary>
         public static TunableListViewModel OpenNew(TunableList tunableList, string? defaultFileName) => new TunableListViewModel(tunableList, null, defaultFileName) { IsEdited = true };
 
-        private ObservableCollection<TunableViewModel> TunableViewModels { get; } = new ObservableCollection<TunableViewModel>();
+        public ObservableCollection<TunableViewModel> TunableViewModels { get; } = new ObservableCollection<TunableViewModel>();
         public bool IsEdited { get; private set; } = false;
         private TunableListViewModel(TunableList tunableList, string? extendedName = null, string? defaultFileName = null) {
             _tunableList = tunableList;

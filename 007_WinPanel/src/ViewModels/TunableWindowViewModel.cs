@@ -30,7 +30,7 @@ namespace WinPanel.ViewModels
         /// Written only through SetProgress, which marshals the change onto the UI thread so file
         /// loading on a worker thread can report progress.
         /// </summary>
-        private double PercentProgress { get; set; }
+        public double PercentProgress { get; set; }
 
         public ReactiveCommand<Unit, Unit> NewCommand { get; }
         public ReactiveCommand<Unit, Unit> OpenCommand { get; }
@@ -559,8 +559,8 @@ namespace WinPanel.ViewModels
             return left ? idx > 0 : idx > -1 && idx < TunableListViewModels.Count - 1;
         }
 
-        private bool CanMoveTabLeft => CheckMoveTab(true, out _);
-        private bool CanMoveTabRight => CheckMoveTab(false, out _);
+        public bool CanMoveTabLeft => CheckMoveTab(true, out _);
+        public bool CanMoveTabRight => CheckMoveTab(false, out _);
 
         private void MoveTabLeft()
         {
@@ -710,7 +710,7 @@ namespace WinPanel.ViewModels
             TunableWindow.Instance.Close();
         }
 
-        private bool CanEditValue => CanEdit && IsTunableSelected;
+        public bool CanEditValue => CanEdit && IsTunableSelected;
 
         private void EditSelectedItem()
         {
@@ -779,21 +779,21 @@ namespace WinPanel.ViewModels
             SelectedListViewModel?.Delete();
         }
 
-        private bool CanMoveUp => SelectedListViewModel?.CanMoveUp ?? false;
+        public bool CanMoveUp => SelectedListViewModel?.CanMoveUp ?? false;
 
         private void MoveUp()
         {
             SelectedListViewModel?.MoveUp();
         }
 
-        private bool CanMoveDown => SelectedListViewModel?.CanMoveDown ?? false;
+        public bool CanMoveDown => SelectedListViewModel?.CanMoveDown ?? false;
 
         private void MoveDown()
         {
             SelectedListViewModel?.MoveDown();
         }
 
-        private static bool CanUnsort => TunableDataGrid.Instance?.IsSorted ?? false;
+        public static bool CanUnsort => TunableDataGrid.Instance?.IsSorted ?? false;
 
         private void Unsort()
         {
@@ -804,7 +804,7 @@ namespace WinPanel.ViewModels
             TunableDataGrid.Instance?.SetSorting(null);
         }
 
-        private static bool CanCaptureSort => TunableDataGrid.Instance?.IsSorted ?? false;
+        public static bool CanCaptureSort => TunableDataGrid.Instance?.IsSorted ?? false;
 
         private void CaptureSort()
         {
@@ -937,7 +937,7 @@ namespace WinPanel.ViewModels
         }
 
         private bool _findText;
-        private bool FindText
+        public bool FindText
         {
             get => _findText;
             set
@@ -948,7 +948,7 @@ namespace WinPanel.ViewModels
         }
 
         private bool _findErrorOrWarning;
-        private bool FindErrorOrWarning
+        public bool FindErrorOrWarning
         {
             get => _findErrorOrWarning;
             set
@@ -959,7 +959,7 @@ namespace WinPanel.ViewModels
         }
 
         private bool _findModification;
-        private bool FindModification
+        public bool FindModification
         {
             get => _findModification;
             set
@@ -980,7 +980,7 @@ namespace WinPanel.ViewModels
             }
         }
 
-        private bool CanFind => (FindText && !string.IsNullOrEmpty(TextToFind)) || FindErrorOrWarning || FindModification;
+        public bool CanFind => (FindText && !string.IsNullOrEmpty(TextToFind)) || FindErrorOrWarning || FindModification;
 
         private void FindNext()
         {
@@ -997,7 +997,7 @@ namespace WinPanel.ViewModels
         /// it turns all three on.
         /// </summary>
         private bool _findInFullName;
-        private bool FindInFullName
+        public bool FindInFullName
         {
             get => _findInFullName;
             set
@@ -1013,7 +1013,7 @@ namespace WinPanel.ViewModels
         }
 
         private bool _findInCategory;
-        private bool FindInCategory
+        public bool FindInCategory
         {
             get => _findInCategory;
             set
@@ -1027,7 +1027,7 @@ namespace WinPanel.ViewModels
         }
 
         private bool _findInBlock;
-        private bool FindInBlock
+        public bool FindInBlock
         {
             get => _findInBlock;
             set
@@ -1039,7 +1039,7 @@ namespace WinPanel.ViewModels
         }
 
         private bool _findInField;
-        private bool FindInField
+        public bool FindInField
         {
             get => _findInField;
             set
@@ -1059,7 +1059,7 @@ namespace WinPanel.ViewModels
         /// At least one of error and warning stays on. Example: with warning off, setting error to
         /// false leaves it true. The same holds for warning.
         /// </summary>
-        private bool FindError
+        public bool FindError
         {
             get => _findError;
             set
@@ -1069,7 +1069,7 @@ namespace WinPanel.ViewModels
             }
         }
 
-        private bool FindWarning
+        public bool FindWarning
         {
             get => _findWarning;
             set
@@ -1079,7 +1079,7 @@ namespace WinPanel.ViewModels
             }
         }
 
-        private bool WrapAround { get; set; }
+        public bool WrapAround { get; set; }
 
         public ObservableCollection<string> ColumnVisibilityDescriptors
         {

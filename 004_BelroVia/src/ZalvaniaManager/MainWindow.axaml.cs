@@ -880,6 +880,9 @@ namespace ZalvaniaManager
                 saveColumn.CellTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ControlRow>((_, _) => BuildSaveIndicatorCell());
             }
             CertificateManagerMenuItem.Click += ManageCertificates;
+            // Attached after the layout is loaded: the tab control selects its first tab while
+            // loading, before the named controls the handler uses are assigned.
+            Tabs.SelectionChanged += OpenedTab;
             PointerMoved += BaseHandlePointerMoved;
             ToggleRtnConnectionMenuItem.Header = ExploreRTNMenuHeader;
             ToolTip.SetTip(ToggleRtnConnectionMenuItem, ExploreRTNMenuTooltip);

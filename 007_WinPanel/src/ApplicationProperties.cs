@@ -39,6 +39,9 @@ public class ApplicationProperties : PersistentProperties
     {
         try
         {
+            // Built first, so the groups' classes are initialised (the diagnostic log starts
+            // listening) even when no file exists yet.
+            ApplicationProperties instance = Instance;
             string fileName = FileName;
             if (!File.Exists(fileName))
             {
@@ -54,7 +57,7 @@ public class ApplicationProperties : PersistentProperties
             {
                 if (node.Name == GROUP)
                 {
-                    Instance.ReadPropertyGroup(node);
+                    instance.ReadPropertyGroup(node);
                 }
             }
         }

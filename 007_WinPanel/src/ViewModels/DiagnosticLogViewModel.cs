@@ -1,6 +1,7 @@
 using System.Reactive;
 using System.Threading.Tasks;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using ReactiveUI;
 using WinPanel.Models;
 using WinPanel.Views;
@@ -32,9 +33,12 @@ public class DiagnosticLogViewModel : ReactiveObject
         DiagnosticLog.LogTextChanged -= LogTextChanged;
     }
 
+    /// <summary>
+    /// Traces come from any thread; the bound text is refreshed on the UI thread.
+    /// </summary>
     private void LogTextChanged()
     {
-        this.RaisePropertyChanged(nameof(LogText));
+        Dispatcher.UIThread.Post(() => this.RaisePropertyChanged(nameof(LogText)));
     }
 
     private void Clear()

@@ -34,6 +34,7 @@ INITIALIZING_SECONDS = 1.5
 START_STOP_LEVEL, WRITE_LEVEL, ADMINISTRATOR_LEVEL = 11, 11, 15
 DISK_CAPACITY = 256 * 1024 * 1024          # the control's storage; replies are Int32 values
 APP_EXTENSIONS = (".prog", ".out", ".out.enc")
+LINUX_APP, LINUX_MANIFEST = ".prog", ".wtoc"
 GUI_EXTENSIONS = (".wgui",)
 MULTICAST_GROUP, MULTICAST_PORT = "224.25.25.50", 5134
 MASKED_PASSWORD = "********"
@@ -110,6 +111,9 @@ class Control:
         self.name = args.name
         self.address = args.host
         self.protocol = args.protocol
+        # A Linux control lists each program file x.prog as its application manifest x.wtoc,
+        # whose running program is its child; other controls list their program files.
+        self.linux = "linux" in args.protocol.lower()
         self.description = args.description
         self.root = os.path.abspath(args.root)
         self.system_account = args.system_account
@@ -165,17 +169,38 @@ class Control:
     def folder(self, code):
         return self.path(FOLDERS[code])
 
+    def app_key(self, gui, name):
+        name = os.path.basename(name)
+        if not gui and self.linux and name.endswith(LINUX_APP):
+            return name[:-len(LINUX_APP)] + LINUX_MANIFEST
+        return name
+
+    def app_file(self, gui, name):
+        key = self.app_key(gui, name)
+        if not gui and self.linux and key.endswith(LINUX_MANIFEST):
+            key = key[:-len(LINUX_MANIFEST)] + LINUX_APP
+        return os.path.join(self.folder(1000 if gui else 3), key)
+
+    def file_entry(self, path, name, state):
+        st = os.stat(path)
+        return (name, st.st_size, utc_stamp(st.st_mtime), state)
+
     def list_apps(self, gui):
         folder = self.folder(1000 if gui else 3)
-        names = sorted(n for n in os.listdir(folder)
-                       if n.endswith(GUI_EXTENSIONS if gui else APP_EXTENSIONS) and os.path.isfile(os.path.join(folder, n)))
-        result = []
-        for n in names:
-            st = os.stat(os.path.join(folder, n))
-            result.append((n, st.st_size, utc_stamp(st.st_mtime), self.app_state(gui, n)))
-        return result
+        extensions = GUI_EXTENSIONS if gui else (LINUX_APP,) if self.linux else APP_EXTENSIONS
+        names = sorted(n for n in os.listdir(folder) if n.endswith(extensions) and os.path.isfile(os.path.join(folder, n)))
+        keys = [self.app_key(gui, n) for n in names]
+        return [self.file_entry(self.app_file(gui, k), k, self.app_state(gui, k)) for k in keys]
+
+    def list_children(self, name):
+        key = self.app_key(False, name)
+        if not self.linux or not self.app_exists(False, key) or self.app_state(False, key) == STOPPED:
+            return []
+        path = self.app_file(False, key)
+        return [self.file_entry(path, os.path.basename(path), self.app_state(False, key))]
 
     def app_state(self, gui, name):
+        name = self.app_key(gui, name)
         entry = self.apps.get((gui, name))
         if not entry:
             return STOPPED
@@ -185,7 +210,7 @@ class Control:
         return entry["state"]
 
     def app_exists(self, gui, name):
-        return bool(name) and os.path.isfile(os.path.join(self.folder(1000 if gui else 3), os.path.basename(name)))
+        return bool(name) and os.path.isfile(self.app_file(gui, name))
 
     def changed(self):
         self.state_identifier = (self.state_identifier + 1) % 0xFFFFFFFF or 1
@@ -202,6 +227,7 @@ class Control:
 
     # --- applications ------------------------------------------------------------------------
     def start_app(self, gui, name):
+        name = self.app_key(gui, name)
         if not self.app_exists(gui, name):
             raise Refused(CMD_FAILED, f"No application \"{name}\"")
         if self.app_state(gui, name) != STOPPED:
@@ -212,6 +238,7 @@ class Control:
         self.changed()
 
     def stop_app(self, gui, name):
+        name = self.app_key(gui, name)
         if not self.app_exists(gui, name):
             raise Refused(CMD_FAILED, f"No application \"{name}\"")
         if self.app_state(gui, name) == STOPPED:
@@ -226,6 +253,7 @@ class Control:
             raise Refused(CMD_FAILED, f"\"{active[0]}\" is running")
 
     def restart_app(self, name):
+        name = self.app_key(False, name)
         if not self.app_exists(False, name):
             raise Refused(CMD_FAILED, f"No application \"{name}\"")
         self.check_only_one(False, name)
@@ -358,9 +386,9 @@ class Session(socketserver.BaseRequestHandler):
         if self.level < level:
             raise Refused(ACCESS_DENIED, f"{what} needs level {level} (session level {self.level})")
 
-    def next_app(self, key, gui, first):
+    def next_app(self, key, gui, first, parent=None):
         if first:
-            self.iterators[key] = list(self.control.list_apps(gui))
+            self.iterators[key] = self.control.list_children(parent) if parent else self.control.list_apps(gui)
         items = self.iterators.get(key) or []
         if not items:
             return SUCCESS, ["0"]
@@ -549,8 +577,8 @@ def apps_handler(key, gui, first):
     return lambda s, c, p: s.next_app(key, gui, first)
 
 
-def h_child_apps(s, c, p):
-    return SUCCESS, ["0"]                  # applications here have no child applications
+def h_child_apps(first):
+    return lambda s, c, p: s.next_app("children", False, first, p[0])
 
 
 def h_app_status(s, c, p, gui=False):
@@ -613,20 +641,20 @@ def h_new_application(s, c, p):
     gui = name.endswith(GUI_EXTENSIONS)
     if not name.endswith(APP_EXTENSIONS + GUI_EXTENSIONS) or not c.app_exists(gui, name):
         raise Refused(CMD_FAILED, f"No application file \"{name}\"")
-    c.apps.setdefault((gui, name), dict(state=STOPPED, since=time.time()))
+    c.apps.setdefault((gui, c.app_key(gui, name)), dict(state=STOPPED, since=time.time()))
     c.changed()
     return SUCCESS, []
 
 
 def h_delete_application(s, c, p):
     s.require(WRITE_LEVEL, "Deleting an application")
-    name = os.path.basename(p[0])
-    gui = name.endswith(GUI_EXTENSIONS)
+    gui = p[0].endswith(GUI_EXTENSIONS)
+    name = c.app_key(gui, p[0])
     if not c.app_exists(gui, name):
         raise Refused(CMD_FAILED, f"No application \"{name}\"")
     if c.app_state(gui, name) != STOPPED:
         raise Refused(CMD_FAILED, f"\"{name}\" is running")
-    os.remove(os.path.join(c.folder(1000 if gui else 3), name))
+    os.remove(c.app_file(gui, name))
     c.apps.pop((gui, name), None)
     if c.autostart[gui] == name:
         c.autostart[gui] = ""
@@ -852,7 +880,7 @@ HANDLERS = {
     41: h_function_supported, 89: h_functions_supported,
     7: apps_handler("apps", False, True), 8: apps_handler("apps", False, False),
     1001: apps_handler("gui", True, True), 1002: apps_handler("gui", True, False),
-    1100: h_child_apps, 1101: h_child_apps, 1105: lambda s, c, p: (CMD_FAILED, ["1:No child application"]),
+    1100: h_child_apps(True), 1101: h_child_apps(False), 1105: h_app_status,
     9: h_app_status, 1003: lambda s, c, p: h_app_status(s, c, p, True), 1102: h_app_state_identifier,
     4: h_start, 5: h_stop, 6: h_restart, 40: h_clear_autostart,
     1004: lambda s, c, p: h_start(s, c, p, True), 1005: lambda s, c, p: h_stop(s, c, p, True),

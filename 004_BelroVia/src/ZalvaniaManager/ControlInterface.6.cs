@@ -95,8 +95,10 @@ namespace ZalvaniaManager
         int _oneTimeRequestIndex = 0;
         bool _startupGuiProbeSent = false;
         int _backgroundUpdateActive = 0;
+        int _idleWorkPosted = 0;
         bool _backgroundTasksSuspended = false;
         string _aefFilePath = "";
+        DateTime _lastRequestTime = DateTime.Now;
 
         /// <summary>
         /// Opens the AMService channel (SSH direct-tcpip to port 667, or plain TCP for TCP_FTP),
@@ -175,7 +177,7 @@ namespace ZalvaniaManager
                 MainWindow.DoInvoke(() => action(request, RequestResult.REQ_TIMEOUT, new List<string> { "" }, index1, index2));
                 return;
             }
-            _lastActivityTime = DateTime.Now;
+            _lastRequestTime = DateTime.Now;
             _requestor.SendRequest(request, data, action, index1, index2);
         }
 
@@ -298,9 +300,9 @@ namespace ZalvaniaManager
         }
 
         /// <summary>
-        /// Runs on the 50 ms background timer (a thread-pool thread). Nothing is sent while a
-        /// request is in flight or a chain is moving on; otherwise, in this order: the rest of the
-        /// session start, a pending request sequence, the periodic checks and the keep-alive.
+        /// Runs on the 50 ms background timer (a thread-pool thread): the watchdog, and, when no
+        /// request is in flight, the idle work, which is posted to the UI thread so that it runs
+        /// after the reply handlers already queued there.
         /// </summary>
         private void DoBackgroundUpdates()
         {
@@ -327,10 +329,43 @@ namespace ZalvaniaManager
                     }
                     return;
                 }
+                if (Interlocked.Exchange(ref _idleWorkPosted, 1) == 0)
+                {
+                    MainWindow.DoInvoke(PerformIdleWork);
+                }
+            }
+            catch (Exception e)
+            {
+                Utility.AddToApplicationLog($"Background update for \"{ControlName}\" failed: {e.Message}{Environment.NewLine}");
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _backgroundUpdateActive, 0);
+            }
+        }
+
+        /// <summary>
+        /// Nothing is sent while a request is in flight or a chain is moving on; otherwise, in
+        /// this order: the rest of the session start, a pending request sequence, the first
+        /// application list, the periodic checks and the keep-alive.
+        /// </summary>
+        private void PerformIdleWork()
+        {
+            try
+            {
+                if (_closing || _requestor == null || _isDisposed || RequestorBusy) return;
                 _lastNotBusyTime = DateTime.Now;
                 if (_watchDogTimeout != DEFAULT_WATCHDOG_TIMEOUT_MS && !BusyWithChainedRequest && _requestSequence == null)
                 {
                     _watchDogTimeout = DEFAULT_WATCHDOG_TIMEOUT_MS;
+                }
+                if ((BusyWithChainedRequest || PerformingPeriodicGetApplications) && (DateTime.Now - _lastRequestTime).TotalMilliseconds > _watchDogTimeout)
+                {
+                    // A chain whose next request never went out (its handler failed) no longer
+                    // holds the session.
+                    Utility.AddToApplicationLog($"Abandoning stalled request chain on \"{ControlName}\"{Environment.NewLine}");
+                    ClearChainedRequests();
+                    _firstApplicationRequest = null;
                 }
                 if (BusyWithChainedRequest || PerformingPeriodicGetApplications || _backgroundTasksSuspended) return;
 
@@ -377,7 +412,7 @@ namespace ZalvaniaManager
             }
             finally
             {
-                Interlocked.Exchange(ref _backgroundUpdateActive, 0);
+                Interlocked.Exchange(ref _idleWorkPosted, 0);
             }
         }
 
@@ -391,11 +426,8 @@ namespace ZalvaniaManager
             if (_necessaryStartupResponseFailed)
             {
                 _backgroundUpdateTimer.Stop();
-                MainWindow.DoInvoke(() =>
-                {
-                    if (!MainWindow.DoDisconnect(this, true, false)) Disconnect(true);
-                    if (IsLocalControlInterface) MainWindow.FinishedInitializingControlInterface(this, false);
-                });
+                if (!MainWindow.DoDisconnect(this, true, false)) Disconnect(true);
+                if (IsLocalControlInterface) MainWindow.FinishedInitializingControlInterface(this, false);
                 return;
             }
             if (string.IsNullOrEmpty(_account) || string.IsNullOrEmpty(_connectionResponse) && !UnsupportedFunction(TRequest.REQ_GetConnectionResponse))
@@ -427,7 +459,7 @@ namespace ZalvaniaManager
             _statusString = $"Successfully connected to \"{_controlName}\" (address = {_ipAddress}, group = \"{_groupName}\")";
             if (IsLocalControlInterface)
             {
-                MainWindow.DoInvoke(() => MainWindow.FinishedInitializingControlInterface(this, true));
+                MainWindow.FinishedInitializingControlInterface(this, true);
             }
             else
             {
@@ -564,7 +596,9 @@ namespace ZalvaniaManager
             }
 
             if (UnsupportedFunction(request)) return;
-            StartChainedRequest(request);
+            // Requests that go on with further requests from their own reply handler hold the
+            // sequence until that handler finishes the chain; the others end with their reply.
+            if (SequenceChains.Contains(request)) StartChainedRequest(request);
             switch (request)
             {
                 case TRequest.REQ_GetPasswordStrength: GetPasswordStrength(); break;
@@ -607,13 +641,16 @@ namespace ZalvaniaManager
                 case TRequest.REQ_GetIOModuleName: GetNextVxModuleNames(0, 0); break;
                 default:
                     PerformDirectRequest(request, AMProtocol.PrepareRequest(request), ParseSimpleResponse);
-                    FinishChainedRequest(request);
                     break;
             }
-            // Requests that finish in one reply are not chained: only chained requests hold the
-            // sequence until their last reply.
-            if (!IsChainedRequest(request)) FinishChainedRequest(request);
         }
+
+        static readonly TRequest[] SequenceChains =
+        {
+            TRequest.REQ_GetAdapterCount, TRequest.REQ_IsInterfaceEnabled, TRequest.REQ_GetIP, TRequest.REQ_GetSubnetMask,
+            TRequest.REQ_GetInterfaceGateway, TRequest.REQ_GetDHCP, TRequest.UserREQ_GetModules, TRequest.UserREQ_GetModuleName,
+            TRequest.UserREQ_AreModulesUpToDate, TRequest.REQ_GetIOModules, TRequest.REQ_GetIOModuleName
+        };
 
         /// <summary>
         /// Adapter count, per-adapter IP address and subnet mask, and the gateway.

@@ -348,7 +348,7 @@ namespace BelroVia.Views
                 RowDefinitions = new RowDefinitions("Auto,Auto"),
                 ColumnDefinitions = new ColumnDefinitions("*,*")
             };
-            rulesGrid.Bind(Layoutable.WidthProperty, new Binding("Width") { ElementName = "AccountsGridBorder" });
+            rulesGrid.Bind(Layoutable.WidthProperty, new Binding("Width") { Source = accountsGridBorder });
             lowerPanel.Children.Add(rulesGrid);
 
             // Password strength rules

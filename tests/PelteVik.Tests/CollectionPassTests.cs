@@ -1,3 +1,4 @@
+using System.Reflection;
 using FileCollector;
 using PkiCache.Core;
 using SecureShell;
@@ -37,7 +38,9 @@ public class CollectionPassTests
         string ramLog = WriteControlFile(Path.Combine(applications, "RamLog"), "ram1.log", "ram datalog");
         string nvLog = WriteControlFile(Path.Combine(controlRoot, "Datalogs"), "nv1.log", "nv datalog");
         string systemLogs = WriteControlFile(Path.Combine(controlRoot, "Logs"), "messages.log", "system log");
-        Utility.EncryptString(password, "PLACEHOLDER_KEY_", out string encryptedPassword);
+        // The password as BelroVia's file collection window encrypts it into the configuration.
+        string encryptedPassword = (string)typeof(BelroVia.Views.ConfigureFileCollection)
+            .GetMethod("EncryptPassword", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [password])!;
 
         string collected = FileCollectorService.PROGRAMDATA_FILECOLLECTOR;
         string datalogs = Path.Combine(collected, "Datalogs", ControlName);

@@ -302,12 +302,13 @@ namespace WinPanel.ViewModels
 
         public async Task Open(string fileName)
         {
+            DatalogCfgViewModel? initialCFg = null;
             try
             {
                 // A lone untouched initial configuration is taken out first so opening a file
                 // replaces it rather than adding a second tab beside it.
                 bool isInitial = CfgViewModels.Count == 1 && CfgViewModels[0].IsInitial;
-                DatalogCfgViewModel? initialCFg = isInitial ? CfgViewModels[0] : null;
+                initialCFg = isInitial ? CfgViewModels[0] : null;
                 if (initialCFg != null)
                 {
                     CfgViewModels.Remove(initialCFg);
@@ -318,13 +319,6 @@ namespace WinPanel.ViewModels
                 Unselect();
                 SelectFirstItem();
 
-                // If no tab ended up open, the initial configuration is put back so the window is
-                // not left without a tab.
-                if (CfgViewModels.Count == 0 && initialCFg != null)
-                {
-                    CfgViewModels.Add(initialCFg);
-                }
-
                 // The file is recorded as recent only when opening did not throw; on failure the
                 // catch reports the error instead.
                 MainWindowViewModel.Instance.AddNewRecentDatalogCfgFile(fileName);
@@ -332,6 +326,13 @@ namespace WinPanel.ViewModels
             catch (Exception e)
             {
                 MainWindowViewModel.ReportMessage("Could not open datalog configuration '" + fileName + "':\n" + e.Message, Message.Category.Error, nameof(DatalogCfgWindowViewModel), DatalogCfgWindow.Instance);
+            }
+
+            // If no tab ended up open (the file could not be read), the initial configuration is
+            // put back so the window is not left without a tab.
+            if (CfgViewModels.Count == 0 && initialCFg != null)
+            {
+                Add(initialCFg);
             }
 
             // Progress is reset whether opening succeeded or failed.

@@ -127,8 +127,16 @@ namespace WinPanel.ViewModels
             AddPanel();
 
             _session = new Session(this);
-            GAPNamedPipeService.StartServer(_session);
+            // The pipe server serves one session for the life of the process; it may be started
+            // only once.
+            if (!_pipeServiceStarted)
+            {
+                _pipeServiceStarted = true;
+                GAPNamedPipeService.StartServer(_session);
+            }
         }
+
+        private static bool _pipeServiceStarted;
 
         #region Connection
 

@@ -1,0 +1,74 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using WinPanel.ViewModels;
+using WinPanel.Views;
+using static WinPanel.Tests.TestApp;
+
+namespace WinPanel.Tests;
+
+/// <summary>
+/// The main window's job against the stand-in control (stubs/control/start.sh, run by test.sh) at
+/// 127.0.0.1: connect (log in, approve the host key if asked), browse its parameters, add a branch
+/// to the panel, see the values polled, disconnect.
+/// </summary>
+public class ConnectJobTests
+{
+    private const string IP = "127.0.0.1";
+
+    [AvaloniaFact]
+    public void Connect_BrowseTree_AddParametersToPanel_ShowsPolledValues()
+    {
+        var window = StartMainWindow(IP);
+        var vm = (MainWindowViewModel)window.DataContext!;
+
+        window.FindControl<TextBox>("IPAddressTextBox")!.Focus();
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        WaitFor(() => window.OwnedWindows.OfType<LoginWindow>().Any(), "the login dialog");
+        var login = window.OwnedWindows.OfType<LoginWindow>().Single();
+        login.FindControl<TextBox>("userNameTextBox")!.Text = "obtanix";
+        login.FindControl<TextBox>("passwordTextBox")!.Text = "control";
+        Click(login, "okButton");
+
+        // An unapproved host key is shown for approval first.
+        WaitFor(() => vm.IsConnected || window.OwnedWindows.OfType<PkiWindow>().Any(), "the connection");
+        if (window.OwnedWindows.OfType<PkiWindow>().SingleOrDefault() is PkiWindow pki)
+        {
+            Click(pki, "acceptButton");
+        }
+        WaitFor(() => vm.IsConnected && vm.BrowseTree.Single().ChildNodes.Count > 0, "the browse tree");
+
+        var root = vm.BrowseTree.Single();
+        Assert.Equal("Connected to " + IP, root.ConnectState);
+        Assert.False(window.FindControl<TextBox>("IPAddressTextBox")!.IsEnabled);
+        var pump = root.FindChildNode("Tuning")!.FindChildNode("Pump")!;
+        Assert.False(pump.IsLeaf);
+
+        vm.SelectedBrowseTreeNode = pump;
+        vm.AddParametersCommand.Execute().Subscribe();
+        var panel = vm.SelectedPanelViewModel!;
+        WaitFor(() => panel.ParameterViewModels.Count == 7 && panel.ParameterViewModels.All(p => p.Value != "<Unknown>" && !string.IsNullOrEmpty(p.Value)), "the polled values");
+
+        var count = panel.ParameterViewModels.Single(p => p.FullName == "Tuning.Pump.Count");
+        Assert.Equal(("-30000", "30000", "*"), (count.LowRange, count.HighRange, count.Tunable));
+        Assert.InRange(int.Parse(count.Value), -30000, 30000);
+        Assert.Equal(IP, count.IPAddress);
+        Assert.Equal(pump.KeyNames.OrderBy(n => n), panel.ParameterViewModels.Select(p => p.FullName).OrderBy(n => n));
+
+        vm.DisconnectCommand.Execute().Subscribe();
+        WaitFor(() => root.ConnectState == $"Disconnected  ({IP})", "the disconnect");
+        WaitFor(() => count.Value == "<Unknown>", "the rows to show the lost connection");
+        Assert.Equal(7, panel.ParameterViewModels.Count);
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Click(Window window, string buttonName)
+    {
+        window.FindControl<Button>(buttonName)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+}

@@ -1229,20 +1229,26 @@ namespace ZalvaniaManager
         }
 
         /// <summary>
-        /// Uploads one certificate or key file into a control folder.
+        /// Starts the upload of one certificate or key file into a control folder; true means it
+        /// started, and the outcome reaches the dialog through NotifyFinishedFileUpload.
         /// </summary>
         public bool UploadCertificate(string filePath, string destinationFolder, ref string errorMessage)
         {
-            if (!EnsureFileTransferConnection(ref errorMessage)) return false;
-            var size = new FileInfo(filePath).Length;
-            string name = Path.GetFileName(filePath);
-            if (!ChilkatFileTransfer.TransferFile(_fileTransferKey, destinationFolder, Path.GetDirectoryName(filePath), name, name, ref errorMessage))
-                return false;
-            if (!WaitForRemoteFile(destinationFolder, name, size))
+            if (!File.Exists(filePath))
             {
-                errorMessage = $"\"{name}\" did not arrive in \"{destinationFolder}\"";
+                errorMessage = $"\"{filePath}\" does not exist";
                 return false;
             }
+            Task.Run(() =>
+            {
+                string error = "";
+                string name = Path.GetFileName(filePath);
+                bool success = EnsureFileTransferConnection(ref error)
+                    && ChilkatFileTransfer.TransferFile(_fileTransferKey, destinationFolder, Path.GetDirectoryName(filePath), name, name, ref error)
+                    && WaitForRemoteFile(destinationFolder, name, new FileInfo(filePath).Length);
+                if (!success && string.IsNullOrEmpty(error)) error = $"\"{name}\" did not arrive in \"{destinationFolder}\"";
+                MainWindow.DoInvoke(() => CertificatesDialog.NotifyFinishedFileUpload(success, filePath, destinationFolder, error));
+            });
             return true;
         }
 
@@ -1436,12 +1442,16 @@ namespace ZalvaniaManager
             string.Join(separator, values.Where(v => !string.IsNullOrEmpty(v)).Select(v => $"\"{v}\""));
 
         /// <summary>
-        /// VME slots of a VxWorks chassis: slot 0 is the CPU, I/O modules from 1.
+        /// I/O modules of a VxWorks chassis are counted from 0 on the wire ([42], [49], [45]);
+        /// in the module explorer they follow the power supply and CPU slots, so I/O module n is
+        /// slot n + 2 there (ModulePanel.VxIOModuleIndex).
         /// </summary>
-        private static string VxSlotName(int slot) => slot == 0 ? "CPU" : $"Slot {slot}";
-        private static int VxSlotNumber(int slot) => slot;
+        private const int VX_FIRST_IO_SLOT = 2;
+        private static string VxSlotName(int ioModule) => $"I/O module {ioModule + 1}";
+        private static int VxSlotNumber(int ioModule) => ioModule + VX_FIRST_IO_SLOT;
 
-        private int LastPopulatedVxSlot(int chassis) => _slotCounts.TryGetValue(chassis, out int count) ? count - 1 : -1;
+        private int LastPopulatedVxSlot(int chassis) => _chassisModules.TryGetValue(chassis, out string modules)
+            ? modules.Split(SEPARATOR, StringSplitOptions.RemoveEmptyEntries).Length - 1 : -1;
 
         /// <summary>
         /// [42] returns the ':'-separated module type numbers of the VME slots.
@@ -1452,7 +1462,7 @@ namespace ZalvaniaManager
             if (result == RequestResult.REQ_SUCCESS)
             {
                 _chassisModules[chassis] = returnValues.First();
-                _slotCounts[chassis] = _chassisModules[chassis].Split(SEPARATOR, StringSplitOptions.RemoveEmptyEntries).Length;
+                _slotCounts[chassis] = _chassisModules[chassis].Split(SEPARATOR, StringSplitOptions.RemoveEmptyEntries).Length + VX_FIRST_IO_SLOT;
             }
             else
             {

@@ -6,7 +6,8 @@ using SecureShell;
 namespace PelteVik.Tests;
 
 /// <summary>
-/// One collection pass against the stand-in control (stubs/control/start.sh, SSH on 127.0.0.1:22).
+/// Collection passes against the stand-in control (stubs/control/start.sh: SSH on 127.0.0.1:22,
+/// the WinPanel service on 127.0.0.1:666).
 /// </summary>
 public class CollectionPassTests
 {
@@ -23,11 +24,38 @@ public class CollectionPassTests
         return folder;
     }
 
+    private static string Account => StartScriptValue("CONTROL_ACCOUNT");
+
+    /// <summary>The control account's password as BelroVia's file collection window encrypts it into the configuration.</summary>
+    private static string EncryptedPassword => (string)typeof(BelroVia.Views.ConfigureFileCollection)
+        .GetMethod("EncryptPassword", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [StartScriptValue("CONTROL_PASSWORD")])!;
+
+    /// <summary>The control's host key approved, as a user does in BelroVia before the service may collect.</summary>
+    private static void ApproveHostKey()
+    {
+        Fingerprint.CheckFingerprint("127.0.0.1", out string fingerprint, out string error, out PkiService? pki);
+        Assert.True(pki != null, error);
+        pki.ProcessFingerprint(fingerprint, "127.0.0.1", true, true, new PkiParentProcessDetails("PelteVik.Tests"));
+    }
+
+    private static void RunOnePass(string control)
+    {
+        ServiceFiles.Prepare(ServiceFiles.ConfigurationWithControls(control));
+        Assert.True(new FileCollectorService().LoadConfiguration());
+        try
+        {
+            FileCollectorService.PerformCollection();
+        }
+        finally
+        {
+            Configuration.Couriers.ForEach(c => c.Stop());
+        }
+    }
+
     [Fact]
     public void CollectionPassBringsDatalogsApplicationFilesAndSystemLogs()
     {
-        string account = StartScriptValue("CONTROL_ACCOUNT");
-        string password = StartScriptValue("CONTROL_PASSWORD");
+        string account = Account;
         // The control's folders, in the control account's home.
         string controlRoot = Path.Combine("/home", account, "PelteVikTest");
         if (Directory.Exists(controlRoot))
@@ -38,9 +66,6 @@ public class CollectionPassTests
         string ramLog = WriteControlFile(Path.Combine(applications, "RamLog"), "ram1.log", "ram datalog");
         string nvLog = WriteControlFile(Path.Combine(controlRoot, "Datalogs"), "nv1.log", "nv datalog");
         string systemLogs = WriteControlFile(Path.Combine(controlRoot, "Logs"), "messages.log", "system log");
-        // The password as BelroVia's file collection window encrypts it into the configuration.
-        string encryptedPassword = (string)typeof(BelroVia.Views.ConfigureFileCollection)
-            .GetMethod("EncryptPassword", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [password])!;
 
         string collected = FileCollectorService.PROGRAMDATA_FILECOLLECTOR;
         string datalogs = Path.Combine(collected, "Datalogs", ControlName);
@@ -54,30 +79,47 @@ public class CollectionPassTests
             }
         }
 
-        // The host key is approved first, as a user does in BelroVia before the service may collect.
-        Fingerprint.CheckFingerprint("127.0.0.1", out string fingerprint, out string error, out PkiService? pki);
-        Assert.True(pki != null, error);
-        pki.ProcessFingerprint(fingerprint, "127.0.0.1", true, true, new PkiParentProcessDetails("PelteVik.Tests"));
+        ApproveHostKey();
 
-        ServiceFiles.Prepare(ServiceFiles.ConfigurationWithControls(
-            $"    <Control Name=\"{ControlName}\" IP=\"127.0.0.1\" Protocol=\"SFTP\" AccountName=\"{account}\" AccountPasswordEncrypted=\"{encryptedPassword}\" " +
+        RunOnePass(
+            $"    <Control Name=\"{ControlName}\" IP=\"127.0.0.1\" Protocol=\"SFTP\" AccountName=\"{account}\" AccountPasswordEncrypted=\"{EncryptedPassword}\" " +
             "CollectDatalogFiles=\"true\" CollectApplicationFiles=\"true\" CollectSystemLogFiles=\"true\" CollectSettingsFiles=\"false\" " +
-            $"ApplicationFolder=\"{applications}\" ApplicationDataFolder=\"{applications}\" NvDatalogFolder=\"{nvLog}\" RamDatalogFolder=\"{ramLog}\" SystemLogsFolder=\"{systemLogs}\" />\n"));
-        Assert.True(new FileCollectorService().LoadConfiguration());
-
-        try
-        {
-            FileCollectorService.PerformCollection();
-        }
-        finally
-        {
-            Configuration.Couriers.ForEach(c => c.Stop());
-        }
+            $"ApplicationFolder=\"{applications}\" ApplicationDataFolder=\"{applications}\" NvDatalogFolder=\"{nvLog}\" RamDatalogFolder=\"{ramLog}\" SystemLogsFolder=\"{systemLogs}\" />\n");
 
         Assert.Contains(Directory.GetFiles(datalogs), f => f.StartsWith(Path.Combine(datalogs, ControlName + " ")) && f.EndsWith(" ram1.log"));
         Assert.Contains(Directory.GetFiles(datalogs), f => f.EndsWith(" nv1.log"));
         Assert.Equal("application", File.ReadAllText(Path.Combine(applicationBackup, "press.prog")));
         Assert.Equal("system log", File.ReadAllText(Path.Combine(systemLogfiles, "messages.log")));
         Assert.Contains("Copied \"press.prog\" from 127.0.0.1", File.ReadAllText(Path.Combine(datalogs, "LogCollectionHistory.txt")));
+    }
+
+    /// <summary>
+    /// The settings step: the service runs WinPanel_cmd from its installation folder, which
+    /// retrieves the tunables from the control's WinPanel service, and logs its result.
+    /// </summary>
+    [Fact]
+    public void SettingsAreCollectedThroughWinPanelCmd()
+    {
+        string built = typeof(CollectionPassTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .First(a => a.Key == "WinPanelCmdFolder").Value!;
+        string installed = Path.Combine(SecureShell.Utility.InstallationFolder(), "WinPanel");
+        foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+        {
+            string target = Path.Combine(installed, Path.GetRelativePath(built, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target, true);
+        }
+        ApproveHostKey();
+        string history = Path.Combine(FileCollectorService.PROGRAMDATA_FILECOLLECTOR, "Datalogs", "SettingsCtl", "LogCollectionHistory.txt");
+        if (File.Exists(history))
+        {
+            File.Delete(history);
+        }
+
+        RunOnePass(
+            $"    <Control Name=\"SettingsCtl\" IP=\"127.0.0.1\" Protocol=\"SFTP\" AccountName=\"{Account}\" AccountPasswordEncrypted=\"{EncryptedPassword}\" " +
+            "CollectDatalogFiles=\"false\" CollectApplicationFiles=\"false\" CollectSystemLogFiles=\"false\" CollectSettingsFiles=\"true\" />\n");
+
+        Assert.Contains("Success: All tunables retrieved from control 127.0.0.1", File.ReadAllText(history));
     }
 }

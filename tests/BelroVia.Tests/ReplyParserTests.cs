@@ -10,7 +10,7 @@ namespace BelroVia.Tests;
 
 /// <summary>
 /// The AMService reply rules of the request queue (AMProtocol over SecureShell's TCP channel),
-/// against a scripted service on 127.0.0.2:667: short replies, replies to another request,
+/// against a scripted service on 127.0.66.7:667: short replies, replies to another request,
 /// failed results, and a request repeated while it is pending.
 /// </summary>
 public class ReplyParserTests
@@ -20,7 +20,7 @@ public class ReplyParserTests
     /// </summary>
     sealed class ScriptedService : IDisposable
     {
-        readonly TcpListener _listener = new(IPAddress.Parse("127.0.0.2"), 667);
+        readonly TcpListener _listener = new(IPAddress.Parse("127.0.66.7"), 667);
         readonly Queue<string> _replies;
         public int Requests;
 
@@ -58,7 +58,7 @@ public class ReplyParserTests
     static AMProtocol Open()
     {
         string message = "";
-        long key = EthernetType.Connect("127.0.0.2", 0, "", "", ref message, CS_CONNECT_TYPE.TCP_FTP, null);
+        long key = EthernetType.Connect("127.0.66.7", 0, "", "", ref message, CS_CONNECT_TYPE.TCP_FTP, null);
         Assert.True(key != 0, message);
         return new AMProtocol(key);
     }

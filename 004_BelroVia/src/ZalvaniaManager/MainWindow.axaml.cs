@@ -883,6 +883,9 @@ namespace ZalvaniaManager
             // Attached after the layout is loaded: the tab control selects its first tab while
             // loading, before the named controls the handler uses are assigned.
             Tabs.SelectionChanged += OpenedTab;
+            ControlsGrid.LoadingRow += OnLoadingRow;
+            ApplicationsGrid.LoadingRow += OnLoadingRow;
+            GuiApplicationsGrid.LoadingRow += OnLoadingRow;
             PointerMoved += BaseHandlePointerMoved;
             ToggleRtnConnectionMenuItem.Header = ExploreRTNMenuHeader;
             ToolTip.SetTip(ToggleRtnConnectionMenuItem, ExploreRTNMenuTooltip);
@@ -997,6 +1000,25 @@ namespace ZalvaniaManager
                 image.Source = new Bitmap(path);
             }
             return image;
+        }
+
+        /// <summary>
+        /// Rows alternate between the theme's two row brushes; an active application shows in
+        /// the running colour (red on the GUI tab) and a state that differs between the
+        /// connected controls in the mismatch colour.
+        /// </summary>
+        void OnLoadingRow(object? sender, DataGridRowEventArgs e)
+        {
+            bool odd = IsOddNumber(e.Row.Index);
+            IBrush brush = odd ? AltRowBrush : RowBrush;
+            if (e.Row.DataContext is ApplicationRow row)
+            {
+                if (row.AppState == ApplicationRow.MISMATCH_STATE)
+                    brush = ApplicationMismatchBrush;
+                else if (row.IsActive)
+                    brush = sender == GuiApplicationsGrid ? (odd ? AltGuiRunningBrush : GuiRunningBrush) : (odd ? AltRunningBrush : RunningBrush);
+            }
+            e.Row.Background = brush;
         }
 
         static void ScrollToEnd(TextBox textBox)
@@ -1226,6 +1248,9 @@ namespace ZalvaniaManager
             if (Instance is not MainWindow mw) return;
             if (success)
             {
+                // The control's row takes the name, group and protocol the control reported.
+                bool added = false;
+                mw.AddControlToList(false, ci.Group, ci.GroupPosition, ci.ControlName, "", ci.IPAddress, ci.Protocol, ref added);
                 mw.OnSuccessfulConnection(ci);
                 mw.ResetLastSessionActiveTime();
             }

@@ -22,24 +22,7 @@ public class ConnectJobTests
     [AvaloniaFact]
     public void Connect_BrowseTree_AddParametersToPanel_ShowsPolledValues()
     {
-        var window = StartMainWindow(IP);
-        var vm = (MainWindowViewModel)window.DataContext!;
-
-        window.FindControl<TextBox>("IPAddressTextBox")!.Focus();
-        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        WaitFor(() => window.OwnedWindows.OfType<LoginWindow>().Any(), "the login dialog");
-        var login = window.OwnedWindows.OfType<LoginWindow>().Single();
-        login.FindControl<TextBox>("userNameTextBox")!.Text = "obtanix";
-        login.FindControl<TextBox>("passwordTextBox")!.Text = "control";
-        Click(login, "okButton");
-
-        // An unapproved host key is shown for approval first.
-        WaitFor(() => vm.IsConnected || window.OwnedWindows.OfType<PkiWindow>().Any(), "the connection");
-        if (window.OwnedWindows.OfType<PkiWindow>().SingleOrDefault() is PkiWindow pki)
-        {
-            Click(pki, "acceptButton");
-        }
-        WaitFor(() => vm.IsConnected && vm.BrowseTree.Single().ChildNodes.Count > 0, "the browse tree");
+        var (window, vm) = Connect();
 
         var root = vm.BrowseTree.Single();
         Assert.Equal("Connected to " + IP, root.ConnectState);
@@ -64,6 +47,62 @@ public class ConnectJobTests
         Assert.Equal(7, panel.ParameterViewModels.Count);
         window.Close();
         Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void LockIO_AllowsSendingTunables_UntilResetControlReconnects()
+    {
+        var (window, vm) = Connect();
+        var root = vm.BrowseTree.Single();
+        var states = new List<string?>();
+        root.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(BrowseTreeNode.ConnectState)) states.Add(root.ConnectState); };
+        Assert.False(vm.CanSendTunables);
+
+        vm.LockIOCommand.Execute().Subscribe();
+        WaitFor(() => vm.IsIOLocked, "the IO lock (GetRunStatus is polled every 2 s)");
+        Assert.True(vm.CanSendTunables);
+
+        vm.ResetControlCommand.Execute().Subscribe();
+        WaitFor(() => window.OwnedWindows.OfType<ResetControlWindow>().Any(), "the reset dialog");
+        var reset = window.OwnedWindows.OfType<ResetControlWindow>().Single();
+        reset.FindControl<CheckBox>("confirmationCheckBox")!.IsChecked = true;
+        Click(reset, "resetButton");
+
+        WaitFor(() => states.Contains("Reconnecting to " + IP) && vm.IsConnected, "the reconnect after the reset");
+        Assert.False(vm.IsIOLocked);
+        Assert.False(vm.CanSendTunables);
+        Assert.Equal(Message.Category.Info, vm.MessageCategory);
+
+        vm.DisconnectCommand.Execute().Subscribe();
+        WaitFor(() => !vm.IsConnected, "the disconnect");
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>
+    /// Connects the way a user does: the address, Enter, the login dialog, and the host key's
+    /// approval when the PKI cache does not hold it yet.
+    /// </summary>
+    private static (MainWindow, MainWindowViewModel) Connect()
+    {
+        var window = StartMainWindow(IP);
+        var vm = (MainWindowViewModel)window.DataContext!;
+
+        window.FindControl<TextBox>("IPAddressTextBox")!.Focus();
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        WaitFor(() => window.OwnedWindows.OfType<LoginWindow>().Any(), "the login dialog");
+        var login = window.OwnedWindows.OfType<LoginWindow>().Single();
+        login.FindControl<TextBox>("userNameTextBox")!.Text = "obtanix";
+        login.FindControl<TextBox>("passwordTextBox")!.Text = "control";
+        Click(login, "okButton");
+
+        WaitFor(() => vm.IsConnected || window.OwnedWindows.OfType<PkiWindow>().Any(), "the connection");
+        if (window.OwnedWindows.OfType<PkiWindow>().SingleOrDefault() is PkiWindow pki)
+        {
+            Click(pki, "acceptButton");
+        }
+        WaitFor(() => vm.IsConnected && vm.BrowseTree.Single().ChildNodes.Count > 0, "the browse tree");
+        return (window, vm);
     }
 
     private static void Click(Window window, string buttonName)

@@ -5,10 +5,22 @@ using ZalvaniaManager;
 
 namespace BelroVia.Tests;
 
-public class MainWindowTests
+/// <summary>
+/// The program keeps its default configuration in a fixed place; the tests put back whatever was
+/// there before them.
+/// </summary>
+public class MainWindowTests : IDisposable
 {
     static string DefaultConfigurationFile =>
         SecureShell.Utility.CombinePath(SecureShell.Utility.AppManagerConfigurationFolder, MainWindow.DefaultConfigurationFileName);
+
+    readonly byte[]? _savedConfiguration = File.Exists(DefaultConfigurationFile) ? File.ReadAllBytes(DefaultConfigurationFile) : null;
+
+    public void Dispose()
+    {
+        if (_savedConfiguration != null) File.WriteAllBytes(DefaultConfigurationFile, _savedConfiguration);
+        else File.Delete(DefaultConfigurationFile);
+    }
 
     [AvaloniaFact]
     public void MainWindowOpensWithMenusTabsAndControlsGridAndClosingWritesTheConfiguration()
@@ -64,7 +76,6 @@ public class MainWindowTests
         {
             MainWindow.Dark = false;
             window.Close();
-            File.Delete(DefaultConfigurationFile);
         }
     }
 }

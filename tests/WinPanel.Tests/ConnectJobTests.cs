@@ -79,6 +79,44 @@ public class ConnectJobTests
         Dispatcher.UIThread.RunJobs();
     }
 
+    [AvaloniaFact]
+    public void PanelConfiguration_SavedThenLoaded_RebuildsThePanel()
+    {
+        string file = Path.Combine(Directory.CreateTempSubdirectory("wp-panelcfg-").FullName, "pump.panelcfg");
+        var (window, vm) = Connect();
+        var pump = vm.BrowseTree.Single().FindChildNode("Tuning")!.FindChildNode("Pump")!;
+        vm.SelectedBrowseTreeNode = pump;
+        vm.AddParametersCommand.Execute().Subscribe();
+        var saved = vm.SelectedPanelViewModel!;
+        WaitFor(() => saved.ParameterViewModels.Count == 7, "the panel rows");
+
+        Picker.Answers.Enqueue(file);
+        vm.SavePanelCfgCommand.Execute().Subscribe();
+        WaitFor(() => File.Exists(file), "the saved configuration");
+        var xml = System.Xml.Linq.XDocument.Load(file).Root!;
+        Assert.Equal(IP, xml.Element("Sessions")!.Value.Trim());
+        Assert.Equal(pump.KeyNames.OrderBy(n => n), xml.Element("Panel")!.Elements("Parameter").Select(p => p.Value).OrderBy(n => n));
+
+        Picker.Answers.Enqueue(file);
+        vm.LoadPanelCfgCommand.Execute().Subscribe();
+        WaitFor(() => window.OwnedWindows.OfType<QueryLoadPanelCfgWindow>().Any(), "the load question");
+        var query = window.OwnedWindows.OfType<QueryLoadPanelCfgWindow>().Single();
+        Assert.True(query.FindControl<Button>("keepButton")!.IsVisible);
+        query.FindControl<CheckBox>("closeCurrentPanelsCheckBox")!.IsChecked = true;
+        Click(query, "keepButton");
+
+        WaitFor(() => vm.PanelViewModels.Count == 1 && vm.PanelViewModels[0] != saved && vm.PanelViewModels[0].ParameterViewModels.Count == 7, "the loaded panel");
+        var loaded = vm.PanelViewModels.Single();
+        Assert.Equal(saved.Name, loaded.Name);
+        Assert.Equal(saved.ParameterNames.OrderBy(n => n), loaded.ParameterNames.OrderBy(n => n));
+        Assert.Equal(file, vm.RecentPanelCfgFiles.First());
+
+        vm.DisconnectCommand.Execute().Subscribe();
+        WaitFor(() => !vm.IsConnected, "the disconnect");
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+    }
+
     /// <summary>
     /// Connects the way a user does: the address, Enter, the login dialog, and the host key's
     /// approval when the PKI cache does not hold it yet.

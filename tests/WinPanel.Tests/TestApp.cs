@@ -2,6 +2,9 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
+using Avalonia.Platform.Storage;
+using Avalonia.Controls.Platform;
+using System.Reflection;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using WinPanel.Views;
@@ -18,7 +21,8 @@ public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions())
-        .UseReactiveUI();
+        .UseReactiveUI()
+        .With<IStorageProviderFactory>(new Picker());
 
     /// <summary>
     /// Opens the main window the way the program does: App, given a desktop lifetime with the
@@ -48,4 +52,37 @@ public static class TestApp
         }
         Dispatcher.UIThread.RunJobs();
     }
+}
+
+/// <summary>
+/// Test double for the file pickers behind WinPanel's file dialogs: each open or save dialog takes
+/// the next queued answer. Avalonia's storage interfaces are closed to user classes, hence the
+/// proxies.
+/// </summary>
+public class Picker : DispatchProxy, IStorageProviderFactory
+{
+    public static readonly Queue<string> Answers = new();
+    private string? _path;
+
+    public IStorageProvider CreateProvider(TopLevel topLevel) => DispatchProxy.Create<IStorageProvider, Picker>();
+
+    private static IStorageFile File(string path)
+    {
+        var file = DispatchProxy.Create<IStorageFile, Picker>();
+        ((Picker)(object)file)._path = path;
+        return file;
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args) => method!.Name switch
+    {
+        "get_CanOpen" or "get_CanSave" => true,
+        "get_CanPickFolder" => false,
+        "TryGetFolderFromPathAsync" => Task.FromResult<IStorageFolder?>(null),
+        "OpenFilePickerAsync" => Task.FromResult<IReadOnlyList<IStorageFile>>(new[] { File(Answers.Dequeue()) }),
+        "SaveFilePickerAsync" => Task.FromResult<IStorageFile?>(File(Answers.Dequeue())),
+        "get_Path" => new Uri(_path!),
+        "get_Name" => Path.GetFileName(_path),
+        "Dispose" => null,
+        _ => throw new NotSupportedException(method.Name),
+    };
 }

@@ -27,4 +27,6 @@ if [ -x stubs/control/start.sh ]; then
     fi
 fi
 
-dotnet test FrontEnd.sln
+# The test projects share the control, its host-key cache and /home/Obtanix: one at a time.
+dotnet build FrontEnd.sln
+dotnet test FrontEnd.sln --no-build -m:1

@@ -238,7 +238,7 @@ public partial class ConfigureFileCollection : Window
         {
             Margin = new Thickness(0),
             Width = 108,
-            Watermark = "###.###.###.###"
+            PlaceholderText = "###.###.###.###"
         }, "IPAddressTextBox");
         ipAddressPanel.Children.Add(ipAddressTextBox);
 

@@ -115,6 +115,7 @@ class Control:
         # whose running program is its child; other controls list their program files.
         self.linux = "linux" in args.protocol.lower()
         self.description = args.description
+        self.cpu = args.cpu
         self.root = os.path.abspath(args.root)
         self.system_account = args.system_account
         self.accounts = {}
@@ -153,7 +154,8 @@ class Control:
         owner = pwd.getpwnam(self.system_account) if self.system_account else None
         for folder in list(FOLDERS.values()) + OTHER_FOLDERS:
             os.makedirs(self.path(folder), exist_ok=True)
-        seeds = {FOLDERS[3] + "Conveyor.prog": "conveyor program\n", FOLDERS[3] + "Mixer.prog": "mixer program\n",
+        program = LINUX_APP if self.linux else ".out"
+        seeds = {FOLDERS[3] + "Conveyor" + program: "conveyor program\n", FOLDERS[3] + "Mixer" + program: "mixer program\n",
                  FOLDERS[1000] + "Panel.wgui": "operator panel\n",
                  FOLDERS[63] + "messages.log": "control started\n"}
         empty = {f for f in {os.path.dirname(self.path(d)) for d in seeds} if not os.listdir(f)}
@@ -407,7 +409,7 @@ class Session(socketserver.BaseRequestHandler):
 
 # --- request handlers: (session, control, parameters) -> (result, values) ----------------------
 def h_connection_response(s, c, p):
-    return SUCCESS, [f"AMService:{c.name}:{c.address}:{c.protocol}:{c.description}:Syscon1"]
+    return SUCCESS, [f"AMService:{c.name}:{c.address}:{c.protocol}:{c.description}:{c.cpu}"]
 
 
 def h_login(s, c, p):
@@ -941,6 +943,7 @@ def main():
     parser.add_argument("--name", default="StandInControl")
     parser.add_argument("--protocol", default="Linux SSH", help="connect type text of [35] and the beacon")
     parser.add_argument("--description", default="Stand-in control")
+    parser.add_argument("--cpu", default="Syscon1", help="CPU of [35]: Syscon1 (system controller), Syscon0 (backup), Gateway")
     parser.add_argument("--account", action="append", default=[], help="name:password:level (repeatable)")
     parser.add_argument("--system-account", default="", help="the SSH account whose password the control keeps")
     parser.add_argument("--root", required=True, help="folder holding the control's device paths")

@@ -25,5 +25,4 @@ public partial class GeneralSuccessDialog : Window
     {
         Close();
     }
-
 }

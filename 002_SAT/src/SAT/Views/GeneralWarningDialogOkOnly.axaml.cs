@@ -27,5 +27,4 @@ public partial class GeneralWarningDialogOkOnly : Window
         // acknowledgement.
         Close();
     }
-
 }

@@ -11,8 +11,8 @@ using ZalvaniaManager;
 namespace BelroVia.Tests;
 
 /// <summary>
-/// The applications jobs (start, restart, stop, clear autostart), the privilege levels and the
-/// connection response's protocol and CPU fields, through the main window's handlers and
+/// The applications jobs (start, restart, stop, clear autostart), the privilege levels, the request
+/// timeout and the connection response's protocol and CPU fields, through the main window's handlers and
 /// ControlInterface, against a control of its own: the stand-in control's AMService
 /// (stubs/control/amservice.py) on 127.0.66.8:667, reached as a TCP/FTP control, so that no other
 /// session changes its applications meanwhile.
@@ -191,6 +191,34 @@ public class ApplicationJobTests
         finally
         {
             Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void ARequestWithoutReplyTimesOutAfterSevenSeconds()
+    {
+        // A control that takes the request and never answers.
+        var silent = new TcpListener(System.Net.IPAddress.Parse("127.0.66.9"), 667);
+        silent.Start();
+        try
+        {
+            string message = "";
+            long key = EthernetType.Connect("127.0.66.9", 0, "", "", ref message, CS_CONNECT_TYPE.TCP_FTP, null);
+            Assert.True(key != 0, message);
+            using var protocol = new ZalvaniaManager.Models.AMProtocol(key);
+            RequestResult? result = null;
+            var watch = Stopwatch.StartNew();
+            protocol.SendRequest(TRequest.REQ_GetAppDir, ZalvaniaManager.Models.AMProtocol.PrepareRequest(TRequest.REQ_GetAppDir),
+                (_, r, _, _, _) => result = r);
+            Assert.True(ControlInterfaceTests.WaitFor(() => result != null, 15));
+            Assert.Equal(RequestResult.REQ_TIMEOUT, result);
+            Assert.InRange(watch.ElapsedMilliseconds, 7000, 10000);
+            Assert.False(protocol.Busy);
+            EthernetType.Disconnect(key);
+        }
+        finally
+        {
+            silent.Stop();
         }
     }
 

@@ -19,6 +19,21 @@ namespace WinPanel.Tests;
 /// <summary>Starts WinPanel's own App headless, as Program.BuildAvaloniaApp does on a desktop.</summary>
 public static class TestApp
 {
+    /// <summary>
+    /// Closing a main window writes the program's settings file; the tests put back whatever the
+    /// machine had there before them.
+    /// </summary>
+    static TestApp()
+    {
+        string file = ApplicationProperties.FileName;
+        byte[]? before = File.Exists(file) ? File.ReadAllBytes(file) : null;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            if (before is null) File.Delete(file);
+            else File.WriteAllBytes(file, before);
+        };
+    }
+
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions())
         .UseReactiveUI()

@@ -917,7 +917,12 @@ namespace ZalvaniaManager
             _checkUpdateTransferredFiles.Start();
             _moduleExplorerButtonFlashTimer = new Timer(600) { AutoReset = true };
             _moduleExplorerButtonFlashTimer.Elapsed += (_, _) => DoInvoke(() =>
-                ModuleExplorerButton.Background = ModuleExplorerButton.Background == ObtanixGreenBrush ? null : ObtanixGreenBrush);
+            {
+                if (ModuleExplorerButton.Background == ObtanixGreenBrush)
+                    ModuleExplorerButton.ClearValue(Button.BackgroundProperty);
+                else
+                    ModuleExplorerButton.Background = ObtanixGreenBrush;
+            });
         }
 
         /// <summary>
@@ -936,8 +941,9 @@ namespace ZalvaniaManager
         }
 
         /// <summary>
-        /// Once a second: application grids whose lists changed are redrawn, and the session
-        /// idle time is counted down; an idle session past its timeout is disconnected.
+        /// Once a second: application grids whose lists changed are redrawn, and the idle time
+        /// of a logged-in session is counted down; a session idle past its timeout (the shorter
+        /// administrator one at level 15) is logged out.
         /// </summary>
         void OnUpdateControlList()
         {
@@ -945,19 +951,27 @@ namespace ZalvaniaManager
             {
                 RefreshApplicationsGrid();
             }
-            if (ConnectedToControl && FirstLocalControlInterface != null)
+            if (ConnectedToControl && FirstLocalControlInterface != null && MinAccountLevel() > 0)
             {
                 int timeoutMinutes = MinAccountLevel() >= ControlInterface.SecurityLevels.AdministratorLevel ? AdministratorSessionTimeoutMinutes : DefaultSessionTimeoutMinutes;
                 int remainingSeconds = timeoutMinutes * 60 - (int)(DateTime.Now - _lastSessionActiveTime).TotalSeconds;
                 if (remainingSeconds <= 0)
                 {
-                    AddTabWindowMessage($"The session was idle for {timeoutMinutes} minute(s).{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ControlTabOnly, TextColorType.Attention);
-                    Disconnect(true);
+                    HideSessionTimeoutSeconds();
+                    AddTabWindowMessage($"The session was idle for {timeoutMinutes} minute(s) and is logged out.{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.Both, TextColorType.Attention);
+                    // One logout per idle period, while the replies are on their way.
+                    _lastSessionActiveTime = DateTime.Now;
+                    LocalControlInterfaces.ForEach(ci => ci.AMServiceLogout());
+                    LogoutMenuItem.IsEnabled = false;
                 }
                 else
                 {
                     DoDisplaySessionTimeoutSeconds(remainingSeconds);
                 }
+            }
+            else if (SessionTimeoutSeconds.IsVisible || GuiSessionTimeoutSeconds.IsVisible)
+            {
+                HideSessionTimeoutSeconds();
             }
         }
 
@@ -1186,7 +1200,7 @@ namespace ZalvaniaManager
             else
             {
                 _moduleExplorerButtonFlashTimer.Stop();
-                ModuleExplorerButton.Background = null;
+                ModuleExplorerButton.ClearValue(Button.BackgroundProperty);
             }
         }
 

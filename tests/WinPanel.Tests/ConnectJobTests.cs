@@ -41,6 +41,12 @@ public class ConnectJobTests
         Assert.Equal(IP, count.IPAddress);
         Assert.Equal(pump.KeyNames.OrderBy(n => n), panel.ParameterViewModels.Select(p => p.FullName).OrderBy(n => n));
 
+        // Find (Ctrl+F): the next row whose full name holds the text becomes the selected row.
+        vm.TextToFind = "speed";
+        vm.FindNextCommand.Execute().Subscribe();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Tuning.Pump.Speed", panel.SelectedItem?.FullName);
+
         vm.DisconnectCommand.Execute().Subscribe();
         WaitFor(() => root.ConnectState == $"Disconnected  ({IP})", "the disconnect");
         WaitFor(() => count.Value == "<Unknown>", "the rows to show the lost connection");

@@ -138,9 +138,10 @@ class Control:
                          dict(ip="0.0.0.0", mask="0.0.0.0", gateway="0.0.0.0", dhcp=0, enabled=0)]
         self.default_gateway = "0.0.0.0"
         self.ntp_enabled, self.ntp_poll, self.ntp_address = 0, 300, self.address
-        # One XT chassis: power supply, CPU and two IO modules (ModuleClasses XT_PS 5, XT_CPU 4, XT_IO 3).
+        # One XT chassis: its controller (module class Control 4), the CPU (CP 9, slot 1, whose
+        # description is the control's CPU information) and two IO modules (IO 3), one with an update.
         self.chassis = ["1"]
-        self.modules = [[dict(kind=5, name="XT-PS-24", status=1), dict(kind=4, name="XT-CPU-LX", status=1),
+        self.modules = [[dict(kind=4, name="XT-SC", status=1), dict(kind=9, name="XT-CPU-LX", status=1),
                          dict(kind=3, name="XT-DI-16", status=1), dict(kind=3, name="XT-DO-16", status=2)]]
         self.updates = {}                  # (chassis, slot) -> start time of an update
         self.sessions = set()

@@ -10,7 +10,9 @@
 # state and the request (levels: start/stop 11, accounts and beacon 15). While its
 # beacon is on it announces itself ("AMService ADD:<name>:<ip>:<protocol>:<description>") to
 # 224.25.25.50:5134 through the loopback interface only (TTL 0). Its files live in a folder tree
-# of its own (--root), the device paths below that root, owned by the control's SSH account.
+# of its own (--root): each device path it reports (e.g. /mnt/ramdrive/public/progfiles/) is that
+# folder below the root, owned by the control's SSH account; the control's SFTP and FTP sides
+# (start.sh, sshd_config) serve the tree under the device paths.
 import argparse
 import datetime
 import os
@@ -563,13 +565,13 @@ def h_is_connected(s, c, p):
 
 
 def h_folder(s, c, p, code=None):
-    return SUCCESS, [c.folder(code)]
+    return SUCCESS, [FOLDERS[code]]         # the device path; its files are below --root
 
 
 def h_aef_path(s, c, p):
     if not c.sam:
         raise Refused(CMD_FAILED, "SAM is not enabled")
-    return SUCCESS, [c.folder(71) + c.name + ".aef"]
+    return SUCCESS, [FOLDERS[71] + c.name + ".aef"]
 
 
 def h_disk_space(s, c, p):
@@ -790,7 +792,7 @@ def h_browse_info(s, c, p):
     if not 0 <= index < len(BROWSE_FOLDERS):
         raise Refused(CMD_FAILED, f"No browse folder {index}")
     label, code = BROWSE_FOLDERS[index]
-    return SUCCESS, [f"{label}:{c.folder(code)}"]
+    return SUCCESS, [f"{label}:{FOLDERS[code]}"]
 
 
 def module(c, p, slot_field=1):

@@ -24,7 +24,8 @@ echo "$CONTROL_ACCOUNT:$CONTROL_PASSWORD" | chpasswd
 for type in ed25519 rsa; do
 	[ -f "$RUN/ssh_host_${type}_key" ] || ssh-keygen -q -t "$type" -N "" -f "$RUN/ssh_host_${type}_key"
 done
-mkdir -p /run/sshd
+mkdir -p /run/sshd /OS   # /OS: mount point of the control's /OS for its SFTP side (sftp-server.sh)
+install -m 0755 "$HERE/sftp-server.sh" "$RUN/sftp-server"
 chmod 0755 /run/sshd
 if [ -f "$RUN/sshd.pid" ] && kill -0 "$(cat "$RUN/sshd.pid")" 2>/dev/null; then
 	echo "control: sshd already runs (pid $(cat "$RUN/sshd.pid"))"
@@ -66,4 +67,22 @@ else
 	for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/667) 2>/dev/null && break; sleep 0.1; done
 	(exec 3<>/dev/tcp/127.0.0.1/667) 2>/dev/null || { echo "control: AMService did not start, see $RUN/amservice.log" >&2; exit 1; }
 	echo "control: AMService on 127.0.0.1:667 (pid $(cat "$RUN/amservice.pid")), files under /home/$CONTROL_ACCOUNT/control"
+fi
+
+# FTP (127.0.0.1:21), the file side of TCP_FTP controls: Debian's python3-pyftpdlib serves the same
+# folder tree as AMService (the device paths below /home/$CONTROL_ACCOUNT/control) to the control
+# account, with write access.
+if [ -f "$RUN/ftp.pid" ] && kill -0 "$(cat "$RUN/ftp.pid")" 2>/dev/null; then
+	echo "control: FTP server already runs (pid $(cat "$RUN/ftp.pid"))"
+else
+	if ! /usr/bin/python3 -c "import pyftpdlib" 2>/dev/null; then
+		apt-get update
+		DEBIAN_FRONTEND=noninteractive apt-get install -y python3-pyftpdlib
+	fi
+	setsid /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 21 -w -d "/home/$CONTROL_ACCOUNT/control" \
+		-u "$CONTROL_ACCOUNT" -P "$CONTROL_PASSWORD" </dev/null >"$RUN/ftp.log" 2>&1 &
+	echo $! >"$RUN/ftp.pid"
+	for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/21) 2>/dev/null && break; sleep 0.1; done
+	(exec 3<>/dev/tcp/127.0.0.1/21) 2>/dev/null || { echo "control: FTP server did not start, see $RUN/ftp.log" >&2; exit 1; }
+	echo "control: FTP server on 127.0.0.1:21 (pid $(cat "$RUN/ftp.pid")), account $CONTROL_ACCOUNT"
 fi

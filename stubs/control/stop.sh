@@ -14,6 +14,14 @@ if [ -f "$RUN/winpanel.pid" ]; then
 	rm -f "$RUN/winpanel.pid"
 fi
 
+# FTP server (127.0.0.1:21)
+if [ -f "$RUN/ftp.pid" ]; then
+	pid="$(cat "$RUN/ftp.pid")"
+	kill "$pid" 2>/dev/null && echo "control: FTP server (pid $pid) stopped"
+	for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+	rm -f "$RUN/ftp.pid"
+fi
+
 # AMService (127.0.0.1:667)
 if [ -f "$RUN/amservice.pid" ]; then
 	pid="$(cat "$RUN/amservice.pid")"

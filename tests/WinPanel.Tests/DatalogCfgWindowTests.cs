@@ -130,6 +130,28 @@ public class DatalogCfgWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void Find_EnterInTheFindWindow_SelectsTheNextMatchingRow()
+    {
+        string file = Path.Combine(_dir, "find.logconfig");
+        File.WriteAllLines(file, new[] { HEADER, "[Revision]R3", "A.B.Speed Speed", "A.B.Temp Temp", "A.C.Speed Speed2" });
+        var vm = OpenDatalogCfgWindow();
+        Run(vm.Open(file));
+        var cfg = vm.SelectedCfgViewModel;
+
+        vm.FindCommand.Execute().Subscribe();
+        Dispatcher.UIThread.RunJobs();
+        var find = FindDatalogCfgWindow.Instance!;
+        vm.TextToFind = "speed";
+        find.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("A.C.Speed", cfg.SelectedItem?.Detail);   // the first row was selected on opening
+
+        find.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Escape });
+        Assert.False(find.IsVisible);
+        CloseDatalogCfgWindow();
+    }
+
+    [AvaloniaFact]
     public void InsertedAndDuplicateRows_AreFlagged()
     {
         var vm = OpenDatalogCfgWindow();

@@ -30,7 +30,7 @@ namespace WinPanel.Views
             SetDefaultControl(textToFindTextBox);
         }
 
-        private TunableWindowViewModel ViewModel => DataContext as TunableWindowViewModel;
+        private DatalogCfgWindowViewModel ViewModel => DataContext as DatalogCfgWindowViewModel;
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
@@ -42,7 +42,7 @@ namespace WinPanel.Views
                 {
                     // ReactiveCommand.Execute runs nothing until subscribed.
                     case Key.Enter:
-                        (ViewModel as TunableWindowViewModel)?.FindNextCommand.Execute().Subscribe();
+                        ViewModel?.FindNextCommand.Execute().Subscribe();
                         break;
                     case Key.Escape:
                         Close();

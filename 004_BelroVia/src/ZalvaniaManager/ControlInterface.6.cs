@@ -501,7 +501,6 @@ namespace ZalvaniaManager
                     SendBeaconCommand(BeaconCommand.ASK_AM_BEACON_STATUS);
                     return true;
                 case TRequest.REQ_SamEnabled:
-                    if (IsLinuxControl) return false;
                     GetBooleanResponse(request);
                     return true;
                 case TRequest.REQ_GetPasswordStrength:

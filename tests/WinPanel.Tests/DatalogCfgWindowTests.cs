@@ -82,11 +82,12 @@ public class DatalogCfgWindowTests : IDisposable
         Assert.True(cfg.IsEdited);
 
         string saved = Path.Combine(_dir, "b.logconfig");
-        cfg.Save(saved);
+        Picker.Answers.Enqueue(saved);
+        Run(vm.SaveAsCommand.Execute().ToTask());
         Assert.Equal(new[] { HEADER, "//first comment", "//second", "[Revision]R1", "//Cat.Blk.Speed Speed", "Cat.Blk.Temp Temp", "Cat.Blk.Flag Flag tag" },
             File.ReadAllLines(saved));
         Assert.Equal("b.logconfig", cfg.Name);
-        Assert.Contains(file, MainWindowViewModel.Instance.RecentDatalogCfgFiles);
+        Assert.Equal(new[] { saved, file }, MainWindowViewModel.Instance.RecentDatalogCfgFiles.Take(2));
         CloseDatalogCfgWindow();
     }
 

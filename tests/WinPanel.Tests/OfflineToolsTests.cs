@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reactive.Threading.Tasks;
 using System.Xml;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -103,6 +104,12 @@ public class OfflineToolsTests : IDisposable
         WaitFor(() => worker.IsCompleted, "the trace");
         Assert.Contains("test: traced on a worker thread", DiagnosticLogViewModel.LogText);
 
+        string export = Path.Combine(_dir, "diagnostic");
+        Picker.Answers.Enqueue(export);
+        var exported = vm.ExportCommand.Execute().ToTask();
+        WaitFor(() => exported.IsCompleted, "the export");
+        Assert.Equal(DiagnosticLogViewModel.LogText, File.ReadAllText(export + DiagnosticLogViewModel.EXT));
+
         vm.ClearCommand.Execute().Subscribe();
         Dispatcher.UIThread.RunJobs();
         Assert.DoesNotContain("traced on a worker thread", DiagnosticLogViewModel.LogText);
@@ -130,6 +137,23 @@ public class OfflineToolsTests : IDisposable
         WaitFor(() => vm.IPAddress == "127.0.0.2", "the address of the file");
         Assert.Equal(file, vm.RecentPanelCfgFiles[0]);
         Assert.Single(vm.PanelViewModels);
+
+        // Edit the address the file names and save it under another name.
+        string edited = Path.Combine(_dir, "edited" + MainWindowViewModel.PANEL_CFG_EXT);
+        Picker.Answers.Enqueue(file);
+        Picker.Answers.Enqueue(edited);
+        vm.EditPanelCfgIPCommand.Execute().Subscribe();
+        WaitFor(() => main.OwnedWindows.OfType<EditPanelCfgIPWindow>().Any(), "the edit IP window");
+        var edit = main.OwnedWindows.OfType<EditPanelCfgIPWindow>().Single();
+        var editVm = (EditPanelCfgIPWindowViewModel)edit.DataContext!;
+        Assert.Equal("127.0.0.2", editVm.CurrentIP);
+        editVm.SelectedIPAddress = "127.0.0.3";
+        editVm.SaveCommand.Execute().Subscribe();
+        WaitFor(() => File.Exists(edited), "the edited file");
+        var editedCfg = MainWindowViewModel.ReadPanelCfg(edited);
+        Assert.Equal("127.0.0.3", editedCfg.IPAddress);
+        Assert.Equal(cfg.Panels[0].ParameterNames, editedCfg.Panels[0].ParameterNames);
+        edit.Close();
 
         File.WriteAllText(file, "<NotAPanelConfiguration/>");
         vm.OpenRecentPanelCfgFileCommand.Execute(file).Subscribe();

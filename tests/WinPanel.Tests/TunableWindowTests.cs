@@ -66,7 +66,8 @@ public class TunableWindowTests : IDisposable
         File.WriteAllLines(file, AllTypesFile(current60));
         var vm = OpenTunableWindow();
 
-        Run(vm.Open(file));
+        Picker.Answers.Enqueue(file);
+        Run(vm.OpenCommand.Execute().ToTask());
         var list = vm.SelectedListViewModel;
         Assert.Equal("all.tc", list.Name);
         Assert.Equal(new[] { "Analog", "Integer", "Boolean", "Timer", "String", "AnalogArray", "ByteArray" }, list.TunableViewModels.Select(t => t.Type));
@@ -81,8 +82,10 @@ public class TunableWindowTests : IDisposable
         Assert.Equal("all.tc *", list.TabTitle);
 
         string saved = Path.Combine(_dir, "saved.tc");
-        Run(list.Save(saved));
+        Picker.Answers.Enqueue(saved);
+        Run(vm.SaveAsCommand.Execute().ToTask());
         Assert.False(list.IsEdited);
+        Assert.Equal(saved, MainWindowViewModel.Instance.RecentTunableFiles[0]);
 
         string[] expected = AllTypesFile(current60);
         expected[5] = "D\tCat1\tBlk1\tCount\tI\t7\t3\t0\t100";
@@ -132,7 +135,8 @@ public class TunableWindowTests : IDisposable
         Assert.True(comparison.TunableViewModels[1].IsDeletion);
 
         string compFile = Path.Combine(_dir, "cmp.tc_comp");
-        Run(comparison.Save(compFile));
+        Picker.Answers.Enqueue(compFile);
+        Run(vm.SaveAsCommand.Execute().ToTask());
         string[] lines = File.ReadAllLines(compFile);
         Assert.Equal("Control Assistant Tunable Configuration Comparison File Version 2.0", lines[0]);
         Assert.Equal("Comparison: 'other.tc' vs. baseline 'baseline.tc'", lines[1]);

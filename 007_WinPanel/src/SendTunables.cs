@@ -44,7 +44,11 @@ namespace WinPanel
 					// and the loop goes on with the next one.
 					try
 					{
-						Value value = par.ValueBuilder.CreateValue(tunable.CurrentValue);
+						// A list holds a timer as h:mm:ss; the control takes its count of seconds.
+						string currentValue = tunable.CurrentValue;
+						if (tunable.Type == TunableType.Timer && new TC2_0_File.Formatter().Parse(currentValue, out Seconds? seconds) != null && seconds is Seconds s)
+							currentValue = s.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+						Value value = par.ValueBuilder.CreateValue(currentValue);
 
 						// CHANGED in V1.0-29: seperate simple and array values, SendPars will otherwise try to
 						// send arrays as simple values, which was not supported by all controls

@@ -56,7 +56,7 @@ public class ConnectJobTests
     }
 
     [AvaloniaFact]
-    public void LockIO_AllowsSendingTunables_UntilResetControlReconnects()
+    public void LockIO_RetrieveAndSendTunables_ThenResetControlReconnects()
     {
         var (window, vm) = Connect();
         var root = vm.BrowseTree.Single();
@@ -67,6 +67,30 @@ public class ConnectJobTests
         vm.LockIOCommand.Execute().Subscribe();
         WaitFor(() => vm.IsIOLocked, "the IO lock (GetRunStatus is polled every 2 s)");
         Assert.True(vm.CanSendTunables);
+
+        // Retrieve (Ctrl+R): the report, then the list opens in the tunable window.
+        int listsBefore = TunableWindow.Instance is null ? 0 : TunableWindowViewModel.Instance.TunableListViewModels.Count;
+        vm.RetrieveTunablesCommand.Execute().Subscribe();
+        WaitFor(() => window.OwnedWindows.OfType<RetrieveTunablesReportWindow>().Any(), "the retrieval report");
+        var retrieved = window.OwnedWindows.OfType<RetrieveTunablesReportWindow>().Single();
+        Assert.StartsWith($"All 22 tunables were retrieved from control 'CTRL-01' at IP {IP}", retrieved.FindControl<SelectableTextBlock>("reportTextBlock")!.Text);
+        Click(retrieved, "openButton");
+        WaitFor(() => TunableWindow.Instance is not null && TunableWindowViewModel.Instance.TunableListViewModels.Count == listsBefore + 1, "the retrieved list");
+        var tunableWindow = TunableWindow.Instance!;
+
+        // Send: the open list, every value written back (timers included), Store skipped.
+        vm.SendTunablesCommand.Execute().Subscribe();
+        WaitFor(() => window.OwnedWindows.OfType<SelectSendTunableListWindow>().Any(), "the list choice");
+        Click(window.OwnedWindows.OfType<SelectSendTunableListWindow>().Single(), "sendButton");
+        WaitFor(() => window.OwnedWindows.OfType<SendTunablesReportWindow>().Any(), "the send report");
+        var sent = window.OwnedWindows.OfType<SendTunablesReportWindow>().Single();
+        Assert.StartsWith($"All 22 tunables were succesfully written to control 'CTRL-01' at {IP}", sent.FindControl<SelectableTextBlock>("reportTextBlock")!.Text);
+        Click(sent, "skipStoreButton");
+
+        tunableWindow.Close();
+        WaitFor(() => tunableWindow.OwnedWindows.OfType<QuerySaveWindow>().Any(), "the question to save the retrieved list");
+        Click(tunableWindow.OwnedWindows.OfType<QuerySaveWindow>().Single(), "dontSaveButton");
+        WaitFor(() => TunableWindow.Instance is null, "the tunable window to close");
 
         vm.ResetControlCommand.Execute().Subscribe();
         WaitFor(() => window.OwnedWindows.OfType<ResetControlWindow>().Any(), "the reset dialog");

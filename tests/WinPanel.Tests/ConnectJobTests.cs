@@ -147,6 +147,29 @@ public class ConnectJobTests
         Dispatcher.UIThread.RunJobs();
     }
 
+    [AvaloniaFact]
+    public void SetControlID_ToTheCurrentID_IsReportedWithoutAsking()
+    {
+        var (window, vm) = Connect();
+        Assert.Equal("CTRL-01", vm.ControlID);
+        Assert.Equal($"WinPanel - CTRL-01 ({IP})", window.Title);
+
+        vm.SetControlIDCommand.Execute().Subscribe();
+        WaitFor(() => window.OwnedWindows.OfType<SetControlIDWindow>().Any(), "the Set Control ID dialog");
+        var dialog = window.OwnedWindows.OfType<SetControlIDWindow>().Single();
+        Assert.Equal("CTRL-01", dialog.FindControl<TextBox>("controlIDTextBox")!.Text);
+        Click(dialog, "setButton");
+
+        WaitFor(() => vm.MessageText.StartsWith("ControlID not changed"), "the report");
+        Assert.Equal("ControlID not changed; already set to value specified", vm.MessageText);
+        Assert.Equal(Message.Category.Info, vm.MessageCategory);
+
+        vm.DisconnectCommand.Execute().Subscribe();
+        WaitFor(() => !vm.IsConnected, "the disconnect");
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+    }
+
     /// <summary>
     /// Connects the way a user does: the address, Enter, the login dialog, and the host key's
     /// approval when the PKI cache does not hold it yet.

@@ -506,8 +506,8 @@ def h_unlock_account(s, c, p):
     return SUCCESS, []
 
 
-def h_password_strength(s, c, p):
-    return SUCCESS, [str(v) for v in (c.min_length, c.min_digits, c.min_lower, c.min_upper, c.min_symbols)]
+def h_password_strength(s, c, p):            # the five values, then the control's "0:Success"
+    return SUCCESS, [str(v) for v in (c.min_length, c.min_digits, c.min_lower, c.min_upper, c.min_symbols)] + ["0:Success"]
 
 
 def h_set_password_strength(s, c, p):
@@ -516,8 +516,8 @@ def h_set_password_strength(s, c, p):
     return SUCCESS, []
 
 
-def h_lockout(s, c, p):
-    return SUCCESS, [str(c.fail_interval), str(c.lock_time), str(c.max_attempts)]
+def h_lockout(s, c, p):                      # the three values, then the control's "0:Success"
+    return SUCCESS, [str(c.fail_interval), str(c.lock_time), str(c.max_attempts), "0:Success"]
 
 
 def h_set_lockout(s, c, p):

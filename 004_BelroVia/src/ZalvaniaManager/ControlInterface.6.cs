@@ -1338,6 +1338,7 @@ namespace ZalvaniaManager
             if (result == RequestResult.REQ_SUCCESS)
             {
                 _beaconStatus = returnValues.FirstOrDefault() == "1" ? BeaconCommand.START_AM_BEACON : BeaconCommand.STOP_AM_BEACON;
+                MainWindow.ControlInterfaceUpdated(this);
                 if (command != (int)BeaconCommand.ASK_AM_BEACON_STATUS || MainWindow.VerboseMessages)
                     MainWindow.AddTabWindowMessage($"Beacon of \"{ControlName}\" is {(BeaconEnabled ? "on" : "off")}{Environment.NewLine}",
                         MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both);

@@ -1151,6 +1151,8 @@ namespace ZalvaniaManager
             ModuleExplorerButton.IsVisible = ManageModulesMenuItem.IsEnabled;
             AdministerAccountsMenuItem.IsEnabled = ConnectedToControl && linux;
             ManageNetworkSettingsMenuItem.IsEnabled = ConnectedToControl && LocalControlInterfaces.Count == 1;
+            ToggleBeaconMenuItem.IsEnabled = ManageNetworkSettingsMenuItem.IsEnabled && FirstLocalControlInterface!.SupportsBeaconCommands;
+            ToggleBeaconMenuItem.Header = FirstLocalControlInterface?.BeaconEnabled == true ? "Turn beacon off" : "Turn beacon on";
         }
 
         /// <summary>

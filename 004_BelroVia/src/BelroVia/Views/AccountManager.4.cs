@@ -339,6 +339,11 @@ namespace BelroVia.Views
                 MainWindow.AddTabWindowMessage($"Error saving account configuration to \"{path}\": {ex.Message}{Environment.NewLine}",
                     MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both, MainWindow.TextColorType.Error);
             }
+            finally
+            {
+                // An archive run waits for this file before its next step.
+                MainWindow.FinishedWritingAccountConfigFile();
+            }
         }
 
         /// <summary>

@@ -146,6 +146,7 @@ class Control:
         self.modules = [[dict(kind=4, name="XT-SC", status=1), dict(kind=9, name="XT-CPU-LX", status=1),
                          dict(kind=3, name="XT-DI-16", status=1), dict(kind=3, name="XT-DO-16", status=2)]]
         self.updates = {}                  # (chassis, slot) -> start time of an update
+        make_modules(self, args)
         self.sessions = set()
         self.make_tree()
 
@@ -375,8 +376,10 @@ class Session(socketserver.BaseRequestHandler):
                 result, values = self.perform(code, params)
         except Refused as e:
             result, values = e.result, [f"1:{e.reason}"]
-        except (ValueError, IndexError) as e:
-            result, values = INPUT_UNDERFLOW if isinstance(e, IndexError) else CMD_FAILED, [f"1:{e}"]
+        except IndexError as e:                 # fewer parameters than the request takes
+            result, values = INPUT_UNDERFLOW, [f"1:{e}"]
+        except (ValueError, OSError) as e:      # a parameter that does not parse, a file it cannot touch
+            result, values = CMD_FAILED, [f"1:{e}"]
         shown = ["*" * len(p) for p in params] if code in (54, 56, 57) else params
         log(f"{self.client_address[1]} {code_text}{shown} -> {result} {values}")
         reply = f"{code_text}\0{result}\0".encode("ascii") + b"".join(v.encode("ascii", "replace") + b"\0" for v in values)
@@ -769,7 +772,7 @@ def h_set_root(writable):
 
 
 def h_rtn_info(s, c, p):
-    return SUCCESS, ["0:"]                 # no RTN CPUs behind this control
+    return rtn_info(c)
 
 
 def h_nat(enable):
@@ -839,11 +842,7 @@ def h_modules_up_to_date(s, c, p):
 def h_module_description(full):
     def handle(s, c, p):
         chassis, slot, m = module(c, p)
-        text = f"{m['name']}\r\nChassis {chassis}, slot {slot}\r\n" + \
-               ("Firmware: 1.0\r\nUpdate available\r\n" if m["status"] == 2 else "Firmware: up to date\r\n")
-        if full:
-            text += "Serial number: SIC-%d%02d\r\nRun hours: 1234\r\n" % (chassis, slot)
-        return SUCCESS, [text]
+        return SUCCESS, [module_description(chassis, slot, m, full, "|")]
     return handle
 
 
@@ -854,7 +853,7 @@ def h_module_status(s, c, p):
 def h_update_module(s, c, p):
     s.require(START_STOP_LEVEL, "Updating a module")
     chassis, slot, m = module(c, p)
-    if m["status"] != 2:
+    if m["status"] not in (2, 3):          # an update available or required
         raise Refused(CMD_FAILED, f"{m['name']} is up to date")
     c.updates[(chassis, slot)] = time.time()
     return SUCCESS, []
@@ -866,6 +865,85 @@ def h_update_status(s, c, p):
     if percent is None:
         return SUCCESS, ["0:0:No update"]
     return SUCCESS, [f"{3 if percent >= 100 else 2}:{percent}:{'Completed' if percent >= 100 else 'Programming'}"]
+
+
+# --- module explorer (XT chassis and VxWorks I/O modules) and RTN CPUs -------------------------
+def make_modules(c, args):
+    """The control's modules. XT (Linux): chassis 0 holds the control module (class Control 4, no
+    name of its own), the CPU (CP 9) and two IO modules (IO 3), one with an update available;
+    expansion chassis 1 holds its control module, an RTN remote CPU (CP 9, update available) and
+    two IO modules, one whose update is required. VxWorks: the I/O modules of its VME chassis
+    ([42], from I/O module 0; classes Smart_IO 2 and Old_IO 1)."""
+    c.chassis = ["1", "1"]
+    c.modules = [[dict(kind=4, name="XT-SC", status=1), dict(kind=9, name="XT-CPU-LX", status=1),
+                  dict(kind=3, name="XT-DI-16", status=1), dict(kind=3, name="XT-DO-16", status=2)],
+                 [dict(kind=4, name="XT-SC", status=1), dict(kind=9, name="XT-D16 RTN remote CPU", status=2),
+                  dict(kind=3, name="XT-AI-8", status=3), dict(kind=3, name="XT-AO-4", status=1)]]
+    c.io_modules = [dict(kind=2, name="Smart I/O 16 DI"), dict(kind=2, name="Smart I/O 16 DO"),
+                    dict(kind=1, name="Analog I/O 8 AI")]
+    c.rtn = list(args.rtn)
+
+
+def rtn_info(c):
+    """[50]: "count:chassis:leftRight:portIndex..." of the RTN CPUs behind this control (--rtn);
+    their NAT ports are the bases ([51] 4600, [68] 4700) plus the port index (stubs/control/rtn.py)."""
+    if not c.rtn:
+        return SUCCESS, ["0:"]
+    return SUCCESS, [f"{len(c.rtn)}:" + ":".join(c.rtn)]
+
+
+def module_description(chassis, slot, m, full, separator):
+    """A module's description as the module explorer renders it: text lines, tables ("|<columns>
+    [T][B][G] W=<width>" ... "||", fields split on '|') and, in the details, the temperature
+    histogram (XT: "Temperature (low, high)C|hours" rows between the range rows; VxWorks:
+    "low C to high C : hours" rows, ':' separated)."""
+    update = {1: "up to date", 2: "available", 3: "REQUIRED"}.get(m.get("status", 1), "unknown")
+    lines = [m["name"], f"Chassis {chassis + 1}, slot {slot}",
+             "|2TB W=150", "Property|Value", "Serial number|SIC-%d%02d" % (chassis, slot),
+             "Firmware|1.%d" % (0 if m.get("status", 1) == 1 else 1), f"Update|{update}", "||"]
+    hours = [0, 15, 220, 1480, 2650, 930, 44, 0]
+    if full:
+        lines += ["|3TB W=110", "Channel|Value|State"] + [f"{n}|{(n * 37 + slot) % 100}|\\Gok\\" for n in range(1, 5)] + ["||"]
+        if separator == "|":
+            lines += ["Temperature Histogram", "|2T W=160", "Temperature range : number of hours|Hours",
+                      f"Temperature below range|{hours[0]}"]
+            lines += [f"Temperature ({t}, {t + 10})C|{h}" for t, h in zip(range(0, 60, 10), hours[1:-1])]
+            lines += [f"Temperature above range|{hours[-1]}", "||"]
+        else:
+            lines += ["Temperature Histogram", "Temperature range : number of hours", f"Below 0C : {hours[0]}"]
+            lines += [f"{t}C to {t + 10}C : {h}" for t, h in zip(range(0, 60, 10), hours[1:-1])]
+            lines += [f"Above 60C : {hours[-1]}", ""]
+    return "\r\n".join(lines) + "\r\n"
+
+
+def vx_module(s, c, p):
+    if c.linux:
+        raise Refused(CMD_NOT_SUPPORTED, "A Linux control reports its modules by chassis (1110-1119)")
+    index = int(p[0])
+    if not 0 <= index < len(c.io_modules):
+        raise Refused(CMD_FAILED, f"No I/O module {index}")   # an empty VME slot
+    return index, c.io_modules[index]
+
+
+def h_vx_modules(s, c, p):
+    if c.linux:
+        raise Refused(CMD_NOT_SUPPORTED, "A Linux control reports its modules by chassis (1110-1119)")
+    return SUCCESS, [":".join(str(m["kind"]) for m in c.io_modules) + ":"]
+
+
+def h_vx_module_name(s, c, p):
+    return SUCCESS, [vx_module(s, c, p)[1]["name"]]
+
+
+def h_vx_module_description(full):
+    def handle(s, c, p):
+        index, m = vx_module(s, c, p)
+        return SUCCESS, [module_description(0, index, m, full, ":")]
+    return handle
+
+
+VX_MODULE_HANDLERS = {42: h_vx_modules, 49: h_vx_module_name, 43: h_vx_module_description(False),
+                      44: h_vx_module_description(True)}
 
 
 def value(v):
@@ -908,6 +986,7 @@ HANDLERS = {
     1114: h_module_description(True), 1115: h_module_status, 1116: h_update_module, 1117: h_update_status,
     1119: h_module_name,
 }
+HANDLERS.update(VX_MODULE_HANDLERS)
 for _code in FOLDERS:
     HANDLERS[_code] = (lambda code: lambda s, c, p: h_folder(s, c, p, code))(_code)
 SUPPORTED.update(HANDLERS)
@@ -952,6 +1031,8 @@ def main():
     parser.add_argument("--root", required=True, help="folder holding the control's device paths")
     parser.add_argument("--beacon", choices=("on", "off"), default="on")
     parser.add_argument("--beacon-interval", type=float, default=2.0)
+    parser.add_argument("--rtn", action="append", default=[],
+                        help="chassis:leftRight:portIndex of an RTN CPU behind this control (repeatable; [50])")
     parser.add_argument("--pidfile")
     args = parser.parse_args()
 

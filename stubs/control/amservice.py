@@ -130,7 +130,7 @@ class Control:
         self.autostart = {False: "", True: ""}
         self.state_identifier = 1
         self.beacon = args.beacon == "on"
-        self.sam = False
+        self.sam = args.sam == "on"
         self.nat = False
         self.root_writable = False
         self.rebooting_until = 0.0
@@ -1030,6 +1030,7 @@ def main():
     parser.add_argument("--system-account", default="", help="the SSH account whose password the control keeps")
     parser.add_argument("--root", required=True, help="folder holding the control's device paths")
     parser.add_argument("--beacon", choices=("on", "off"), default="on")
+    parser.add_argument("--sam", choices=("on", "off"), default="off", help="SAM (secure applications): [69], the AEF file path [70]")
     parser.add_argument("--beacon-interval", type=float, default=2.0)
     parser.add_argument("--rtn", action="append", default=[],
                         help="chassis:leftRight:portIndex of an RTN CPU behind this control (repeatable; [50])")

@@ -869,15 +869,17 @@ def h_update_status(s, c, p):
 
 # --- module explorer (XT chassis and VxWorks I/O modules) and RTN CPUs -------------------------
 def make_modules(c, args):
-    """The control's modules. XT (Linux): chassis 0 holds the control module (class Control 4, no
-    name of its own), the CPU (CP 9) and two IO modules (IO 3), one with an update available;
-    expansion chassis 1 holds its control module, an RTN remote CPU (CP 9, update available) and
-    two IO modules, one whose update is required. VxWorks: the I/O modules of its VME chassis
-    ([42], from I/O module 0; classes Smart_IO 2 and Old_IO 1)."""
+    """The control's modules. XT (Linux), two chassis ([1110] "1:1:"), each with a named module in
+    slot 0 (the explorer opens a chassis by it; class CG 6): chassis 0 holds the CPU (CP 9) and
+    two IO modules (IO 3), one with an update available, then the control module (class Control
+    4, which carries no name); expansion chassis 1 holds an RTN remote CPU (CP 9, update
+    available) and two IO modules, one whose update is required. VxWorks: the I/O modules of its
+    VME chassis ([42], from I/O module 0; classes Smart_IO 2 and Old_IO 1)."""
     c.chassis = ["1", "1"]
-    c.modules = [[dict(kind=4, name="XT-SC", status=1), dict(kind=9, name="XT-CPU-LX", status=1),
-                  dict(kind=3, name="XT-DI-16", status=1), dict(kind=3, name="XT-DO-16", status=2)],
-                 [dict(kind=4, name="XT-SC", status=1), dict(kind=9, name="XT-D16 RTN remote CPU", status=2),
+    c.modules = [[dict(kind=6, name="XT-CG", status=1), dict(kind=9, name="XT-CPU-LX", status=1),
+                  dict(kind=3, name="XT-DI-16", status=1), dict(kind=3, name="XT-DO-16", status=2),
+                  dict(kind=4, name="XT-SC", status=1)],
+                 [dict(kind=6, name="XT-CG", status=1), dict(kind=9, name="XT-D16 RTN remote CPU", status=2),
                   dict(kind=3, name="XT-AI-8", status=3), dict(kind=3, name="XT-AO-4", status=1)]]
     c.io_modules = [dict(kind=2, name="Smart I/O 16 DI"), dict(kind=2, name="Smart I/O 16 DO"),
                     dict(kind=1, name="Analog I/O 8 AI")]

@@ -5,7 +5,7 @@
 # /home/obtanix/control) is bound over /mnt, /etc, /var/log and /OS, so the control's files are
 # reached under its device paths; other paths are this machine's. Without user namespaces it serves
 # this machine's folders as they are.
-ROOT=/home/obtanix/control
+ROOT=${CONTROL_ROOT:-/home/obtanix/control}   # CONTROL_ROOT: an RTN CPU's tree (rtn.py)
 if unshare -r -m true 2>/dev/null; then
 	# sftp-server, root in its namespace, looks itself up in the control's /etc/passwd.
 	[ -f "$ROOT/etc/passwd" ] || echo "root:x:0:0:root:/:/bin/sh" >"$ROOT/etc/passwd"

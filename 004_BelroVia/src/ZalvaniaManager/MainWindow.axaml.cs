@@ -884,6 +884,8 @@ namespace ZalvaniaManager
             // loading, before the named controls the handler uses are assigned.
             Tabs.SelectionChanged += OpenedTab;
             ControlsGrid.LoadingRow += OnLoadingRow;
+            // The grid would take Ctrl+Up/Down to move its selection; they move the row instead.
+            ControlsGrid.AddHandler(KeyDownEvent, (s, e) => { if (e.KeyModifiers == KeyModifiers.Control && e.Key is Key.Up or Key.Down) OnKeyPressed(s!, e); }, RoutingStrategies.Tunnel);
             ApplicationsGrid.LoadingRow += OnLoadingRow;
             GuiApplicationsGrid.LoadingRow += OnLoadingRow;
             PointerMoved += BaseHandlePointerMoved;

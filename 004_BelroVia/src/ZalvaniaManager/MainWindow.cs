@@ -466,8 +466,8 @@ namespace ZalvaniaManager
 			if (Instance != null)
 			{
 				// Only replaces the header when it does not already show the first interface's
-				// control name, or when no interface is connected.
-				if (Instance.FirstLocalControlInterface == null || Instance.ApplicationsTab.Header as string != Instance.FirstLocalControlInterface.ControlName)
+				// control name (alone or followed by its address), or when no interface is connected.
+				if (Instance.FirstLocalControlInterface == null || !(Instance.ApplicationsTab.Header as string ?? "").Split(Environment.NewLine)[0].Equals(Instance.FirstLocalControlInterface.ControlName))
 				{
 					Instance.ApplicationsTab.Header = newName;
 				}

@@ -236,7 +236,7 @@ namespace BelroVia.Views
                 windowWidthTimer.Start();
 
                 System.Timers.Timer windowPositionTimer = new System.Timers.Timer(600) { AutoReset = false };
-                windowPositionTimer.Elapsed += EstablishWindowPosition;
+                windowPositionTimer.Elapsed += (source, args) => Invoke(() => EstablishWindowPosition(source, args));
                 windowPositionTimer.Start();
             }
 

@@ -617,6 +617,21 @@ public partial class MainWindow : Window
     private void ShowHelp(object sender, RoutedEventArgs e)
         => GlobalShowHelp();
 
+    /// <summary>
+    /// Chooses the program the help opens in (a cancelled choice goes back to the system's own
+    /// PDF viewer), then opens the help with it.
+    /// </summary>
+    public async void SelectHelpViewer(object sender, RoutedEventArgs e)
+    {
+        ReportMenuSelection(sender, e);
+        var selectedFiles = new List<FileInfo>();
+        await SelectFiles(selectedFiles, this, "Select the help file viewer (cancel for the system viewer)", null,
+            File.Exists(HelpFileViewerPath) ? Path.GetDirectoryName(HelpFileViewerPath)! : Utility.InstallationFolder(), HelpFileViewerPath, false);
+        HelpFileViewerPath = selectedFiles.FirstOrDefault()?.FullName ?? SYSTEM_PDF_VIEWER;
+        UpdateHelpViewerMenuItem();
+        GlobalShowHelp();
+    }
+
     private void ShowDiagnosticLog(object sender, RoutedEventArgs e)
     {
         var caption = "Diagnostic Log";

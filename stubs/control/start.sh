@@ -63,10 +63,31 @@ if [ -f "$RUN/amservice.pid" ] && kill -0 "$(cat "$RUN/amservice.pid")" 2>/dev/n
 else
 	setsid python3 "$HERE/amservice.py" --account "$CONTROL_ACCOUNT:$CONTROL_PASSWORD:15" --system-account "$CONTROL_ACCOUNT" \
 		--account "operator:Operate#11:11" --account "viewer:Viewer#01:1" --root "/home/$CONTROL_ACCOUNT/control" \
+		--rtn 1:0:1 --rtn 1:1:2 \
 		--pidfile "$RUN/amservice.pid" </dev/null >"$RUN/amservice.log" 2>&1 &
 	for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/667) 2>/dev/null && break; sleep 0.1; done
 	(exec 3<>/dev/tcp/127.0.0.1/667) 2>/dev/null || { echo "control: AMService did not start, see $RUN/amservice.log" >&2; exit 1; }
 	echo "control: AMService on 127.0.0.1:667 (pid $(cat "$RUN/amservice.pid")), files under /home/$CONTROL_ACCOUNT/control"
+fi
+
+# RTN CPUs behind the control (rtn.py; [50] of the AMService above lists them): RTN-1L (system
+# controller) and RTN-1R (backup) of expansion chassis 1, reached through the NAT ports
+# 127.0.0.1:4601/4701 and 127.0.0.1:4602/4702 (port bases 4600/4700 plus port index). Each is its own
+# sshd and AMService in a network namespace of its own, with the RTN account the programs log in
+# with (RTNAdmin, level 1) and the control account (level 15); files under /home/$CONTROL_ACCOUNT/rtn/<name>.
+RTN_ACCOUNT=RTNAdmin
+RTN_PASSWORD='<RTN_PASSWORD>'
+if [ -f "$RUN/rtn.pid" ] && kill -0 "$(cat "$RUN/rtn.pid")" 2>/dev/null; then
+	echo "control: RTN CPUs already run (pid $(cat "$RUN/rtn.pid"))"
+else
+	id "$RTN_ACCOUNT" >/dev/null 2>&1 || useradd --badname --create-home --shell /bin/bash "$RTN_ACCOUNT"
+	echo "$RTN_ACCOUNT:$RTN_PASSWORD" | chpasswd
+	setsid python3 "$HERE/rtn.py" --cpu RTN-1L:Syscon1:1 --cpu RTN-1R:Syscon0:2 --account "$RTN_ACCOUNT:$RTN_PASSWORD:1" \
+		--account "$CONTROL_ACCOUNT:$CONTROL_PASSWORD:15" --system-account "$CONTROL_ACCOUNT" --rtn-account "$RTN_ACCOUNT" \
+		--root-base "/home/$CONTROL_ACCOUNT/rtn" --run "$RUN" --pidfile "$RUN/rtn.pid" </dev/null >"$RUN/rtn.log" 2>&1 &
+	for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/4602) 2>/dev/null && break; sleep 0.1; done
+	(exec 3<>/dev/tcp/127.0.0.1/4602) 2>/dev/null || { echo "control: RTN CPUs did not start, see $RUN/rtn.log" >&2; exit 1; }
+	echo "control: RTN CPUs RTN-1L on 127.0.0.1:4601/4701, RTN-1R on 127.0.0.1:4602/4702 (pid $(cat "$RUN/rtn.pid"))"
 fi
 
 # FTP (127.0.0.1:21), the file side of TCP_FTP controls: Debian's python3-pyftpdlib serves the same

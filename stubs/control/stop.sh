@@ -22,6 +22,14 @@ if [ -f "$RUN/ftp.pid" ]; then
 	rm -f "$RUN/ftp.pid"
 fi
 
+# RTN CPUs (NAT ports 127.0.0.1:4601/4701, 4602/4702)
+if [ -f "$RUN/rtn.pid" ]; then
+	pid="$(cat "$RUN/rtn.pid")"
+	kill "$pid" 2>/dev/null && echo "control: RTN CPUs (pid $pid) stopped"
+	for _ in $(seq 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+	rm -f "$RUN/rtn.pid"
+fi
+
 # AMService (127.0.0.1:667)
 if [ -f "$RUN/amservice.pid" ]; then
 	pid="$(cat "$RUN/amservice.pid")"

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using Avalonia.Controls;
 using System.Reactive.Threading.Tasks;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -150,6 +151,25 @@ public class DatalogCfgWindowTests : IDisposable
         find.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Escape });
         Assert.False(find.IsVisible);
         CloseDatalogCfgWindow();
+    }
+
+    [AvaloniaFact]
+    public void ClosingTheWindow_AsksToSaveTheLastEditedConfiguration()
+    {
+        var vm = OpenDatalogCfgWindow();
+        var cfg = Assert.Single(vm.CfgViewModels);
+        cfg.AddParameters(new List<string> { "A.B.C" });
+        cfg.Revision = "R4";
+        var window = DatalogCfgWindow.Instance;
+
+        window.Close();
+        WaitFor(() => window.OwnedWindows.OfType<QuerySaveWindow>().Any(), "the save question");
+        string saved = Path.Combine(_dir, "last.logconfig");
+        Picker.Answers.Enqueue(saved);
+        window.OwnedWindows.OfType<QuerySaveWindow>().Single().FindControl<Avalonia.Controls.Button>("saveButton")!
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+        WaitFor(() => DatalogCfgWindow.Instance is null || !window.IsVisible, "the window to close");
+        Assert.Equal(new[] { HEADER, "[Revision]R4", "A.B.C A.B.C" }, File.ReadAllLines(saved));
     }
 
     [AvaloniaFact]

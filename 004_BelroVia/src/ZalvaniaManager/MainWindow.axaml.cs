@@ -1340,11 +1340,16 @@ namespace ZalvaniaManager
         #region FILE TRANSFER PROGRESS
         public static bool FileXferAborted => _abortFileTransfer;
 
-        public static void StartFileTransferProgress(string file, string folder, PROGRESSBAR_OPERATION operation, string controlName) => DoInvoke(() =>
+        public static void StartFileTransferProgress(string file, string folder, PROGRESSBAR_OPERATION operation, string controlName)
+        {
+            _abortFileTransfer = false; // at once: the transfer's first progress report may come before the window's update
+            DoStartFileTransferProgress(file, folder, operation, controlName);
+        }
+
+        static void DoStartFileTransferProgress(string file, string folder, PROGRESSBAR_OPERATION operation, string controlName) => DoInvoke(() =>
         {
             if (Instance is not MainWindow mw) return;
             _currentOperation = operation;
-            _abortFileTransfer = false;
             mw._fileTransferClosed = false;
             string text = operation == PROGRESSBAR_OPERATION.Retrieve ? $"Retrieving \"{file}\" from {controlName} to \"{folder}\"" : $"Sending \"{file}\" to \"{folder}\" on {controlName}";
             foreach (var (label, bar, abort) in new[] { (mw.AppTransferProgressText, mw.AppTransferProgressBar, mw.AbortAppFileXferButton), (mw.GuiTransferProgressText, mw.GuiTransferProgressBar, mw.AbortGuiAppFileXferButton) })

@@ -931,7 +931,7 @@ namespace ZalvaniaManager
             {
                 string folder = f.Name.EndsWith(LOG_CONFIG_EXT, StringComparison.OrdinalIgnoreCase) || f.Name.EndsWith(AEF_EXT, StringComparison.OrdinalIgnoreCase)
                     ? (string.IsNullOrEmpty(_applicationDataFolder) ? _applicationProgramsFolder : _applicationDataFolder) : progFolder;
-                transfers.Add(new FileTransferInfo(f.FullName, f.Name, folder, false, false));
+                transfers.Add(new FileTransferInfo(f.FullName, f.Name, folder, false, !IsLinuxControl && SupportedFunction(TRequest.REQ_SetFileAttributeNormal)));
             }
             if (transfers.Count > 0)
             {
@@ -966,6 +966,7 @@ namespace ZalvaniaManager
             {
                 MainWindow.AddTabWindowMessage($"Unable to open a file transfer session with \"{ControlName}\": {message}{Environment.NewLine}",
                     MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both, MainWindow.TextColorType.Error);
+                RestoreDialog.FileUploadOperationsFinished(false);
                 return;
             }
             using var scope = new SendingFileScope(this);
@@ -1027,6 +1028,8 @@ namespace ZalvaniaManager
                 }
             }
             _transferFileState = TransferFileState.Complete;
+            // A restore step that sent these files ends here (its errors were reported above).
+            RestoreDialog.FileUploadOperationsFinished(true);
             RefreshApplications();
         }
 

@@ -77,8 +77,9 @@ namespace WinPanel.Models
 				serverStream.WaitForConnection();
 				BinaryReader reader = new BinaryReader(serverStream);
 				BinaryWriter writer = new BinaryWriter(serverStream);
-				// Requests are read in sequence; any exception, including a disconnect during a
-				// read, is swallowed and the loop checks the connection again.
+				// Requests are read in sequence; any exception is swallowed and the loop checks the
+				// connection again. A client that closes its end ends the loop (a Unix domain socket
+				// stays "connected" after the client has gone).
 				while (serverStream.IsConnected) {
 					try  {
 						Request? rqst = ReadRequest(reader);
@@ -161,7 +162,7 @@ namespace WinPanel.Models
 									MainWindowViewModel.Instance.SendTunablesCommand.Execute().Subscribe());
 								break;
 						}
-					} catch {}
+					} catch (EndOfStreamException) { break; } catch {}
 				}
 				serverStream?.Dispose();
 			}

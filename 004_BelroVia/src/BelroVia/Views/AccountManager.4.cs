@@ -424,6 +424,15 @@ namespace BelroVia.Views
         }
 
         bool isRestoreOperation => _isRestoreOperation;
+
+        /// <summary>
+        /// A restore's accounts step ends with this window: done when no uncommitted change is left.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            base.OnClosed(e);
+            if (_isRestoreOperation) RestoreDialog.FinishedRestoreAccountsConfiguration(!CommitButton.IsEnabled);
+        }
         #endregion
     }
 }

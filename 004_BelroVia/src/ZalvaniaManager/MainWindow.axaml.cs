@@ -1271,10 +1271,12 @@ namespace ZalvaniaManager
                 mw.AddControlToList(false, ci.Group, ci.GroupPosition, ci.ControlName, "", ci.IPAddress, ci.Protocol, ref added);
                 mw.OnSuccessfulConnection(ci);
                 mw.ResetLastSessionActiveTime();
+                BelroVia.Views.ConfigureFileCollection.OnFinishedInitializingControlInterface();
             }
             else
             {
                 mw.LocalControlInterfaces.Remove(ci);
+                BelroVia.Views.ConfigureFileCollection.OnConnectionFailed();
                 if (mw.LocalControlInterfaces.Count == 0)
                 {
                     mw._connectedToControl = false;

@@ -432,7 +432,6 @@ public partial class ConfigureFileCollection : Window
         // The result is set to Cancel before closing, but OnClosing may still ask about unsaved
         // changes and keep the window open.
         _result = MessageBoxResult.Cancel;
-        Instance = null;
         Close();
     }
 }

@@ -349,9 +349,9 @@ public partial class RestoreDialog : Window
     }
 
     /// <summary>
-    /// Invoked for each registered application file.
+    /// Invoked for each registered application file (from the transfer's thread).
     /// </summary>
-    public static void FinishedApplicationRegistration() => Instance?.ApplicationFileRegistered();
+    public static void FinishedApplicationRegistration() => ZalvaniaManager.MainWindow.DoInvoke(() => Instance?.ApplicationFileRegistered());
     private void ApplicationFileRegistered()
     {
         // Registration notifications outside an application files restore are ignored.

@@ -15,7 +15,8 @@ namespace BelroVia.Tests;
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<BelroVia.App>()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+        .With<Avalonia.Controls.Platform.IStorageProviderFactory>(new Picker());
 
     /// <summary>
     /// Lets an App build its main window as it does at start, and shows it. The session's own App

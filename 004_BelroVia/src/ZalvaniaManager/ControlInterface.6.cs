@@ -982,6 +982,7 @@ namespace ZalvaniaManager
                     string remoteName = Path.GetFileName(transfer.TransferFilePath);
                     long size = new FileInfo(transfer.SourceFilePath).Length;
                     string error = "";
+                    MainWindow.StartFileTransferProgress(remoteName, remoteFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName); // clears an earlier abort before the wait
                     if (!ChilkatFileTransfer.TransferFile(_fileTransferKey, remoteFolder, Path.GetDirectoryName(transfer.SourceFilePath), Path.GetFileName(transfer.SourceFilePath), remoteName, ref error)
                         || !WaitForRemoteFile(remoteFolder, remoteName, size))
                     {
@@ -1245,6 +1246,7 @@ namespace ZalvaniaManager
             {
                 string error = "";
                 string name = Path.GetFileName(filePath);
+                MainWindow.StartFileTransferProgress(name, destinationFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName); // clears an earlier abort before the wait
                 bool success = EnsureFileTransferConnection(ref error)
                     && ChilkatFileTransfer.TransferFile(_fileTransferKey, destinationFolder, Path.GetDirectoryName(filePath), name, name, ref error)
                     && WaitForRemoteFile(destinationFolder, name, new FileInfo(filePath).Length);

@@ -1,0 +1,387 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using AMService;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using BelroVia.Views;
+using SecureShell;
+using ZalvaniaManager;
+
+namespace BelroVia.Tests;
+
+/// <summary>
+/// The file jobs (send program files, explore, delete applications, system logs, AEF file,
+/// certificates) through ControlInterface and the main window's handlers. SFTP jobs go to the
+/// stand-in control on 127.0.0.1 (stubs/control, account obtanix) with file names of their own, so
+/// other sessions keep theirs; FTP jobs go to a VxWorks control of the test's own: the stand-in
+/// AMService and Debian's pyftpdlib on an address of its own (127.0.67.x) serving one folder tree.
+/// </summary>
+public class FileJobTests
+{
+    const string ControlRoot = "/home/obtanix/control";
+    const string ProgramsFolder = "/mnt/ramdrive/public/progfiles/";
+    static readonly DateTime FileTime = new(2026, 3, 4, 5, 6, 7, DateTimeKind.Utc);
+
+    static string Unique(string extension) => "B13_" + Guid.NewGuid().ToString("N")[..8] + extension;
+
+    /// <summary>
+    /// A local file to send, with its content and time.
+    /// </summary>
+    static string LocalFile(string name, string text)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "FileJobTests");
+        Directory.CreateDirectory(folder);
+        string path = Path.Combine(folder, name);
+        File.WriteAllText(path, text);
+        File.SetLastWriteTimeUtc(path, FileTime);
+        return path;
+    }
+
+    static (MainWindow, ControlInterface) Connect(string ip, CS_CONNECT_TYPE type, string account, string password)
+    {
+        var window = new MainWindow();
+        window.Show();
+        var ci = new ControlInterface(window, ip, type, 0, 0, account, password);
+        bool added = false;
+        window.AddControlToList(false, "", "", "", "", ip, type == CS_CONNECT_TYPE.TCP_FTP ? "VxWorks FTP/TCP" : "Linux SSH", ref added);
+        window.LocalControlInterfaces.Add(ci);
+        string message = "";
+        Assert.True(ci.Connect(ref message), message);
+        Assert.True(ControlInterfaceTests.WaitFor(() => ci.SessionFullyEstablished), "session not established");
+        return (window, ci);
+    }
+
+    static (MainWindow, ControlInterface) ConnectStandIn() => Connect("127.0.0.1", CS_CONNECT_TYPE.SSH_SFTP, "obtanix", "control");
+
+    static void Close(MainWindow window, ControlInterface ci)
+    {
+        ci.Disconnect(false);
+        window.LocalControlInterfaces.Clear();
+        window.Close();
+    }
+
+    static string Messages(MainWindow window) => window.FindControl<TextBox>("ApplicationTabMessages")!.Text ?? "";
+
+    /// <summary>
+    /// Waits for a message box owned by the window and clicks its button; returns the box's text.
+    /// </summary>
+    static string Answer(Window owner, string button)
+    {
+        Assert.True(ControlInterfaceTests.WaitFor(() => owner.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().Any(), 10), "no message box");
+        var box = owner.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().First();
+        string text = box.FindControl<TextBlock>("Text")!.Text ?? "";
+        box.FindControl<StackPanel>("Buttons")!.Children.OfType<Button>().First(b => (string?)b.Content == button)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ControlInterfaceTests.WaitFor(() => !owner.OwnedWindows.Contains(box), 5);
+        return text;
+    }
+
+    static void Click(Window window, string content) =>
+        window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public void ASentProgramFileArrivesUnderItsNameWithItsTimeAndIsRegistered()
+    {
+        string name = Unique(".prog");
+        string onControl = ControlRoot + ProgramsFolder + name;
+        var (window, ci) = ConnectStandIn();
+        try
+        {
+            ci.SendSelectedFilesCommand(new() { new FileInfo(LocalFile(name, "press program")) }, new(), false, TRequest.UserREQ_NewApplicationSetup);
+
+            string application = Path.ChangeExtension(name, ".wtoc");
+            Assert.True(ControlInterfaceTests.WaitFor(() => ci.Applications.Contains(application), 30), Messages(window));
+            Assert.Equal("press program", File.ReadAllText(onControl));
+            Assert.Equal(FileTime, File.GetLastWriteTimeUtc(onControl));
+            Assert.False(File.Exists(onControl + ControlInterface.TMP_EXT));
+            Assert.Contains($"Sent \"{name}\" to \"{ci.ControlName}\"", Messages(window));
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(onControl);
+        }
+    }
+
+    [AvaloniaFact]
+    public void AFileSentUnderAnExistingNameReplacesIt()
+    {
+        string name = Unique(".prog");
+        string onControl = ControlRoot + ProgramsFolder + name;
+        File.WriteAllText(onControl, "old program");
+        var (window, ci) = ConnectStandIn();
+        try
+        {
+            ci.SendSelectedFilesCommand(new() { new FileInfo(LocalFile(name, "new program")) }, new(), false, TRequest.UserREQ_NewApplicationSetup);
+
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains($"Sent \"{name}\""), 30), Messages(window));
+            Assert.Equal("new program", File.ReadAllText(onControl));
+            Assert.Equal(FileTime, File.GetLastWriteTimeUtc(onControl));
+            Assert.Single(Directory.GetFiles(ControlRoot + ProgramsFolder, name + "*"));
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(onControl);
+        }
+    }
+
+    [AvaloniaFact]
+    public void AnAbortedTransferLeavesNoApplication()
+    {
+        string name = Unique(".prog");
+        string onControl = ControlRoot + ProgramsFolder + name;
+        string local = LocalFile(name, "");
+        using (var stream = File.OpenWrite(local)) stream.SetLength(256L * 1024 * 1024);
+        var (window, ci) = ConnectStandIn();
+        try
+        {
+            ci.SendSelectedFilesCommand(new() { new FileInfo(local) }, new(), false, TRequest.UserREQ_NewApplicationSetup);
+            var abort = window.FindControl<Button>("AbortAppFileXferButton")!;
+            Assert.True(ControlInterfaceTests.WaitFor(() => abort.IsVisible, 30), "no progress");
+            abort.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains($"Transfer of \"{name}\" to \"{ci.ControlName}\" failed"), 60), Messages(window));
+            Assert.False(File.Exists(onControl));
+            Assert.DoesNotContain(Path.ChangeExtension(name, ".wtoc"), ci.Applications);
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(local);
+            File.Delete(onControl + ControlInterface.TMP_EXT);
+        }
+    }
+
+    [AvaloniaFact]
+    public void DeleteApplicationsRemovesTheSelectedApplicationsFile()
+    {
+        string name = Unique(".prog");
+        string onControl = ControlRoot + ProgramsFolder + name;
+        File.WriteAllText(onControl, "to delete");
+        var (window, ci) = ConnectStandIn();
+        try
+        {
+            string application = Path.ChangeExtension(name, ".wtoc");
+            Assert.True(ControlInterfaceTests.WaitFor(() => window.ApplicationList.Any(r => r.ApplicationName == application), 20));
+            window.FindControl<DataGrid>("ApplicationsGrid")!.SelectedItem = window.ApplicationList.First(r => r.ApplicationName == application);
+            window.DeleteSelectedApplicationsCommand(window, new RoutedEventArgs());
+            Assert.Contains(Path.GetFileNameWithoutExtension(name), Answer(window, "Ok"));
+
+            Assert.True(ControlInterfaceTests.WaitFor(() => !File.Exists(onControl), 20), Messages(window));
+            Assert.True(ControlInterfaceTests.WaitFor(() => !ci.Applications.Contains(application), 20));
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(onControl);
+        }
+    }
+
+    [AvaloniaFact]
+    public void TheFileExplorerListsTheProgramsFolderAndDeletesAFile()
+    {
+        string name = Unique(".logConfig");
+        string onControl = ControlRoot + ProgramsFolder + name;
+        File.WriteAllText(onControl, "explored");
+        var (window, ci) = ConnectStandIn();
+        try
+        {
+            ci.ExploreApplicationFolderCommand(window);
+            Assert.True(ControlInterfaceTests.WaitFor(() => window.OwnedWindows.OfType<FileExplorerDialog>().Any(), 20));
+            var explorer = window.OwnedWindows.OfType<FileExplorerDialog>().First();
+            var list = explorer.GetVisualDescendants().OfType<ListBox>().First();
+            Assert.True(ControlInterfaceTests.WaitFor(() => list.Items.OfType<FileExplorerDialog.FileEntry>().Any(e => e.Name == name), 20));
+            var entry = list.Items.OfType<FileExplorerDialog.FileEntry>().First(e => e.Name == name);
+            Assert.Equal("8", entry.Size);
+
+            list.SelectedItem = entry;
+            Click(explorer, "Delete");
+            Assert.Contains(name, Answer(explorer, "Yes"));
+            Assert.True(ControlInterfaceTests.WaitFor(() => !File.Exists(onControl), 20));
+            Assert.True(ControlInterfaceTests.WaitFor(() => !list.Items.OfType<FileExplorerDialog.FileEntry>().Any(e => e.Name == name), 20));
+            explorer.Close();
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(onControl);
+        }
+    }
+
+    [AvaloniaFact]
+    public void SystemLogsArriveInTheControlsLogFolder()
+    {
+        string name = Unique(".log");
+        string onControl = ControlRoot + "/var/log/" + name;
+        File.WriteAllText(onControl, "system log");
+        File.SetLastWriteTimeUtc(onControl, FileTime);
+        var (window, ci) = ConnectStandIn();
+        string local = Path.Combine(ci.SystemLogsFolderForControl, name);
+        try
+        {
+            ci.RetrieveSystemLogfiles(false);
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains("system log file(s) from"), 30), Messages(window));
+            Assert.Equal("system log", File.ReadAllText(local));
+            Assert.Equal(FileTime, File.GetLastWriteTimeUtc(local));
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(onControl);
+            File.Delete(local);
+        }
+    }
+
+    [AvaloniaFact]
+    public void ACertificateIsUploadedListedWithItsDetailsAndDeleted()
+    {
+        string name = Unique(".crt");
+        string onControl = ControlRoot + "/etc/owner-certs/" + name;
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=B13 Plant Owner", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        string local = LocalFile(name, certificate.ExportCertificatePem());
+        var (window, ci) = ConnectStandIn();
+        try
+        {
+            string error = "";
+            Assert.True(ci.UploadCertificate(local, ci.OwnerCertificatesFolder, ref error), error);
+            Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(onControl) && File.ReadAllText(onControl) == certificate.ExportCertificatePem(), 20));
+
+            // The dialog reads the control's certificates.
+            var dialog = new CertificatesDialog(ci);
+            dialog.Show(window);
+            var grid = dialog.FindControl<DataGrid>("CertificateGrid")!;
+            Assert.True(ControlInterfaceTests.WaitFor(() => grid.ItemsSource!.OfType<CertificatesDialog.CertificateRow>().Any(r => r.FileName == name), 30));
+            var row = grid.ItemsSource!.OfType<CertificatesDialog.CertificateRow>().First(r => r.FileName == name);
+            Assert.Contains("B13 Plant Owner", row.Subject);
+            Assert.Equal(certificate.SerialNumber, row.SerialNumber.Replace(":", "").ToUpperInvariant());
+            Assert.Equal(CertificatesDialog.ValidityState.VALID, row.Validity);
+
+            grid.SelectedItem = row;
+            Click(dialog, "Remove selected");
+            Assert.Contains(name, Answer(dialog, "Yes"));
+            Assert.True(ControlInterfaceTests.WaitFor(() => !File.Exists(onControl), 20), Messages(window));
+            dialog.Close();
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(onControl);
+        }
+    }
+
+    /// <summary>
+    /// A VxWorks control with SAM enabled, its files served over FTP: the stand-in AMService and
+    /// pyftpdlib on an address of their own, one folder tree, an administrator and a level 1 account.
+    /// </summary>
+    sealed class FtpControl : IDisposable
+    {
+        // An address of this test process's own, as test runs in this checkout may overlap.
+        public static readonly string IP = $"127.0.67.{10 + Environment.ProcessId % 240}";
+        public const string Name = "FtpJobControl";
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "FileJobTests." + Guid.NewGuid().ToString("N"));
+        readonly List<Process> _processes = new();
+
+        public FtpControl()
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
+            Start("python3", Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", IP, "--name", Name,
+                "--protocol", "VxWorks FTP/TCP", "--root", Root, "--beacon", "off", "--sam", "on",
+                "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1");
+            Assert.True(ControlInterfaceTests.WaitFor(() => Listening(667), 10), "the stand-in AMService did not start");
+            Start("/usr/bin/python3", "-c",
+                "import sys\nfrom pyftpdlib.authorizers import DummyAuthorizer\nfrom pyftpdlib.handlers import FTPHandler\nfrom pyftpdlib.servers import FTPServer\n" +
+                "a = DummyAuthorizer()\nfor u, p in (('admin', 'Admin#015'), ('viewer', 'Viewer#01')): a.add_user(u, p, sys.argv[1], perm='elradfmwMT')\n" +
+                "FTPHandler.authorizer = a\nFTPServer((sys.argv[2], 21), FTPHandler).serve_forever()", Root, IP);
+            Assert.True(ControlInterfaceTests.WaitFor(() => Listening(21), 10), "pyftpdlib did not start");
+        }
+
+        void Start(string program, params string[] arguments)
+        {
+            var start = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in arguments) start.ArgumentList.Add(argument);
+            _processes.Add(Process.Start(start)!);
+        }
+
+        static bool Listening(int port)
+        {
+            try
+            {
+                using var client = new TcpClient(IP, port);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in _processes)
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            if (Directory.Exists(Root)) Directory.Delete(Root, true);
+        }
+    }
+
+    [AvaloniaFact]
+    public void OverFtpAProgramGetsItsTimeFromTheControlAndTheAefFileComesBack()
+    {
+        using var control = new FtpControl();
+        var (window, ci) = Connect(FtpControl.IP, CS_CONNECT_TYPE.TCP_FTP, "admin", "Admin#015");
+        string aef = FtpControl.Name + ".aef";
+        string retrieved = Path.Combine(ci.SystemLogsFolderForControl, aef);
+        File.Delete(retrieved);
+        try
+        {
+            Assert.True(ci.SamEnabled);
+            ci.SendSelectedFilesCommand(new(), new() { new FileInfo(LocalFile("Press.out", "vx program")), new FileInfo(LocalFile(aef, "aef")) },
+                false, TRequest.UserREQ_NewApplicationSetup);
+
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains($"Sent \"{aef}\""), 30), Messages(window));
+            Assert.True(ControlInterfaceTests.WaitFor(() => ci.Applications.Contains("Press.out"), 20));
+            string onControl = control.Root + ProgramsFolder + "Press.out";
+            Assert.Equal("vx program", File.ReadAllText(onControl));
+            Assert.Equal(FileTime, File.GetLastWriteTimeUtc(onControl));
+
+            ci.RetrieveAefFile(false);
+            Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(retrieved) && File.ReadAllText(retrieved) == "aef", 20), Messages(window));
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(retrieved);
+        }
+    }
+
+    [AvaloniaFact]
+    public void BelowTheWriteLevelTheWindowAndTheControlRefuseAFile()
+    {
+        using var control = new FtpControl();
+        var (window, ci) = Connect(FtpControl.IP, CS_CONNECT_TYPE.TCP_FTP, "viewer", "Viewer#01");
+        try
+        {
+            window.SendFilesCommand(window, new RoutedEventArgs());
+            Assert.Contains("requires account level 11", Answer(window, "Ok"));
+
+            // Sent regardless of the window's check, the file lands but the control refuses its time.
+            ci.SendSelectedFilesCommand(new(), new() { new FileInfo(LocalFile("Refused.out", "refused")) }, false, TRequest.UserREQ_NewApplicationSetup);
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains("ACCESS_DENIED"), 30), Messages(window));
+            Assert.NotEqual(FileTime, File.GetLastWriteTimeUtc(control.Root + ProgramsFolder + "Refused.out"));
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+}

@@ -157,7 +157,9 @@ public class DatalogCfgWindowTests : IDisposable
     public void ClosingTheWindow_AsksToSaveTheLastEditedConfiguration()
     {
         var vm = OpenDatalogCfgWindow();
-        var cfg = Assert.Single(vm.CfgViewModels);
+        vm.NewCommand.Execute().Subscribe();
+        Dispatcher.UIThread.RunJobs();
+        var cfg = vm.SelectedCfgViewModel;
         cfg.AddParameters(new List<string> { "A.B.C" });
         cfg.Revision = "R4";
         var window = DatalogCfgWindow.Instance;

@@ -1,0 +1,463 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using BelroVia.Views;
+using ICSharpCode.SharpZipLib.Zip;
+using SecureShell;
+using ZalvaniaManager;
+
+namespace BelroVia.Tests;
+
+/// <summary>
+/// The jobs of the Control and Accounts menus that act on one control (administer accounts, the
+/// current account, network settings, beacon, master image, system backup, troubleshooting archive,
+/// restore) through the main window's handlers and their windows, and the rules they rest on. Most
+/// tests have a control of their own: the stand-in AMService (stubs/control/amservice.py) and
+/// Debian's pyftpdlib on an address of their own serving one folder tree, reached over TCP. A Linux
+/// control's files travel over SFTP, so the backup, restore and master image tests use the stand-in
+/// control on 127.0.0.1 (stubs/control, account obtanix) with files of their own.
+/// </summary>
+public class ControlSettingsJobTests
+{
+    const string Name = "B14Control";
+    const string ProgramsFolder = "/mnt/ramdrive/public/progfiles/";
+    const string StandInRoot = "/home/obtanix/control";
+
+    sealed class OwnControl : IDisposable
+    {
+        // An address of this test process's own, as test runs in this checkout may overlap.
+        public static readonly string IP = $"127.0.68.{10 + Environment.ProcessId % 240}";
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "ControlSettingsJobTests." + Guid.NewGuid().ToString("N"));
+        readonly List<Process> _processes = new();
+
+        public OwnControl(string protocol)
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
+            Start("python3", Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", IP, "--name", Name,
+                "--protocol", protocol, "--root", Root, "--beacon", "off", "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1");
+            Assert.True(ControlInterfaceTests.WaitFor(() => Listening(667), 10), "the stand-in AMService did not start");
+            Start("/usr/bin/python3", "-c",
+                "import sys\nfrom pyftpdlib.authorizers import DummyAuthorizer\nfrom pyftpdlib.handlers import FTPHandler\nfrom pyftpdlib.servers import FTPServer\n" +
+                "a = DummyAuthorizer()\na.add_user('admin', 'Admin#015', sys.argv[1], perm='elradfmwMT')\n" +
+                "FTPHandler.authorizer = a\nFTPServer((sys.argv[2], 21), FTPHandler).serve_forever()", Root, IP);
+            Assert.True(ControlInterfaceTests.WaitFor(() => Listening(21), 10), "pyftpdlib did not start");
+        }
+
+        void Start(string program, params string[] arguments)
+        {
+            var start = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in arguments) start.ArgumentList.Add(argument);
+            _processes.Add(Process.Start(start)!);
+        }
+
+        static bool Listening(int port)
+        {
+            try
+            {
+                using var client = new TcpClient(IP, port);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A request of its own to the control, made by its administrator, to read what the control
+        /// itself holds; returns the reply's fields (code, result, values).
+        /// </summary>
+        public static string[] Ask(params string[] fields)
+        {
+            using var client = new TcpClient(IP, 667);
+            var stream = client.GetStream();
+            string[] Send(string[] request)
+            {
+                stream.Write(Encoding.ASCII.GetBytes(string.Concat(request.Select(f => f + "\0"))));
+                var buffer = new byte[8192];
+                return Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer)).Split('\0');
+            }
+            Send(new[] { "54", "admin", "Admin#015" });
+            return Send(fields);
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in _processes)
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            if (Directory.Exists(Root)) Directory.Delete(Root, true);
+        }
+    }
+
+    static (MainWindow, ControlInterface) Connect(string protocol) => Connect(OwnControl.IP, CS_CONNECT_TYPE.TCP_FTP, protocol, "admin", "Admin#015");
+
+    static (MainWindow, ControlInterface) ConnectStandIn() => Connect("127.0.0.1", CS_CONNECT_TYPE.SSH_SFTP, "Linux SSH", "obtanix", "control");
+
+    static (MainWindow, ControlInterface) Connect(string ip, CS_CONNECT_TYPE type, string protocol, string account, string password)
+    {
+        var window = new MainWindow();
+        window.Show();
+        var ci = new ControlInterface(window, ip, type, 0, 0, account, password);
+        bool added = false;
+        window.AddControlToList(false, "", "", "", "", ip, protocol, ref added);
+        window.LocalControlInterfaces.Add(ci);
+        string message = "";
+        Assert.True(ci.Connect(ref message), message);
+        Assert.True(ControlInterfaceTests.WaitFor(() => ci.SessionFullyEstablished), "session not established");
+        return (window, ci);
+    }
+
+    static void Close(MainWindow window, ControlInterface ci)
+    {
+        ci.Disconnect(false);
+        window.LocalControlInterfaces.Clear();
+        window.Close();
+        string folder = Utility.CombinePath(Utility.AppManagerProgramDataFolder, Name);
+        if (ci.ControlName == Name && Directory.Exists(folder)) Directory.Delete(folder, true);
+    }
+
+    static string Messages(MainWindow window) => window.FindControl<TextBox>("ApplicationTabMessages")!.Text ?? "";
+
+    static T Owned<T>(Window owner, int seconds = 15) where T : Window
+    {
+        Assert.True(ControlInterfaceTests.WaitFor(() => owner.OwnedWindows.OfType<T>().Any(), seconds), $"no {typeof(T).Name}");
+        return owner.OwnedWindows.OfType<T>().First();
+    }
+
+    /// <summary>
+    /// Waits for a message box owned by the window and clicks its button; returns the box's text.
+    /// </summary>
+    static string Answer(Window owner, string button)
+    {
+        var box = Owned<ZalvaniaManager.MessageBox>(owner);
+        string text = box.FindControl<TextBlock>("Text")!.Text ?? "";
+        box.FindControl<StackPanel>("Buttons")!.Children.OfType<Button>().First(b => (string?)b.Content == button)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ControlInterfaceTests.WaitFor(() => !owner.OwnedWindows.Contains(box), 5);
+        return text;
+    }
+
+    /// <summary>
+    /// Types a password into the password window and presses Ok.
+    /// </summary>
+    static RequestPasswordDialog EnterPassword(Window owner, string password)
+    {
+        var dialog = Owned<RequestPasswordDialog>(owner);
+        dialog.FindControl<TextBox>("PasswordBox")!.Text = password;
+        dialog.OnOk(dialog, new RoutedEventArgs());
+        return dialog;
+    }
+
+    static List<AccountManager.AccountRow> Rows(AccountManager manager) =>
+        ((IEnumerable<AccountManager.AccountRow>)manager.GetVisualDescendants().OfType<DataGrid>().First().ItemsSource!).ToList();
+
+    static AccountManager.AccountRow NewAccount(AccountManager manager, string name, string password, string level)
+    {
+        manager.AddAccountCommand(manager, new RoutedEventArgs());
+        var row = Rows(manager).Last();
+        row.AccountName = name;
+        row.Password = password;
+        row.Level = level;
+        return row;
+    }
+
+    [AvaloniaFact]
+    public void AnAccountAddedInTheAccountWindowIsOnTheControlAndTheCurrentAccountIsShown()
+    {
+        using var control = new OwnControl("Linux SSH");
+        var (window, ci) = Connect("Linux SSH");
+        try
+        {
+            var info = new AccountInfo();
+            info.Show(ci);
+            Assert.Equal("admin", info.FindControl<Label>("AccountName")!.Content);
+            Assert.Equal(15, info.FindControl<Label>("Level")!.Content);
+            Assert.Equal("<modifiable>", info.FindControl<Label>("PasswordType")!.Content);
+            info.Close();
+
+            window.AdministerAccountsCommand(window, new RoutedEventArgs());
+            var manager = Owned<AccountManager>(window);
+            Assert.Contains(Rows(manager), r => r.AccountName == "viewer" && r.Level == "1");
+            NewAccount(manager, "tester", "Blue#Sky2026", "5");
+            manager.CommitCommand(manager, new RoutedEventArgs());
+            Assert.Contains("Account changes committed (0 removed, 1 added)", Answer(manager, "Ok"));
+            Assert.Contains("tester:5:", OwnControl.Ask("60")[2]);
+            manager.Close();
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void NewAccountsWithAShortTakenOrBadlyCharacteredNameAreRefusedWithTheirReasons()
+    {
+        using var control = new OwnControl("Linux SSH");
+        var (window, ci) = Connect("Linux SSH");
+        try
+        {
+            window.AdministerAccountsCommand(window, new RoutedEventArgs());
+            var manager = Owned<AccountManager>(window);
+            NewAccount(manager, "ops", "Blue#Sky2026", "5");
+            NewAccount(manager, "viewer", "Blue#Sky2026", "5");
+            NewAccount(manager, "line:2", "Blue#Sky2026", "5");
+            manager.CommitCommand(manager, new RoutedEventArgs());
+            string errors = Answer(manager, "Ok");
+            Assert.Contains("ops: Account name must be at least 4 characters in length", errors);
+            Assert.Contains("viewer: Account name \"viewer\" already in use", errors);
+            Assert.Contains("line:2: Account name contains an invalid character: \":\"", errors);
+            Assert.DoesNotContain("ops:", OwnControl.Ask("60")[2]);
+            manager.Close();
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [Fact]
+    public void PasswordRulesRefuseTheAccountNameAPalindromeBadCharactersAndMissingCharacterTypes()
+    {
+        PasswordRules.ResetXTPasswordRules();
+        string Error(string account, string password, bool xt)
+        {
+            string error = "";
+            return PasswordRules.CheckPasswordValueErrors(account, password, xt, ref error) ? error : "";
+        }
+        Assert.Equal("Password may not contain the account name (case-insensitive)", Error("tester", "my#TESTER1", true));
+        Assert.StartsWith("Password may not be a palindrome", Error("", "Ab#1#bA", true));
+        Assert.Equal("Account password contains an invalid character: \";\"", Error("tester", "Blue;Sky2026", true));
+        Assert.Equal("Password must be at least 8 characters in length", Error("", "Ab#1x", true));
+        Assert.Contains("1 Symbols (not letter or digit) ❌", Error("", "BlueSky2026", true));
+        Assert.Contains("2 Non-letters (0-9, symbols) ❌", Error("", "abcde1", false));
+        Assert.Equal("", Error("", "ab12cd", false));
+        Assert.Equal("", Error("tester", "Blue#Sky2026", true));
+    }
+
+    [AvaloniaFact]
+    public void NetworkSettingsAppliedInTheWindowChangeTheControlsNtp()
+    {
+        using var control = new OwnControl("Linux SSH");
+        var (window, ci) = Connect("Linux SSH");
+        try
+        {
+            window.ManageNetworkSettingsCommand(window, new RoutedEventArgs());
+            var settings = Owned<NetworkSettings>(window);
+            Assert.Equal(OwnControl.IP, settings.FindControl<TextBox>("IPAddress_TextBox")!.Text);
+            settings.FindControl<CheckBox>("EnableNTP")!.IsChecked = true;
+            settings.FindControl<TextBox>("NTP_IPAddress_TextBox")!.Text = "127.0.0.1";
+            settings.FindControl<TextBox>("NTP_PollingSeconds_TextBox")!.Text = "64";
+            settings.Apply(settings, new RoutedEventArgs());
+            Assert.Contains("Enable NTP with IP address \"127.0.0.1\" and update rate \"64\"", Answer(settings, "Ok"));
+            Assert.Contains("Successfully performed requested changes", Answer(settings, "Ok"));
+            Assert.Equal("1", OwnControl.Ask("30")[2]);
+            Assert.Equal(new[] { "64", "127.0.0.1" }, OwnControl.Ask("31")[2..4]);
+            settings.Close();
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void NetworkSettingsRefuseABroadcastAddressAndRoundTheNtpRateToAPowerOfTwo()
+    {
+        using var control = new OwnControl("Linux SSH");
+        var (window, ci) = Connect("Linux SSH");
+        try
+        {
+            window.ManageNetworkSettingsCommand(window, new RoutedEventArgs());
+            var settings = Owned<NetworkSettings>(window);
+            settings.FindControl<TextBox>("IPAddress_TextBox")!.Text = "127.0.68.255";
+            settings.OnIPAddressChanged(settings, new RoutedEventArgs());
+            settings.FindControl<CheckBox>("EnableNTP")!.IsChecked = true;
+            settings.FindControl<TextBox>("NTP_IPAddress_TextBox")!.Text = "127.0.0.1";
+            settings.FindControl<TextBox>("NTP_PollingSeconds_TextBox")!.Text = "100";
+            settings.Apply(settings, new RoutedEventArgs());
+            string issues = Answer(settings, "Ok");
+            Assert.Contains("Unable to set IP address for Adapter#1 to \"127.0.68.255\" (\"127.0.68.255\" is a broadcast address)", issues);
+            Assert.Contains("NTP update rate must be a power of 2. Changing value to \"64\"", issues);
+            Assert.Equal("64", settings.FindControl<TextBox>("NTP_PollingSeconds_TextBox")!.Text);
+            Assert.Equal(OwnControl.IP, OwnControl.Ask("20", "0")[2]);
+            settings.Close();
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void TheBeaconMenuItemTurnsTheControlsBeaconOnAndOff()
+    {
+        using var control = new OwnControl("Linux SSH");
+        var (window, ci) = Connect("Linux SSH");
+        try
+        {
+            var item = window.FindControl<MenuItem>("ToggleBeaconMenuItem")!;
+            Assert.True(ControlInterfaceTests.WaitFor(() => (string?)item.Header == "Turn beacon on" && item.IsEnabled, 10));
+            window.ToggleBeaconCommand(window, new RoutedEventArgs());
+            Assert.True(ControlInterfaceTests.WaitFor(() => (string?)item.Header == "Turn beacon off", 10), Messages(window));
+            Assert.Equal("1", OwnControl.Ask("76", "3")[2]);
+            window.ToggleBeaconCommand(window, new RoutedEventArgs());
+            Assert.True(ControlInterfaceTests.WaitFor(() => (string?)item.Header == "Turn beacon on", 10));
+            Assert.Equal("0", OwnControl.Ask("76", "3")[2]);
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void AMasterImageIsSentAndRegisteredOnlyOnceTheLicenceIsAccepted()
+    {
+        string name = "B14_" + Guid.NewGuid().ToString("N")[..8] + ".prog";
+        string image = Path.Combine(Path.GetTempPath(), name), onControl = StandInRoot + ProgramsFolder + name;
+        File.WriteAllText(image, "master image");
+        var (window, ci) = ConnectStandIn();
+        try
+        {
+            Picker.Answers.Enqueue(image);
+            window.InstallServicePackCommand(window, new RoutedEventArgs());
+            var eula = Owned<EulaWindow>(window);
+            var accept = eula.FindControl<Button>("AcceptButton")!;
+            Assert.False(accept.IsEnabled);
+            eula.FindControl<CheckBox>("Acknowledged")!.IsChecked = true;
+            Assert.True(accept.IsEnabled);
+            eula.AcceptCommand(accept, new RoutedEventArgs());
+
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains($"Sent \"{name}\""), 30), Messages(window));
+            Assert.Equal("master image", File.ReadAllText(onControl));
+            Assert.DoesNotContain("failed", Messages(window));
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(onControl);
+            File.Delete(image);
+        }
+    }
+
+    [AvaloniaFact]
+    public void APasswordProtectedBackupHoldsTheControlsConfigurationAndFilesAndRestoresItsOwnerCertificates()
+    {
+        string certificate = "B14_" + Guid.NewGuid().ToString("N")[..8] + ".crt";
+        string onControl = StandInRoot + "/etc/owner-certs/" + certificate;
+        File.WriteAllText(onControl, "owner certificate");
+        var (window, ci) = ConnectStandIn();
+        const string password = "Backup#2026x";
+        string zip = "";
+        try
+        {
+            window.BackupSystemCommand(window, new RoutedEventArgs());
+            Assert.Contains($"Protect the backup of \"{ci.ControlName}\" with a password?", Answer(window, "Yes"));
+            var dialog = EnterPassword(window, "Ab#1x");
+            Assert.Equal("Password must be at least 8 characters in length", Answer(dialog, "Ok"));
+            EnterPassword(window, password);
+            var shown = Owned<DisplayFilesRetrievedDialog>(window, 60);
+            string prefix = MainWindow.PathFriendly(ci.ControlName);
+            zip = Directory.GetFiles(ci.RootApplicationsArchiveFolder, prefix + "_SystemBackup_*.zip").OrderBy(File.GetLastWriteTimeUtc).Last();
+            Assert.True(Utility.IsArchivePasswordProtected(zip));
+            using (var archive = new ZipFile(zip) { Password = password })
+            {
+                var names = archive.Cast<ZipEntry>().Select(e => e.Name).ToList();
+                Assert.Contains($"Configuration files/{prefix}_NetworkConfiguration.xml", names);
+                Assert.Contains($"Configuration files/{prefix}_AccountConfiguration.xml", names);
+                Assert.Contains("Application Backup/Applications/Conveyor.prog", names);
+                Assert.Contains("Application Backup/GUI Applications/Panel.wgui", names);
+                Assert.Contains("Owner Certificates/Certificate files/" + certificate, names);
+                Assert.DoesNotContain(names, n => n.StartsWith("System Log files"));
+            }
+            shown.Close();
+
+            File.Delete(onControl);
+            Picker.Answers.Enqueue(zip);
+            window.RestoreSystemCommand(window, new RoutedEventArgs());
+            EnterPassword(window, "Wrong#2026x");
+            Assert.Contains("The password does not open", Answer(window, "Ok"));
+            Picker.Answers.Enqueue(zip);
+            window.RestoreSystemCommand(window, new RoutedEventArgs());
+            EnterPassword(window, password);
+            var restore = Owned<RestoreDialog>(window);
+            Assert.True(restore.FindControl<Button>("RestoreApplicationFilesButton")!.IsEnabled);
+            restore.RestoreOwnerCertFiles(restore, new RoutedEventArgs());
+            Assert.True(ControlInterfaceTests.WaitFor(() => restore.FindControl<Image>("RestoreOwnerCertFilesComplete")!.IsVisible, 60), Messages(window));
+            Assert.Equal("owner certificate", File.ReadAllText(onControl));
+            restore.Close();
+        }
+        finally
+        {
+            Close(window, ci);
+            File.Delete(onControl);
+            if (zip != "") File.Delete(zip);
+        }
+    }
+
+    [AvaloniaFact]
+    public void ATroubleshootingArchiveOfAVxWorksControlHoldsItsMessagesAndLogsAndNoAccounts()
+    {
+        using var control = new OwnControl("VxWorks FTP/TCP");
+        var (window, ci) = Connect("VxWorks FTP/TCP");
+        try
+        {
+            // A VxWorks service pack is not for a Linux PC.
+            window.InstallServicePackCommand(window, new RoutedEventArgs());
+            Assert.Equal("VxWorks service packs cannot be run on a Linux PC.", Answer(window, "Ok"));
+
+            window.CreateSystemArchiveCommand(window, new RoutedEventArgs());
+            Assert.Contains("Protect the archive of \"B14Control\" with a password?", Answer(window, "No"));
+            Owned<DisplayFilesRetrievedDialog>(window, 60).Close();
+            string zip = Directory.GetFiles(ci.RootApplicationsArchiveFolder, "B14Control_TroubleshootingArchive_*.zip").Single();
+            Assert.False(Utility.IsArchivePasswordProtected(zip));
+            using var archive = new ZipFile(zip);
+            var names = archive.Cast<ZipEntry>().Select(e => e.Name).ToList();
+            Assert.Contains("Information files/B14Control_Messages.txt", names);
+            Assert.Contains("System Log files/messages.log", names);
+            Assert.Contains("Configuration files/B14Control_NetworkConfiguration.xml", names);
+            Assert.Contains("Application Backup/Applications/Conveyor.out", names);
+            Assert.DoesNotContain(names, n => n.StartsWith("Owner Certificates") || n.EndsWith("_AccountConfiguration.xml"));
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [Fact]
+    public void AnArchivePasswordIsCheckedAgainstTheEncryptedEntries()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "ArchivePassword." + Guid.NewGuid().ToString("N"));
+        string source = Path.Combine(folder, "source"), plain = Path.Combine(folder, "plain");
+        Directory.CreateDirectory(source);
+        Directory.CreateDirectory(plain);
+        File.WriteAllText(Path.Combine(source, "a.txt"), "archived");
+        File.WriteAllText(Path.Combine(plain, "b.txt"), "archived");
+        try
+        {
+            string archives = Path.Combine(folder, "archives");
+            Directory.CreateDirectory(archives);
+            Assert.True(Utility.ZipDirectory(source, archives, "secret.zip", "Right#2026"));
+            Assert.True(Utility.ZipDirectory(plain, archives, "plain.zip"));
+            string secret = Path.Combine(archives, "secret.zip");
+            Assert.True(Utility.IsArchivePasswordProtected(secret));
+            Assert.True(Utility.VerifyArchivePassword(secret, "Right#2026"));
+            Assert.False(Utility.VerifyArchivePassword(secret, "Wrong#2026"));
+            Assert.False(Utility.IsArchivePasswordProtected(Path.Combine(archives, "plain.zip")));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+}

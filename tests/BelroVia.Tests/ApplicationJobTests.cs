@@ -11,8 +11,9 @@ using ZalvaniaManager;
 namespace BelroVia.Tests;
 
 /// <summary>
-/// The applications jobs (start, restart, stop, clear autostart), the privilege levels, the request
-/// timeout and the connection response's protocol and CPU fields, through the main window's handlers and
+/// The jobs of the applications tab (start, restart, stop, clear autostart), network scan, logout,
+/// login as another user, password change, control information and reboot, the privilege levels, the
+/// request timeout and the connection response's protocol and CPU fields, through the main window's handlers and
 /// ControlInterface, against a control of its own: the stand-in control's AMService
 /// (stubs/control/amservice.py) on 127.0.66.8:667, reached as a TCP/FTP control, so that no other
 /// session changes its applications meanwhile.
@@ -29,13 +30,13 @@ public class ApplicationJobTests
         readonly Process _process;
         readonly string _root = Path.Combine(Path.GetTempPath(), "BelroVia.Tests." + Guid.NewGuid().ToString("N"));
 
-        public OwnControl(string protocol = "Linux SSH", string cpu = "Syscon1")
+        public OwnControl(string protocol = "Linux SSH", string cpu = "Syscon1", bool beacon = false)
         {
             string folder = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
             var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var argument in new[] { Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", ControlIP,
-                         "--name", "JobControl", "--protocol", protocol, "--cpu", cpu, "--root", _root, "--beacon", "off",
+                         "--name", "JobControl", "--protocol", protocol, "--cpu", cpu, "--root", _root, "--beacon", beacon ? "on" : "off", "--beacon-interval", "0.5",
                          "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1" })
                 start.ArgumentList.Add(argument);
             _process = Process.Start(start)!;
@@ -65,6 +66,7 @@ public class ApplicationJobTests
         public static string[] Ask(params string[] fields)
         {
             using var client = new TcpClient(ControlIP, 667);
+            client.ReceiveTimeout = 5000;
             var stream = client.GetStream();
             stream.Write(Encoding.ASCII.GetBytes(string.Concat(fields.Select(f => f + "\0"))));
             var buffer = new byte[4096];
@@ -122,6 +124,12 @@ public class ApplicationJobTests
         ControlInterfaceTests.WaitFor(() => !window.OwnedWindows.Contains(box), 5);
         return text;
     }
+
+    static void Click(MainWindow window, string menuItem) =>
+        window.FindControl<MenuItem>(menuItem)!.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+    static string ControlMessages(MainWindow window) =>
+        (window.FindControl<TextBox>("ApplicationTabMessages")!.Text ?? "") + (window.FindControl<TextBox>("ControlTabMessages")!.Text ?? "");
 
     static bool StateIs(ControlInterface ci, string application, ApplicationState state) =>
         ci.Applications.Contains(application) && ci.ApplicationStatus(application) == state;
@@ -187,6 +195,105 @@ public class ApplicationJobTests
             Assert.True(ControlInterfaceTests.WaitFor(() => (messages.Text ?? "").Contains("REQ_StartApp(\"Mixer.wtoc\") failed on JobControl: ACCESS_DENIED"), 10),
                 messages.Text);
             Assert.Equal("10", OwnControl.Ask("9", "Mixer.wtoc")[2]);
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void ScanningTheNetworkListsTheControlFromItsBeacon()
+    {
+        using var control = new OwnControl(beacon: true);
+        var window = new MainWindow();
+        window.Show();
+        try
+        {
+            window.ControlList.RemoveAll(r => r.IPAddress == ControlIP);     // a row kept from an earlier run
+            Click(window, "ScanNetworkMenuItem");
+            Assert.True(ControlInterfaceTests.WaitFor(() => window.ControlList.Any(r => r.IPAddress == ControlIP), 10), "no beacon received");
+            var row = window.ControlList.First(r => r.IPAddress == ControlIP);
+            Assert.Equal("JobControl", row.Name);
+            Assert.Equal("Linux SSH", row.Protocol);
+        }
+        finally
+        {
+            if (window.ScanningNetwork) Click(window, "ScanNetworkMenuItem");
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public void LogoutLoginAsAnotherUserAndChangeThePassword()
+    {
+        using var control = new OwnControl();
+        var (window, ci) = Connect("admin", "Admin#015");
+        try
+        {
+            Click(window, "LogoutMenuItem");
+            Assert.Contains("logout", Answer(window, "Ok"));
+            Assert.True(ControlInterfaceTests.WaitFor(() => ci.AccountLevel == 0 && ci.AccountName == ControlInterface.NO_ACCOUNT, 10));
+            Assert.Equal("0", OwnControl.Ask("59")[2]);
+
+            ci.AMServiceLogin("operator", "wrong");
+            Assert.True(ControlInterfaceTests.WaitFor(() => ControlMessages(window).Contains("Login failed: ACCESS_DENIED"), 10), ControlMessages(window));
+            ci.AMServiceLogin("viewer", "Viewer#01");
+            Assert.True(ControlInterfaceTests.WaitFor(() => ci.AccountName == "viewer" && ci.AccountLevel == 1, 10), "not logged in as viewer");
+
+            ci.ChangePassword("Viewer#02");
+            Assert.True(ControlInterfaceTests.WaitFor(() => ci.Password == "Viewer#02", 10), "password not changed");
+            Assert.Equal(((int)RequestResult.ACCESS_DENIED).ToString(), OwnControl.Ask("54", "viewer", "Viewer#01")[1]);
+            Assert.Equal("0", OwnControl.Ask("54", "viewer", "Viewer#02")[1]);
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void ControlInformationIsShownAndWrittenToItsFile()
+    {
+        using var control = new OwnControl();
+        var (window, ci) = Connect("admin", "Admin#015");
+        try
+        {
+            File.Delete(ci.ControlInfoFile);
+            window.FindControl<Button>("InfoButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(ci.ControlInfoFile), 10), "no information file");
+            Assert.EndsWith("JobControl_Info.txt", ci.ControlInfoFile);
+            // A Linux control's CPU information is the description of its CPU module (chassis 0, slot 1).
+            Assert.Contains("XT-CPU-LX", File.ReadAllText(ci.ControlInfoFile));
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void RebootDisconnectsAndTheControlComesBackWithItsAutostartApplication()
+    {
+        using var control = new OwnControl();
+        var (window, ci) = Connect("admin", "Admin#015");
+        try
+        {
+            ci.StartApplication("Mixer.wtoc");
+            Assert.True(ControlInterfaceTests.WaitFor(() => StateIs(ci, "Mixer.wtoc", ApplicationState.RUNNING), 20), "not running");
+
+            Click(window, "RebootMenuItem");
+            Assert.Contains("reboot", Answer(window, "Yes"));
+            Assert.True(ControlInterfaceTests.WaitFor(() => !ci.Connected, 10), "still connected");
+            Assert.Contains("is honoring the reboot request", ControlMessages(window));
+
+            // After its restart the control runs its autostart application again.
+            string? state = null;
+            Assert.True(ControlInterfaceTests.WaitFor(() =>
+            {
+                try { state = OwnControl.Ask("9", "Mixer.wtoc")[2]; } catch (Exception) { state = null; }
+                return state == "8" || state == "9";
+            }, 15), $"state {state}");
         }
         finally
         {

@@ -236,7 +236,7 @@ namespace BelroVia.Views
                 windowWidthTimer.Start();
 
                 System.Timers.Timer windowPositionTimer = new System.Timers.Timer(600) { AutoReset = false };
-                windowPositionTimer.Elapsed += (source, args) => Invoke(() => EstablishWindowPosition(source, args));
+                windowPositionTimer.Elapsed += (source, args) => Invoke(() => { if (IsVisible) EstablishWindowPosition(source, args); });
                 windowPositionTimer.Start();
             }
 

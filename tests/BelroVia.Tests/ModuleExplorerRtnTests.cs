@@ -1,0 +1,250 @@
+using System.Diagnostics;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using BelroVia.Views;
+using SecureShell;
+using ZalvaniaManager;
+
+namespace BelroVia.Tests;
+
+/// <summary>
+/// The module explorer (chassis, description with tables and temperature histogram, description
+/// file, module updates and their order) and the RTN connection (CPU definitions of [50], the
+/// per-CPU menus, closing), through the main window's and the explorer's own handlers and
+/// ControlInterface, against the stand-in control's AMService (stubs/control/amservice.py): a
+/// control of the test's own on 127.0.66.15:667 reached as a TCP/FTP control, and for the RTN
+/// CPUs behind their NAT ports the stand-in control itself (stubs/control/start.sh: 127.0.0.1,
+/// RTN-1L and RTN-1R at 127.0.0.1:4601/4701 and 4602/4702).
+/// </summary>
+public class ModuleExplorerRtnTests
+{
+    const string ControlIP = "127.0.66.15";
+
+    sealed class OwnControl : IDisposable
+    {
+        readonly Process _process;
+        readonly string _root = Path.Combine(Path.GetTempPath(), "BelroVia.Tests." + Guid.NewGuid().ToString("N"));
+        public readonly List<string> Log = new();
+
+        public OwnControl(params string[] extra)
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
+            var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var argument in new[] { Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", ControlIP,
+                         "--name", "ModuleControl", "--root", _root, "--beacon", "off", "--account", "admin:Admin#015:15" }.Concat(extra))
+                start.ArgumentList.Add(argument);
+            _process = Process.Start(start)!;
+            _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (Log) Log.Add(e.Data); };
+            _process.BeginOutputReadLine();
+            Assert.True(ControlInterfaceTests.WaitFor(() => { lock (Log) return Log.Any(l => l.Contains("AMService")); }, 10), "no stand-in AMService");
+        }
+
+        /// <summary>
+        /// Index of the first (or last) request the control answered that starts with the text.
+        /// </summary>
+        public int Answered(string request, bool last = false)
+        {
+            lock (Log) return last ? Log.FindLastIndex(l => l.Contains($" {request}")) : Log.FindIndex(l => l.Contains($" {request}"));
+        }
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.WaitForExit();
+            if (Directory.Exists(_root)) Directory.Delete(_root, true);
+        }
+    }
+
+    static (MainWindow, ControlInterface) Connect(string ip, CS_CONNECT_TYPE type, string account, string password)
+    {
+        var window = new MainWindow();
+        window.Show();
+        var ci = new ControlInterface(window, ip, type, 0, 0, account, password);
+        bool added = false;
+        window.AddControlToList(false, "", "", "", "", ip, "Linux SSH", ref added);
+        window.LocalControlInterfaces.Add(ci);
+        string message = "";
+        Assert.True(ci.Connect(ref message), message);
+        Assert.True(ControlInterfaceTests.WaitFor(() => ci.SessionFullyEstablished), "session not established");
+        return (window, ci);
+    }
+
+    static void Close(MainWindow window, ControlInterface ci)
+    {
+        foreach (var explorer in window.OwnedWindows.OfType<ModuleExplorer>().ToList()) explorer.Close();
+        window.RtnControlInterfaces.ForEach(rtn => rtn.Disconnect(false));
+        window.RtnControlInterfaces.Clear();
+        ci.Disconnect(false);
+        window.LocalControlInterfaces.Clear();
+        window.Close();
+    }
+
+    static string Answer(Window owner, string button = "Ok")
+    {
+        Assert.True(ControlInterfaceTests.WaitFor(() => owner.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().Any(), 15), "no message box");
+        var box = owner.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().First();
+        string text = box.FindControl<TextBlock>("Text")!.Text ?? "";
+        box.FindControl<StackPanel>("Buttons")!.Children.OfType<Button>().First(b => (string?)b.Content == button)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        ControlInterfaceTests.WaitFor(() => !owner.OwnedWindows.Contains(box), 5);
+        return text;
+    }
+
+    static List<ModuleExplorer> OpenExplorers(MainWindow window, int count)
+    {
+        window.ManageModulesCommand(window, new RoutedEventArgs());
+        Assert.True(ControlInterfaceTests.WaitFor(() => window.OwnedWindows.OfType<ModuleExplorer>().Count() == count, 30), "no module explorer");
+        return window.OwnedWindows.OfType<ModuleExplorer>().OrderBy(e => e.Chassis).ToList();
+    }
+
+    static string Slot(ModuleExplorer explorer, int slot) => explorer.FindControl<Label>($"Module{slot + 1}Label")!.Content as string ?? "";
+
+    static string Messages(MainWindow window) => window.FindControl<TextBox>("ApplicationTabMessages")!.Text ?? "";
+
+    [AvaloniaFact]
+    public void TheModuleExplorerShowsEachChassisAndWritesAModulesDetailsToAFile()
+    {
+        using var control = new OwnControl();
+        var (window, ci) = Connect(ControlIP, CS_CONNECT_TYPE.TCP_FTP, "admin", "Admin#015");
+        try
+        {
+            // One window a chassis, with the slots and update states the control reports.
+            var explorers = OpenExplorers(window, 2);
+            Assert.Equal([0, 1], explorers.Select(e => e.Chassis));
+            Assert.StartsWith("XT-CPU-LX", Slot(explorers[0], 1));
+            Assert.Equal("XT-DO-16" + ModuleExplorer.UPDATE_SUFFIX.AVAILABLE, Slot(explorers[0], 3));
+            Assert.Equal("XT-AI-8" + ModuleExplorer.UPDATE_SUFFIX.REQUIRED, Slot(explorers[1], 2));
+            Assert.True(explorers[1].FindControl<TabItem>("Chassis2Tab")!.IsVisible);
+
+            // The details of a module: its tables and the temperature histogram drawn by ScottPlot.
+            var explorer = explorers[0];
+            explorer.OnShowModuleDetails(explorer.FindControl<Label>("Module4Label")!, new RoutedEventArgs());
+            var plots = explorer.FindControl<StackPanel>("PlotPanel")!;
+            Assert.True(ControlInterfaceTests.WaitFor(() => plots.Children.OfType<ScottPlot.Avalonia.AvaPlot>().Any(), 15), "no histogram");
+            Assert.Equal(3, explorer.FindControl<StackPanel>("DescriptionStackPanel")!.Children.OfType<Grid>().Count());
+            Assert.True(File.Exists(ModuleExplorer.PlotImageFilePath));
+
+            // Written to the control's system log folder as <slot>--<module>_details.txt.
+            string file = Path.Combine(ci.SystemLogsFolderForControl, "A3--XT-DO-16_details.txt");
+            if (File.Exists(file)) File.Delete(file);
+            explorer.OnWriteModuleInformationToFile(explorer, new RoutedEventArgs());
+            Assert.Contains(file, Answer(explorer));
+            string text = File.ReadAllText(file);
+            Assert.StartsWith("XT-DO-16:", text);
+            Assert.Matches(@"Temperature \(30, 40\)C\s+2650", text);
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void UpdateAllUpdatesTheIoModulesOfEveryChassisBeforeTheRtnCpu()
+    {
+        using var control = new OwnControl();
+        var (window, ci) = Connect(ControlIP, CS_CONNECT_TYPE.TCP_FTP, "admin", "Admin#015");
+        try
+        {
+            var explorers = OpenExplorers(window, 2);
+            explorers[0].OnUpdateAllModules(explorers[0], new RoutedEventArgs());
+            // While the I/O modules update, the RTN CPU waits (IoModuleUpdatingChecker).
+            Assert.True(ControlInterfaceTests.WaitFor(() => explorers.Any(e => e.ExplorerUpdatingIOModules()), 5));
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains("Chassis2 of \"ModuleControl\": 2 module update(s) completed, 0 failed."), 40),
+                Messages(window));
+            Assert.Contains("Chassis1 of \"ModuleControl\": 1 module update(s) completed, 0 failed.", Messages(window));
+
+            int rtnCpuRequest = control.Answered("1116['1', '1']");
+            Assert.True(control.Answered("1116['0', '3']") >= 0 && control.Answered("1116['1', '2']") >= 0 && rtnCpuRequest >= 0);
+            Assert.True(control.Answered("1117['1', '2']", last: true) < rtnCpuRequest);
+            Assert.True(control.Answered("1117['0', '3']", last: true) < rtnCpuRequest);
+            Assert.False(ModuleExplorer.IsUpdatingModules);
+            Assert.Equal("XT-D16 RTN remote CPU" + ModuleExplorer.UPDATE_SUFFIX.SUCCEEDED, Slot(explorers[1], 1));
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void RtnDefinitionsGiveEachCpuItsChassisAndSide()
+    {
+        // A TCP control (VxWorks) reaches its CPUs without the NAT ports: each is this control again,
+        // logged in with the RTN account.
+        string rtnAccount = $"{ControlInterface.RTN_ACCOUNT}:{ControlInterface.RTN_PASSWORD}:1";
+        string[] vxWorks = ["--protocol", "VxWorks FTP/TCP", "--account", rtnAccount];
+        MainWindow window;
+        ControlInterface ci;
+        using (new OwnControl([.. vxWorks, "--rtn", "1:0:1", "--rtn", "2:1:2", "--rtn", "3:2:3"]))
+        {
+            (window, ci) = Connect(ControlIP, CS_CONNECT_TYPE.TCP_FTP, "admin", "Admin#015");
+            try
+            {
+                window.ToggleRtnConnection(window, new RoutedEventArgs());
+                Assert.True(ControlInterfaceTests.WaitFor(() => window.RtnControlInterfaces.Count == 3 && window.RtnControlInterfaces.All(r => r.SessionFullyEstablished), 30), Messages(window));
+                Assert.Equal(["1L", "2R", "3Undefined"], window.RtnControlInterfaces.OrderBy(r => r.ChassisNumber).Select(r => $"{r.ChassisNumber}{r.RTNCpuPosition}"));
+                Assert.All(window.RtnControlInterfaces, r => Assert.Equal(ControlInterface.RTN_ACCOUNT, r.AccountName));
+                Assert.Contains("Connected to remote CPUs", Answer(window));
+            }
+            finally
+            {
+                Close(window, ci);
+            }
+        }
+
+        using var wrong = new OwnControl([.. vxWorks, "--rtn", "1:0:1:7"]);
+        (window, ci) = Connect(ControlIP, CS_CONNECT_TYPE.TCP_FTP, "admin", "Admin#015");
+        try
+        {
+            // Four pieces for one CPU: the count and the data disagree, nothing is connected.
+            window.ToggleRtnConnection(window, new RoutedEventArgs());
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains("No RTN CPUs reported by \"ModuleControl\""), 15), Messages(window));
+            Assert.Contains("Unexpected CPU definition count", Messages(window));
+            Assert.Empty(window.RtnControlInterfaces);
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void TheRtnConnectionReachesEachCpuThroughItsNatPortsAndCloses()
+    {
+        var (window, ci) = Connect("127.0.0.1", CS_CONNECT_TYPE.SSH_SFTP, "obtanix", "control");
+        try
+        {
+            window.ToggleRtnConnection(window, new RoutedEventArgs());
+            Assert.True(ControlInterfaceTests.WaitFor(() => window.RtnControlInterfaces.Count == 2 && window.RtnControlInterfaces.All(r => r.SessionFullyEstablished), 40),
+                Messages(window));
+            Assert.Contains("Connected to remote CPUs", Answer(window));
+            var left = window.RtnControlInterfaces.Single(r => r.RTNCpuPosition == ControlInterface.RTN_CPU_POS.L);
+            Assert.Equal("RTN-1L", left.ControlName);
+            Assert.Equal("RTNAdmin", left.AccountName);
+            Assert.True(left.IsSyscon);
+            Assert.True(window.RtnControlInterfaces.Single(r => r.RTNCpuPosition == ControlInterface.RTN_CPU_POS.R).IsBackup);
+
+            // The CPU's menu reaches that CPU: its information file names it.
+            var rtnMenu = window.FindControl<MenuItem>("RtnMenu")!;
+            var cpuMenu = rtnMenu.Items.OfType<MenuItem>().Single(m => (m.Header as string ?? "").Contains("\"RTN-1L\""));
+            Assert.Equal(12, cpuMenu.Items.Count);
+            string info = Path.Combine(left.SystemLogsFolderForControl, "RTN-1L_Info.txt");
+            if (File.Exists(info)) File.Delete(info);
+            cpuMenu.Items.OfType<MenuItem>().First().RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(info) && File.ReadAllText(info).Contains("Control: RTN-1L"), 20), "no information from RTN-1L");
+
+            // Closing removes the CPUs and their menus.
+            window.ToggleRtnConnection(window, new RoutedEventArgs());
+            Assert.Empty(window.RtnControlInterfaces);
+            Assert.Equal(2, rtnMenu.Items.Count);
+            Assert.False(left.Connected);
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+}

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -20,13 +19,17 @@ public class MainWindowOwnJobTests : IDisposable
     static string DefaultConfigurationFile => Utility.CombinePath(Utility.AppManagerConfigurationFolder, MainWindow.DefaultConfigurationFileName);
 
     readonly byte[]? _savedConfiguration = File.Exists(DefaultConfigurationFile) ? File.ReadAllBytes(DefaultConfigurationFile) : null;
+    readonly byte[]? _savedBackup = File.Exists(DefaultConfigurationFile + ".bak") ? File.ReadAllBytes(DefaultConfigurationFile + ".bak") : null;
     readonly string _folder = Directory.CreateTempSubdirectory("BelroVia.Tests.").FullName;
+
+    public MainWindowOwnJobTests() => ResetSettings();
 
     public void Dispose()
     {
         if (_savedConfiguration != null) File.WriteAllBytes(DefaultConfigurationFile, _savedConfiguration);
         else File.Delete(DefaultConfigurationFile);
-        File.Delete(DefaultConfigurationFile + ".bak");
+        if (_savedBackup != null) File.WriteAllBytes(DefaultConfigurationFile + ".bak", _savedBackup);
+        else File.Delete(DefaultConfigurationFile + ".bak");
         Directory.Delete(_folder, true);
         ResetSettings();
     }
@@ -55,9 +58,6 @@ public class MainWindowOwnJobTests : IDisposable
     static MenuItem Item(MainWindow window, string header) =>
         window.GetLogicalDescendants().OfType<MenuItem>().First(m => m.Header as string == header);
 
-    static bool Load(MainWindow window, string path, bool augment) =>
-        (bool)typeof(MainWindow).GetMethod("LoadConfiguration", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, new object[] { path, augment })!;
-
     static List<string> Names(MainWindow window) => window.ControlList.Select(r => r.Name).ToList();
 
     [AvaloniaFact]
@@ -69,22 +69,35 @@ public class MainWindowOwnJobTests : IDisposable
         File.WriteAllText(second, Configuration(("Oven 2", "127.0.0.12"), ("Lab", "127.0.0.13")));
         File.WriteAllText(broken, Configuration(("Dryer", "127.0.0.14")).Replace("</ControlList>", "</ControlList><Extra />"));
         var window = TestApp.OpenMainWindow();
+        var messages = window.FindControl<TextBox>("ControlTabMessages")!;
+        void Open(string menuItem, string file)
+        {
+            Picker.Answers.Enqueue(file);
+            Click(window.FindControl<MenuItem>(menuItem)!);
+        }
         try
         {
-            Assert.True(Load(window, first, false));
-            Assert.True(Load(window, second, true));
+            Open("OpenConfigurationMenuItemReplace", first);
+            Open("OpenConfigurationMenuItemAugment", second);
             Assert.Equal(new[] { "Press", "Oven 2", "Lab" }, Names(window));
-            Assert.Contains("Loaded 1 control entries from second.cfg; Updated 1 entries.", window.FindControl<TextBox>("ControlTabMessages")!.Text);
+            Assert.Contains("Loaded 1 control entries from second.cfg; Updated 1 entries.", messages.Text);
 
-            Assert.False(Load(window, broken, false));
+            Open("OpenConfigurationMenuItemReplace", broken);
             Assert.Equal(new[] { "Press", "Oven 2", "Lab" }, Names(window));
-            Assert.Contains("Configuration file schema Error: The element 'Configuration' has invalid child element 'Extra'", window.FindControl<TextBox>("ControlTabMessages")!.Text);
+            Assert.Contains("Configuration file schema Error: The element 'Configuration' has invalid child element 'Extra'", messages.Text);
 
-            Assert.True(Load(window, first, false));
+            // Saved and opened again in place of the list: the same three controls.
+            string saved = Path.Combine(_folder, "saved.cfg");
+            Picker.Answers.Enqueue(saved);
+            Click(window.FindControl<MenuItem>("SaveConfigurationMenuItem")!);
+            Open("OpenConfigurationMenuItemReplace", first);
             Assert.Equal(new[] { "Press", "Oven" }, Names(window));
+            Open("OpenConfigurationMenuItemReplace", saved);
+            Assert.Equal(new[] { "Press", "Oven 2", "Lab" }, Names(window));
         }
         finally
         {
+            Picker.Answers.Clear();
             window.Close();
         }
     }
@@ -190,23 +203,35 @@ public class MainWindowOwnJobTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void F1OpensTheHelpInTheChosenViewerAtThePageOfTheTab()
+    public void TheHelpViewerItemAndF1OpenTheHelpInTheChosenViewerAtThePageOfTheTab()
     {
         File.Delete(DefaultConfigurationFile);
-        // A viewer that writes down what it was given; the window names it by its bare name.
+        // A viewer that writes down what it was given; the window starts it by its bare name.
         string viewer = Path.Combine(_folder, "helpviewer"), arguments = Path.Combine(_folder, "arguments");
         File.WriteAllText(viewer, $"#!/bin/sh\necho \"$@\" > {arguments}\n");
         File.SetUnixFileMode(viewer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         string path = Environment.GetEnvironmentVariable("PATH")!;
         Environment.SetEnvironmentVariable("PATH", _folder + ":" + path);
-        MainWindow.HelpFileViewerPath = viewer;
+        string expected = Utility.CombinePath(Utility.InstallationFolder(), "AppManagerHelp.pdf") + " --page-label=5";
+        string Shown()
+        {
+            Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(arguments) && new FileInfo(arguments).Length > 0, 10));
+            string text = File.ReadAllText(arguments).Trim();
+            File.Delete(arguments);
+            return text;
+        }
         var window = TestApp.OpenMainWindow();
         try
         {
-            Assert.Equal("Help Viewer (\"helpviewer\")", window.FindControl<MenuItem>("HelpViewerMenuItem")!.Header);
+            var item = window.FindControl<MenuItem>("HelpViewerMenuItem")!;
+            Assert.Equal("Help Viewer (system)", item.Header);
+            Picker.Answers.Enqueue(viewer);
+            Click(item);
+            Assert.Equal("Help Viewer (\"helpviewer\")", item.Header);
+            Assert.Equal(expected, Shown());
+
             window.KeyPress(Key.F1, RawInputModifiers.None, PhysicalKey.F1, null);
-            Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(arguments) && new FileInfo(arguments).Length > 0, 10));
-            Assert.Equal(Utility.CombinePath(Utility.InstallationFolder(), "AppManagerHelp.pdf") + " --page-label=5", File.ReadAllText(arguments).Trim());
+            Assert.Equal(expected, Shown());
         }
         finally
         {

@@ -18,7 +18,7 @@ namespace BelroVia.Views
 {
     /// <summary>
     /// Browses the control's folders over the file transfer session of a control interface:
-    /// list, open, go up, download, upload and delete files.
+    /// list, open, go up, download, upload, rename and delete files.
     /// </summary>
     public class FileExplorerDialog : Window
     {
@@ -42,6 +42,7 @@ namespace BelroVia.Views
         readonly TextBox _pathBox = new() { Margin = new Thickness(4), MinWidth = 300 };
         readonly ListBox _list = new() { SelectionMode = SelectionMode.Multiple };
         readonly TextBlock _status = new() { Margin = new Thickness(4) };
+        readonly TextBox _nameBox = new() { Margin = new Thickness(4), MinWidth = 160 };
         readonly Dictionary<string, string> _folders;
         string _currentFolder = "";
 
@@ -67,6 +68,7 @@ namespace BelroVia.Views
             _pathBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) OpenFolder(_pathBox.Text ?? "/"); };
             _list.ItemsSource = _entries;
             _list.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<FileEntry>((entry, _) => new TextBlock { Text = entry?.Display });
+            _list.SelectionChanged += (_, _) => { if (_list.SelectedItem is FileEntry { IsDirectory: false } entry) _nameBox.Text = entry.Name; };
             _list.DoubleTapped += (_, _) =>
             {
                 if (_list.SelectedItem is FileEntry { IsDirectory: true } entry) OpenFolder(Utility.CombinePath(_currentFolder, entry.Name, ""));
@@ -89,6 +91,8 @@ namespace BelroVia.Views
                     MakeButton("Refresh", (_, _) => OpenFolder(_currentFolder)),
                     MakeButton("Download...", OnDownload),
                     MakeButton("Upload...", OnUpload),
+                    _nameBox,
+                    MakeButton("Rename", OnRename),
                     MakeButton("Delete", OnDelete),
                     MakeButton("Close", (_, _) => Close())
                 }
@@ -170,6 +174,23 @@ namespace BelroVia.Views
             if (files.Count == 0 || _controlInterface == null) return;
             _status.Text = $"Uploading {files.Count} file(s) to \"{_currentFolder}\"...";
             await Task.Run(() => _controlInterface.SendFiles(files, _currentFolder, true));
+            OpenFolder(_currentFolder);
+        }
+
+        /// <summary>
+        /// Renames the selected file to the name in the box beside the button.
+        /// </summary>
+        async void OnRename(object? sender, RoutedEventArgs e)
+        {
+            string newName = _nameBox.Text?.Trim() ?? "";
+            if (_list.SelectedItem is not FileEntry { IsDirectory: false } entry || newName.Length == 0 || newName == entry.Name) return;
+            if (_entries.Any(f => f.Name == newName) && await MessageBox.Show(this, $"\"{newName}\" already exists in \"{_currentFolder}\". Replace it?", "Rename file",
+                    MessageBox.MessageBoxButtons.YesNo, MessageBox.MessageBoxIcons.Question) != MessageBox.MessageBoxResult.Yes) return;
+            string message = "";
+            string from = Utility.CombinePath(_currentFolder, entry.Name, ""), to = Utility.CombinePath(_currentFolder, newName, "");
+            if (!await Task.Run(() => ChilkatFileTransfer.RenameFile(_fileTransferKey, from, to, ref message)))
+                MainWindow.AddTabWindowMessage($"Unable to rename \"{entry.Name}\" to \"{newName}\": {message}{Environment.NewLine}",
+                    MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both, MainWindow.TextColorType.Error);
             OpenFolder(_currentFolder);
         }
 

@@ -183,11 +183,12 @@ public class FileJobTests
     }
 
     [AvaloniaFact]
-    public void TheFileExplorerListsTheProgramsFolderAndDeletesAFile()
+    public void TheFileExplorerListsRenamesAndDeletesAFile()
     {
-        string name = Unique(".logConfig");
+        string first = Unique(".logConfig"), existing = Unique(".logConfig"), name = Unique(".logConfig");
         string onControl = ControlRoot + ProgramsFolder + name;
-        File.WriteAllText(onControl, "explored");
+        File.WriteAllText(ControlRoot + ProgramsFolder + first, "explored");
+        File.WriteAllText(ControlRoot + ProgramsFolder + existing, "kept");
         var (window, ci) = ConnectStandIn();
         try
         {
@@ -195,9 +196,23 @@ public class FileJobTests
             Assert.True(ControlInterfaceTests.WaitFor(() => window.OwnedWindows.OfType<FileExplorerDialog>().Any(), 20));
             var explorer = window.OwnedWindows.OfType<FileExplorerDialog>().First();
             var list = explorer.GetVisualDescendants().OfType<ListBox>().First();
-            Assert.True(ControlInterfaceTests.WaitFor(() => list.Items.OfType<FileExplorerDialog.FileEntry>().Any(e => e.Name == name), 20));
-            var entry = list.Items.OfType<FileExplorerDialog.FileEntry>().First(e => e.Name == name);
-            Assert.Equal("8", entry.Size);
+            FileExplorerDialog.FileEntry? Entry(string file) => list.Items.OfType<FileExplorerDialog.FileEntry>().FirstOrDefault(e => e.Name == file);
+            Assert.True(ControlInterfaceTests.WaitFor(() => Entry(first) != null && Entry(existing) != null, 20));
+            Assert.Equal("8", Entry(first)!.Size);
+
+            // Renaming onto a name that exists asks first; "No" keeps both files.
+            list.SelectedItem = Entry(first);
+            var nameBox = explorer.GetVisualDescendants().OfType<TextBox>().Last();
+            Assert.Equal(first, nameBox.Text);
+            nameBox.Text = existing;
+            Click(explorer, "Rename");
+            Assert.Contains("already exists", Answer(explorer, "No"));
+            Assert.Equal("kept", File.ReadAllText(ControlRoot + ProgramsFolder + existing));
+            nameBox.Text = name;
+            Click(explorer, "Rename");
+            Assert.True(ControlInterfaceTests.WaitFor(() => Entry(name) != null && Entry(first) == null, 20));
+            Assert.Equal("explored", File.ReadAllText(onControl));
+            var entry = Entry(name)!;
 
             list.SelectedItem = entry;
             Click(explorer, "Delete");
@@ -209,7 +224,7 @@ public class FileJobTests
         finally
         {
             Close(window, ci);
-            File.Delete(onControl);
+            foreach (var file in new[] { first, existing, name }) File.Delete(ControlRoot + ProgramsFolder + file);
         }
     }
 

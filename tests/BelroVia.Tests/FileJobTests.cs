@@ -369,7 +369,10 @@ public class FileJobTests
             Assert.Equal("vx program", File.ReadAllText(onControl));
             Assert.Equal(FileTime, File.GetLastWriteTimeUtc(onControl));
 
-            ci.RetrieveAefFile(false);
+            var aefItem = window.FindControl<MenuItem>("RetrieveSatCertificatesMenuItem")!;
+            Assert.True(aefItem.IsVisible);
+            Assert.Equal("Retrieve AEF file", aefItem.Header);
+            window.RetrieveSatCertificatesCommand(aefItem, new RoutedEventArgs());
             Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(retrieved) && File.ReadAllText(retrieved) == "aef", 20), Messages(window));
         }
         finally

@@ -142,6 +142,26 @@ public class ModuleExplorerRtnTests
     }
 
     [AvaloniaFact]
+    public void AVxWorksControlShowsItsIoModulesAfterThePowerSupplyAndCpuSlots()
+    {
+        using var control = new OwnControl("--protocol", "VxWorks FTP/TCP");
+        var (window, ci) = Connect(ControlIP, CS_CONNECT_TYPE.TCP_FTP, "admin", "Admin#015");
+        try
+        {
+            // I/O module n ([42], [49] from 0) is slot n + 2 of the VME chassis.
+            var explorer = OpenExplorers(window, 1)[0];
+            Assert.Equal(["", "", "Smart I/O 16 DI", "Smart I/O 16 DO", "Analog I/O 8 AI"], Enumerable.Range(0, 5).Select(slot => Slot(explorer, slot)));
+            explorer.OnShowModuleDescription(explorer.FindControl<Label>("Module4Label")!, new RoutedEventArgs());
+            var description = explorer.FindControl<StackPanel>("DescriptionStackPanel")!;
+            Assert.True(ControlInterfaceTests.WaitFor(() => description.Children.OfType<TextBlock>().Any(t => (t.Text ?? "").StartsWith("Smart I/O 16 DO")), 15));
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
     public void UpdateAllUpdatesTheIoModulesOfEveryChassisBeforeTheRtnCpu()
     {
         using var control = new OwnControl();

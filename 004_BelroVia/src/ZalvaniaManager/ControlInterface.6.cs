@@ -1487,7 +1487,7 @@ namespace ZalvaniaManager
                 FinishChainedRequest(request);
                 return;
             }
-            PerformDirectRequest(request, AMProtocol.PrepareRequest(request, VxSlotNumber(slot)), ParseGetVxModuleName, chassis, slot);
+            PerformDirectRequest(request, AMProtocol.PrepareRequest(request, slot), ParseGetVxModuleName, chassis, slot);
         }
 
         private void GetXtModules(int chassis)

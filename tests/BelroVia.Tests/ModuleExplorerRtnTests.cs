@@ -161,11 +161,15 @@ public class ModuleExplorerRtnTests
         }
     }
 
-    [AvaloniaFact]
-    public void UpdateAllUpdatesTheIoModulesOfEveryChassisBeforeTheRtnCpu()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void UpdateAllUpdatesTheIoModulesOfEveryChassisBeforeTheRtnCpu(bool concurrent)
     {
         using var control = new OwnControl();
         var (window, ci) = Connect(ControlIP, CS_CONNECT_TYPE.TCP_FTP, "admin", "Admin#015");
+        bool concurrentBefore = MainWindow.ConcurrentModuleUpdates;
+        MainWindow.ConcurrentModuleUpdates = concurrent;
         try
         {
             var explorers = OpenExplorers(window, 2);
@@ -185,6 +189,7 @@ public class ModuleExplorerRtnTests
         }
         finally
         {
+            MainWindow.ConcurrentModuleUpdates = concurrentBefore;
             Close(window, ci);
         }
     }

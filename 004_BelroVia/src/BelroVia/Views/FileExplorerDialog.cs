@@ -54,7 +54,7 @@ namespace BelroVia.Views
             _fileTransferKey = fileTransferKey;
             _folders = folders;
             Title = $"Explore files on \"{controlInterface?.ControlName}\"";
-            Width = 640;
+            Width = 780;
             Height = 480;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Background = MainWindow.BackgroundBrush;

@@ -170,7 +170,7 @@ public class ControlSettingsJobTests
     }
 
     [AvaloniaFact]
-    public void AnAccountAddedInTheAccountWindowIsOnTheControlAndTheCurrentAccountIsShown()
+    public void AccountsAddedChangedAndRemovedInTheAccountWindowAndItsRulesReachTheControl()
     {
         using var control = new OwnControl("Linux SSH");
         var (window, ci) = Connect("Linux SSH");
@@ -185,11 +185,40 @@ public class ControlSettingsJobTests
 
             window.AdministerAccountsCommand(window, new RoutedEventArgs());
             var manager = Owned<AccountManager>(window);
-            Assert.Contains(Rows(manager), r => r.AccountName == "viewer" && r.Level == "1");
+            var viewer = Rows(manager).Single(r => r.AccountName == "viewer" && r.Level == "1");
+            // A new account, a changed one (password, duration, fixed password) and a longer
+            // minimum password length go to the control in one commit.
             NewAccount(manager, "tester", "Blue#Sky2026", "5");
+            viewer.Password = "Green#Leaf2026";
+            viewer.Duration = "30";
+            viewer.FixedPassword = true;
+            manager.FindControl<TextBox>("PasswordLength_TextBox")!.Text = "10";
             manager.CommitCommand(manager, new RoutedEventArgs());
-            Assert.Contains("Account changes committed (0 removed, 1 added)", Answer(manager, "Ok"));
-            Assert.Contains("tester:5:", OwnControl.Ask("60")[2]);
+            Assert.Contains("Account changes committed (1 removed, 2 added)", Answer(manager, "Ok"));
+            string accounts = OwnControl.Ask("60")[2];
+            Assert.Contains("tester:5:100:Blue#Sky2026:1;", accounts);
+            Assert.Contains("viewer:1:30:Green#Leaf2026:0;", accounts);
+            Assert.Equal("10", OwnControl.Ask("98")[2]);
+
+            // The configuration file keeps the rules and accounts, never a password.
+            string file = Path.Combine(control.Root, "accounts.xml");
+            Picker.Answers.Enqueue(file);
+            manager.SaveConfiguration(manager, new RoutedEventArgs());
+            Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(file), 10));
+            string saved = File.ReadAllText(file);
+            Assert.Contains("MinPasswordLength=\"10\"", saved);
+            Assert.Contains("<Account Name=\"tester\" Level=\"5\" Duration=\"100\" FixedPassword=\"False\" />", saved);
+            Assert.DoesNotContain("Blue#Sky2026", saved);
+
+            manager.FindControl<DataGrid>("AccountsGrid")!.SelectedItem = Rows(manager).Single(r => r.AccountName == "tester");
+            manager.RemoveAccountCommand(manager, new RoutedEventArgs());
+            manager.CommitCommand(manager, new RoutedEventArgs());
+            Assert.Contains("Account changes committed (1 removed, 0 added)", Answer(manager, "Ok"));
+            Assert.DoesNotContain("tester:", OwnControl.Ask("60")[2]);
+
+            manager.FindControl<DataGrid>("AccountsGrid")!.SelectedItem = Rows(manager).Single(r => r.AccountName == "viewer");
+            manager.UnlockAccountCommand(manager, new RoutedEventArgs());
+            Assert.Equal("Account \"viewer\" is unlocked.", Answer(manager, "Ok"));
             manager.Close();
         }
         finally
@@ -244,7 +273,7 @@ public class ControlSettingsJobTests
     }
 
     [AvaloniaFact]
-    public void NetworkSettingsAppliedInTheWindowChangeTheControlsNtp()
+    public void NetworkSettingsAppliedInTheWindowChangeTheControlsAddressAndNtpAndTheProgramFollows()
     {
         using var control = new OwnControl("Linux SSH");
         var (window, ci) = Connect("Linux SSH");
@@ -253,14 +282,23 @@ public class ControlSettingsJobTests
             window.ManageNetworkSettingsCommand(window, new RoutedEventArgs());
             var settings = Owned<NetworkSettings>(window);
             Assert.Equal(OwnControl.IP, settings.FindControl<TextBox>("IPAddress_TextBox")!.Text);
+            // A new address of the connected adapter: the stand-in keeps it as its state only.
+            string moved = OwnControl.IP[..OwnControl.IP.LastIndexOf('.')] + ".251";
+            settings.FindControl<TextBox>("IPAddress_TextBox")!.Text = moved;
+            settings.OnIPAddressChanged(settings, new RoutedEventArgs());
             settings.FindControl<CheckBox>("EnableNTP")!.IsChecked = true;
             settings.FindControl<TextBox>("NTP_IPAddress_TextBox")!.Text = "127.0.0.1";
             settings.FindControl<TextBox>("NTP_PollingSeconds_TextBox")!.Text = "64";
             settings.Apply(settings, new RoutedEventArgs());
-            Assert.Contains("Enable NTP with IP address \"127.0.0.1\" and update rate \"64\"", Answer(settings, "Ok"));
+            string changes = Answer(settings, "Ok");
+            Assert.Contains("Enable NTP with IP address \"127.0.0.1\" and update rate \"64\"", changes);
+            Assert.Contains($"Change IP address of Adapter#1 to \"{moved}\"", changes);
             Assert.Contains("Successfully performed requested changes", Answer(settings, "Ok"));
             Assert.Equal("1", OwnControl.Ask("30")[2]);
             Assert.Equal(new[] { "64", "127.0.0.1" }, OwnControl.Ask("31")[2..4]);
+            Assert.Equal(moved, OwnControl.Ask("20", "0")[2]);
+            // The program follows the control to its new address.
+            Assert.True(ControlInterfaceTests.WaitFor(() => window.ControlList.Any(r => r.IPAddress == moved), 5));
             settings.Close();
         }
         finally

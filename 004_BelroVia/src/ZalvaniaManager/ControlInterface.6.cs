@@ -1281,6 +1281,7 @@ namespace ZalvaniaManager
                 _networkChangeErrors += $"{request}{context} is not supported by {ControlName}{Environment.NewLine}";
                 return;
             }
+            var answered = new Avalonia.Threading.DispatcherFrame();
             PerformDirectRequest(request, data, (r, result, values, i1, i2) =>
             {
                 RegisterSupport(r, result);
@@ -1295,7 +1296,20 @@ namespace ZalvaniaManager
                     MainWindow.AddTabWindowMessage($"{r}{context} succeeded on {ControlName}{Environment.NewLine}",
                         MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both);
                 }
+                answered.Continue = false;
             });
+            WaitForReply(answered);
+        }
+
+        /// <summary>
+        /// The network settings window reads NetworkChangeErrors right after asking for its changes,
+        /// so on the UI thread each change waits (events still handled) for its reply or timeout.
+        /// </summary>
+        private static void WaitForReply(Avalonia.Threading.DispatcherFrame answered)
+        {
+            if (!answered.Continue || !Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) return;
+            Avalonia.Threading.DispatcherTimer.RunOnce(() => answered.Continue = false, TimeSpan.FromMilliseconds(AMProtocol.FREAKISHLY_SLOW_REQUEST_TIMEOUT_MS + 2000));
+            Avalonia.Threading.Dispatcher.UIThread.PushFrame(answered);
         }
 
         /// <summary>
@@ -1334,7 +1348,13 @@ namespace ZalvaniaManager
         {
             const TRequest request = TRequest.REQ_ReceiveAutoDiscoverySetting;
             if (UnsupportedFunction(request)) return;
-            PerformDirectRequest(request, AMProtocol.PrepareRequest(request, (int)command), ParseBeaconResponse, (int)command);
+            var answered = new Avalonia.Threading.DispatcherFrame();
+            PerformDirectRequest(request, AMProtocol.PrepareRequest(request, (int)command), (r, result, values, c, i2) =>
+            {
+                ParseBeaconResponse(r, result, values, c, i2);
+                answered.Continue = false;
+            }, (int)command);
+            if (command != BeaconCommand.ASK_AM_BEACON_STATUS) WaitForReply(answered);
         }
 
         private void ParseBeaconResponse(TRequest request, RequestResult result, List<string> returnValues, int command, int _2)

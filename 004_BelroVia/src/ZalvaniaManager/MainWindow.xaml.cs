@@ -217,6 +217,8 @@ public partial class MainWindow : Window
         }
 
         ExternalBorder.Background = BackgroundBrush;
+        // The text boxes keep their theme background while pointed at or focused.
+        ExternalBorder.Resources["TextControlBackgroundPointerOver"] = ExternalBorder.Resources["TextControlBackgroundFocused"] = BackgroundBrush;
 
         ControlsTabBorder.Background = BackgroundBrush;
         ApplicationsTabBorder.Background = BackgroundBrush;

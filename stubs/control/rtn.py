@@ -61,6 +61,12 @@ def run_cpu(name, cpu, listeners, args):
         sys.exit(f"rtn {name}: unshare: {os.strerror(ctypes.get_errno())}")
     subprocess.run(["ip", "link", "set", "lo", "up"], check=True)
     root = os.path.join(args.root_base, name)
+    # The SFTP side (sftp-server.sh) looks itself up in the tree's /etc/passwd, which it writes on
+    # first use; the RTN account may not write in the tree (the control account owns it).
+    os.makedirs(os.path.join(root, "etc"), exist_ok=True)
+    if not os.path.exists(os.path.join(root, "etc", "passwd")):
+        with open(os.path.join(root, "etc", "passwd"), "w") as f:
+            f.write("root:x:0:0:root:/:/bin/sh\n")
     log = lambda what: open(os.path.join(args.run, f"rtn-{name}-{what}.log"), "w")
     amservice = [sys.executable, os.path.join(HERE, "amservice.py"), "--host", "127.0.0.1", "--name", name, "--cpu", cpu,
                  "--protocol", args.protocol, "--description", f"RTN CPU {name}", "--root", root, "--beacon", "off",

@@ -261,6 +261,11 @@ public class FileJobTests
         var request = new CertificateRequest("CN=B13 Plant Owner", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
         string local = LocalFile(name, certificate.ExportCertificatePem());
+        // A SAT trust certificate of the PC, listed beside the control's.
+        string pcFolder = Path.Combine(Utility.ObtanixProgramDataFolder, "SAT", "TrustCertificates");
+        Directory.CreateDirectory(pcFolder);
+        string pcName = Unique(".pem"), pcCertificate = Path.Combine(pcFolder, pcName);
+        File.WriteAllText(pcCertificate, certificate.ExportCertificatePem());
         var (window, ci) = ConnectStandIn();
         try
         {
@@ -277,6 +282,7 @@ public class FileJobTests
             Assert.Contains("B13 Plant Owner", row.Subject);
             Assert.Equal(certificate.SerialNumber, row.SerialNumber.Replace(":", "").ToUpperInvariant());
             Assert.Equal(CertificatesDialog.ValidityState.VALID, row.Validity);
+            Assert.True(ControlInterfaceTests.WaitFor(() => grid.ItemsSource!.OfType<CertificatesDialog.CertificateRow>().Any(r => r.FileName == pcName && r.IsLocalFile), 10));
 
             grid.SelectedItem = row;
             Click(dialog, "Remove selected");
@@ -288,6 +294,7 @@ public class FileJobTests
         {
             Close(window, ci);
             File.Delete(onControl);
+            File.Delete(pcCertificate);
         }
     }
 

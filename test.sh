@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 # Debian packages the build, the stubs and the stand-in control need.
-packages=(make gcc libssl-dev openssl python3)
+packages=(make gcc libssl-dev openssl python3 python3-pyftpdlib util-linux iproute2)
 missing=()
 for p in "${packages[@]}"; do
     dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")

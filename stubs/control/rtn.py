@@ -11,9 +11,11 @@
 # Run as root (start.sh); SIGTERM stops every CPU.
 import argparse
 import ctypes
+import fcntl
 import os
 import signal
 import socket
+import struct
 import subprocess
 import sys
 import threading
@@ -53,13 +55,21 @@ def forward(listener, port):
         threading.Thread(target=pump, args=(cpu, client), daemon=True).start()
 
 
+def loopback_up():
+    """A new network namespace starts with its loopback interface down (ip link set lo up)."""
+    SIOCGIFFLAGS, SIOCSIFFLAGS, IFF_UP = 0x8913, 0x8914, 0x1
+    with socket.socket(socket.AF_INET, socket.SOCK_DGRAM) as s:
+        flags = struct.unpack("16sh", fcntl.ioctl(s, SIOCGIFFLAGS, struct.pack("16sh", b"lo", 0)))[1]
+        fcntl.ioctl(s, SIOCSIFFLAGS, struct.pack("16sh", b"lo", flags | IFF_UP))
+
+
 def run_cpu(name, cpu, listeners, args):
     """In a child process: enter a network namespace of its own, start the CPU's sshd and AMService
     there and forward the NAT ports (bound outside) to that sshd."""
     libc = ctypes.CDLL(None, use_errno=True)
     if libc.unshare(CLONE_NEWNET) != 0:
         sys.exit(f"rtn {name}: unshare: {os.strerror(ctypes.get_errno())}")
-    subprocess.run(["ip", "link", "set", "lo", "up"], check=True)
+    loopback_up()
     root = os.path.join(args.root_base, name)
     # The SFTP side (sftp-server.sh) looks itself up in the tree's /etc/passwd, which it writes on
     # first use; the RTN account may not write in the tree (the control account owns it).

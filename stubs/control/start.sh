@@ -86,8 +86,12 @@ else
 		--account "$CONTROL_ACCOUNT:$CONTROL_PASSWORD:15" --system-account "$CONTROL_ACCOUNT" --rtn-account "$RTN_ACCOUNT" \
 		--root-base "/home/$CONTROL_ACCOUNT/rtn" --run "$RUN" --pidfile "$RUN/rtn.pid" </dev/null >"$RUN/rtn.log" 2>&1 &
 	for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/4602) 2>/dev/null && break; sleep 0.1; done
-	(exec 3<>/dev/tcp/127.0.0.1/4602) 2>/dev/null || { echo "control: RTN CPUs did not start, see $RUN/rtn.log" >&2; exit 1; }
-	echo "control: RTN CPUs RTN-1L on 127.0.0.1:4601/4701, RTN-1R on 127.0.0.1:4602/4702 (pid $(cat "$RUN/rtn.pid"))"
+	# Without network namespaces the control runs on without its RTN CPUs.
+	if (exec 3<>/dev/tcp/127.0.0.1/4602) 2>/dev/null; then
+		echo "control: RTN CPUs RTN-1L on 127.0.0.1:4601/4701, RTN-1R on 127.0.0.1:4602/4702 (pid $(cat "$RUN/rtn.pid"))"
+	else
+		echo "control: RTN CPUs did not start, see $RUN/rtn.log" >&2
+	fi
 fi
 
 # FTP (127.0.0.1:21), the file side of TCP_FTP controls: Debian's python3-pyftpdlib serves the same

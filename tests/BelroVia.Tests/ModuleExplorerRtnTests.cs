@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using BelroVia.Views;
 using SecureShell;
@@ -134,6 +135,17 @@ public class ModuleExplorerRtnTests
             string text = File.ReadAllText(file);
             Assert.StartsWith("XT-DO-16:", text);
             Assert.Matches(@"Temperature \(30, 40\)C\s+2650", text);
+
+            // The same text goes to the clipboard.
+            explorer.OnCopyModuleInformation(explorer, new RoutedEventArgs());
+            string? copied = null;
+            Assert.True(ControlInterfaceTests.WaitFor(() =>
+            {
+                var read = explorer.Clipboard!.TryGetTextAsync();
+                ControlInterfaceTests.WaitFor(() => read.IsCompleted, 2);
+                copied = read.Result;
+                return copied == text;
+            }, 5), copied);
         }
         finally
         {

@@ -119,6 +119,12 @@ public class ModuleExplorerRtnTests
             Assert.Equal("XT-AI-8" + ModuleExplorer.UPDATE_SUFFIX.REQUIRED, Slot(explorers[1], 2));
             Assert.True(explorers[1].FindControl<TabItem>("Chassis2Tab")!.IsVisible);
 
+            // A closed chassis window opens again from its tab.
+            explorers[1].Close();
+            explorers[0].FindControl<TabControl>("Tabs")!.SelectedIndex = 1;
+            Assert.True(ControlInterfaceTests.WaitFor(() => window.OwnedWindows.OfType<ModuleExplorer>().Any(e => e.Chassis == 1 && e != explorers[1]), 10));
+            Assert.Equal(0, explorers[0].FindControl<TabControl>("Tabs")!.SelectedIndex);
+
             // The details of a module: its tables and the temperature histogram drawn by ScottPlot.
             var explorer = explorers[0];
             explorer.OnShowModuleDetails(explorer.FindControl<Label>("Module4Label")!, new RoutedEventArgs());

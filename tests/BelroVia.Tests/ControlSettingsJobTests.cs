@@ -299,6 +299,18 @@ public class ControlSettingsJobTests
             Assert.Equal(moved, OwnControl.Ask("20", "0")[2]);
             // The program follows the control to its new address.
             Assert.True(ControlInterfaceTests.WaitFor(() => window.ControlList.Any(r => r.IPAddress == moved), 5));
+
+            // A saved configuration file, loaded again with another rate, fills the window.
+            string file = Path.Combine(control.Root, "network.xml");
+            Picker.Answers.Enqueue(file);
+            settings.SaveConfiguration(settings, new RoutedEventArgs());
+            Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(file), 10));
+            Assert.Contains($"<Adapter Mode=\"Fixed\" IPAddress=\"{moved}\"", File.ReadAllText(file));
+            File.WriteAllText(file, File.ReadAllText(file).Replace("<PollingInterval>64<", "<PollingInterval>128<"));
+            Picker.Answers.Enqueue(file);
+            settings.LoadConfiguration(settings, new RoutedEventArgs());
+            Assert.True(ControlInterfaceTests.WaitFor(() => settings.FindControl<TextBox>("NTP_PollingSeconds_TextBox")!.Text == "128", 10));
+            Assert.True(settings.FindControl<Button>("ApplyButton")!.IsEnabled);
             settings.Close();
         }
         finally
@@ -429,6 +441,18 @@ public class ControlSettingsJobTests
             EnterPassword(window, password);
             var restore = Owned<RestoreDialog>(window);
             Assert.True(restore.FindControl<Button>("RestoreApplicationFilesButton")!.IsEnabled);
+            // The network configuration opens in its window, filled from the archive: nothing to change.
+            restore.RestoreNetworkConfiguration(restore, new RoutedEventArgs());
+            var settings = Owned<NetworkSettings>(restore);
+            Assert.Equal("The restore operation did not call for any network settings changes...", Answer(settings, "Ok"));
+            settings.Close();
+            Assert.True(ControlInterfaceTests.WaitFor(() => restore.FindControl<Image>("RestoreNetworkConfigurationComplete")!.IsVisible, 10));
+            // The accounts open in theirs; closed with nothing left to commit, the step is done.
+            restore.RestoreAccountsConfiguration(restore, new RoutedEventArgs());
+            var manager = Owned<AccountManager>(restore);
+            Assert.Equal("The restore operation did not call for any account changes...", Answer(manager, "Ok"));
+            manager.Close();
+            Assert.True(ControlInterfaceTests.WaitFor(() => restore.FindControl<Image>("RestoreAccountsConfigurationComplete")!.IsVisible, 10));
             restore.RestoreOwnerCertFiles(restore, new RoutedEventArgs());
             Assert.True(ControlInterfaceTests.WaitFor(() => restore.FindControl<Image>("RestoreOwnerCertFilesComplete")!.IsVisible, 60), Messages(window));
             Assert.Equal("owner certificate", File.ReadAllText(onControl));

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using BelroVia.Views;
 using SecureShell;
 using ZalvaniaManager;
@@ -118,6 +119,13 @@ public class ModuleExplorerRtnTests
             Assert.Equal("XT-DO-16" + ModuleExplorer.UPDATE_SUFFIX.AVAILABLE, Slot(explorers[0], 3));
             Assert.Equal("XT-AI-8" + ModuleExplorer.UPDATE_SUFFIX.REQUIRED, Slot(explorers[1], 2));
             Assert.True(explorers[1].FindControl<TabItem>("Chassis2Tab")!.IsVisible);
+
+            // Updates are available: the main window's module explorer button flashes.
+            var button = window.FindControl<Button>("ModuleExplorerButton")!;
+            Assert.Equal("Module updates are available", ToolTip.GetTip(button));
+            bool green() => (button.Background as ISolidColorBrush)?.Color == Color.FromRgb(0x00, 0x87, 0x52);
+            Assert.True(ControlInterfaceTests.WaitFor(green, 5));
+            Assert.True(ControlInterfaceTests.WaitFor(() => !green(), 5));
 
             // A closed chassis window opens again from its tab.
             explorers[1].Close();

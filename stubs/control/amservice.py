@@ -139,7 +139,7 @@ class Control:
         self.adapters = [dict(ip=self.address, mask="255.0.0.0", gateway="0.0.0.0", dhcp=0, enabled=1),
                          dict(ip="0.0.0.0", mask="0.0.0.0", gateway="0.0.0.0", dhcp=0, enabled=0)]
         self.default_gateway = "0.0.0.0"
-        self.ntp_enabled, self.ntp_poll, self.ntp_address = 0, 300, self.address
+        self.ntp_enabled, self.ntp_poll, self.ntp_address = 0, 300, "0.0.0.0"   # NTP off: no server
         # One XT chassis: its controller (module class Control 4), the CPU (CP 9, slot 1, whose
         # description is the control's CPU information) and two IO modules (IO 3), one with an update.
         self.chassis = ["1"]
@@ -750,7 +750,7 @@ def h_set_default_gateway(s, c, p):
 
 def h_set_sntp(s, c, p):
     s.require(WRITE_LEVEL, "Changing network settings")
-    c.ntp_poll, c.ntp_address = int(p[0]), p[1]
+    c.ntp_poll, c.ntp_address = int(p[0]), p[1] or "0.0.0.0"     # DisableNTP sends (0, "")
     c.ntp_enabled = 1 if c.ntp_poll > 0 else 0
     return SUCCESS, []
 

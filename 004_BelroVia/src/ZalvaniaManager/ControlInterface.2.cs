@@ -712,6 +712,8 @@ namespace ZalvaniaManager
 
                 // Request other information now (may depend on trust level)
                 GetAccountInfo();
+                // A login on a running session (a logout cleared the application windows) lists again.
+                if (_sessionInitialized) RefreshApplications();
             }
             else
             {

@@ -1458,13 +1458,16 @@ namespace ZalvaniaManager
             bool allConnected = rows.Count > 0;
             foreach (var row in rows)
             {
-                var credentials = await GetLoginCredentials(row.IPAddress, row.Name, owner);
+                // An SSH control's host key is approved (cached, or through PkiDialog) before the login.
+                var fingerprintStatus = ConnectTypeForProtocol(row.Protocol) == CS_CONNECT_TYPE.TCP_FTP ? Fingerprint.FingerprintStatus.UNVERIFIED
+                    : await PkiDialog.PreConnect(row.IPAddress, owner, ConfiguringFileCollection);
+                var credentials = fingerprintStatus < Fingerprint.FingerprintStatus.UNVERIFIED ? null : await GetLoginCredentials(row.IPAddress, row.Name, owner);
                 if (credentials == null)
                 {
                     allConnected = false;
                     break;
                 }
-                var ci = new ControlInterface(this, row.IPAddress, ConnectTypeForProtocol(row.Protocol), 0, 0, credentials.AccountName, credentials.Password);
+                var ci = new ControlInterface(this, row.IPAddress, ConnectTypeForProtocol(row.Protocol), 0, 0, credentials.AccountName, credentials.Password) { FingerprintStatus = fingerprintStatus };
                 LocalControlInterfaces.Add(ci);
                 UpdateConnectButtons();
                 AddTabWindowMessage($"Connecting to {(string.IsNullOrEmpty(row.Name) ? "" : row.Name + " ")}({row.IPAddress})...{Environment.NewLine}", DisplayMessageType.Append, TargetWindow.ControlTabOnly);

@@ -94,6 +94,7 @@ namespace ZalvaniaManager
         int _startupStep = 0;
         int _oneTimeRequestIndex = 0;
         bool _startupGuiProbeSent = false;
+        bool _startupGuiProbeAnswered = false;
         int _backgroundUpdateActive = 0;
         int _idleWorkPosted = 0;
         bool _backgroundTasksSuspended = false;
@@ -450,9 +451,12 @@ namespace ZalvaniaManager
             if (!_startupGuiProbeSent && IsLocalControlInterface && !UnsupportedFunction(TRequest.UserREQ_GetFirstGuiApplication))
             {
                 _startupGuiProbeSent = true;
-                PerformDirectRequest(TRequest.UserREQ_GetFirstGuiApplication, AMProtocol.PrepareRequest(TRequest.UserREQ_GetFirstGuiApplication), ParseGetApplication);
+                PerformDirectRequest(TRequest.UserREQ_GetFirstGuiApplication, AMProtocol.PrepareRequest(TRequest.UserREQ_GetFirstGuiApplication),
+                    (r, res, v, i1, i2) => { ParseGetApplication(r, res, v, i1, i2); _startupGuiProbeAnswered = true; });
                 return;
             }
+            // The requestor is free before the probe's reply handler has run on the UI thread.
+            if (_startupGuiProbeSent && !_startupGuiProbeAnswered) return;
 
             _sessionInitialized = true;
             ResetCollectionTimers(false);

@@ -481,7 +481,7 @@ public partial class MainWindow : Window
             if (!string.IsNullOrEmpty(position)) row.GroupPosition = position;
             if (!string.IsNullOrEmpty(name)) row.Name = name;
             if (!string.IsNullOrEmpty(nickname)) row.Nickname = nickname;
-            if (!string.IsNullOrEmpty(protocol)) row.Protocol = protocol;
+            if (!string.IsNullOrEmpty(protocol) && protocol != XmlNames.NOT_ESTABLISHED) row.Protocol = protocol;
             row.SerializeControlRow |= serialize;
             added = false;
         }

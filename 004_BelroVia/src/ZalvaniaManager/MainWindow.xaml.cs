@@ -670,6 +670,7 @@ public partial class MainWindow : Window
     public void ApplicationSelected(object sender, SelectionChangedEventArgs e)
     {
         ReportMenuSelection(sender, e);
+        EnableStartStop();
     }
 
     public static string ServicePackMenuItemHeader(bool isLinux) => isLinux ? "Load master image file..." : "Install service pack...";

@@ -131,12 +131,13 @@ namespace BelroVia.Views
 			string additionalFailureMessage="";
 			// Probe the host's SSH fingerprint, check the cache
 			//
-			string fingerprint;
-			string errorMessage;
-			PkiService pkiService;
+			string fingerprint="";
+			string errorMessage="";
+			PkiService? pkiService=null;
 			// A fingerprint already verified and cached returns at once without showing any
 			// dialog.
-			SecureShell.Fingerprint.FingerprintStatus fingerprintStatus=SecureShell.Fingerprint.CheckFingerprint(IPAddress,out fingerprint,out errorMessage,out pkiService);
+			// The probe connects to the host (up to its connect timeout), so it runs off the UI thread.
+			SecureShell.Fingerprint.FingerprintStatus fingerprintStatus=await Task.Run(()=>SecureShell.Fingerprint.CheckFingerprint(IPAddress,out fingerprint,out errorMessage,out pkiService));
 			switch(fingerprintStatus)
 				{
 				case SecureShell.Fingerprint.FingerprintStatus.VERIFIED_AND_CACHED:

@@ -16,7 +16,9 @@ public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<BelroVia.App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions())
-        .With<Avalonia.Controls.Platform.IStorageProviderFactory>(new Picker());
+        .With<Avalonia.Controls.Platform.IStorageProviderFactory>(new Picker())
+        // Cursor's statics need the platform's cursor factory: made once here, while it is set up.
+        .AfterSetup(builder => { _ = Avalonia.Input.Cursor.Default; });
 
     /// <summary>
     /// Lets an App build its main window as it does at start, and shows it. The session's own App

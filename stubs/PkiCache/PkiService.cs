@@ -90,7 +90,7 @@ namespace PkiCache.Core
 			ip ??= "";
 			lock (_acceptedForProcess)
 			{
-				if (accept && !string.IsNullOrEmpty(fingerprint))
+				if (accept && !cache && !string.IsNullOrEmpty(fingerprint))
 					_acceptedForProcess[ip] = fingerprint;
 				else if (_acceptedForProcess.TryGetValue(ip, out var held) && held == fingerprint)
 					_acceptedForProcess.Remove(ip);

@@ -151,7 +151,7 @@ public class ConnectJobTests
     public void SetControlID_ToTheCurrentID_IsReportedWithoutAsking()
     {
         var (window, vm) = Connect();
-        Assert.Equal("CTRL-01", vm.ControlID);
+        WaitFor(() => vm.ControlID == "CTRL-01", "the control's ID (polled after the connect)");
         Assert.Equal($"WinPanel - CTRL-01 ({IP})", window.Title);
 
         vm.SetControlIDCommand.Execute().Subscribe();

@@ -20,24 +20,6 @@ public class AccountsMenuAndHostKeyTests
 {
     const string ControlIP = "127.0.66.120";
 
-    static Process StartControl()
-    {
-        string folder = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
-        var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in new[] { Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", ControlIP, "--name", "AccountsControl",
-                     "--root", Path.Combine(Path.GetTempPath(), "BelroVia.Tests." + Guid.NewGuid().ToString("N")), "--beacon", "off",
-                     "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1" })
-            start.ArgumentList.Add(argument);
-        var process = Process.Start(start)!;
-        Assert.True(ControlInterfaceTests.WaitFor(() =>
-        {
-            try { using var client = new TcpClient(ControlIP, 667); return true; }
-            catch (SocketException) { return false; }
-        }, 10), "the stand-in AMService did not start");
-        return process;
-    }
-
     static void Click(Control control) => control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
 
     static T Dialog<T>(MainWindow window) where T : Window
@@ -57,7 +39,7 @@ public class AccountsMenuAndHostKeyTests
     [AvaloniaFact]
     public void AccountsMenuChangesThePasswordLogsInAgainAndWithOtherCredentials()
     {
-        using var control = StartControl();
+        using var control = new StandInAMService(ControlIP, "AccountsControl", "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1");
         var window = new MainWindow();
         window.Show();
         var ci = new ControlInterface(window, ControlIP, CS_CONNECT_TYPE.TCP_FTP, 0, 0, "admin", "Admin#015");
@@ -95,8 +77,6 @@ public class AccountsMenuAndHostKeyTests
             ci.Disconnect(false);
             window.LocalControlInterfaces.Clear();
             window.Close();
-            control.Kill();
-            control.WaitForExit();
         }
     }
 

@@ -25,60 +25,18 @@ public class ApplicationJobTests
     /// <summary>
     /// One stand-in AMService for a test, with an administrator and a level 1 account.
     /// </summary>
-    sealed class OwnControl : IDisposable
+    sealed class OwnControl : StandInAMService
     {
-        readonly Process _process;
-        readonly string _root = Path.Combine(Path.GetTempPath(), "BelroVia.Tests." + Guid.NewGuid().ToString("N"));
-
         public OwnControl(string protocol = "Linux SSH", string cpu = "Syscon1", bool beacon = false)
+            : base(ControlIP, "JobControl", "--protocol", protocol, "--cpu", cpu, "--beacon", beacon ? "on" : "off", "--beacon-interval", "0.5",
+                "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1")
         {
-            string folder = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
-            var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in new[] { Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", ControlIP,
-                         "--name", "JobControl", "--protocol", protocol, "--cpu", cpu, "--root", _root, "--beacon", beacon ? "on" : "off", "--beacon-interval", "0.5",
-                         "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1" })
-                start.ArgumentList.Add(argument);
-            _process = Process.Start(start)!;
-            if (!ControlInterfaceTests.WaitFor(Listening, 10))
-            {
-                Dispose();
-                Assert.Fail("the stand-in AMService did not start");
-            }
-        }
-
-        static bool Listening()
-        {
-            try
-            {
-                using var client = new TcpClient(ControlIP, 667);
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
         }
 
         /// <summary>
         /// A request of its own to the control, to read what the control itself holds.
         /// </summary>
-        public static string[] Ask(params string[] fields)
-        {
-            using var client = new TcpClient(ControlIP, 667);
-            client.ReceiveTimeout = 5000;
-            var stream = client.GetStream();
-            stream.Write(Encoding.ASCII.GetBytes(string.Concat(fields.Select(f => f + "\0"))));
-            var buffer = new byte[4096];
-            return Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer)).Split('\0');
-        }
-
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.WaitForExit();
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
+        public static string[] Ask(params string[] fields) => StandInAMService.Ask(ControlIP, fields);
     }
 
     static (MainWindow, ControlInterface) Connect(string account, string password)

@@ -17,32 +17,10 @@ public class ConnectSlipTests
 {
     const string ControlIP = "127.0.66.112";
 
-    sealed class OwnControl : IDisposable
+    sealed class OwnControl : StandInAMService
     {
-        readonly Process _process;
-        readonly string _root = Path.Combine(Path.GetTempPath(), "BelroVia.Tests." + Guid.NewGuid().ToString("N"));
-
-        public OwnControl()
+        public OwnControl() : base(ControlIP, "SlipControl", "--protocol", "VxWorks FTP/TCP", "--account", "admin:Admin#015:15")
         {
-            string folder = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
-            var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in new[] { Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", ControlIP,
-                         "--name", "SlipControl", "--protocol", "VxWorks FTP/TCP", "--root", _root, "--beacon", "off", "--account", "admin:Admin#015:15" })
-                start.ArgumentList.Add(argument);
-            _process = Process.Start(start)!;
-            Assert.True(ControlInterfaceTests.WaitFor(() =>
-            {
-                try { using var client = new TcpClient(ControlIP, 667); return true; }
-                catch (SocketException) { return false; }
-            }, 10), "the stand-in AMService did not start");
-        }
-
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.WaitForExit();
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
         }
     }
 

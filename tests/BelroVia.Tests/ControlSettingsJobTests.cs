@@ -27,74 +27,22 @@ public class ControlSettingsJobTests
     const string ProgramsFolder = "/mnt/ramdrive/public/progfiles/";
     const string StandInRoot = "/home/obtanix/control";
 
-    sealed class OwnControl : IDisposable
+    sealed class OwnControl : StandInAMService
     {
         // An address of this test process's own, as test runs in this checkout may overlap.
         public static readonly string IP = $"127.0.68.{10 + Environment.ProcessId % 240}";
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "ControlSettingsJobTests." + Guid.NewGuid().ToString("N"));
-        readonly List<Process> _processes = new();
 
         public OwnControl(string protocol)
+            : base(IP, Name, "--protocol", protocol, "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1")
         {
-            string folder = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
-            Start("python3", Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", IP, "--name", Name,
-                "--protocol", protocol, "--root", Root, "--beacon", "off", "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1");
-            Assert.True(ControlInterfaceTests.WaitFor(() => Listening(667), 10), "the stand-in AMService did not start");
-            Start("/usr/bin/python3", "-c",
-                "import sys\nfrom pyftpdlib.authorizers import DummyAuthorizer\nfrom pyftpdlib.handlers import FTPHandler\nfrom pyftpdlib.servers import FTPServer\n" +
-                "a = DummyAuthorizer()\na.add_user('admin', 'Admin#015', sys.argv[1], perm='elradfmwMT')\n" +
-                "FTPHandler.authorizer = a\nFTPServer((sys.argv[2], 21), FTPHandler).serve_forever()", Root, IP);
-            Assert.True(ControlInterfaceTests.WaitFor(() => Listening(21), 10), "pyftpdlib did not start");
-        }
-
-        void Start(string program, params string[] arguments)
-        {
-            var start = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in arguments) start.ArgumentList.Add(argument);
-            _processes.Add(Process.Start(start)!);
-        }
-
-        static bool Listening(int port)
-        {
-            try
-            {
-                using var client = new TcpClient(IP, port);
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
+            ServeFtp("admin:Admin#015");
         }
 
         /// <summary>
         /// A request of its own to the control, made by its administrator, to read what the control
         /// itself holds; returns the reply's fields (code, result, values).
         /// </summary>
-        public static string[] Ask(params string[] fields)
-        {
-            using var client = new TcpClient(IP, 667);
-            var stream = client.GetStream();
-            string[] Send(string[] request)
-            {
-                stream.Write(Encoding.ASCII.GetBytes(string.Concat(request.Select(f => f + "\0"))));
-                var buffer = new byte[8192];
-                return Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer)).Split('\0');
-            }
-            Send(new[] { "54", "admin", "Admin#015" });
-            return Send(fields);
-        }
-
-        public void Dispose()
-        {
-            foreach (var process in _processes)
-            {
-                process.Kill();
-                process.WaitForExit();
-            }
-            if (Directory.Exists(Root)) Directory.Delete(Root, true);
-        }
+        public static string[] Ask(params string[] fields) => StandInAMService.Ask(IP, new[] { "54", "admin", "Admin#015" }, fields);
     }
 
     static (MainWindow, ControlInterface) Connect(string protocol) => Connect(OwnControl.IP, CS_CONNECT_TYPE.TCP_FTP, protocol, "admin", "Admin#015");

@@ -302,57 +302,16 @@ public class FileJobTests
     /// A VxWorks control with SAM enabled, its files served over FTP: the stand-in AMService and
     /// pyftpdlib on an address of their own, one folder tree, an administrator and a level 1 account.
     /// </summary>
-    sealed class FtpControl : IDisposable
+    sealed class FtpControl : StandInAMService
     {
         // An address of this test process's own, as test runs in this checkout may overlap.
         public static readonly string IP = $"127.0.67.{10 + Environment.ProcessId % 240}";
         public const string Name = "FtpJobControl";
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "FileJobTests." + Guid.NewGuid().ToString("N"));
-        readonly List<Process> _processes = new();
 
         public FtpControl()
+            : base(IP, Name, "--protocol", "VxWorks FTP/TCP", "--sam", "on", "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1")
         {
-            string folder = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
-            Start("python3", Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", IP, "--name", Name,
-                "--protocol", "VxWorks FTP/TCP", "--root", Root, "--beacon", "off", "--sam", "on",
-                "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1");
-            Assert.True(ControlInterfaceTests.WaitFor(() => Listening(667), 10), "the stand-in AMService did not start");
-            Start("/usr/bin/python3", "-c",
-                "import sys\nfrom pyftpdlib.authorizers import DummyAuthorizer\nfrom pyftpdlib.handlers import FTPHandler\nfrom pyftpdlib.servers import FTPServer\n" +
-                "a = DummyAuthorizer()\nfor u, p in (('admin', 'Admin#015'), ('viewer', 'Viewer#01')): a.add_user(u, p, sys.argv[1], perm='elradfmwMT')\n" +
-                "FTPHandler.authorizer = a\nFTPServer((sys.argv[2], 21), FTPHandler).serve_forever()", Root, IP);
-            Assert.True(ControlInterfaceTests.WaitFor(() => Listening(21), 10), "pyftpdlib did not start");
-        }
-
-        void Start(string program, params string[] arguments)
-        {
-            var start = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in arguments) start.ArgumentList.Add(argument);
-            _processes.Add(Process.Start(start)!);
-        }
-
-        static bool Listening(int port)
-        {
-            try
-            {
-                using var client = new TcpClient(IP, port);
-                return true;
-            }
-            catch (SocketException)
-            {
-                return false;
-            }
-        }
-
-        public void Dispose()
-        {
-            foreach (var process in _processes)
-            {
-                process.Kill();
-                process.WaitForExit();
-            }
-            if (Directory.Exists(Root)) Directory.Delete(Root, true);
+            ServeFtp("admin:Admin#015", "viewer:Viewer#01");
         }
     }
 

@@ -23,24 +23,11 @@ public class ModuleExplorerRtnTests
 {
     const string ControlIP = "127.0.66.15";
 
-    sealed class OwnControl : IDisposable
+    sealed class OwnControl : StandInAMService
     {
-        readonly Process _process;
-        readonly string _root = Path.Combine(Path.GetTempPath(), "BelroVia.Tests." + Guid.NewGuid().ToString("N"));
-        public readonly List<string> Log = new();
-
         public OwnControl(params string[] extra)
+            : base(ControlIP, "ModuleControl", new[] { "--account", "admin:Admin#015:15" }.Concat(extra).ToArray())
         {
-            string folder = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "stubs", "control"))) folder = Path.GetDirectoryName(folder)!;
-            var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var argument in new[] { Path.Combine(folder, "stubs", "control", "amservice.py"), "--host", ControlIP,
-                         "--name", "ModuleControl", "--root", _root, "--beacon", "off", "--account", "admin:Admin#015:15" }.Concat(extra))
-                start.ArgumentList.Add(argument);
-            _process = Process.Start(start)!;
-            _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (Log) Log.Add(e.Data); };
-            _process.BeginOutputReadLine();
-            Assert.True(ControlInterfaceTests.WaitFor(() => { lock (Log) return Log.Any(l => l.Contains("AMService")); }, 10), "no stand-in AMService");
         }
 
         /// <summary>
@@ -49,13 +36,6 @@ public class ModuleExplorerRtnTests
         public int Answered(string request, bool last = false)
         {
             lock (Log) return last ? Log.FindLastIndex(l => l.Contains($" {request}")) : Log.FindIndex(l => l.Contains($" {request}"));
-        }
-
-        public void Dispose()
-        {
-            _process.Kill();
-            _process.WaitForExit();
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
         }
     }
 

@@ -46,7 +46,7 @@ namespace WinPanel
 					{
 						// A list holds a timer as h:mm:ss; the control takes its count of seconds.
 						string currentValue = tunable.CurrentValue;
-						if (tunable.Type == TunableType.Timer && new TC2_0_File.Formatter().Parse(currentValue, out Seconds? seconds) != null && seconds is Seconds s)
+						if (par.ValueBuilder is SlTimer.Builder && new TC2_0_File.Formatter().Parse(currentValue, out Seconds? seconds) != null && seconds is Seconds s)
 							currentValue = s.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 						Value value = par.ValueBuilder.CreateValue(currentValue);
 

@@ -11,7 +11,6 @@ import argparse
 import copy
 import gzip
 import os
-import socket
 import socketserver
 import struct
 import sys
@@ -479,11 +478,7 @@ def main():
     parser.add_argument("--level", action="append", default=[],
                         help="level:password, a security level password for SetSecurityLevel (repeatable)")
     parser.add_argument("--pidfile")
-    parser.add_argument("--dump-sid", action="store_true", help="print the SID XML and exit")
     args = parser.parse_args()
-    if args.dump_sid:
-        print(sid_xml())
-        return
     accounts = {}
     for a in args.account:
         user, password, level = a.rsplit(":", 2)

@@ -87,10 +87,23 @@ public class ConnectJobTests
         Assert.StartsWith($"All 22 tunables were succesfully written to control 'CTRL-01' at {IP}", sent.FindControl<SelectableTextBlock>("reportTextBlock")!.Text);
         Click(sent, "skipStoreButton");
 
+        // What was sent reads back unchanged: a second retrieval gives the same timers (WgTime too).
+        vm.RetrieveTunablesCommand.Execute().Subscribe();
+        WaitFor(() => window.OwnedWindows.OfType<RetrieveTunablesReportWindow>().Any(), "the second retrieval report");
+        Click(window.OwnedWindows.OfType<RetrieveTunablesReportWindow>().Single(), "openButton");
+        var lists = TunableWindowViewModel.Instance.TunableListViewModels;
+        WaitFor(() => lists.Count == listsBefore + 2, "the second retrieved list");
+        string Timers(TunableListViewModel list) => string.Join("; ", list.TunableViewModels.Where(t => t.Type == "Timer").Select(t => $"{t.FullName}={t.CurrentValue}"));
+        Assert.Contains("Tuning.Valve.Calibrated=", Timers(lists[listsBefore]));
+        Assert.Equal(Timers(lists[listsBefore]), Timers(lists[listsBefore + 1]));
+
         tunableWindow.Close();
-        WaitFor(() => tunableWindow.OwnedWindows.OfType<QuerySaveWindow>().Any(), "the question to save the retrieved list");
-        Click(tunableWindow.OwnedWindows.OfType<QuerySaveWindow>().Single(), "dontSaveButton");
-        WaitFor(() => TunableWindow.Instance is null, "the tunable window to close");
+        while (TunableWindow.Instance is not null)
+        {
+            WaitFor(() => tunableWindow.OwnedWindows.OfType<QuerySaveWindow>().Any() || TunableWindow.Instance is null, "the question to save a retrieved list");
+            if (tunableWindow.OwnedWindows.OfType<QuerySaveWindow>().SingleOrDefault() is QuerySaveWindow query) Click(query, "dontSaveButton");
+            Dispatcher.UIThread.RunJobs();
+        }
 
         vm.ResetControlCommand.Execute().Subscribe();
         WaitFor(() => window.OwnedWindows.OfType<ResetControlWindow>().Any(), "the reset dialog");

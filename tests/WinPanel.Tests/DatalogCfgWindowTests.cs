@@ -139,6 +139,7 @@ public class DatalogCfgWindowTests : IDisposable
         var vm = OpenDatalogCfgWindow();
         Run(vm.Open(file));
         var cfg = vm.SelectedCfgViewModel;
+        WaitFor(() => cfg.SelectedItem?.Detail == "A.B.Speed", "the first row to be selected on opening");
 
         vm.FindCommand.Execute().Subscribe();
         Dispatcher.UIThread.RunJobs();
@@ -146,7 +147,7 @@ public class DatalogCfgWindowTests : IDisposable
         vm.TextToFind = "speed";
         find.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Enter });
         Dispatcher.UIThread.RunJobs();
-        Assert.Equal("A.C.Speed", cfg.SelectedItem?.Detail);   // the first row was selected on opening
+        Assert.Equal("A.C.Speed", cfg.SelectedItem?.Detail);
 
         find.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Escape });
         Assert.False(find.IsVisible);

@@ -241,6 +241,8 @@ namespace WinPanel.ViewModels
         private void Disconnect()
         {
             _session.Disconnect();
+            // The session posts its new state; a connect that follows at once already sees it.
+            _connectState = Session.ConnectState.Disconnected;
         }
 
         private async Task ResetControl()
@@ -929,6 +931,7 @@ namespace WinPanel.ViewModels
         private async Task SendTunables()
         {
             if (!CanSendTunables) return;
+            ShowTunableWindow();
             TunableList? list = await SelectSendTunableListWindow.ShowAsync();
             if (list is null) return;
             new SendTunables(_session, list);

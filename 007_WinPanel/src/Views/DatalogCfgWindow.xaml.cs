@@ -15,6 +15,54 @@ namespace WinPanel.Views;
 
 public partial class DatalogCfgWindow : Window
 {
+    public DatalogCfgWindow()
+    {
+        InitializeComponent();
+
+        KeyUp += async (sender, e) =>
+        {
+            KeyModifiers km = e.KeyModifiers;
+            // Exact equality means only Ctrl by itself matches; Ctrl+Shift or Ctrl+Alt
+            // combinations fall through unhandled.
+            if (km == KeyModifiers.Control)
+            {
+                Key key = e.Key;
+                switch (key)
+                {
+                    case Key.N:
+                        // ReactiveUI command execution is lazy, so Subscribe() (or await) is what
+                        // actually runs the command.
+                        ViewModel.NewCommand.Execute().Subscribe();
+                        break;
+                    case Key.O:
+                        await ViewModel.OpenCommand.Execute();
+                        break;
+                    case Key.S:
+                        await ViewModel.SaveCommand.Execute();
+                        break;
+                    case Key.F:
+                        ViewModel.FindCommand.Execute().Subscribe();
+                        break;
+                    case Key.W:
+                        ViewModel.ShowWinPanelCommand.Execute().Subscribe();
+                        break;
+                    case Key.T:
+                        ViewModel.ShowTunableWindowCommand.Execute().Subscribe();
+                        break;
+                    default:
+                        // Other Ctrl keys return without setting Handled, so they keep routing to
+                        // other handlers.
+                        return;
+                }
+                e.Handled = true;
+            }
+        };
+    }
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+
     /// <summary>
     /// Builds one row whose bindings expect a data context exposing Name, IsFileNameButtonVisible
     /// and SidFileName.

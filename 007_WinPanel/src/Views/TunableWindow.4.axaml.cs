@@ -22,6 +22,13 @@ using ReactiveUI;
 using System.Xml.Serialization;
 
 
+using ChilkatDnCore;
+
+using analysis;
+using PackageCore.Messages;
+using Utility;
+using Utility.Logging;
+using Utility.Monads;
 using Application = Avalonia.Application;
 
 namespace WinPanel.Views;

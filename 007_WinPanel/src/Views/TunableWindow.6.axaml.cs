@@ -5,11 +5,25 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Sid.Security.Principal;
 
 namespace WinPanel.Views
 {
     public partial class TunableWindow : Window
     {
+        public TunableWindow()
+        {
+            InitializeComponent();
+#if DEBUG
+            this.AttachDevTools();
+#endif
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
         private static Control BuildCurrentValue2Template()
         {
             var panel = new StackPanel { Orientation = Orientation.Horizontal };

@@ -121,6 +121,9 @@ namespace SAT.Views
             // Every selected certificate is still added to App.SecuredApp either way.
             bool certsCurrent = true;
 
+            // A lock that was cancelled or failed before CreateSA cleared them left its certificates behind.
+            App.SecuredApp._DeviceCerts.Clear();
+            App.SecuredApp._TrustedCerts.Clear();
             foreach (CertificateWrapper d in DeviceCertList.SelectedItems)
             {
                 if (certsCurrent)

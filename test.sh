@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 # Debian packages the build, the stubs and the stand-in control need.
-packages=(make gcc libssl-dev openssl python3 python3-pyftpdlib util-linux iproute2)
+packages=(make gcc libssl-dev openssl python3 python3-pyftpdlib util-linux)
 missing=()
 for p in "${packages[@]}"; do
     dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
@@ -17,15 +17,11 @@ if ((${#missing[@]})); then
 fi
 
 # A control that already runs (a developer's) is used and left running.
-if [ -x stubs/control/start.sh ]; then
-    pid=/tmp/stand-in-control/sshd.pid
-    if [ -f "$pid" ] && kill -0 "$(cat "$pid")" 2>/dev/null; then
-        stubs/control/start.sh
-    else
-        stubs/control/start.sh
-        trap 'stubs/control/stop.sh || true' EXIT
-    fi
+pid=/tmp/stand-in-control/sshd.pid
+if ! { [ -f "$pid" ] && kill -0 "$(cat "$pid")" 2>/dev/null; }; then
+    trap 'stubs/control/stop.sh || true' EXIT
 fi
+stubs/control/start.sh
 
 # The test projects share the control, its host-key cache and /home/Obtanix: one at a time.
 dotnet build FrontEnd.sln

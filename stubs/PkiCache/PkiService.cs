@@ -12,15 +12,6 @@ using System.Xml.Linq;
 
 namespace PkiCache.Core
 {
-	/// <summary>State of a host key's approval.</summary>
-	public enum PKIModuleStatus
-	{
-		UNVERIFIED,
-		VERIFIED_NOT_CACHED,
-		VERIFIED_AND_CACHED,
-		REJECTED
-	}
-
 	/// <summary>The program asking for an approval, and a note it adds to the record.</summary>
 	public class PkiParentProcessDetails
 	{

@@ -17,7 +17,6 @@ import argparse
 import datetime
 import os
 import pwd
-import shutil
 import signal
 import socket
 import socketserver
@@ -60,11 +59,11 @@ OTHER_FOLDERS = ["/etc/ww-keys/", "/etc/ssl/certs/"]
 # Parameter field counts per request code: (fewest, most). Codes not listed take no parameter.
 PARAMETERS = {
     4: (1, 1), 5: (1, 1), 6: (1, 1), 9: (1, 1), 10: (0, 1), 12: (1, 1), 20: (1, 1), 21: (2, 2),
-    22: (1, 1), 23: (2, 2), 25: (1, 1), 26: (1, 1), 27: (1, 2), 32: (2, 2), 36: (1, 1), 37: (2, 2),
+    22: (1, 1), 23: (2, 2), 26: (1, 1), 27: (1, 2), 32: (2, 2), 36: (1, 1), 37: (2, 2),
     38: (1, 1), 39: (1, 2), 41: (1, 1), 43: (1, 1), 44: (1, 1), 45: (2, 2), 46: (1, 1), 47: (1, 1),
     48: (1, 1), 49: (1, 1), 54: (2, 2), 56: (5, 5), 57: (1, 1), 58: (1, 1), 75: (1, 1), 76: (0, 1),
-    86: (1, 1), 87: (1, 1), 88: (1, 1), 90: (4, 4), 94: (1, 1), 95: (3, 3), 96: (5, 5),
-    1003: (1, 1), 1004: (1, 1), 1005: (1, 1), 1100: (1, 1), 1101: (1, 1), 1105: (1, 1),
+    86: (1, 1), 88: (1, 1), 90: (4, 4), 94: (1, 1), 95: (3, 3), 96: (5, 5),
+    1004: (1, 1), 1005: (1, 1), 1100: (1, 1), 1101: (1, 1),
     1106: (1, 1), 1107: (1, 1), 1111: (1, 1), 1112: (1, 1), 1113: (2, 2), 1114: (2, 2),
     1115: (2, 2), 1116: (2, 2), 1117: (2, 2), 1118: (2, 2), 1119: (2, 2), 1120: (1, 1), 6001: (1, 1),
 }
@@ -138,7 +137,6 @@ class Control:
         self.app_manager_version = ""
         self.adapters = [dict(ip=self.address, mask="255.0.0.0", gateway="0.0.0.0", dhcp=0, enabled=1),
                          dict(ip="0.0.0.0", mask="0.0.0.0", gateway="0.0.0.0", dhcp=0, enabled=0)]
-        self.default_gateway = "0.0.0.0"
         self.ntp_enabled, self.ntp_poll, self.ntp_address = 0, 300, "0.0.0.0"   # NTP off: no server
         # One XT chassis: its controller (module class Control 4), the CPU (CP 9, slot 1, whose
         # description is the control's CPU information) and two IO modules (IO 3), one with an update.
@@ -589,10 +587,10 @@ def h_child_apps(first):
     return lambda s, c, p: s.next_app("children", False, first, p[0])
 
 
-def h_app_status(s, c, p, gui=False):
-    if not c.app_exists(gui, p[0]):
+def h_app_status(s, c, p):
+    if not c.app_exists(False, p[0]):
         raise Refused(CMD_FAILED, f"No application \"{p[0]}\"")
-    return SUCCESS, [str(c.app_state(gui, p[0]))]
+    return SUCCESS, [str(c.app_state(False, p[0]))]
 
 
 def h_app_state_identifier(s, c, p):
@@ -697,20 +695,6 @@ def h_file_time(s, c, p):
     return SUCCESS, []
 
 
-def h_clear_app_directory(s, c, p):
-    s.require(WRITE_LEVEL, "Clearing the application folder")
-    if any(c.app_state(g, n) != STOPPED for g, n in c.apps):
-        raise Refused(CMD_FAILED, "An application is running")
-    folder = c.folder(3)
-    for n in os.listdir(folder):
-        full = os.path.join(folder, n)
-        shutil.rmtree(full) if os.path.isdir(full) else os.remove(full)
-    c.apps = {k: v for k, v in c.apps.items() if k[0]}
-    c.autostart[False] = ""
-    c.changed()
-    return SUCCESS, []
-
-
 def adapter(c, p):
     index = int(p[0])
     if not 0 <= index < len(c.adapters):
@@ -739,12 +723,6 @@ def h_set_interface(s, c, p):
     s.require(WRITE_LEVEL, "Changing network settings")
     a = adapter(c, p)                      # [adapter], [ip, mask, gateway]
     a["dhcp"], a["enabled"], a["ip"], a["mask"], a["gateway"] = 0, 1, p[1], p[2], p[3]
-    return SUCCESS, []
-
-
-def h_set_default_gateway(s, c, p):
-    s.require(WRITE_LEVEL, "Changing network settings")
-    c.default_gateway = p[0]
     return SUCCESS, []
 
 
@@ -965,23 +943,21 @@ HANDLERS = {
     41: h_function_supported, 89: h_functions_supported,
     7: apps_handler("apps", False, True), 8: apps_handler("apps", False, False),
     1001: apps_handler("gui", True, True), 1002: apps_handler("gui", True, False),
-    1100: h_child_apps(True), 1101: h_child_apps(False), 1105: h_app_status,
-    9: h_app_status, 1003: lambda s, c, p: h_app_status(s, c, p, True), 1102: h_app_state_identifier,
+    1100: h_child_apps(True), 1101: h_child_apps(False),
+    9: h_app_status, 1102: h_app_state_identifier,
     4: h_start, 5: h_stop, 6: h_restart, 40: h_clear_autostart,
     1004: lambda s, c, p: h_start(s, c, p, True), 1005: lambda s, c, p: h_stop(s, c, p, True),
     1006: lambda s, c, p: h_clear_autostart(s, c, p, True),
     1106: h_new_application, 1107: h_delete_application, 1120: h_load_master, 12: h_service_pack,
-    36: h_attribute_normal, 37: h_file_time, 62: h_clear_app_directory,
-    14: value("AMService stand-in 1.0"), 15: value(""), 16: value("0"), 17: value("1"),
+    36: h_attribute_normal, 37: h_file_time,
     28: h_disk_space, 70: h_aef_path, 69: value(lambda c: "1" if c.sam else "0"),
     19: value(lambda c: str(len(c.adapters))), 20: getter("ip"), 22: getter("mask"), 38: getter("gateway"),
     26: getter("dhcp"), 88: getter("enabled"), 21: setter("ip"), 23: setter("mask"), 39: setter("gateway"),
-    27: setter("dhcp"), 86: setter("enabled", value=0), 87: setter("enabled", value=1), 90: h_set_interface,
-    24: value(lambda c: c.default_gateway), 25: h_set_default_gateway,
+    27: setter("dhcp"), 86: setter("enabled", value=0), 90: h_set_interface,
     30: value(lambda c: str(c.ntp_enabled)), 31: lambda s, c, p: (SUCCESS, [str(c.ntp_poll), c.ntp_address]),
     32: h_set_sntp, 33: h_set_root(True), 34: h_set_root(False),
     50: h_rtn_info, 51: value("4600"), 68: value("4700"), 52: h_nat(True), 53: h_nat(False),
-    64: value("02:00:7f:00:00:01"), 65: lambda s, c, p: (SUCCESS, []), 66: value("1"), 75: h_version,
+    66: value("1"), 75: h_version,
     76: h_beacon, 85: value("1"), 1108: lambda s, c, p: (SUCCESS, []),
     6000: h_browse_count, 6001: h_browse_info,
     1110: h_chassis, 1111: h_modules, 1112: h_modules_up_to_date, 1113: h_module_description(False),

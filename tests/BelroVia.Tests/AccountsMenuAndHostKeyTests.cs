@@ -104,8 +104,9 @@ public class AccountsMenuAndHostKeyTests
 
             // An approved host key goes straight on to the login.
             Click(window.FindControl<Button>("ToggleConnectButton")!);
+            var login = Dialog<LoginDialog>(window);
             Assert.Empty(window.OwnedWindows.OfType<PkiDialog>());
-            Click(Dialog<LoginDialog>(window).FindControl<Button>("CancelButton")!);
+            Click(login.FindControl<Button>("CancelButton")!);
             Assert.Empty(window.LocalControlInterfaces);
         }
         finally

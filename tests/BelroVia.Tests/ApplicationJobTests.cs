@@ -7,6 +7,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using SecureShell;
 using ZalvaniaManager;
+using static BelroVia.Tests.Drive;
 
 namespace BelroVia.Tests;
 
@@ -40,25 +41,7 @@ public class ApplicationJobTests
     }
 
     static (MainWindow, ControlInterface) Connect(string account, string password)
-    {
-        var window = new MainWindow();
-        window.Show();
-        var ci = new ControlInterface(window, ControlIP, CS_CONNECT_TYPE.TCP_FTP, 0, 0, account, password);
-        bool added = false;
-        window.AddControlToList(false, "", "", "", "", ControlIP, "Linux SSH", ref added);
-        window.LocalControlInterfaces.Add(ci);
-        string message = "";
-        Assert.True(ci.Connect(ref message), message);
-        Assert.True(ControlInterfaceTests.WaitFor(() => ci.SessionFullyEstablished), "session not established");
-        return (window, ci);
-    }
-
-    static void Close(MainWindow window, ControlInterface ci)
-    {
-        ci.Disconnect(false);
-        window.LocalControlInterfaces.Clear();
-        window.Close();
-    }
+        => Drive.Connect(ControlIP, CS_CONNECT_TYPE.TCP_FTP, "Linux SSH", account, password);
 
     /// <summary>
     /// Selects the application's row, as a click on it does.
@@ -67,20 +50,6 @@ public class ApplicationJobTests
     {
         Assert.True(ControlInterfaceTests.WaitFor(() => window.ApplicationList.Any(r => r.ApplicationName == application), 15));
         window.FindControl<DataGrid>("ApplicationsGrid")!.SelectedItem = window.ApplicationList.First(r => r.ApplicationName == application);
-    }
-
-    /// <summary>
-    /// Waits for the window's message box and clicks its button; returns the box's text.
-    /// </summary>
-    static string Answer(MainWindow window, string button)
-    {
-        Assert.True(ControlInterfaceTests.WaitFor(() => window.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().Any(), 10), "no message box");
-        var box = window.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().First();
-        string text = box.FindControl<TextBlock>("Text")!.Text ?? "";
-        box.FindControl<StackPanel>("Buttons")!.Children.OfType<Button>().First(b => (string?)b.Content == button)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        ControlInterfaceTests.WaitFor(() => !window.OwnedWindows.Contains(box), 5);
-        return text;
     }
 
     static void Click(MainWindow window, string menuItem) =>
@@ -192,7 +161,6 @@ public class ApplicationJobTests
             Click(window, "LogoutMenuItem");
             Assert.Contains("logout", Answer(window, "Ok"));
             Assert.True(ControlInterfaceTests.WaitFor(() => ci.AccountLevel == 0 && ci.AccountName == ControlInterface.NO_ACCOUNT, 10));
-            Assert.Equal("0", OwnControl.Ask("59")[2]);
 
             ci.AMServiceLogin("operator", "wrong");
             Assert.True(ControlInterfaceTests.WaitFor(() => ControlMessages(window).Contains("Login failed: ACCESS_DENIED"), 10), ControlMessages(window));

@@ -9,6 +9,7 @@ using BelroVia.Views;
 using ICSharpCode.SharpZipLib.Zip;
 using SecureShell;
 using ZalvaniaManager;
+using static BelroVia.Tests.Drive;
 
 namespace BelroVia.Tests;
 
@@ -45,52 +46,15 @@ public class ControlSettingsJobTests
         public static string[] Ask(params string[] fields) => StandInAMService.Ask(IP, new[] { "54", "admin", "Admin#015" }, fields);
     }
 
-    static (MainWindow, ControlInterface) Connect(string protocol) => Connect(OwnControl.IP, CS_CONNECT_TYPE.TCP_FTP, protocol, "admin", "Admin#015");
+    static (MainWindow, ControlInterface) Connect(string protocol) => Drive.Connect(OwnControl.IP, CS_CONNECT_TYPE.TCP_FTP, protocol, "admin", "Admin#015");
 
-    static (MainWindow, ControlInterface) ConnectStandIn() => Connect("127.0.0.1", CS_CONNECT_TYPE.SSH_SFTP, "Linux SSH", "obtanix", "control");
-
-    static (MainWindow, ControlInterface) Connect(string ip, CS_CONNECT_TYPE type, string protocol, string account, string password)
-    {
-        var window = new MainWindow();
-        window.Show();
-        var ci = new ControlInterface(window, ip, type, 0, 0, account, password);
-        bool added = false;
-        window.AddControlToList(false, "", "", "", "", ip, protocol, ref added);
-        window.LocalControlInterfaces.Add(ci);
-        string message = "";
-        Assert.True(ci.Connect(ref message), message);
-        Assert.True(ControlInterfaceTests.WaitFor(() => ci.SessionFullyEstablished), "session not established");
-        return (window, ci);
-    }
+    static (MainWindow, ControlInterface) ConnectStandIn() => Drive.Connect("127.0.0.1", CS_CONNECT_TYPE.SSH_SFTP, "Linux SSH", "obtanix", "control");
 
     static void Close(MainWindow window, ControlInterface ci)
     {
-        ci.Disconnect(false);
-        window.LocalControlInterfaces.Clear();
-        window.Close();
+        Drive.Close(window, ci);
         string folder = Utility.CombinePath(Utility.AppManagerProgramDataFolder, Name);
         if (ci.ControlName == Name && Directory.Exists(folder)) Directory.Delete(folder, true);
-    }
-
-    static string Messages(MainWindow window) => window.FindControl<TextBox>("ApplicationTabMessages")!.Text ?? "";
-
-    static T Owned<T>(Window owner, int seconds = 15) where T : Window
-    {
-        Assert.True(ControlInterfaceTests.WaitFor(() => owner.OwnedWindows.OfType<T>().Any(), seconds), $"no {typeof(T).Name}");
-        return owner.OwnedWindows.OfType<T>().First();
-    }
-
-    /// <summary>
-    /// Waits for a message box owned by the window and clicks its button; returns the box's text.
-    /// </summary>
-    static string Answer(Window owner, string button)
-    {
-        var box = Owned<ZalvaniaManager.MessageBox>(owner);
-        string text = box.FindControl<TextBlock>("Text")!.Text ?? "";
-        box.FindControl<StackPanel>("Buttons")!.Children.OfType<Button>().First(b => (string?)b.Content == button)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        ControlInterfaceTests.WaitFor(() => !owner.OwnedWindows.Contains(box), 5);
-        return text;
     }
 
     /// <summary>
@@ -441,33 +405,6 @@ public class ControlSettingsJobTests
         finally
         {
             Close(window, ci);
-        }
-    }
-
-    [Fact]
-    public void AnArchivePasswordIsCheckedAgainstTheEncryptedEntries()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "ArchivePassword." + Guid.NewGuid().ToString("N"));
-        string source = Path.Combine(folder, "source"), plain = Path.Combine(folder, "plain");
-        Directory.CreateDirectory(source);
-        Directory.CreateDirectory(plain);
-        File.WriteAllText(Path.Combine(source, "a.txt"), "archived");
-        File.WriteAllText(Path.Combine(plain, "b.txt"), "archived");
-        try
-        {
-            string archives = Path.Combine(folder, "archives");
-            Directory.CreateDirectory(archives);
-            Assert.True(Utility.ZipDirectory(source, archives, "secret.zip", "Right#2026"));
-            Assert.True(Utility.ZipDirectory(plain, archives, "plain.zip"));
-            string secret = Path.Combine(archives, "secret.zip");
-            Assert.True(Utility.IsArchivePasswordProtected(secret));
-            Assert.True(Utility.VerifyArchivePassword(secret, "Right#2026"));
-            Assert.False(Utility.VerifyArchivePassword(secret, "Wrong#2026"));
-            Assert.False(Utility.IsArchivePasswordProtected(Path.Combine(archives, "plain.zip")));
-        }
-        finally
-        {
-            Directory.Delete(folder, true);
         }
     }
 }

@@ -10,6 +10,7 @@ using Avalonia.VisualTree;
 using BelroVia.Views;
 using SecureShell;
 using ZalvaniaManager;
+using static BelroVia.Tests.Drive;
 
 namespace BelroVia.Tests;
 
@@ -42,43 +43,9 @@ public class FileJobTests
     }
 
     static (MainWindow, ControlInterface) Connect(string ip, CS_CONNECT_TYPE type, string account, string password)
-    {
-        var window = new MainWindow();
-        window.Show();
-        var ci = new ControlInterface(window, ip, type, 0, 0, account, password);
-        bool added = false;
-        window.AddControlToList(false, "", "", "", "", ip, type == CS_CONNECT_TYPE.TCP_FTP ? "VxWorks FTP/TCP" : "Linux SSH", ref added);
-        window.LocalControlInterfaces.Add(ci);
-        string message = "";
-        Assert.True(ci.Connect(ref message), message);
-        Assert.True(ControlInterfaceTests.WaitFor(() => ci.SessionFullyEstablished), "session not established");
-        return (window, ci);
-    }
+        => Drive.Connect(ip, type, type == CS_CONNECT_TYPE.TCP_FTP ? "VxWorks FTP/TCP" : "Linux SSH", account, password);
 
     static (MainWindow, ControlInterface) ConnectStandIn() => Connect("127.0.0.1", CS_CONNECT_TYPE.SSH_SFTP, "obtanix", "control");
-
-    static void Close(MainWindow window, ControlInterface ci)
-    {
-        ci.Disconnect(false);
-        window.LocalControlInterfaces.Clear();
-        window.Close();
-    }
-
-    static string Messages(MainWindow window) => window.FindControl<TextBox>("ApplicationTabMessages")!.Text ?? "";
-
-    /// <summary>
-    /// Waits for a message box owned by the window and clicks its button; returns the box's text.
-    /// </summary>
-    static string Answer(Window owner, string button)
-    {
-        Assert.True(ControlInterfaceTests.WaitFor(() => owner.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().Any(), 10), "no message box");
-        var box = owner.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().First();
-        string text = box.FindControl<TextBlock>("Text")!.Text ?? "";
-        box.FindControl<StackPanel>("Buttons")!.Children.OfType<Button>().First(b => (string?)b.Content == button)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        ControlInterfaceTests.WaitFor(() => !owner.OwnedWindows.Contains(box), 5);
-        return text;
-    }
 
     static void Click(Window window, string content) =>
         window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

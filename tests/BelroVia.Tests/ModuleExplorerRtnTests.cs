@@ -7,6 +7,7 @@ using Avalonia.Media;
 using BelroVia.Views;
 using SecureShell;
 using ZalvaniaManager;
+using static BelroVia.Tests.Drive;
 
 namespace BelroVia.Tests;
 
@@ -40,39 +41,7 @@ public class ModuleExplorerRtnTests
     }
 
     static (MainWindow, ControlInterface) Connect(string ip, CS_CONNECT_TYPE type, string account, string password)
-    {
-        var window = new MainWindow();
-        window.Show();
-        var ci = new ControlInterface(window, ip, type, 0, 0, account, password);
-        bool added = false;
-        window.AddControlToList(false, "", "", "", "", ip, "Linux SSH", ref added);
-        window.LocalControlInterfaces.Add(ci);
-        string message = "";
-        Assert.True(ci.Connect(ref message), message);
-        Assert.True(ControlInterfaceTests.WaitFor(() => ci.SessionFullyEstablished), "session not established");
-        return (window, ci);
-    }
-
-    static void Close(MainWindow window, ControlInterface ci)
-    {
-        foreach (var explorer in window.OwnedWindows.OfType<ModuleExplorer>().ToList()) explorer.Close();
-        window.RtnControlInterfaces.ForEach(rtn => rtn.Disconnect(false));
-        window.RtnControlInterfaces.Clear();
-        ci.Disconnect(false);
-        window.LocalControlInterfaces.Clear();
-        window.Close();
-    }
-
-    static string Answer(Window owner, string button = "Ok")
-    {
-        Assert.True(ControlInterfaceTests.WaitFor(() => owner.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().Any(), 15), "no message box");
-        var box = owner.OwnedWindows.OfType<ZalvaniaManager.MessageBox>().First();
-        string text = box.FindControl<TextBlock>("Text")!.Text ?? "";
-        box.FindControl<StackPanel>("Buttons")!.Children.OfType<Button>().First(b => (string?)b.Content == button)
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        ControlInterfaceTests.WaitFor(() => !owner.OwnedWindows.Contains(box), 5);
-        return text;
-    }
+        => Drive.Connect(ip, type, "Linux SSH", account, password);
 
     static List<ModuleExplorer> OpenExplorers(MainWindow window, int count)
     {
@@ -82,8 +51,6 @@ public class ModuleExplorerRtnTests
     }
 
     static string Slot(ModuleExplorer explorer, int slot) => explorer.FindControl<Label>($"Module{slot + 1}Label")!.Content as string ?? "";
-
-    static string Messages(MainWindow window) => window.FindControl<TextBox>("ApplicationTabMessages")!.Text ?? "";
 
     [AvaloniaFact]
     public void TheModuleExplorerShowsEachChassisAndWritesAModulesDetailsToAFile()

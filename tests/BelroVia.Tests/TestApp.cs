@@ -14,6 +14,24 @@ namespace BelroVia.Tests;
 /// </summary>
 public static class TestApp
 {
+    /// <summary>
+    /// Closing a main window writes the default configuration (and its backup); the tests put back
+    /// whatever the machine had there before them.
+    /// </summary>
+    static TestApp()
+    {
+        string file = SecureShell.Utility.CombinePath(SecureShell.Utility.AppManagerConfigurationFolder, ZalvaniaManager.MainWindow.DefaultConfigurationFileName);
+        foreach (var path in new[] { file, file + ".bak" })
+        {
+            byte[]? before = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+            {
+                if (before is null) File.Delete(path);
+                else File.WriteAllBytes(path, before);
+            };
+        }
+    }
+
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<BelroVia.App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions())
         .With<Avalonia.Controls.Platform.IStorageProviderFactory>(new Picker())

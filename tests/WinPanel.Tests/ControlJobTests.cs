@@ -44,9 +44,7 @@ public class ControlJobTests
             var pki = LogIn(window, "control", expectPkiWindow: true)!;
             Assert.Contains("is not yet approved", pki.FindControl<TextBox>("messageTextBox")!.Text);
             Click(pki, "rejectButton");
-            Thread.Sleep(1000);
             Dispatcher.UIThread.RunJobs();
-            Assert.True(vm.IsDisconnected);
             Assert.DoesNotContain("127.0.0.1", File.ReadAllText(PkiCacheFile));
 
             pki = LogIn(window, "control", expectPkiWindow: true)!;

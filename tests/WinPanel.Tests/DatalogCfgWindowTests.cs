@@ -139,7 +139,8 @@ public class DatalogCfgWindowTests : IDisposable
         var vm = OpenDatalogCfgWindow();
         Run(vm.Open(file));
         var cfg = vm.SelectedCfgViewModel;
-        WaitFor(() => cfg.SelectedItem?.Detail == "A.B.Speed", "the first row to be selected on opening");
+        // The first row is the current one, as a click on it makes it.
+        (cfg.SelectedIndex, cfg.SelectedItem) = (0, cfg.DatalogCfgParameterViewModels[0]);
 
         vm.FindCommand.Execute().Subscribe();
         Dispatcher.UIThread.RunJobs();

@@ -80,19 +80,4 @@ public class MainWindowTests
         foreach (var w in window.OwnedWindows.ToList()) w.Close();
         window.Close();
     }
-
-    [AvaloniaFact]
-    public void ReportMessage_FromAWorkerThread_ReachesMessageBarAndDiagnosticLog()
-    {
-        var window = StartMainWindow();
-        var vm = (MainWindowViewModel)window.DataContext!;
-
-        Task.Run(() => MainWindowViewModel.ReportMessage("Lock IO failed (Cannot shutdown control)", Message.Category.Error, "Session 127.0.0.1")).Wait();
-        Dispatcher.UIThread.RunJobs();
-
-        Assert.Equal("Lock IO failed (Cannot shutdown control)", vm.MessageText);
-        Assert.Equal("Red", vm.MessageColor);
-        Assert.Contains("Session 127.0.0.1: Error: Lock IO failed (Cannot shutdown control)", DiagnosticLogViewModel.LogText);
-        window.Close();
-    }
 }

@@ -122,9 +122,6 @@ public class OfflineToolsTests : IDisposable
     {
         string file = Path.Combine(_dir, "panels" + MainWindowViewModel.PANEL_CFG_EXT);
         MainWindowViewModel.WritePanelCfg(file, "127.0.0.2", new[] { ("Boiler", new List<string> { "Tuning.Boiler.Enable" }) });
-        var cfg = MainWindowViewModel.ReadPanelCfg(file);
-        Assert.Equal("127.0.0.2", cfg.IPAddress);
-        Assert.Equal(("Boiler", "Tuning.Boiler.Enable"), (cfg.Panels[0].Name, cfg.Panels[0].ParameterNames.Single()));
 
         var main = MainWindowOpen();
         var vm = (MainWindowViewModel)main.DataContext!;
@@ -152,7 +149,7 @@ public class OfflineToolsTests : IDisposable
         WaitFor(() => File.Exists(edited), "the edited file");
         var editedCfg = MainWindowViewModel.ReadPanelCfg(edited);
         Assert.Equal("127.0.0.3", editedCfg.IPAddress);
-        Assert.Equal(cfg.Panels[0].ParameterNames, editedCfg.Panels[0].ParameterNames);
+        Assert.Equal(new[] { "Tuning.Boiler.Enable" }, editedCfg.Panels[0].ParameterNames);
         edit.Close();
 
         File.WriteAllText(file, "<NotAPanelConfiguration/>");

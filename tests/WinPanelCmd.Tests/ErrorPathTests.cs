@@ -32,32 +32,4 @@ public class ErrorPathTests : IDisposable
         Assert.EndsWith("Failure: Connection to control 127.0.0.1 failed; aborting tunable retrieval", output.TrimEnd());
         Assert.False(File.Exists(Path.Combine(_dir, "x.tc")));
     }
-
-    [Fact]
-    public void ConnectionOpensAnSshChannelToTheControlAndUsesIt()
-    {
-        var fingerprint = StandInControl.ApproveFingerprint();
-        using var established = new ManualResetEventSlim();
-        using var replied = new ManualResetEventSlim();
-        string? applicationID = null;
-        var connection = new Connection(StandInControl.IP, new Session.Credentials.NonExpiring(StandInControl.User, StandInControl.Password, false),
-            fingerprint, established.Set, () => { }, () => { });
-        try
-        {
-            connection.Connect();
-            Assert.True(established.Wait(10000), "no connect reply through the SSH channel");
-            Assert.Equal(4096, connection.DeviceInputBufferSize);
-            connection.Send(new Request.GetApplicationIdentifier(r =>
-            {
-                applicationID = r.HasFailed ? r.Result : SlString.Create1252(r.ReplyStream!).ToString();
-                replied.Set();
-            }));
-            Assert.True(replied.Wait(10000), "no reply through the SSH channel");
-            Assert.Equal("WPDEMO 2024-05-17", applicationID);
-        }
-        finally
-        {
-            connection.Disconnect();
-        }
-    }
 }

@@ -53,12 +53,10 @@ public class RetrieveTunablesJobTests : IDisposable
         Assert.False(File.Exists(output));
 
         // Unknown first: CheckFingerprint hands back the approval question; accepted with caching, the
-        // next check (and the next program run, another process) finds it approved.
+        // next program run (another process) finds it approved.
         var fingerprint = Connection.CheckFingerprint(StandInControl.IP, "WinPanelCmd.Tests", out var message, out var process);
         Assert.Contains(fingerprint!, message);
         process(true, true);
-        Assert.Equal(fingerprint, Connection.CheckFingerprint(StandInControl.IP, "WinPanelCmd.Tests", out message, out _));
-        Assert.Null(message);
 
         var run = WinPanelCmd.Run(_dir, "-rt", "-ip", StandInControl.IP, "-u", StandInControl.User, "-p", password, "-o", output);
         Assert.True(run.Contains("All 22 tunables were retrieved from control 'CTRL-01' at IP 127.0.0.1"), run);

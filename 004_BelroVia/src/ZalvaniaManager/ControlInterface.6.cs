@@ -895,8 +895,8 @@ namespace ZalvaniaManager
                     string error = "";
                     if (SupportedFunction(TRequest.UserREQ_DeleteApplication) && IsLinuxControl)
                     {
-                        _requestContext = $"(\"{file}\")";
-                        PerformDirectRequest(TRequest.UserREQ_DeleteApplication, AMProtocol.PrepareRequest(TRequest.UserREQ_DeleteApplication, file), ParseSimpleResponse);
+                        // One after the other, so each reply is reported with its own file name.
+                        PerformAndWait(TRequest.UserREQ_DeleteApplication, AMProtocol.PrepareRequest(TRequest.UserREQ_DeleteApplication, file), $"(\"{file}\")");
                     }
                     else if (ChilkatFileTransfer.RemoveFile(_fileTransferKey, folder, file, ref error))
                     {
@@ -922,7 +922,6 @@ namespace ZalvaniaManager
         /// </summary>
         public void SendSelectedFilesCommand(List<FileInfo> progFiles, List<FileInfo> otherFiles, bool overwrite, TRequest registration)
         {
-            _currentRegisterProgfileCommand = registration;
             string progFolder = registration == TRequest.UserREQ_LoadMasterPROGFile ? _servicepackFolder
                               : (GuiView ? _guiApplicationsFolder : _applicationProgramsFolder);
             var transfers = new List<FileTransferInfo>();
@@ -939,7 +938,7 @@ namespace ZalvaniaManager
             }
             if (transfers.Count > 0)
             {
-                Task.Run(() => TransferFiles(transfers));
+                Task.Run(() => TransferFiles(transfers, registration));
             }
         }
 
@@ -951,8 +950,8 @@ namespace ZalvaniaManager
         public void SendFiles(IEnumerable<FileInfo> files, string destinationFolder, bool overwrite)
         {
             var transfers = files.Select(f => new FileTransferInfo(f.FullName, f.Name, destinationFolder,
-                IsLinuxControl && f.Name.EndsWith(LINUX_APP_EXT, StringComparison.OrdinalIgnoreCase) && !UnsupportedFunction(_currentRegisterProgfileCommand), false)).ToList();
-            TransferFiles(transfers);
+                IsLinuxControl && f.Name.EndsWith(LINUX_APP_EXT, StringComparison.OrdinalIgnoreCase) && !UnsupportedFunction(TRequest.UserREQ_NewApplicationSetup), false)).ToList();
+            TransferFiles(transfers, TRequest.UserREQ_NewApplicationSetup);
         }
 
         const int TRANSFER_POLL_MS = 200;
@@ -963,7 +962,7 @@ namespace ZalvaniaManager
         /// waits until the whole file is on the control, restores its name, then registers and
         /// time-stamps it as FileTransferInfo asks.
         /// </summary>
-        private void TransferFiles(List<FileTransferInfo> transfers)
+        private void TransferFiles(List<FileTransferInfo> transfers, TRequest registration)
         {
             string message = "";
             if (!EnsureFileTransferConnection(ref message))
@@ -1003,7 +1002,7 @@ namespace ZalvaniaManager
                     if (transfer.ReadyForRegistration)
                     {
                         _lastRegisteredOrTimestampedFileStart = DateTime.Now;
-                        PerformAndWait(_currentRegisterProgfileCommand, AMProtocol.PrepareRequest(_currentRegisterProgfileCommand, transfer.DestFilePath), $"(\"{transfer.DestFile}\")");
+                        PerformAndWait(registration, AMProtocol.PrepareRequest(registration, transfer.DestFilePath), $"(\"{transfer.DestFile}\")");
                         transfer.RegistrationDone();
                     }
                     if (transfer.ReadyForSetAttributeNormal)
@@ -1064,7 +1063,7 @@ namespace ZalvaniaManager
         }
 
         /// <summary>
-        /// Sends a post-upload step and waits (off the UI thread) for its reply.
+        /// Sends a request about one file (a post-upload step, a delete) and waits (off the UI thread) for its reply.
         /// </summary>
         private RequestResult PerformAndWait(TRequest request, byte[] data, string context)
         {

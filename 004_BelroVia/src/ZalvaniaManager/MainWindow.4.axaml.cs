@@ -523,10 +523,12 @@ public partial class MainWindow : Window
             foreach (var application in ci.Applications)
             {
                 var status = ci.ApplicationStatus(application);
+                // An application that some controls of the group do not have cannot be started or stopped.
+                bool unmatched = LocalControlInterfaces.Any(other => !other.Applications.Contains(application));
                 var row = list.FirstOrDefault(r => r.ApplicationName == application);
                 if (row == null)
                 {
-                    list.Add(new ApplicationRow(application, ci.ApplicationSize(application), ci.ApplicationDate(application), status));
+                    list.Add(new ApplicationRow(application, ci.ApplicationSize(application), ci.ApplicationDate(application), status, unmatched));
                 }
                 else if (row.IsFresh(startTime) && row.AppState != status)
                 {
@@ -535,7 +537,7 @@ public partial class MainWindow : Window
                 else if (!row.IsFresh(startTime))
                 {
                     row.AppState = status;
-                    row.UnmatchedApplication = false;
+                    row.UnmatchedApplication = unmatched;
                     row.UpdateSizeAndDate(ci.ApplicationSize(application), ci.ApplicationDate(application));
                     row.SetFresh = true;
                 }

@@ -943,13 +943,13 @@ namespace ZalvaniaManager
         }
 
         /// <summary>
-        /// Once a second: application grids whose lists changed are redrawn, and the idle time
+        /// Once a second: the application grid in view is redrawn when its list changed, and the idle time
         /// of a logged-in session is counted down; a session idle past its timeout (the shorter
         /// administrator one at level 15) is logged out.
         /// </summary>
         void OnUpdateControlList()
         {
-            if (_applicationListChangeDetected || _guiApplicationListChangeDetected)
+            if (GuiView ? _guiApplicationListChangeDetected : _applicationListChangeDetected)
             {
                 RefreshApplicationsGrid();
             }
@@ -1479,11 +1479,7 @@ namespace ZalvaniaManager
                     message = m;
                     return ok;
                 });
-                if (connected)
-                {
-                    AddToCachedIPs(row.IPAddress);
-                }
-                else
+                if (!connected)
                 {
                     allConnected = false;
                     LocalControlInterfaces.Remove(ci);

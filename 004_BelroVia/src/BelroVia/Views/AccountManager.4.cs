@@ -253,7 +253,7 @@ namespace BelroVia.Views
             MainWindow.AddTabWindowMessage(message + Environment.NewLine, MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both,
                 string.IsNullOrEmpty(errors) ? MainWindow.TextColorType.Default : MainWindow.TextColorType.Error, true);
             if (window._autoClose && string.IsNullOrEmpty(errors)) window.Close();
-            else MessageBox.Show(window, message, window.Title ?? "", MessageBox.MessageBoxButtons.Ok,
+            else MessageBox.Show(window.IsVisible ? window : null, message, window.Title ?? "", MessageBox.MessageBoxButtons.Ok,
                 string.IsNullOrEmpty(errors) ? MessageBox.MessageBoxIcons.Info : MessageBox.MessageBoxIcons.Error);
         }
 
@@ -276,7 +276,7 @@ namespace BelroVia.Views
             MainWindow.AddTabWindowMessage(message + Environment.NewLine, MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both,
                 result == AMService.RequestResult.REQ_SUCCESS ? MainWindow.TextColorType.Default : MainWindow.TextColorType.Error, true);
             if (Instance != null)
-                MessageBox.Show(Instance, message, "Unlock account", MessageBox.MessageBoxButtons.Ok,
+                MessageBox.Show(Instance.IsVisible ? Instance : null, message, "Unlock account", MessageBox.MessageBoxButtons.Ok,
                     result == AMService.RequestResult.REQ_SUCCESS ? MessageBox.MessageBoxIcons.Info : MessageBox.MessageBoxIcons.Error);
         }
         #endregion
@@ -284,14 +284,8 @@ namespace BelroVia.Views
         #region configuration file
         public async void SaveConfiguration(object? sender, RoutedEventArgs e)
         {
-            var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-            {
-                FileTypeChoices = new[] { AccountConfigurationFiles, AllFiles },
-                DefaultExtension = "xml",
-                SuggestedFileName = $"{_controlInterface?.ControlName} accounts.xml",
-                SuggestedStartLocation = await StorageProvider.TryGetFolderFromPathAsync(ConfigurationFolder)
-            });
-            string? path = file?.TryGetLocalPath();
+            string? path = await MainWindow.SelectSaveFile(this, "Save account configuration", AccountConfigurationFiles, ConfigurationFolder,
+                $"{_controlInterface?.ControlName} accounts.xml");
             if (!string.IsNullOrEmpty(path)) SaveConfigurationFile(path);
         }
 
@@ -407,7 +401,7 @@ namespace BelroVia.Views
                         row.Description = "Enter a password";
                     }
                 }
-                if (isRestoreOperation)
+                if (_isRestoreOperation)
                 {
                     foreach (var row in AccountList.Where(r => !r.IsNew && !r.ReadOnly && !r.IsAdministrator && !names.Contains(r.OriginalAccountName)))
                         row.MarkedForRemoval = true;
@@ -422,8 +416,6 @@ namespace BelroVia.Views
                     MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both, MainWindow.TextColorType.Error);
             }
         }
-
-        bool isRestoreOperation => _isRestoreOperation;
 
         /// <summary>
         /// A restore's accounts step ends with this window: done when no uncommitted change is left.

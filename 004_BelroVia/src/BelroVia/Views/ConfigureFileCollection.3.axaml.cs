@@ -372,7 +372,7 @@ public partial class ConfigureFileCollection : Window
     public async void SaveAsFileCommand(object sender, RoutedEventArgs e)
     {
         string saveFile = await SelectSaveFile(this, "Save file collection configuration",
-            new Avalonia.Platform.Storage.FilePickerFileType("PelteVik configuration files") { Patterns = new[] { "*.xml" } },
+            ConfigurationFiles,
             GetDirectoryName(filepath), Path.GetFileName(filepath));
 
         // An empty or null result means the dialog was cancelled, and filepath keeps its old

@@ -46,14 +46,12 @@ namespace BelroVia.Views
         readonly Dictionary<string, string> _folders;
         string _currentFolder = "";
 
-        public FileExplorerDialog() : this(null!, 0, new Dictionary<string, string>(), "/") { }
-
         public FileExplorerDialog(ControlInterface controlInterface, long fileTransferKey, Dictionary<string, string> folders, string startFolder)
         {
             _controlInterface = controlInterface;
             _fileTransferKey = fileTransferKey;
             _folders = folders;
-            Title = $"Explore files on \"{controlInterface?.ControlName}\"";
+            Title = $"Explore files on \"{controlInterface.ControlName}\"";
             Width = 780;
             Height = 480;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -149,7 +147,7 @@ namespace BelroVia.Views
             _entries.Clear();
             foreach (var entry in entries.OrderByDescending(e => e.IsDirectory).ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase)) _entries.Add(entry);
             _status.Text = $"{entries.Count(e => !e.IsDirectory)} file(s), {entries.Count(e => e.IsDirectory)} folder(s) in \"{folder}\"";
-            _controlInterface?.ResetLastSessionActiveTime();
+            _controlInterface.ResetLastSessionActiveTime();
         }
 
         async void OnDownload(object? sender, RoutedEventArgs e)
@@ -159,19 +157,19 @@ namespace BelroVia.Views
             var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Download to", AllowMultiple = false });
             var local = folders.FirstOrDefault()?.TryGetLocalPath();
             if (string.IsNullOrEmpty(local)) return;
+            _status.Text = $"Downloading {files.Count} file(s) to \"{local}\"";
             foreach (var file in files)
             {
                 if (!ChilkatFileTransfer.RetrieveFile(_fileTransferKey, _currentFolder, local, file.Name, file.Name))
                     _status.Text = $"Unable to download \"{file.Name}\"";
             }
-            _status.Text = $"Downloading {files.Count} file(s) to \"{local}\"";
         }
 
         async void OnUpload(object? sender, RoutedEventArgs e)
         {
             var picked = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Upload files", AllowMultiple = true });
             var files = picked.Select(f => f.TryGetLocalPath()).Where(p => !string.IsNullOrEmpty(p)).Select(p => new FileInfo(p!)).ToList();
-            if (files.Count == 0 || _controlInterface == null) return;
+            if (files.Count == 0) return;
             _status.Text = $"Uploading {files.Count} file(s) to \"{_currentFolder}\"...";
             await Task.Run(() => _controlInterface.SendFiles(files, _currentFolder, true));
             OpenFolder(_currentFolder);

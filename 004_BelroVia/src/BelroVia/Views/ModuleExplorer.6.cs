@@ -74,15 +74,27 @@ namespace BelroVia.Views
                         OnShowHelp(sender, e);
                         e.Handled = true;
                         break;
-                    case Key.Escape:
-                        Close();
-                        e.Handled = true;
-                        break;
                 }
             }
+            // The control menu's shortcuts, each as its menu item allows it.
             else if (e.KeyModifiers == KeyModifiers.Control && e.Key == Key.U && UpdateSelectedModulesMenuItem.IsEnabled)
             {
                 OnUpdateSelectedModules(sender, e);
+                e.Handled = true;
+            }
+            else if (e.KeyModifiers == KeyModifiers.Shift && e.Key == Key.U && UpdateAllModulesMenuItem.IsEnabled)
+            {
+                OnUpdateAllModules(sender, e);
+                e.Handled = true;
+            }
+            else if (e.KeyModifiers == KeyModifiers.Control && e.Key == Key.D && ModuleDescriptionMenuItem.IsEnabled)
+            {
+                OnShowModuleDescription(this, e);
+                e.Handled = true;
+            }
+            else if (e.KeyModifiers == KeyModifiers.Shift && e.Key == Key.D && ModuleDetailsMenuItem.IsEnabled)
+            {
+                OnShowModuleDetails(this, e);
                 e.Handled = true;
             }
             Interface.Control?.ResetLastSessionActiveTime();
@@ -173,7 +185,8 @@ namespace BelroVia.Views
                     (p.UpdateStatus == UPDATE_STATUS.PROGRESS_PENDING && p.StaleProgressUpdate)).ToList();
                 if (updating.Count > 0)
                 {
-                    var panel = updating[(_currentProgressModuleIndex + 1) % updating.Count];
+                    // The module after the one asked last (by slot), so each updating module is asked in turn.
+                    var panel = updating.FirstOrDefault(p => p.Index > _currentProgressModuleIndex) ?? updating[0];
                     if (panel.UpdateStatus == UPDATE_STATUS.PROGRESS_PENDING && ++panel.DiscardedProgressUpdateRequests > MAX_FAILED_UPDATEPROGRESS_REQUESTS)
                     {
                         ModuleUpdateFailed(Chassis, panel.Index, $"Module progress update requests for {ChassisName()}, slot {SlotName(panel.Index)} are not responding.");

@@ -183,35 +183,4 @@ public class ConnectJobTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>
-    /// Connects the way a user does: the address, Enter, the login dialog, and the host key's
-    /// approval when the PKI cache does not hold it yet.
-    /// </summary>
-    private static (MainWindow, MainWindowViewModel) Connect()
-    {
-        var window = StartMainWindow(IP);
-        var vm = (MainWindowViewModel)window.DataContext!;
-
-        window.FindControl<TextBox>("IPAddressTextBox")!.Focus();
-        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        WaitFor(() => window.OwnedWindows.OfType<LoginWindow>().Any(), "the login dialog");
-        var login = window.OwnedWindows.OfType<LoginWindow>().Single();
-        login.FindControl<TextBox>("userNameTextBox")!.Text = "obtanix";
-        login.FindControl<TextBox>("passwordTextBox")!.Text = "control";
-        Click(login, "okButton");
-
-        WaitFor(() => vm.IsConnected || window.OwnedWindows.OfType<PkiWindow>().Any(), "the connection");
-        if (window.OwnedWindows.OfType<PkiWindow>().SingleOrDefault() is PkiWindow pki)
-        {
-            Click(pki, "acceptButton");
-        }
-        WaitFor(() => vm.IsConnected && vm.BrowseTree.Single().ChildNodes.Count > 0, "the browse tree");
-        return (window, vm);
-    }
-
-    private static void Click(Window window, string buttonName)
-    {
-        window.FindControl<Button>(buttonName)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
 }

@@ -290,39 +290,6 @@ public class ControlJobTests
         }
     }
 
-    private static (MainWindow, MainWindowViewModel) Connect()
-    {
-        var window = StartMainWindow(IP);
-        var vm = (MainWindowViewModel)window.DataContext!;
-        if (LogIn(window, "control", expectPkiWindow: false) is PkiWindow pki)
-        {
-            Click(pki, "acceptButton");
-        }
-        WaitFor(() => vm.IsConnected && vm.BrowseTree.Single().ChildNodes.Count > 0, "the browse tree");
-        return (window, vm);
-    }
-
-    /// <summary>
-    /// Enter in the address box and the login dialog; returns the host-key dialog if it comes
-    /// (it must when expectPkiWindow), else null once the connection is under way.
-    /// </summary>
-    private static PkiWindow? LogIn(MainWindow window, string password, bool expectPkiWindow)
-    {
-        var vm = (MainWindowViewModel)window.DataContext!;
-        window.FindControl<TextBox>("IPAddressTextBox")!.Focus();
-        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        WaitFor(() => window.OwnedWindows.OfType<LoginWindow>().Any(), "the login dialog");
-        var login = window.OwnedWindows.OfType<LoginWindow>().Single();
-        login.FindControl<TextBox>("userNameTextBox")!.Text = "obtanix";
-        login.FindControl<TextBox>("passwordTextBox")!.Text = password;
-        Click(login, "okButton");
-        WaitFor(() => !vm.IsDisconnected || vm.BrowseTree.Single().ConnectState!.StartsWith("Failed") || window.OwnedWindows.OfType<PkiWindow>().Any(),
-            expectPkiWindow ? "the host-key dialog" : "the connection");
-        var pki = window.OwnedWindows.OfType<PkiWindow>().SingleOrDefault();
-        Assert.True(!expectPkiWindow || pki is not null, "no host-key dialog");
-        return pki;
-    }
-
     private static PanelParameterViewModel AddSetpoint(MainWindowViewModel vm)
     {
         vm.SelectedBrowseTreeNode = vm.BrowseTree.Single().FindChildNode("Tuning")!.FindChildNode("Pump")!.FindChildNode("Setpoint");
@@ -382,9 +349,4 @@ public class ControlJobTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    private static void Click(Window window, string buttonName)
-    {
-        window.FindControl<Button>(buttonName)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
 }

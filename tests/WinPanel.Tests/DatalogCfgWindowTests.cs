@@ -21,10 +21,7 @@ public class DatalogCfgWindowTests : IDisposable
 
     private static DatalogCfgWindowViewModel OpenDatalogCfgWindow()
     {
-        if (MainWindow.Instance is null || !MainWindow.Instance.IsVisible)
-        {
-            StartMainWindow();
-        }
+        MainWindowOpen();
         MainWindowViewModel.Instance.ShowDatalogCfgWindowCommand.Execute().Subscribe();
         Dispatcher.UIThread.RunJobs();
         return DatalogCfgWindowViewModel.Instance;

@@ -18,14 +18,6 @@ public class OfflineToolsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static void Click(Window window, string buttonName)
-    {
-        window.FindControl<Button>(buttonName)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    private static MainWindow MainWindowOpen() => MainWindow.Instance is { IsVisible: true } w ? w : StartMainWindow();
-
     [AvaloniaFact]
     public void EncryptPassword_MakesWhatTheCommandLineDecrypts_AndCopiesIt()
     {

@@ -7,6 +7,9 @@ using Avalonia.Controls.Platform;
 using System.Reflection;
 using Avalonia.ReactiveUI;
 using Avalonia.Threading;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using WinPanel.ViewModels;
 using WinPanel.Views;
 
 [assembly: AvaloniaTestApplication(typeof(WinPanel.Tests.TestApp))]
@@ -53,6 +56,55 @@ public static class TestApp
         window.Show();
         Dispatcher.UIThread.RunJobs();
         return window;
+    }
+
+
+    /// <summary>The stand-in control (stubs/control/start.sh, run by test.sh).</summary>
+    public const string ControlIP = "127.0.0.1";
+
+    public static MainWindow MainWindowOpen() => MainWindow.Instance is { IsVisible: true } w ? w : StartMainWindow();
+
+    public static void Click(Window window, string buttonName)
+    {
+        window.FindControl<Button>(buttonName)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>
+    /// Connects to the stand-in control as a user does: the address, Enter, the login dialog, and
+    /// the host key's approval when the PKI cache does not hold it yet.
+    /// </summary>
+    public static (MainWindow, MainWindowViewModel) Connect()
+    {
+        var window = StartMainWindow(ControlIP);
+        var vm = (MainWindowViewModel)window.DataContext!;
+        if (LogIn(window, "control", expectPkiWindow: false) is PkiWindow pki)
+        {
+            Click(pki, "acceptButton");
+        }
+        WaitFor(() => vm.IsConnected && vm.BrowseTree.Single().ChildNodes.Count > 0, "the browse tree");
+        return (window, vm);
+    }
+
+    /// <summary>
+    /// Enter in the address box and the login dialog; returns the host-key dialog if it comes
+    /// (it must when expectPkiWindow), else null once the connection is under way.
+    /// </summary>
+    public static PkiWindow? LogIn(MainWindow window, string password, bool expectPkiWindow)
+    {
+        var vm = (MainWindowViewModel)window.DataContext!;
+        window.FindControl<TextBox>("IPAddressTextBox")!.Focus();
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        WaitFor(() => window.OwnedWindows.OfType<LoginWindow>().Any(), "the login dialog");
+        var login = window.OwnedWindows.OfType<LoginWindow>().Single();
+        login.FindControl<TextBox>("userNameTextBox")!.Text = "obtanix";
+        login.FindControl<TextBox>("passwordTextBox")!.Text = password;
+        Click(login, "okButton");
+        WaitFor(() => !vm.IsDisconnected || vm.BrowseTree.Single().ConnectState!.StartsWith("Failed") || window.OwnedWindows.OfType<PkiWindow>().Any(),
+            expectPkiWindow ? "the host-key dialog" : "the connection");
+        var pki = window.OwnedWindows.OfType<PkiWindow>().SingleOrDefault();
+        Assert.True(!expectPkiWindow || pki is not null, "no host-key dialog");
+        return pki;
     }
 
     /// <summary>Runs the UI thread's jobs until the condition holds (callbacks come from other threads).</summary>

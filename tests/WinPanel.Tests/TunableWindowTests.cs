@@ -40,10 +40,7 @@ public class TunableWindowTests : IDisposable
 
     internal static TunableWindowViewModel OpenTunableWindow()
     {
-        if (MainWindow.Instance is null || !MainWindow.Instance.IsVisible)
-        {
-            StartMainWindow();
-        }
+        MainWindowOpen();
         MainWindowViewModel.Instance.ShowTunableWindowCommand.Execute().Subscribe();
         Dispatcher.UIThread.RunJobs();
         return TunableWindowViewModel.Instance;

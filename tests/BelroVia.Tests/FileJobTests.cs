@@ -329,6 +329,8 @@ public class FileJobTests
             ci.SendSelectedFilesCommand(new(), new() { new FileInfo(LocalFile("Refused.out", "refused")) }, false, TRequest.UserREQ_NewApplicationSetup);
             Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains("ACCESS_DENIED"), 30), Messages(window));
             Assert.NotEqual(FileTime, File.GetLastWriteTimeUtc(control.Root + ProgramsFolder + "Refused.out"));
+            // The send ends after the refusal; closing before that would leave it running into the next test.
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains("Sent \"Refused.out\""), 30), Messages(window));
         }
         finally
         {

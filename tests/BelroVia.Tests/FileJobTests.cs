@@ -296,7 +296,8 @@ public class FileJobTests
             ci.SendSelectedFilesCommand(new(), new() { new FileInfo(LocalFile("Press.out", "vx program")), new FileInfo(LocalFile(aef, "aef")) },
                 false, TRequest.UserREQ_NewApplicationSetup);
 
-            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains($"Sent \"{aef}\""), 30), Messages(window));
+            // The program gives each request after an upload up to 30 s for its reply; the wait allows one such delay.
+            Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains($"Sent \"{aef}\""), 90), Messages(window));
             Assert.True(ControlInterfaceTests.WaitFor(() => ci.Applications.Contains("Press.out"), 20));
             string onControl = control.Root + ProgramsFolder + "Press.out";
             Assert.Equal("vx program", File.ReadAllText(onControl));

@@ -70,6 +70,29 @@ public class ErrorTests
     }
 
     [AvaloniaFact]
+    public void ControlGroupWithUnreadableOrDuplicateCertificate_IsReported_AndTheWindowStaysOpen()
+    {
+        var sat = Sat.Start();
+        foreach (var (name, second, expected) in new[] { ("unreadable", f.Bad, "Unable to read certificate."), ("duplicate", f.Dev1, ".crt: Already imported") })
+        {
+            var src = Directory.CreateTempSubdirectory("sat-cg-");
+            src.CreateSubdirectory("TrustedCertificates");
+            File.Copy(f.Dev1, Path.Combine(src.CreateSubdirectory("DeviceCertificates").FullName, "dev.crt"));
+            File.Copy(second, Path.Combine(src.FullName, "DeviceCertificates", "second.crt"));
+            var cg = Path.Combine(f.Dir, name + ".cg");
+            ZipFile.CreateFromDirectory(src.FullName, cg);
+            sat.Click("Import Control Group...", cg);
+
+            var dlg = sat.Dialog<ErrorDialog>();
+            Assert.Equal("Import Failed." + Environment.NewLine + "Invalid Control Group file: " + cg, Sat.Text(dlg, "ErrHeader"));
+            Assert.EndsWith(expected + Environment.NewLine, Sat.Text(dlg, "ErrMsg"));
+            Assert.Empty(sat.Devices);
+            Sat.Click(dlg, "OkButton");
+        }
+        Assert.True(sat.Window.IsVisible);
+    }
+
+    [AvaloniaFact]
     public void Lock_WithCertificateFileGone_NamesTheCertificate()
     {
         var gone = Path.Combine(Directory.CreateTempSubdirectory("sat-gone-").FullName, "gone.crt");

@@ -454,6 +454,18 @@ namespace SAT.Views
                     ErrorOccured = true;
                     errHdr = "Import Failed." + Environment.NewLine + "Invalid Control Group file: " + fi.FullName;
                 }
+                catch (CertificateAlreadyImportedException ciEx)
+                {
+                    ErrorOccured = true;
+                    errHdr = "Import Failed." + Environment.NewLine + "Invalid Control Group file: " + fi.FullName;
+                    errMsg += ciEx.Message + ": Already imported" + Environment.NewLine;
+                }
+                catch (System.Security.Cryptography.CryptographicException)
+                {
+                    ErrorOccured = true;
+                    errHdr = "Import Failed." + Environment.NewLine + "Invalid Control Group file: " + fi.FullName;
+                    errMsg += "Unable to read certificate." + Environment.NewLine;
+                }
                 finally
                 {
                     ShowImportFailedDlg(errHdr);

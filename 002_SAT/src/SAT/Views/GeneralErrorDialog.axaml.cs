@@ -5,10 +5,15 @@ using Avalonia.Markup.Xaml;
 namespace SAT.Views;
 
 /// <summary>
-/// The constructors set the message; the header names it an error.
+/// The caller sets the header and message through the internal labels, because no constructor takes
+/// text.
 /// </summary>
-public partial class GeneralErrorDialog : Window
+public class GeneralErrorDialog : Window
 {
+    internal Label ErrHeader;
+    internal Label ErrMsg;
+    internal Button OkButton;
+
     public GeneralErrorDialog()
     {
         InitializeComponent();
@@ -23,6 +28,22 @@ public partial class GeneralErrorDialog : Window
 
     public GeneralErrorDialog(System.Exception ex) : this(ex.Message)
     {
+    }
+
+    /// <summary>
+    /// The fields are looked up by the names given in the XAML. Renaming a control there leaves its
+    /// field null.
+    /// </summary>
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        ErrHeader = this.FindControl<Label>("ErrHeader");
+        ErrMsg = this.FindControl<Label>("ErrMsg");
+        OkButton = this.FindControl<Button>("OkButton");
     }
 
     private void OkButton_Click(object? s, RoutedEventArgs e)

@@ -4,8 +4,11 @@ using Avalonia.Markup.Xaml;
 
 namespace SAT.Views;
 
-public partial class GeneralSuccessDialog : Window
+public class GeneralSuccessDialog : Window
 {
+    internal Label SuccessMsg;
+    internal Button OkButton;
+
     public GeneralSuccessDialog()
     {
         InitializeComponent();
@@ -24,5 +27,16 @@ public partial class GeneralSuccessDialog : Window
     private void OkButton_Click(object sender, RoutedEventArgs e)
     {
         Close();
+    }
+
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        SuccessMsg = this.FindControl<Label>("SuccessMsg");
+        OkButton = this.FindControl<Button>("OkButton");
     }
 }

@@ -4,8 +4,12 @@ using Avalonia.Markup.Xaml;
 
 namespace SAT.Views;
 
-public partial class GeneralWarningDialog : Window
+public class GeneralWarningDialog : Window
 {
+    internal Label WarningMsg;
+    internal Button OkButton;
+    internal Button CancelButton;
+
     public GeneralWarningDialog()
     {
         InitializeComponent();
@@ -21,6 +25,17 @@ public partial class GeneralWarningDialog : Window
         OkButton.IsDefault = true;
     }
 
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        WarningMsg = this.FindControl<Label>("WarningMsg");
+        OkButton = this.FindControl<Button>("OkButton");
+        CancelButton = this.FindControl<Button>("CancelButton");
+    }
     private void OkButton_Click(object sender, RoutedEventArgs e)
     {
         // ShowDialog<bool> returns true for OK and false for Cancel. Closing from the title bar

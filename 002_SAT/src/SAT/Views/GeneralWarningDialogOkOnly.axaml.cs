@@ -4,8 +4,11 @@ using Avalonia.Markup.Xaml;
 
 namespace SAT.Views;
 
-public partial class GeneralWarningDialogOkOnly : Window
+public class GeneralWarningDialogOkOnly : Window
 {
+    internal Label WarningMsg;
+    internal Button OkButton;
+
     public GeneralWarningDialogOkOnly()
     {
         InitializeComponent();
@@ -26,5 +29,16 @@ public partial class GeneralWarningDialogOkOnly : Window
         // Closes without a result, so the dialog reports no choice and serves only as an
         // acknowledgement.
         Close();
+    }
+
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        WarningMsg = this.FindControl<Label>("WarningMsg");
+        OkButton = this.FindControl<Button>("OkButton");
     }
 }

@@ -6,11 +6,25 @@ using Avalonia.Platform;
 
 namespace SAT.Views
 {
-    public partial class PrelimDialog : Window
+    public class PrelimDialog : Window
     {
+        internal Button OkButton;
+
         public PrelimDialog()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// When loadXaml is false, only the OkButton lookup runs, against whatever content the
+        /// window already has.
+        /// </summary>
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml) {
+                AvaloniaXamlLoader.Load(this);
+            }
+            OkButton = this.FindControl<Button>("OkButton");
         }
 
         private void OnOkBtnClick(object s, RoutedEventArgs e)

@@ -7,11 +7,23 @@ namespace SAT.Views
     /// <summary>
     /// This progress notice has no buttons, so it closes only from code.
     /// </summary>
-    public partial class WorkingDialog : Window
+    public class WorkingDialog : Window
     {
+        /// <summary>
+        /// msg is exposed so callers can replace the default wait text.
+        /// </summary>
+        internal Avalonia.Controls.Label msg;
+
         public WorkingDialog()
         {
             InitializeComponent();
         }        
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml) {
+                AvaloniaXamlLoader.Load(this);
+            }
+            msg = this.FindControl<Avalonia.Controls.Label>("msg");
+        }
     }
 }

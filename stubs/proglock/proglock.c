@@ -1,9 +1,9 @@
 /*
  * proglock.c - stand-in for the native lock library libproglock.so that the SAT desktop program and
  * sat_cmd load by DllImport (002_SAT/src/Obtanix/Sat/SecuredApp.cs). The original library is outside
- * code that cannot be had; this replacement is written from its callers alone (the 8 exports, the
- * error-code enums tProgPack_ErrorCodes and tX509Validation_ErrorCodes, the call order) and does the
- * work with OpenSSL:
+ * code that cannot be had; this replacement is written from its callers alone (the 7 exports they
+ * call, the error-code enums tProgPack_ErrorCodes and tX509Validation_ErrorCodes, the call order) and
+ * does the work with OpenSSL:
  *   - ProgLockLoadTrustedCerts: loads every certificate of a PEM (or one DER) chain file into a trust
  *     store and reports their subjects and counts;
  *   - ProgLockVerifyCert: verifies a device certificate against the loaded store, with a cause text;
@@ -22,7 +22,6 @@
 #include <openssl/crypto.h>
 #include <openssl/err.h>
 #include <openssl/evp.h>
-#include <openssl/opensslv.h>
 #include <openssl/pem.h>
 #include <openssl/x509.h>
 #include <openssl/x509_vfy.h>
@@ -135,14 +134,6 @@ static int append(char *buf, int len, const char *sep, const char *text)
 static char *dup_str(const char *s)
 {
     return s == NULL ? NULL : OPENSSL_strdup(s);
-}
-
-EXPORT const char *GetLibProgVerInfo(void)
-{
-    static char info[128];
-
-    snprintf(info, sizeof info, "libproglock 1.0 (stand-in, %s)", OpenSSL_version(OPENSSL_VERSION));
-    return info;
 }
 
 /*

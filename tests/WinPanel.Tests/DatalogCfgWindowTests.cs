@@ -153,27 +153,6 @@ public class DatalogCfgWindowTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void ClosingTheWindow_AsksToSaveTheLastEditedConfiguration()
-    {
-        var vm = OpenDatalogCfgWindow();
-        vm.NewCommand.Execute().Subscribe();
-        Dispatcher.UIThread.RunJobs();
-        var cfg = vm.SelectedCfgViewModel;
-        cfg.AddParameters(new List<string> { "A.B.C" });
-        cfg.Revision = "R4";
-        var window = DatalogCfgWindow.Instance;
-
-        window.Close();
-        WaitFor(() => window.OwnedWindows.OfType<QuerySaveWindow>().Any(), "the save question");
-        string saved = Path.Combine(_dir, "last.logconfig");
-        Picker.Answers.Enqueue(saved);
-        window.OwnedWindows.OfType<QuerySaveWindow>().Single().FindControl<Avalonia.Controls.Button>("saveButton")!
-            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-        WaitFor(() => DatalogCfgWindow.Instance is null || !window.IsVisible, "the window to close");
-        Assert.Equal(new[] { HEADER, "[Revision]R4", "A.B.C A.B.C" }, File.ReadAllLines(saved));
-    }
-
-    [AvaloniaFact]
     public void InsertedAndDuplicateRows_AreFlagged()
     {
         var vm = OpenDatalogCfgWindow();

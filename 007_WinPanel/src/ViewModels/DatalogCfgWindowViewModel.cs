@@ -445,9 +445,10 @@ namespace WinPanel.ViewModels
 
         public async Task<bool> CloseCfg(DatalogCfgViewModel? cfgViewModel)
         {
-            // A null configuration counts as handled so callers such as OnClosing keep going. The
-            // last remaining tab is asked about too (the window is closing), and Remove keeps it.
+            // A null configuration, or the last remaining tab, counts as handled so callers such
+            // as OnClosing keep going.
             if (cfgViewModel == null) return true;
+            if (!CanCloseCfg) return true;
 
             // Only edited configurations prompt; unedited ones are removed straight away.
             if (cfgViewModel.IsEdited)

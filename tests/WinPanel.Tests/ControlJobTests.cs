@@ -33,8 +33,8 @@ public class ControlJobTests
     public void UnknownHostKey_Rejected_ThenAcceptedAndCached()
     {
         // The approved key is taken out for the test and put back after it, as the other tests
-        // rely on it.
-        string saved = File.ReadAllText(PkiCacheFile);
+        // rely on it; a machine without a cache file is left without one.
+        string? saved = File.Exists(PkiCacheFile) ? File.ReadAllText(PkiCacheFile) : null;
         try
         {
             File.WriteAllText(PkiCacheFile, "<ApprovedFingerprints />");
@@ -57,7 +57,8 @@ public class ControlJobTests
         }
         finally
         {
-            File.WriteAllText(PkiCacheFile, saved);
+            if (saved is null) File.Delete(PkiCacheFile);
+            else File.WriteAllText(PkiCacheFile, saved);
         }
     }
 

@@ -7,9 +7,13 @@ using WinPanel.ViewModels;
 
 namespace WinPanel.Views
 {
-    public partial class FindDatalogCfgWindow : CenterOwnerWindow
+    public class FindDatalogCfgWindow : CenterOwnerWindow
     {
         public static FindDatalogCfgWindow? Instance;
+
+        internal TextBox textToFindTextBox;
+        internal Button nextButton;
+        internal Button previousButton;
 
         public static void Show(object dataContext, Avalonia.Controls.Window owner) 
             => new FindDatalogCfgWindow(dataContext).Show(owner);
@@ -63,6 +67,20 @@ namespace WinPanel.Views
                 }
                 e.Handled = true;
             }
+        }
+
+        [ExcludeFromCodeCoverage]
+        public void InitializeComponent(bool loadXaml = true, bool attachDevTools = true)
+        {
+            if (loadXaml)
+            {
+                AvaloniaXamlLoader.Load(this);
+            }
+
+            // Resolve control references
+            textToFindTextBox = this.FindControl<TextBox>("textToFindTextBox");
+            nextButton = this.FindControl<Button>("nextButton");
+            previousButton = this.FindControl<Button>("previousButton");
         }
     }
 }

@@ -9,7 +9,7 @@ using Avalonia.Markup.Xaml;
 
 namespace WinPanel.Views
 {
-	public partial class PkiWindow : CenterOwnerWindow
+	public class PkiWindow : CenterOwnerWindow
 	{
 		public async static Task<PkiWindow.Response> ShowAsync( string message )
 		{
@@ -61,6 +61,11 @@ namespace WinPanel.Views
 
 		public void RejectButtonClick( object sender, RoutedEventArgs e ) => Close( PkiWindow.Response.Reject );
 
+		internal TextBox messageTextBox;
+		internal CheckBox trustCheckBox;
+		internal CheckBox cacheCheckBox;
+		internal Button acceptButton;
+		internal Button rejectButton;
 		public enum Response
 		{
 			/// <summary>
@@ -71,6 +76,18 @@ namespace WinPanel.Views
 			Reject,
 			Accept,
 			AcceptAndCache
+		}
+
+		[ExcludeFromCodeCoverage]
+		public void InitializeComponent( bool loadXaml = true, bool attachDevTools = true )
+		{
+			if( loadXaml )
+				AvaloniaXamlLoader.Load( this );
+			messageTextBox = this.FindNameScope()?.Find<TextBox>( "messageTextBox" );
+			trustCheckBox = this.FindNameScope()?.Find<CheckBox>( "trustCheckBox" );
+			cacheCheckBox = this.FindNameScope()?.Find<CheckBox>( "cacheCheckBox" );
+			acceptButton = this.FindNameScope()?.Find<Button>( "acceptButton" );
+			rejectButton = this.FindNameScope()?.Find<Button>( "rejectButton" );
 		}
 	}
 }

@@ -8,8 +8,16 @@ using System.Threading.Tasks;
 
 namespace WinPanel.Views;
 
-public partial class QuerySaveWindow : CenterOwnerWindow
+public class QuerySaveWindow : CenterOwnerWindow
 {
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.1.0")]
+    internal Label messageLabel;
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.1.0")]
+    internal Button saveButton;
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.1.0")]
+    internal Button dontSaveButton;
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.1.0")]
+    internal Button cancelButton;
     public enum Response
     {
         Cancel = 0,
@@ -76,4 +84,17 @@ public partial class QuerySaveWindow : CenterOwnerWindow
 
     public void CancelButtonClick(object sender, RoutedEventArgs e) => Close(Response.Cancel);
 
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.1.0")]
+    [ExcludeFromCodeCoverage]
+    public void InitializeComponent(bool loadXaml = true, bool attachDevTools = true)
+    {
+        if (loadXaml) {
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+        var nameScope = this.FindNameScope();
+        messageLabel = nameScope?.Find<global::Avalonia.Controls.Label>("messageLabel");
+        saveButton = nameScope?.Find<global::Avalonia.Controls.Button>("saveButton");
+        dontSaveButton = nameScope?.Find<global::Avalonia.Controls.Button>("dontSaveButton");
+        cancelButton = nameScope?.Find<global::Avalonia.Controls.Button>("cancelButton");
+    }
 }

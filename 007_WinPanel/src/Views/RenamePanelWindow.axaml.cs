@@ -8,8 +8,14 @@ using System.Threading.Tasks;
 
 namespace WinPanel.Views;
 
-public partial class RenamePanelWindow : CenterOwnerWindow
+public class RenamePanelWindow : CenterOwnerWindow
 {
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.1.0")]
+    internal TextBox editBox;
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.1.0")]
+    internal Button okButton;
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.1.0")]
+    internal Button cancelButton;
 
     public static async Task<string?> ShowAsync(string panelName, Window? owner = null)
     {
@@ -67,4 +73,16 @@ public partial class RenamePanelWindow : CenterOwnerWindow
 
     public void CancelButtonClick(object sender, RoutedEventArgs e) => Close(null);
 
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.1.0")]
+    [ExcludeFromCodeCoverage]
+    public void InitializeComponent(bool loadXaml = true, bool attachDevTools = true)
+    {
+        if (loadXaml) {
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+        var nameScope = this.FindNameScope();
+        editBox = nameScope?.Find<global::Avalonia.Controls.TextBox>("editBox");
+        okButton = nameScope?.Find<global::Avalonia.Controls.Button>("okButton");
+        cancelButton = nameScope?.Find<global::Avalonia.Controls.Button>("cancelButton");
+    }
 }

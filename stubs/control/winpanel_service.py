@@ -6,7 +6,8 @@
 # manager structure, a constant, a lookup table), serves that set as its SID through "__SID"
 # (gzip-compressed XML, read by stubs/Obtanix.Sid), answers reads from its state, honours writes,
 # logins and security levels. Frames: channel u8 | length u16 | payload, big-endian values;
-# replies in request order.
+# replies in request order. With --no-login it is a control whose firmware lacks the Login request
+# (97 answers 255 as an unknown request does), where a user logs in by security level instead.
 import argparse
 import copy
 import gzip
@@ -254,7 +255,7 @@ class Handler(socketserver.BaseRequestHandler):
             return bytes([255])
         request, reader = payload[0], Reader(payload[1:])
         method = getattr(self, f"request_{request}", None)
-        if method is None:
+        if method is None or (request == 97 and self.server.no_login):
             return bytes([255])   # Unsupported function
         try:
             return method(reader)
@@ -477,6 +478,8 @@ def main():
                         help="user:password:level, a control account (repeatable)")
     parser.add_argument("--level", action="append", default=[],
                         help="level:password, a security level password for SetSecurityLevel (repeatable)")
+    parser.add_argument("--no-login", action="store_true",
+                        help="a control without the Login request (97 answers 255, Unsupported function)")
     parser.add_argument("--pidfile")
     args = parser.parse_args()
     accounts = {}
@@ -489,6 +492,7 @@ def main():
         levels[int(level)] = password
     server = Server((args.host, args.port), Handler)
     server.control = Control(accounts, levels)
+    server.no_login = args.no_login
     if args.pidfile:
         with open(args.pidfile, "w") as f:
             f.write(f"{os.getpid()}\n")

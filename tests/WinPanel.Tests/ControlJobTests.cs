@@ -21,7 +21,7 @@ namespace WinPanel.Tests;
 /// The main window's jobs against the stand-in control (stubs/control) not covered by
 /// ConnectJobTests: an unknown host key, adding from the tree by mouse, tuning, reset with and
 /// without saved values, the GAP pipe service; then the error paths (wrong password, a write the
-/// control refuses, a control that stops answering). Values written to the shared control at
+/// control refuses, a control that stops answering, a login by security level). Values written to the shared control at
 /// 127.0.0.1 go to Tuning.Pump.Setpoint (outside the tunable list) and are put back.
 /// </summary>
 public class ControlJobTests
@@ -259,6 +259,42 @@ public class ControlJobTests
         Close(window, vm);
     }
 
+    /// <summary>
+    /// A control whose firmware lacks the Login request (the test's own stand-in on 127.0.0.4,
+    /// started with --no-login): the user name is taken as the security level, the password as
+    /// that level's.
+    /// </summary>
+    [AvaloniaFact]
+    public void WithoutLoginRequest_UserNameIsTheSecurityLevel()
+    {
+        const string ip = "127.0.0.4";
+        using var control = OwnControl.Start(ip, "--no-login", "--level", "2:configure");
+        var window = StartMainWindow(ip);
+        var vm = (MainWindowViewModel)window.DataContext!;
+        var messages = new List<string>();
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.MessageText)) messages.Add(vm.MessageText); };
+        Assert.Null(LogIn(window, "wrong", expectPkiWindow: false, user: "2"));
+        WaitFor(() => vm.IsConnected && messages.Contains("Set Security Level failed (Access Denied) Access level set to 0"), "the refused level");
+        Close(window, vm);
+
+        window = StartMainWindow(ip);
+        vm = (MainWindowViewModel)window.DataContext!;
+        Assert.Null(LogIn(window, "configure", expectPkiWindow: false, user: "2"));
+        WaitFor(() => vm.IsConnected && vm.BrowseTree.Single().ChildNodes.Count > 0, "the connection");
+        var root = vm.BrowseTree.Single();
+        vm.SelectedBrowseTreeNode = root.FindChildNode("CurrentAccessLevel");
+        vm.AddParametersCommand.Execute().Subscribe();
+        vm.SelectedBrowseTreeNode = root.FindChildNode("Managers")!.FindChildNode("Logic")!.FindChildNode("Main");
+        vm.AddParametersCommand.Execute().Subscribe();
+        var rows = vm.SelectedPanelViewModel!.ParameterViewModels;
+        WaitFor(() => rows.Count == 2 && rows.All(p => p.Value is not ("" or "<Unknown>")), "the polled rows");
+        Assert.Equal("2", rows.Single(p => p.FullName == "CurrentAccessLevel").Value);
+        var manager = rows.Single(p => p.FullName == "Managers.Logic.Main");
+        Assert.Equal("2", manager.WriteAccessLevel);
+        Write(manager, "[14,13,12,11,10,9,8,7,6,5,4,3,2,1]");
+        Close(window, vm);
+    }
+
     // ---- helpers ----
 
     /// <summary>The stand-in WinPanel service started for one test, on an address of its own.</summary>
@@ -267,13 +303,15 @@ public class ControlJobTests
         private readonly Process _process;
         private OwnControl(Process process) => _process = process;
 
-        public static OwnControl Start(string ip)
+        public static OwnControl Start(string ip, params string[] options)
         {
-            var process = Process.Start(new ProcessStartInfo("python3")
+            var start = new ProcessStartInfo("python3")
             {
                 ArgumentList = { Path.Combine(RepositoryRoot(), "stubs/control/winpanel_service.py"), "--host", ip, "--account", "obtanix:control:3" },
                 RedirectStandardError = true,
-            })!;
+            };
+            foreach (var option in options) start.ArgumentList.Add(option);
+            var process = Process.Start(start)!;
             // It reports on stderr once it listens.
             Assert.Contains("WinPanel service stand-in", process.StandardError.ReadLine());
             return new OwnControl(process);

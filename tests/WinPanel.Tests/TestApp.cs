@@ -90,14 +90,14 @@ public static class TestApp
     /// Enter in the address box and the login dialog; returns the host-key dialog if it comes
     /// (it must when expectPkiWindow), else null once the connection is under way.
     /// </summary>
-    public static PkiWindow? LogIn(MainWindow window, string password, bool expectPkiWindow)
+    public static PkiWindow? LogIn(MainWindow window, string password, bool expectPkiWindow, string user = "obtanix")
     {
         var vm = (MainWindowViewModel)window.DataContext!;
         window.FindControl<TextBox>("IPAddressTextBox")!.Focus();
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         WaitFor(() => window.OwnedWindows.OfType<LoginWindow>().Any(), "the login dialog");
         var login = window.OwnedWindows.OfType<LoginWindow>().Single();
-        login.FindControl<TextBox>("userNameTextBox")!.Text = "obtanix";
+        login.FindControl<TextBox>("userNameTextBox")!.Text = user;
         login.FindControl<TextBox>("passwordTextBox")!.Text = password;
         Click(login, "okButton");
         WaitFor(() => !vm.IsDisconnected || vm.BrowseTree.Single().ConnectState!.StartsWith("Failed") || window.OwnedWindows.OfType<PkiWindow>().Any(),

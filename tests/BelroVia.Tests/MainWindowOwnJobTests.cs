@@ -61,7 +61,7 @@ public class MainWindowOwnJobTests : IDisposable
     static List<string> Names(MainWindow window) => window.ControlList.Select(r => r.Name).ToList();
 
     [AvaloniaFact]
-    public void OpenedConfigurationReplacesOrAugmentsTheListAndAFileBreakingTheSchemaIsRefusedWithItsMessage()
+    public void OpenedConfigurationReplacesOrAugmentsTheListAndAFileBreakingTheSchemaIsLoadedWithItsViolationShown()
     {
         File.Delete(DefaultConfigurationFile);
         string first = Path.Combine(_folder, "first.cfg"), second = Path.Combine(_folder, "second.cfg"), broken = Path.Combine(_folder, "broken.cfg");
@@ -82,10 +82,6 @@ public class MainWindowOwnJobTests : IDisposable
             Assert.Equal(new[] { "Press", "Oven 2", "Lab" }, Names(window));
             Assert.Contains("Loaded 1 control entries from second.cfg; Updated 1 entries.", messages.Text);
 
-            Open("OpenConfigurationMenuItemReplace", broken);
-            Assert.Equal(new[] { "Press", "Oven 2", "Lab" }, Names(window));
-            Assert.Contains("Configuration file schema Error: The element 'Configuration' has invalid child element 'Extra'", messages.Text);
-
             // Saved and opened again in place of the list: the same three controls.
             string saved = Path.Combine(_folder, "saved.cfg");
             Picker.Answers.Enqueue(saved);
@@ -94,6 +90,12 @@ public class MainWindowOwnJobTests : IDisposable
             Assert.Equal(new[] { "Press", "Oven" }, Names(window));
             Open("OpenConfigurationMenuItemReplace", saved);
             Assert.Equal(new[] { "Press", "Oven 2", "Lab" }, Names(window));
+
+            // A file that breaks the schema is loaded past the violation, which stays in view.
+            Open("OpenConfigurationMenuItemReplace", broken);
+            Assert.Equal(new[] { "Dryer" }, Names(window));
+            Assert.Contains("Configuration file schema Error: The element 'Configuration' has invalid child element 'Extra'",
+                window.FindControl<TextBox>("ApplicationTabMessages")!.Text);
         }
         finally
         {

@@ -230,9 +230,9 @@ namespace ZalvaniaManager
                     // Set up validation
                     XmlReaderSettings settings = new XmlReaderSettings();
                     // Because a ValidationEventHandler is attached, schema errors and warnings go
-                    // to SchemaValidationEventHandler instead of throwing; a file that violates the
-                    // schema is refused after reading, with the violation left in view. A missing
-                    // schema file or malformed XML still throws into the outer catch.
+                    // to SchemaValidationEventHandler instead of throwing. Loading therefore
+                    // continues past a file that violates the schema. A missing schema file or
+                    // malformed XML still throws into the outer catch.
                     settings.Schemas.Add(null, XmlReader.Create(schemaFileName));
                     settings.ValidationType = ValidationType.Schema;
                     settings.ValidationFlags = System.Xml.Schema.XmlSchemaValidationFlags.ReportValidationWarnings;
@@ -240,8 +240,6 @@ namespace ZalvaniaManager
 
                     _schemaViolationMessage = "";
                     document.Load(XmlReader.Create(Path.GetFullPath(filePath), settings));
-                    if (!string.IsNullOrEmpty(_schemaViolationMessage))
-                        return false;
 
                     int addedEntriesCount = 0;
                     int updatedEntriesCount = 0;

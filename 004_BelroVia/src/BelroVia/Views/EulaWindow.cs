@@ -1,3 +1,4 @@
+using System.CodeDom.Compiler;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -6,9 +7,24 @@ namespace BelroVia.Views;
 
 // Modal license dialog that gates installation: the service pack cannot proceed
 // until the user explicitly accepts the EULA.
-public partial class EulaWindow : Window
+public class EulaWindow : Window
 {
     private bool _accepted;
+
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
+    internal global::Avalonia.Controls.Border DialogBorder;
+
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
+    internal global::Avalonia.Controls.TextBlock EulaText;
+
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
+    internal global::Avalonia.Controls.TextBlock Prompt;
+
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
+    internal global::Avalonia.Controls.CheckBox Acknowledged;
+
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
+    internal global::Avalonia.Controls.Button AcceptButton;
 
     public EulaWindow()
     {
@@ -36,4 +52,18 @@ public partial class EulaWindow : Window
     }
 
     public void CloseCommand(object sender, RoutedEventArgs e) => Close();
+
+    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
+    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    public void InitializeComponent(bool loadXaml = true, bool attachDevTools = true)
+    {
+        if (loadXaml)
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        var nameScope = this.FindNameScope();
+        DialogBorder = nameScope?.Find<global::Avalonia.Controls.Border>("DialogBorder");
+        EulaText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("EulaText");
+        Prompt = nameScope?.Find<global::Avalonia.Controls.TextBlock>("Prompt");
+        Acknowledged = nameScope?.Find<global::Avalonia.Controls.CheckBox>("Acknowledged");
+        AcceptButton = nameScope?.Find<global::Avalonia.Controls.Button>("AcceptButton");
+    }
 }

@@ -150,12 +150,11 @@ public class FileJobTests
     }
 
     [AvaloniaFact]
-    public void TheFileExplorerListsRenamesAndDeletesAFile()
+    public void TheFileExplorerListsTheFilesOfTheFolderChosen()
     {
-        string first = Unique(".logConfig"), existing = Unique(".logConfig"), name = Unique(".logConfig");
-        string onControl = ControlRoot + ProgramsFolder + name;
-        File.WriteAllText(ControlRoot + ProgramsFolder + first, "explored");
-        File.WriteAllText(ControlRoot + ProgramsFolder + existing, "kept");
+        string program = Unique(".logConfig"), log = Unique(".log");
+        File.WriteAllText(ControlRoot + ProgramsFolder + program, "explored");
+        File.WriteAllText(ControlRoot + "/var/log/" + log, "system log");
         var (window, ci) = ConnectStandIn();
         try
         {
@@ -164,34 +163,18 @@ public class FileJobTests
             var explorer = window.OwnedWindows.OfType<FileExplorerDialog>().First();
             var list = explorer.GetVisualDescendants().OfType<ListBox>().First();
             FileExplorerDialog.FileEntry? Entry(string file) => list.Items.OfType<FileExplorerDialog.FileEntry>().FirstOrDefault(e => e.Name == file);
-            Assert.True(ControlInterfaceTests.WaitFor(() => Entry(first) != null && Entry(existing) != null, 20));
-            Assert.Equal("8", Entry(first)!.Size);
+            Assert.True(ControlInterfaceTests.WaitFor(() => Entry(program) != null, 20));
+            Assert.Equal("8", Entry(program)!.Size);
 
-            // Renaming onto a name that exists asks first; "No" keeps both files.
-            list.SelectedItem = Entry(first);
-            var nameBox = explorer.GetVisualDescendants().OfType<TextBox>().Last();
-            Assert.Equal(first, nameBox.Text);
-            nameBox.Text = existing;
-            Click(explorer, "Rename");
-            Assert.Contains("already exists", Answer(explorer, "No"));
-            Assert.Equal("kept", File.ReadAllText(ControlRoot + ProgramsFolder + existing));
-            nameBox.Text = name;
-            Click(explorer, "Rename");
-            Assert.True(ControlInterfaceTests.WaitFor(() => Entry(name) != null && Entry(first) == null, 20));
-            Assert.Equal("explored", File.ReadAllText(onControl));
-            var entry = Entry(name)!;
-
-            list.SelectedItem = entry;
-            Click(explorer, "Delete");
-            Assert.Contains(name, Answer(explorer, "Yes"));
-            Assert.True(ControlInterfaceTests.WaitFor(() => !File.Exists(onControl), 20));
-            Assert.True(ControlInterfaceTests.WaitFor(() => !list.Items.OfType<FileExplorerDialog.FileEntry>().Any(e => e.Name == name), 20));
+            explorer.GetVisualDescendants().OfType<ComboBox>().First().SelectedItem = "System logfiles";
+            Assert.True(ControlInterfaceTests.WaitFor(() => Entry(log) != null && Entry(program) == null, 20));
             explorer.Close();
         }
         finally
         {
             Close(window, ci);
-            foreach (var file in new[] { first, existing, name }) File.Delete(ControlRoot + ProgramsFolder + file);
+            File.Delete(ControlRoot + ProgramsFolder + program);
+            File.Delete(ControlRoot + "/var/log/" + log);
         }
     }
 

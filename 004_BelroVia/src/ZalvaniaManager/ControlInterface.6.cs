@@ -28,7 +28,6 @@ namespace ZalvaniaManager
         public int AccountLevel => _accountLevel;
         public string AccountExpirationString => _accountExpirationString;
         public bool IsFixedPasswordAccount => _isFixedPasswordAccount;
-        public string AccountInfoString => _accountInfoString;
         public string StatusString => _statusString;
         public CS_CONNECT_TYPE ConnectType => _connectType;
         public string Protocol => _protocol;

@@ -11,7 +11,7 @@ using ZalvaniaManager;
 namespace BelroVia.Tests;
 
 /// <summary>
-/// The Accounts menu's change password, login again and login with different credentials, against a
+/// The Accounts menu's change password, logout, login again and login with different credentials, against a
 /// stand-in AMService (stubs/control/amservice.py) of the test's own on 127.0.66.120 (a TCP/FTP
 /// control); and the SSH host-key approval through PkiDialog before connecting to the stand-in
 /// control on 127.0.0.1.
@@ -37,7 +37,7 @@ public class AccountsMenuAndHostKeyTests
     }
 
     [AvaloniaFact]
-    public void AccountsMenuChangesThePasswordLogsInAgainAndWithOtherCredentials()
+    public void AccountsMenuChangesThePasswordLogsOutInAgainAndWithOtherCredentials()
     {
         using var control = new StandInAMService(ControlIP, "AccountsControl", "--account", "admin:Admin#015:15", "--account", "viewer:Viewer#01:1");
         var window = new MainWindow();
@@ -59,15 +59,22 @@ public class AccountsMenuAndHostKeyTests
             change.FindControl<TextBox>("ConfirmPasswordBox")!.Text = "Qz#5072kw";
             Click(change.FindControl<Button>("OkButton")!);
             Assert.True(ControlInterfaceTests.WaitFor(() => ci.Password == "Qz#5072kw", 10), "password not changed");
+            Assert.Equal("0", StandInAMService.Ask(ControlIP, ["54", "admin", "Qz#5072kw"])[1]);
 
             // After a logout the credentials are no longer cached: login again asks for them, and
             // the applications cleared by the logout are listed again.
-            ci.AMServiceLogout();
+            Click(window.FindControl<MenuItem>("LogoutMenuItem")!);
+            Assert.Contains("logout", Drive.Answer(window, "Ok"));
             Assert.True(ControlInterfaceTests.WaitFor(() => ci.AccountLevel == 0 && window.ApplicationList.Count == 0, 10), "not logged out");
             Click(window.FindControl<MenuItem>("ReLoginMenuItem")!);
             LogIn(window, "admin", "Qz#5072kw");
             Assert.True(ControlInterfaceTests.WaitFor(() => ci.AccountLevel == 15 && window.ApplicationList.Count > 0, 10), "not logged in again");
 
+            // A wrong password is refused with the control's answer; the right one logs in.
+            Click(window.FindControl<MenuItem>("LoginWithDifferentCredentialsMenuItem")!);
+            LogIn(window, "viewer", "wrong");
+            var messages = window.FindControl<TextBox>("ControlTabMessages")!;
+            Assert.True(ControlInterfaceTests.WaitFor(() => (messages.Text ?? "").Contains("Login failed: ACCESS_DENIED"), 10), messages.Text);
             Click(window.FindControl<MenuItem>("LoginWithDifferentCredentialsMenuItem")!);
             LogIn(window, "viewer", "Viewer#01");
             Assert.True(ControlInterfaceTests.WaitFor(() => ci.AccountName == "viewer" && ci.AccountLevel == 1, 10), "not logged in as viewer");

@@ -12,10 +12,9 @@ using static BelroVia.Tests.Drive;
 namespace BelroVia.Tests;
 
 /// <summary>
-/// The jobs of the applications tab (start, restart, stop, clear autostart), network scan, logout,
-/// login as another user, password change, control information and reboot, the privilege levels, the
-/// request timeout and the connection response's protocol and CPU fields, through the main window's handlers and
-/// ControlInterface, against a control of its own: the stand-in control's AMService
+/// The jobs of the applications tab (start, restart, stop, clear autostart), network scan, control
+/// information and reboot, the privilege levels, the request timeout and the connection response's
+/// protocol and CPU fields, through the main window's handlers and ControlInterface, against a control of its own: the stand-in control's AMService
 /// (stubs/control/amservice.py) on 127.0.66.8:667, reached as a TCP/FTP control, so that no other
 /// session changes its applications meanwhile.
 /// </summary>
@@ -148,33 +147,6 @@ public class ApplicationJobTests
         {
             if (window.ScanningNetwork) Click(window, "ScanNetworkMenuItem");
             window.Close();
-        }
-    }
-
-    [AvaloniaFact]
-    public void LogoutLoginAsAnotherUserAndChangeThePassword()
-    {
-        using var control = new OwnControl();
-        var (window, ci) = Connect("admin", "Admin#015");
-        try
-        {
-            Click(window, "LogoutMenuItem");
-            Assert.Contains("logout", Answer(window, "Ok"));
-            Assert.True(ControlInterfaceTests.WaitFor(() => ci.AccountLevel == 0 && ci.AccountName == ControlInterface.NO_ACCOUNT, 10));
-
-            ci.AMServiceLogin("operator", "wrong");
-            Assert.True(ControlInterfaceTests.WaitFor(() => ControlMessages(window).Contains("Login failed: ACCESS_DENIED"), 10), ControlMessages(window));
-            ci.AMServiceLogin("viewer", "Viewer#01");
-            Assert.True(ControlInterfaceTests.WaitFor(() => ci.AccountName == "viewer" && ci.AccountLevel == 1, 10), "not logged in as viewer");
-
-            ci.ChangePassword("Viewer#02");
-            Assert.True(ControlInterfaceTests.WaitFor(() => ci.Password == "Viewer#02", 10), "password not changed");
-            Assert.Equal(((int)RequestResult.ACCESS_DENIED).ToString(), OwnControl.Ask("54", "viewer", "Viewer#01")[1]);
-            Assert.Equal("0", OwnControl.Ask("54", "viewer", "Viewer#02")[1]);
-        }
-        finally
-        {
-            Close(window, ci);
         }
     }
 

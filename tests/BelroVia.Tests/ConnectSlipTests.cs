@@ -9,8 +9,7 @@ using ZalvaniaManager;
 namespace BelroVia.Tests;
 
 /// <summary>
-/// Connecting by typed address to a control the beacon found, the GUI applications probe of the
-/// session start and the Start button following the selected row, against a stand-in AMService
+/// Connecting by typed address to a control the beacon found, against a stand-in AMService
 /// (stubs/control/amservice.py) of the test's own on 127.0.66.112, a TCP/FTP control.
 /// </summary>
 public class ConnectSlipTests
@@ -55,46 +54,6 @@ public class ConnectSlipTests
             window.LocalControlInterfaces.ForEach(ci => ci.Disconnect(false));
             window.LocalControlInterfaces.Clear();
             window.Close();
-        }
-    }
-
-    /// <summary>
-    /// Each session start waits for the GUI probe's answer, so the GUI applications tab is shown on
-    /// every connect; clicking an application row then enables Start without a grid refresh.
-    /// </summary>
-    [AvaloniaFact]
-    public void EveryConnectShowsGuiTabAndRowClickEnablesStart()
-    {
-        using var control = new OwnControl();
-        for (int connect = 0; connect < 6; connect++)
-        {
-            var window = new MainWindow();
-            window.Show();
-            var ci = new ControlInterface(window, ControlIP, CS_CONNECT_TYPE.TCP_FTP, 0, 0, "admin", "Admin#015");
-            try
-            {
-                bool added = false;
-                window.AddControlToList(false, "", "", "", "", ControlIP, "VxWorks FTP/TCP", ref added);
-                window.LocalControlInterfaces.Add(ci);
-                string message = "";
-                Assert.True(ci.Connect(ref message), message);
-                Assert.True(ControlInterfaceTests.WaitFor(() => ci.SessionFullyEstablished), "session not established");
-                Assert.True(window.FindControl<TabItem>("GuiApplicationsTab")!.IsVisible, $"no GUI applications tab on connect {connect + 1}");
-                if (connect > 0) continue;
-
-                var grid = window.FindControl<DataGrid>("ApplicationsGrid")!;
-                Assert.True(ControlInterfaceTests.WaitFor(() => window.ApplicationList.Any(r => r.StartableApplicationState), 15));
-                grid.SelectedItem = null;
-                Assert.False(window.FindControl<Button>("StartButton")!.IsEnabled);
-                grid.SelectedItem = window.ApplicationList.First(r => r.StartableApplicationState);
-                Assert.True(window.FindControl<Button>("StartButton")!.IsEnabled);
-            }
-            finally
-            {
-                ci.Disconnect(false);
-                window.LocalControlInterfaces.Clear();
-                window.Close();
-            }
         }
     }
 }

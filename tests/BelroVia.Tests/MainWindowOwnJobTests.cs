@@ -151,10 +151,12 @@ public class MainWindowOwnJobTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void OptionsSettingLimitsAndHiddenColumnsAreKeptInTheConfigurationForTheNextStart()
+    public void ControlsOptionsSettingLimitsAndHiddenColumnsAreKeptInTheConfigurationForTheNextStart()
     {
         File.Delete(DefaultConfigurationFile);
         var window = TestApp.OpenMainWindow();
+        bool added = false;
+        window.AddControlToList(true, "Line 1", "A", "Press", "Left press", "127.0.0.1", "Linux SSH", ref added);
         Click(window.FindControl<MenuItem>("DarkThemeMenuItem")!);
         foreach (var header in new[] { "Localize timestamps", "Verbose messages", "Cache login credentials", "Concurrent module updates" })
             Click(Item(window, header));
@@ -182,11 +184,20 @@ public class MainWindowOwnJobTests : IDisposable
         Assert.Equal("1", window.FindControl<TextBox>("AdministratorSessionTimeoutMinutesTextBox")!.Text);
         Click(window.FindControl<MenuItem>("ExitMenuItem")!);
 
-        // The next start reads them back from the configuration it wrote.
+        // The next start reads them back from the configuration it wrote, which passes its schema:
+        // no violation is logged while loading.
         ResetSettings();
+        long logLength = new FileInfo(Utility.ApplicationLogPath).Length;
         window = TestApp.OpenMainWindow();
         try
         {
+            var row = Assert.Single(window.ControlList);
+            Assert.Equal(("Line 1", "A", "Press", "Left press", "127.0.0.1"), (row.Group, row.GroupPosition, row.Name, row.Nickname, row.IPAddress));
+            using var log = new FileStream(Utility.ApplicationLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            log.Seek(logLength, SeekOrigin.Begin);
+            var logged = new StreamReader(log).ReadToEnd();
+            Assert.Contains("Loaded 1 control entries", logged);
+            Assert.DoesNotContain("schema", logged);
             Assert.True(MainWindow.Dark);
             Assert.True(window.FindControl<Image>("DarkThemeChecked")!.IsVisible);
             Assert.True(MainWindow.LocalizeTimestamps && MainWindow.VerboseMessages && !MainWindow.CacheLoginCredentials);

@@ -47,35 +47,4 @@ public class MainWindowTests : IDisposable
         document.Load(DefaultConfigurationFile);
         Assert.NotNull(document.SelectSingleNode("/Configuration/Options/ApplicationListRefreshSeconds"));
     }
-
-    [AvaloniaFact]
-    public void SavedControlsAndOptionsComeBackValidatedOnTheNextStart()
-    {
-        File.Delete(DefaultConfigurationFile);
-        var window = TestApp.OpenMainWindow();
-        bool added = false;
-        window.AddControlToList(true, "Line 1", "A", "Press", "Left press", "127.0.0.1", "Linux SSH", ref added);
-        window.FindControl<MenuItem>("DarkThemeMenuItem")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
-        window.Close();
-
-        long logLength = new FileInfo(SecureShell.Utility.ApplicationLogPath).Length;
-        window = TestApp.OpenMainWindow();
-        try
-        {
-            var row = Assert.Single(window.ControlList);
-            Assert.Equal(("Line 1", "A", "Press", "Left press", "127.0.0.1"), (row.Group, row.GroupPosition, row.Name, row.Nickname, row.IPAddress));
-            Assert.True(MainWindow.Dark);
-            // The file the program wrote passes its schema: no violation was logged while loading.
-            using var log = new FileStream(SecureShell.Utility.ApplicationLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            log.Seek(logLength, SeekOrigin.Begin);
-            var logged = new StreamReader(log).ReadToEnd();
-            Assert.Contains("Loaded 1 control entries", logged);
-            Assert.DoesNotContain("schema", logged);
-        }
-        finally
-        {
-            MainWindow.Dark = false;
-            window.Close();
-        }
-    }
 }

@@ -183,6 +183,9 @@ public class ApplicationJobTests
     {
         using var control = new OwnControl();
         var (window, ci) = Connect("admin", "Admin#015");
+        BelroVia.Views.ControlInfoWindow? info = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<BelroVia.Views.ControlInfoWindow>((shown, _) => info = shown);
+        bool infoWindowClosed = false;
         try
         {
             File.Delete(ci.ControlInfoFile);
@@ -191,11 +194,18 @@ public class ApplicationJobTests
             Assert.EndsWith("JobControl_Info.txt", ci.ControlInfoFile);
             // A Linux control's CPU information is the description of its CPU module (chassis 0, slot 1).
             Assert.Contains("XT-CPU-LX", File.ReadAllText(ci.ControlInfoFile));
+            // Its temperature histogram is read as a Linux one although no module explorer was opened.
+            Assert.DoesNotContain("Unexpected temperature histogram line", ControlMessages(window));
+            Assert.True(ControlInterfaceTests.WaitFor(() => info?.IsVisible == true, 10), "no information window");
+            info!.Closed += (_, _) => infoWindowClosed = true;
+            info.CloseCommand(info, new RoutedEventArgs());
         }
         finally
         {
             Close(window, ci);
         }
+        // Its Close button only hides it; it closes with the main window, so the program can end.
+        Assert.True(infoWindowClosed);
     }
 
     [AvaloniaFact]

@@ -160,6 +160,7 @@ namespace ZalvaniaManager
                 _commKey = 0;
             }
             _sessionInitialized = _sessionFullyEstablished = false;
+            _controlInfoWindow.EnableClose();
             var message = $"Disconnected from \"{(string.IsNullOrEmpty(ControlName) ? IPAddress : ControlName)}\"{Environment.NewLine}";
             if (interactive)
                 MainWindow.AddTabWindowMessage(message, MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both);

@@ -616,6 +616,7 @@ namespace ZalvaniaManager
             RtnControlInterfaces.Clear();
             LocalControlInterfaces.ForEach(ci => ci.Disconnect(false));
             LocalControlInterfaces.Clear();
+            ControlInfoWindow.CloseInstances();
             _updateControlList?.Dispose();
             _dragDropIndicationTimeout?.Dispose();
             _checkUpdateTransferredFiles.Dispose();

@@ -16,8 +16,13 @@ namespace BelroVia.Views
         public static Dictionary<Tuple<int, int>, int>? ModuleUpdates { get; private set; }
         static Dictionary<int, int> _slotCounts = new();
 
-        public static bool IsLinux => Control?.IsLinuxControl ?? false;
-        public static bool IsVxWorks => Control != null && !Control.IsLinuxControl;
+        /// <summary>
+        /// The explorer's control while one is open, else the connected control, whose control
+        /// information is read with the same rules whether or not the explorer was ever opened.
+        /// </summary>
+        static ControlInterface? Current => ModuleExplorer.Active ? Control : MainWindow.Instance?.FirstLocalControlInterface;
+        public static bool IsLinux => Current?.IsLinuxControl ?? false;
+        public static bool IsVxWorks => Current is { IsLinuxControl: false };
 
         public static void Prepare(ControlInterface control, Dictionary<Tuple<int, int>, Tuple<int, string>> types,
                                    Dictionary<Tuple<int, int>, int> updates, Dictionary<int, int> slotCounts)

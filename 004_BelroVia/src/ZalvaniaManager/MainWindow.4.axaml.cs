@@ -457,7 +457,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Adds a control to the grid, or updates the row that already has its IP address. "added"
-    /// comes back true only for a new row. Rows read from a configuration file are serialized
+    /// comes back true only for a new row, which is selected; an updated row leaves the selection
+    /// alone. Rows read from a configuration file are serialized
     /// again when the configuration is written; discovered ones only once connected.
     /// </summary>
     public ControlRow? AddControlToList(bool serialize, string group, string position, string name, string nickname, string ip, string protocol, ref bool added, bool refreshGrid = true)
@@ -487,7 +488,7 @@ public partial class MainWindow : Window
         }
         if (refreshGrid)
         {
-            RefreshControlsGrid(row);
+            RefreshControlsGrid(added ? row : null);
         }
         return row;
     }

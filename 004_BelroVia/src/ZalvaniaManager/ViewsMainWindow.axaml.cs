@@ -82,7 +82,7 @@ namespace ZalvaniaManager
             var row = AddControlToList(false, groupName, groupPosition, controlName, "", ipAddress, protocol, ref added);
             if (row != null)
             {
-                RefreshControlsGrid(row);
+                RefreshControlsGrid(added ? row : null);
                 if (VerboseMessages)
                 {
                     if (added)

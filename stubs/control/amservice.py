@@ -517,8 +517,8 @@ def h_set_password_strength(s, c, p):
     return SUCCESS, []
 
 
-def h_lockout(s, c, p):                      # the three values, then the control's "0:Success"
-    return SUCCESS, [str(c.fail_interval), str(c.lock_time), str(c.max_attempts), "0:Success"]
+def h_lockout(s, c, p):                      # lock time, fail interval, count (as [95] takes them), then "0:Success"
+    return SUCCESS, [str(c.lock_time), str(c.fail_interval), str(c.max_attempts), "0:Success"]
 
 
 def h_set_lockout(s, c, p):

@@ -98,19 +98,24 @@ public class ControlSettingsJobTests
             window.AdministerAccountsCommand(window, new RoutedEventArgs());
             var manager = Owned<AccountManager>(window);
             var viewer = Rows(manager).Single(r => r.AccountName == "viewer" && r.Level == "1");
-            // A new account, a changed one (password, duration, fixed password) and a longer
-            // minimum password length go to the control in one commit.
+            // The control's lockout duration 600 s and failed-login counter time 300 s.
+            Assert.Equal("600", manager.FindControl<TextBox>("LockTime_TextBox")!.Text);
+            Assert.Equal("300", manager.FindControl<TextBox>("FailInterval_TextBox")!.Text);
+            // A new account, a changed one (password, duration, fixed password), a longer
+            // minimum password length and a lower failure count go to the control in one commit.
             NewAccount(manager, "tester", "Blue#Sky2026", "5");
             viewer.Password = "Green#Leaf2026";
             viewer.Duration = "30";
             viewer.FixedPassword = true;
             manager.FindControl<TextBox>("PasswordLength_TextBox")!.Text = "10";
+            manager.FindControl<TextBox>("FailCount_TextBox")!.Text = "4";
             manager.CommitCommand(manager, new RoutedEventArgs());
             Assert.Contains("Account changes committed (1 removed, 2 added)", Answer(manager, "Ok"));
             string accounts = OwnControl.Ask("60")[2];
             Assert.Contains("tester:5:100:Blue#Sky2026:1;", accounts);
             Assert.Contains("viewer:1:30:Green#Leaf2026:0;", accounts);
             Assert.Equal("10", OwnControl.Ask("98")[2]);
+            Assert.Equal(new[] { "600", "300", "4" }, OwnControl.Ask("97")[2..5]);
 
             // The configuration file keeps the rules and accounts, never a password.
             string file = Path.Combine(control.Root, "accounts.xml");

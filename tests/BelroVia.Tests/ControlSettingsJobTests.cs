@@ -390,6 +390,8 @@ public class ControlSettingsJobTests
         var (window, ci) = Connect("VxWorks FTP/TCP");
         try
         {
+            // Accounts > Administer is offered on a VxWorks control too.
+            Assert.True(window.FindControl<MenuItem>("AdministerAccountsMenuItem")!.IsEnabled);
             // A VxWorks service pack is not for a Linux PC.
             window.InstallServicePackCommand(window, new RoutedEventArgs());
             Assert.Equal("VxWorks service packs cannot be run on a Linux PC.", Answer(window, "Ok"));

@@ -1138,7 +1138,6 @@ namespace ZalvaniaManager
 
         void UpdateConnectionMenuItems()
         {
-            bool linux = ConnectedControlIsLinux;
             int level = LocalControlInterfaces.Count > 0 ? MinAccountLevel() : 0;
             ControlMenu.IsVisible = ConnectedToControl && Tabs.SelectedIndex != (int)TAB.Controls;
             AccountsMenu.IsVisible = ConnectedToControl && Tabs.SelectedIndex != (int)TAB.Controls;
@@ -1151,7 +1150,7 @@ namespace ZalvaniaManager
             InstallServicePackMenuItem.IsEnabled = ConnectedToControl && LocalControlInterfaces.Count == 1;
             ManageModulesMenuItem.IsEnabled = ConnectedToControl && (FirstLocalControlInterface?.SupportsModuleExplorer ?? false);
             ModuleExplorerButton.IsVisible = ManageModulesMenuItem.IsEnabled;
-            AdministerAccountsMenuItem.IsEnabled = ConnectedToControl && linux;
+            AdministerAccountsMenuItem.IsEnabled = ConnectedToControl;
             ManageNetworkSettingsMenuItem.IsEnabled = ConnectedToControl && LocalControlInterfaces.Count == 1;
             ToggleBeaconMenuItem.IsEnabled = ManageNetworkSettingsMenuItem.IsEnabled && FirstLocalControlInterface!.SupportsBeaconCommands;
             ToggleBeaconMenuItem.Header = FirstLocalControlInterface?.BeaconEnabled == true ? "Turn beacon off" : "Turn beacon on";

@@ -127,6 +127,15 @@ public class ControlSettingsJobTests
             Assert.Contains("<Account Name=\"tester\" Level=\"5\" Duration=\"100\" FixedPassword=\"False\" />", saved);
             Assert.DoesNotContain("Blue#Sky2026", saved);
 
+            // The account added in this window shows its password masked and keeps it: a change
+            // of its level alone is sent with it.
+            var tester = Rows(manager).Single(r => r.AccountName == "tester");
+            Assert.Equal("<hidden>", tester.PasswordDisplay);
+            tester.Level = "7";
+            manager.CommitCommand(manager, new RoutedEventArgs());
+            Assert.Contains("Account changes committed (1 removed, 1 added)", Answer(manager, "Ok"));
+            Assert.Contains("tester:7:100:Blue#Sky2026:1;", OwnControl.Ask("60")[2]);
+
             manager.FindControl<DataGrid>("AccountsGrid")!.SelectedItem = Rows(manager).Single(r => r.AccountName == "tester");
             manager.RemoveAccountCommand(manager, new RoutedEventArgs());
             manager.CommitCommand(manager, new RoutedEventArgs());

@@ -46,7 +46,17 @@ namespace BelroVia.Views
             }
 
             public string AccountName { get => _accountName; set { _accountName = value; Changed(nameof(AccountName)); } }
-            public string Password { get => _password; set { _password = value; Changed(nameof(Password)); } }
+            public string Password { get => _password; set { _password = value; Changed(nameof(Password)); Changed(nameof(PasswordDisplay)); } }
+            /// <summary>
+            /// The grid's text: a committed row (Masked) shows its unchanged password as
+            /// HIDDEN_PASSWORD, which typed back leaves the password as it is.
+            /// </summary>
+            public string PasswordDisplay
+            {
+                get => Masked && _password == OriginalPassword ? HIDDEN_PASSWORD : _password;
+                set { if (value != HIDDEN_PASSWORD) Password = value; }
+            }
+            public bool Masked { get; init; }
             public string Level { get => _level; set { _level = value; Changed(nameof(Level)); } }
             /// <summary>
             /// Days the password may be kept; "0" means no expiration.

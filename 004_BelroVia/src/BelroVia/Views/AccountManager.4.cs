@@ -142,7 +142,7 @@ namespace BelroVia.Views
             if (AccountsGrid.SelectedItem is not AccountRow row || row.IsNew) return;
             int index = AccountList.IndexOf(row);
             AccountList[index] = new AccountRow(row.OriginalAccountName, row.OriginalLevel, row.OriginalDuration, row.OriginalPassword, row.OriginalFixedPassword, " ", row.Description)
-            { DaysLeft = row.DaysLeft, ReadOnly = row.ReadOnly };
+            { DaysLeft = row.DaysLeft, ReadOnly = row.ReadOnly, Masked = row.Masked };
             RefreshGrid();
             EnableCommitButton();
         }
@@ -242,7 +242,7 @@ namespace BelroVia.Views
             foreach (var row in added)
             {
                 int index = window.AccountList.IndexOf(row);
-                var committed = new AccountRow(row.AccountName, row.Level, row.Duration, HIDDEN_PASSWORD, row.FixedPassword, " ", "") { DaysLeft = row.Duration };
+                var committed = new AccountRow(row.AccountName, row.Level, row.Duration, row.Password, row.FixedPassword, " ", "") { DaysLeft = row.Duration, Masked = true };
                 if (index >= 0) window.AccountList[index] = committed;
             }
             window.RefreshGrid();

@@ -183,7 +183,7 @@ namespace BelroVia.Views
             {
                 Header = "Password",
                 Width = DataGridLength.Auto,
-                Binding = new Binding("Password") { Mode = BindingMode.TwoWay }
+                Binding = new Binding("PasswordDisplay") { Mode = BindingMode.TwoWay }
             });
             accountsGrid.Columns.Add(new DataGridTextColumn
             {

@@ -120,6 +120,7 @@ public class FileJobTests
         {
             Close(window, ci);
             File.Delete(local);
+            File.Delete(onControl);
             File.Delete(onControl + ControlInterface.TMP_EXT);
         }
     }

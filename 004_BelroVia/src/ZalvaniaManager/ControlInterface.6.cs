@@ -974,6 +974,7 @@ namespace ZalvaniaManager
                 return;
             }
             using var scope = new SendingFileScope(this);
+            MainWindow.FileXferAborted = false; // an abort asked for from here on stops every later step of this send
             foreach (var transfer in transfers)
             {
                 _transferredFileMutex.WaitOne();
@@ -986,7 +987,7 @@ namespace ZalvaniaManager
                     string remoteName = Path.GetFileName(transfer.TransferFilePath);
                     long size = new FileInfo(transfer.SourceFilePath).Length;
                     string error = "";
-                    MainWindow.StartFileTransferProgress(remoteName, remoteFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName); // clears an earlier abort before the wait
+                    MainWindow.StartFileTransferProgress(remoteName, remoteFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName);
                     if (!ChilkatFileTransfer.TransferFile(_fileTransferKey, remoteFolder, Path.GetDirectoryName(transfer.SourceFilePath), Path.GetFileName(transfer.SourceFilePath), remoteName, ref error)
                         || !WaitForRemoteFile(remoteFolder, remoteName, size))
                     {
@@ -1250,7 +1251,8 @@ namespace ZalvaniaManager
             {
                 string error = "";
                 string name = Path.GetFileName(filePath);
-                MainWindow.StartFileTransferProgress(name, destinationFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName); // clears an earlier abort before the wait
+                MainWindow.FileXferAborted = false;
+                MainWindow.StartFileTransferProgress(name, destinationFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName);
                 bool success = EnsureFileTransferConnection(ref error)
                     && ChilkatFileTransfer.TransferFile(_fileTransferKey, destinationFolder, Path.GetDirectoryName(filePath), name, name, ref error)
                     && WaitForRemoteFile(destinationFolder, name, new FileInfo(filePath).Length);

@@ -1339,11 +1339,13 @@ namespace ZalvaniaManager
         #endregion
 
         #region FILE TRANSFER PROGRESS
-        public static bool FileXferAborted => _abortFileTransfer;
+        public static bool FileXferAborted { get => _abortFileTransfer; set => _abortFileTransfer = value; }
 
         public static void StartFileTransferProgress(string file, string folder, PROGRESSBAR_OPERATION operation, string controlName)
         {
-            _abortFileTransfer = false; // at once: the transfer's first progress report may come before the window's update
+            // A retrieval starts here (at once: its first progress report may come before the window's update); a send
+            // is started by its caller, so an abort asked for before its upload shows progress here stays in force.
+            if (operation == PROGRESSBAR_OPERATION.Retrieve) _abortFileTransfer = false;
             DoStartFileTransferProgress(file, folder, operation, controlName);
         }
 

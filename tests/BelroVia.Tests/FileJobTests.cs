@@ -207,13 +207,16 @@ public class FileJobTests
         string local = Path.Combine(ci.SystemLogsFolderForControl, name);
         try
         {
+            MainWindow.VerboseMessages = true;
             ci.RetrieveSystemLogfiles(false);
             Assert.True(ControlInterfaceTests.WaitFor(() => Messages(window).Contains("system log file(s) from"), 30), Messages(window));
+            Assert.Contains($"Retrieving system log files from \"{ci.ControlName}\"{Environment.NewLine}", Messages(window));
             Assert.Equal("system log", File.ReadAllText(local));
             Assert.Equal(FileTime, File.GetLastWriteTimeUtc(local));
         }
         finally
         {
+            MainWindow.VerboseMessages = false;
             Close(window, ci);
             File.Delete(onControl);
             File.Delete(local);

@@ -1120,7 +1120,7 @@ namespace ZalvaniaManager
             string folder = string.IsNullOrEmpty(_systemLogsFolder) ? (IsLinuxControl ? DEFAULT_XT_SYSTEMLOGS_FOLDER : DEFAULT_SYSTEMLOGS_FOLDER) : _systemLogsFolder;
             string local = SystemLogsFolderForControl;
             SetWaitCursor(true, "Retrieving system log files. Please wait...");
-            RetrieveApplicationFolderFiles(folder, local, $"Retrieving system log files from \"{ControlName}\"", (destination, count) =>
+            RetrieveApplicationFolderFiles(folder, local, $"Retrieving system log files from \"{ControlName}\"{Environment.NewLine}", (destination, count) =>
             {
                 SetWaitCursor(false);
                 MainWindow.AddTabWindowMessage($"Retrieved {count} system log file(s) from \"{ControlName}\" into \"{destination}\"{Environment.NewLine}",

@@ -142,6 +142,13 @@ public class ApplicationJobTests
             var row = window.ControlList.First(r => r.IPAddress == ControlIP);
             Assert.Equal("JobControl", row.Name);
             Assert.Equal("Linux SSH", row.Protocol);
+            // Repeat beacons of the listed control leave the row the user selected selected.
+            bool added = false;
+            var grid = window.FindControl<DataGrid>("ControlsGrid")!;
+            var other = window.AddControlToList(false, "", "", "Other", "", "127.0.66.9", "Linux SSH", ref added);
+            grid.SelectedItem = other;
+            Assert.False(ControlInterfaceTests.WaitFor(() => grid.SelectedItem != other, 3));
+            window.ControlList.Remove(other!);
         }
         finally
         {
@@ -155,6 +162,9 @@ public class ApplicationJobTests
     {
         using var control = new OwnControl();
         var (window, ci) = Connect("admin", "Admin#015");
+        BelroVia.Views.ControlInfoWindow? info = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<BelroVia.Views.ControlInfoWindow>((shown, _) => info = shown);
+        bool infoWindowClosed = false;
         try
         {
             File.Delete(ci.ControlInfoFile);
@@ -163,11 +173,18 @@ public class ApplicationJobTests
             Assert.EndsWith("JobControl_Info.txt", ci.ControlInfoFile);
             // A Linux control's CPU information is the description of its CPU module (chassis 0, slot 1).
             Assert.Contains("XT-CPU-LX", File.ReadAllText(ci.ControlInfoFile));
+            // Its temperature histogram is read as a Linux one although no module explorer was opened.
+            Assert.DoesNotContain("Unexpected temperature histogram line", ControlMessages(window));
+            Assert.True(ControlInterfaceTests.WaitFor(() => info?.IsVisible == true, 10), "no information window");
+            info!.Closed += (_, _) => infoWindowClosed = true;
+            info.CloseCommand(info, new RoutedEventArgs());
         }
         finally
         {
             Close(window, ci);
         }
+        // Its Close button only hides it; it closes with the main window, so the program can end.
+        Assert.True(infoWindowClosed);
     }
 
     [AvaloniaFact]

@@ -159,6 +159,7 @@ namespace ZalvaniaManager
                 _commKey = 0;
             }
             _sessionInitialized = _sessionFullyEstablished = false;
+            _controlInfoWindow.EnableClose();
             var message = $"Disconnected from \"{(string.IsNullOrEmpty(ControlName) ? IPAddress : ControlName)}\"{Environment.NewLine}";
             if (interactive)
                 MainWindow.AddTabWindowMessage(message, MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both);
@@ -972,6 +973,7 @@ namespace ZalvaniaManager
                 return;
             }
             using var scope = new SendingFileScope(this);
+            MainWindow.FileXferAborted = false; // an abort asked for from here on stops every later step of this send
             foreach (var transfer in transfers)
             {
                 _transferredFileMutex.WaitOne();
@@ -984,7 +986,7 @@ namespace ZalvaniaManager
                     string remoteName = Path.GetFileName(transfer.TransferFilePath);
                     long size = new FileInfo(transfer.SourceFilePath).Length;
                     string error = "";
-                    MainWindow.StartFileTransferProgress(remoteName, remoteFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName); // clears an earlier abort before the wait
+                    MainWindow.StartFileTransferProgress(remoteName, remoteFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName);
                     if (!ChilkatFileTransfer.TransferFile(_fileTransferKey, remoteFolder, Path.GetDirectoryName(transfer.SourceFilePath), Path.GetFileName(transfer.SourceFilePath), remoteName, ref error)
                         || !WaitForRemoteFile(remoteFolder, remoteName, size))
                     {
@@ -1117,7 +1119,7 @@ namespace ZalvaniaManager
             string folder = string.IsNullOrEmpty(_systemLogsFolder) ? (IsLinuxControl ? DEFAULT_XT_SYSTEMLOGS_FOLDER : DEFAULT_SYSTEMLOGS_FOLDER) : _systemLogsFolder;
             string local = SystemLogsFolderForControl;
             SetWaitCursor(true, "Retrieving system log files. Please wait...");
-            RetrieveApplicationFolderFiles(folder, local, $"Retrieving system log files from \"{ControlName}\"", (destination, count) =>
+            RetrieveApplicationFolderFiles(folder, local, $"Retrieving system log files from \"{ControlName}\"{Environment.NewLine}", (destination, count) =>
             {
                 SetWaitCursor(false);
                 MainWindow.AddTabWindowMessage($"Retrieved {count} system log file(s) from \"{ControlName}\" into \"{destination}\"{Environment.NewLine}",
@@ -1248,7 +1250,8 @@ namespace ZalvaniaManager
             {
                 string error = "";
                 string name = Path.GetFileName(filePath);
-                MainWindow.StartFileTransferProgress(name, destinationFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName); // clears an earlier abort before the wait
+                MainWindow.FileXferAborted = false;
+                MainWindow.StartFileTransferProgress(name, destinationFolder, MainWindow.PROGRESSBAR_OPERATION.Transfer, ControlName);
                 bool success = EnsureFileTransferConnection(ref error)
                     && ChilkatFileTransfer.TransferFile(_fileTransferKey, destinationFolder, Path.GetDirectoryName(filePath), name, name, ref error)
                     && WaitForRemoteFile(destinationFolder, name, new FileInfo(filePath).Length);

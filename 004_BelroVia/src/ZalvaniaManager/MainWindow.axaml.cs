@@ -1138,7 +1138,6 @@ namespace ZalvaniaManager
 
         void UpdateConnectionMenuItems()
         {
-            bool linux = ConnectedControlIsLinux;
             int level = LocalControlInterfaces.Count > 0 ? MinAccountLevel() : 0;
             ControlMenu.IsVisible = ConnectedToControl && Tabs.SelectedIndex != (int)TAB.Controls;
             AccountsMenu.IsVisible = ConnectedToControl && Tabs.SelectedIndex != (int)TAB.Controls;
@@ -1151,7 +1150,7 @@ namespace ZalvaniaManager
             InstallServicePackMenuItem.IsEnabled = ConnectedToControl && LocalControlInterfaces.Count == 1;
             ManageModulesMenuItem.IsEnabled = ConnectedToControl && (FirstLocalControlInterface?.SupportsModuleExplorer ?? false);
             ModuleExplorerButton.IsVisible = ManageModulesMenuItem.IsEnabled;
-            AdministerAccountsMenuItem.IsEnabled = ConnectedToControl && linux;
+            AdministerAccountsMenuItem.IsEnabled = ConnectedToControl;
             ManageNetworkSettingsMenuItem.IsEnabled = ConnectedToControl && LocalControlInterfaces.Count == 1;
             ToggleBeaconMenuItem.IsEnabled = ManageNetworkSettingsMenuItem.IsEnabled && FirstLocalControlInterface!.SupportsBeaconCommands;
             ToggleBeaconMenuItem.Header = FirstLocalControlInterface?.BeaconEnabled == true ? "Turn beacon off" : "Turn beacon on";
@@ -1340,11 +1339,13 @@ namespace ZalvaniaManager
         #endregion
 
         #region FILE TRANSFER PROGRESS
-        public static bool FileXferAborted => _abortFileTransfer;
+        public static bool FileXferAborted { get => _abortFileTransfer; set => _abortFileTransfer = value; }
 
         public static void StartFileTransferProgress(string file, string folder, PROGRESSBAR_OPERATION operation, string controlName)
         {
-            _abortFileTransfer = false; // at once: the transfer's first progress report may come before the window's update
+            // A retrieval starts here (at once: its first progress report may come before the window's update); a send
+            // is started by its caller, so an abort asked for before its upload shows progress here stays in force.
+            if (operation == PROGRESSBAR_OPERATION.Retrieve) _abortFileTransfer = false;
             DoStartFileTransferProgress(file, folder, operation, controlName);
         }
 

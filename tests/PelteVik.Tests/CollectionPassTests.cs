@@ -38,13 +38,15 @@ public class CollectionPassTests
         pki.ProcessFingerprint(fingerprint, "127.0.0.1", true, true, new PkiParentProcessDetails("PelteVik.Tests"));
     }
 
-    private static void RunOnePass(string control)
+    private static void RunOnePass(string control, string awaitedFile = "")
     {
         ServiceFiles.Prepare(ServiceFiles.ConfigurationWithControls(control));
         Assert.True(new FileCollectorService().LoadConfiguration());
         try
         {
             FileCollectorService.PerformCollection();
+            // A file the pass sends to the control goes in the background, before the courier disconnects.
+            SpinWait.SpinUntil(() => awaitedFile == "" || File.Exists(awaitedFile), TimeSpan.FromSeconds(20));
         }
         finally
         {
@@ -66,6 +68,8 @@ public class CollectionPassTests
         string ramLog = WriteControlFile(Path.Combine(applications, "RamLog"), "ram1.log", "ram datalog");
         string nvLog = WriteControlFile(Path.Combine(controlRoot, "Datalogs"), "nv1.log", "nv datalog");
         string systemLogs = WriteControlFile(Path.Combine(controlRoot, "Logs"), "messages.log", "system log");
+        // The control account writes the collection history back into the NV datalog folder.
+        File.SetUnixFileMode(nvLog, File.GetUnixFileMode(nvLog) | UnixFileMode.OtherWrite);
 
         string collected = FileCollectorService.PROGRAMDATA_FILECOLLECTOR;
         string datalogs = Path.Combine(collected, "Datalogs", ControlName);
@@ -80,17 +84,28 @@ public class CollectionPassTests
         }
 
         ApproveHostKey();
+        string history = Path.Combine(datalogs, "LogCollectionHistory.txt");
+        try
+        {
+            RunOnePass(
+                $"    <Control Name=\"{ControlName}\" IP=\"127.0.0.1\" Protocol=\"SFTP\" AccountName=\"{account}\" AccountPasswordEncrypted=\"{EncryptedPassword}\" " +
+                "CollectDatalogFiles=\"true\" CollectApplicationFiles=\"true\" CollectSystemLogFiles=\"true\" CollectSettingsFiles=\"false\" NotifyControlUponCollection=\"true\" " +
+                $"ApplicationFolder=\"{applications}\" ApplicationDataFolder=\"{applications}\" NvDatalogFolder=\"{nvLog}\" RamDatalogFolder=\"{ramLog}\" SystemLogsFolder=\"{systemLogs}\" />\n",
+                Path.Combine(nvLog, "LogCollectionHistory.txt"));
 
-        RunOnePass(
-            $"    <Control Name=\"{ControlName}\" IP=\"127.0.0.1\" Protocol=\"SFTP\" AccountName=\"{account}\" AccountPasswordEncrypted=\"{EncryptedPassword}\" " +
-            "CollectDatalogFiles=\"true\" CollectApplicationFiles=\"true\" CollectSystemLogFiles=\"true\" CollectSettingsFiles=\"false\" " +
-            $"ApplicationFolder=\"{applications}\" ApplicationDataFolder=\"{applications}\" NvDatalogFolder=\"{nvLog}\" RamDatalogFolder=\"{ramLog}\" SystemLogsFolder=\"{systemLogs}\" />\n");
-
-        Assert.Contains(Directory.GetFiles(datalogs), f => f.StartsWith(Path.Combine(datalogs, ControlName + " ")) && f.EndsWith(" ram1.log"));
-        Assert.Contains(Directory.GetFiles(datalogs), f => f.EndsWith(" nv1.log"));
-        Assert.Equal("application", File.ReadAllText(Path.Combine(applicationBackup, "press.prog")));
-        Assert.Equal("system log", File.ReadAllText(Path.Combine(systemLogfiles, "messages.log")));
-        Assert.Contains("Copied \"press.prog\" from 127.0.0.1", File.ReadAllText(Path.Combine(datalogs, "LogCollectionHistory.txt")));
+            Assert.Contains(Directory.GetFiles(datalogs), f => f.StartsWith(Path.Combine(datalogs, ControlName + " ")) && f.EndsWith(" ram1.log"));
+            Assert.Contains(Directory.GetFiles(datalogs), f => f.EndsWith(" nv1.log"));
+            Assert.Equal("application", File.ReadAllText(Path.Combine(applicationBackup, "press.prog")));
+            Assert.Equal("system log", File.ReadAllText(Path.Combine(systemLogfiles, "messages.log")));
+            Assert.Contains("Copied \"press.prog\" from 127.0.0.1", File.ReadAllText(history));
+            // The control is notified: the collection history lands in its NV datalog folder.
+            Assert.True(File.Exists(Path.Combine(nvLog, "LogCollectionHistory.txt")));
+            Assert.Contains($"Transferred \"{history}\" to {ControlName} {nvLog}", File.ReadAllText(ServiceFiles.ServiceLog));
+        }
+        finally
+        {
+            Directory.Delete(controlRoot, true);
+        }
     }
 
     /// <summary>

@@ -505,9 +505,11 @@ namespace FileCollector
 
             string lastErroneousFileDetails = "";
             bool success = false;
+            bool copied = false;
             List<string> _filesDeletedList = new List<string>();
             // The loop runs until DownloadNextDatalogFile reports no more entries. After each
-            // iteration, success holds only the result of that iteration's download.
+            // iteration, success holds only the result of that iteration's download; copied
+            // tells whether any download of this pass succeeded.
             while (ChilkatFileTransfer.DownloadNextDatalogFile(
                        _protocolKey,
                        destinationFolder,
@@ -522,6 +524,7 @@ namespace FileCollector
                 if (success)
                 {
                     ReportCopy(fileOrFolderName, destinationFolder);
+                    copied = true;
                 }
 
                 // The same error text is logged once until Stop() clears the list. The control
@@ -563,7 +566,7 @@ namespace FileCollector
             }
 
             // Notify the device that we've been here.
-            if (success && NotifyControlUponCollection)
+            if (copied && NotifyControlUponCollection)
             {
                 // This writes the local collection history file back into NvDatalogFolder on the
                 // control. That needs write permission for the configured account.

@@ -159,6 +159,37 @@ public class FileCollectorTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void OpenedConfigurationIsShownWithNothingToSave()
+    {
+        File.Delete(CollectionConfiguration);
+        string other = Path.Combine(_runFolder, "Other.xml");
+        File.WriteAllText(other, "<FileCollectionConfiguration><DatalogPurgeOptions PurgeFilePattern=\"*.dat\" MinGBFreeForAutoPurging=\"3\" " +
+            "PurgeFileMinDays=\"45\" PurgeMaxBatchSize=\"7\" /><Controls><Control Name=\"Press9\" IP=\"127.0.0.9\" /></Controls></FileCollectionConfiguration>");
+        var window = TestApp.OpenMainWindow();
+        try
+        {
+            Click(window, "EditFileCollectionConfigurationMenuItem");
+            Assert.True(ControlInterfaceTests.WaitFor(() => window.OwnedWindows.OfType<ConfigureFileCollection>().Any(), 10), "no configuration window");
+            var dialog = window.OwnedWindows.OfType<ConfigureFileCollection>().First();
+            Thread.Sleep(1000);                             // the window's change handlers are attached 500 ms after it opens
+
+            Picker.Answers.Enqueue(other);
+            Click(dialog, "LoadFileMenuItem");
+            Assert.True(ControlInterfaceTests.WaitFor(() => dialog.ConfigurationList.Count == 1, 5), "nothing loaded");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal(("Press9", "45"), (dialog.ConfigurationList[0].ControlName, dialog.FindControl<TextBox>("PurgeFileMinDays")!.Text));
+            Assert.False(dialog.FindControl<Button>("SaveFileButton")!.IsEnabled);
+            Click(dialog, "CancelButton");
+            Assert.True(ControlInterfaceTests.WaitFor(() => !window.OwnedWindows.Contains(dialog), 5), "closing asked about unsaved changes");
+        }
+        finally
+        {
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
     public void FileCollectorMenuStartsAndStopsTheServiceThroughSystemctl()
     {
         Directory.CreateDirectory(FileCollectionService.ConfigurationFolder);

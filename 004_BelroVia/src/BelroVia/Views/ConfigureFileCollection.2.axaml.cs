@@ -740,8 +740,9 @@ namespace BelroVia.Views
             }
 
             // A successful load leaves the grid matching the file, so save starts out disabled.
-            // This line is also reached when the root element was absent.
-            EnableSaveButton(false);
+            // This line is also reached when the root element was absent. The purge boxes raise
+            // TextChanged later, through the dispatcher, so save is disabled after those events.
+            Dispatcher.UIThread.Post(() => EnableSaveButton(false));
 
             return true;
         }

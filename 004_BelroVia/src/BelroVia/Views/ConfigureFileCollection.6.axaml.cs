@@ -4,11 +4,7 @@ namespace BelroVia.Views;
 
 public partial class ConfigureFileCollection
 {
-    internal DockPanel MainPanel = null!;
-    internal Menu MainMenu = null!;
-    internal MenuItem LoadFileMenuItem = null!;
     internal MenuItem SaveFileMenuItem = null!;
-    internal MenuItem SaveFileAsMenuItem = null!;
     internal Border DialogBorder = null!;
     internal Label IPAddressLabel = null!;
     internal TextBox IPAddressTextBox = null!;
@@ -16,14 +12,8 @@ public partial class ConfigureFileCollection
     internal Button IPAddressListButton = null!;
     internal Button AddOnlineButton = null!;
     internal Label ConnectionStatus = null!;
-    internal Button AddSftpOfflineButton = null!;
-    internal Button AddFtpOfflineButton = null!;
     internal Button RemoveSelected = null!;
-    internal Button Refresh = null!;
-    internal Border ConfigurationGridBorder = null!;
     internal DataGrid ConfigurationGrid = null!;
-    internal MenuItem MoveRowUp = null!;
-    internal MenuItem MoveRowDown = null!;
     internal Label SettingsDownloadLabel = null!;
     internal TimePicker SettingsDownloadTime = null!;
     internal Label PurgeOptionsHeading = null!;
@@ -36,7 +26,6 @@ public partial class ConfigureFileCollection
     internal Label PurgeMaxBatchSizeLabel = null!;
     internal TextBox PurgeMaxBatchSize = null!;
     internal Button SaveFileButton = null!;
-    internal Button CancelButton = null!;
     internal MenuItem HideBackupIPColumn = null!;
     internal Image HideBackupIPCheckMark = null!;
     internal MenuItem HideIncludeGroupInPathColumn = null!;
@@ -80,11 +69,7 @@ public partial class ConfigureFileCollection
     {
         if (loadXaml) BuildLayout();
         var scope = NameScope.GetNameScope(this)!;
-        MainPanel = scope.Find<DockPanel>("MainPanel")!;
-        MainMenu = scope.Find<Menu>("MainMenu")!;
-        LoadFileMenuItem = scope.Find<MenuItem>("LoadFileMenuItem")!;
         SaveFileMenuItem = scope.Find<MenuItem>("SaveFileMenuItem")!;
-        SaveFileAsMenuItem = scope.Find<MenuItem>("SaveFileAsMenuItem")!;
         DialogBorder = scope.Find<Border>("DialogBorder")!;
         IPAddressLabel = scope.Find<Label>("IPAddressLabel")!;
         IPAddressTextBox = scope.Find<TextBox>("IPAddressTextBox")!;
@@ -92,14 +77,8 @@ public partial class ConfigureFileCollection
         IPAddressListButton = scope.Find<Button>("IPAddressListButton")!;
         AddOnlineButton = scope.Find<Button>("AddOnlineButton")!;
         ConnectionStatus = scope.Find<Label>("ConnectionStatus")!;
-        AddSftpOfflineButton = scope.Find<Button>("AddSftpOfflineButton")!;
-        AddFtpOfflineButton = scope.Find<Button>("AddFtpOfflineButton")!;
         RemoveSelected = scope.Find<Button>("RemoveSelected")!;
-        Refresh = scope.Find<Button>("Refresh")!;
-        ConfigurationGridBorder = scope.Find<Border>("ConfigurationGridBorder")!;
         ConfigurationGrid = scope.Find<DataGrid>("ConfigurationGrid")!;
-        MoveRowUp = scope.Find<MenuItem>("MoveRowUp")!;
-        MoveRowDown = scope.Find<MenuItem>("MoveRowDown")!;
         SettingsDownloadLabel = scope.Find<Label>("SettingsDownloadLabel")!;
         SettingsDownloadTime = scope.Find<TimePicker>("SettingsDownloadTime")!;
         PurgeOptionsHeading = scope.Find<Label>("PurgeOptionsHeading")!;
@@ -112,7 +91,6 @@ public partial class ConfigureFileCollection
         PurgeMaxBatchSizeLabel = scope.Find<Label>("PurgeMaxBatchSizeLabel")!;
         PurgeMaxBatchSize = scope.Find<TextBox>("PurgeMaxBatchSize")!;
         SaveFileButton = scope.Find<Button>("SaveFileButton")!;
-        CancelButton = scope.Find<Button>("CancelButton")!;
         HideBackupIPColumn = scope.Find<MenuItem>("HideBackupIPColumn")!;
         HideBackupIPCheckMark = scope.Find<Image>("HideBackupIPCheckMark")!;
         HideIncludeGroupInPathColumn = scope.Find<MenuItem>("HideIncludeGroupInPathColumn")!;

@@ -1,5 +1,7 @@
 // Stand-in for Chilkat.Ftp2 (the Chilkat library cannot be had here), with only the members this
-// repository calls, handing the work on to FluentFTP's FtpClient.
+// repository calls, handing the work on to FluentFTP's FtpClient. As the library does, each object
+// runs its calls one at a time: a call made while another runs (a listing during an upload) waits
+// for it, since one FTP control connection carries one command at a time.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -18,6 +20,7 @@ namespace Chilkat
 		private FtpClient _client;
 		private PercentDone _percentDone;
 		private List<FtpListItem> _dirCache;
+		private readonly object _oneCallAtATime = new object();
 
 		public string Hostname { get; set; } = "";
 		public string Username { get; set; } = "";
@@ -34,6 +37,12 @@ namespace Chilkat
 		public bool UnlockComponent(string unlockCode) => true;
 
 		public bool Connect()
+		{
+			lock (_oneCallAtATime)
+				return DoConnect();
+		}
+
+		private bool DoConnect()
 		{
 			Disconnect();
 			var client = new FtpClient(Hostname, Username, Password);
@@ -56,6 +65,12 @@ namespace Chilkat
 		}
 
 		public bool Disconnect()
+		{
+			lock (_oneCallAtATime)
+				return DoDisconnect();
+		}
+
+		private bool DoDisconnect()
 		{
 			_dirCache = null;
 			if (_client == null)
@@ -100,12 +115,24 @@ namespace Chilkat
 			return xml;
 		}
 
-		public void ClearDirCache() => _dirCache = null;
+		public void ClearDirCache()
+		{
+			lock (_oneCallAtATime)
+				_dirCache = null;
+		}
 
 		/// <summary>Number of files and directories in the current remote directory, or -1 on error.</summary>
-		public int GetDirCount() => Listing() ? _dirCache.Count : -1;
+		public int GetDirCount()
+		{
+			lock (_oneCallAtATime)
+				return Listing() ? _dirCache.Count : -1;
+		}
 
-		public string GetFilename(int index) => Listing() && index >= 0 && index < _dirCache.Count ? _dirCache[index].Name : null;
+		public string GetFilename(int index)
+		{
+			lock (_oneCallAtATime)
+				return Listing() && index >= 0 && index < _dirCache.Count ? _dirCache[index].Name : null;
+		}
 
 		/// <summary>Downloads to localFilePath; a failed or aborted download leaves no partial file.</summary>
 		public bool GetFile(string remoteFilePath, string localFilePath)
@@ -204,6 +231,12 @@ namespace Chilkat
 		}
 
 		private bool Try(Func<bool> action)
+		{
+			lock (_oneCallAtATime)
+				return DoTry(action);
+		}
+
+		private bool DoTry(Func<bool> action)
 		{
 			if (_client == null || !_client.IsConnected)
 			{

@@ -142,13 +142,15 @@ public class ApplicationJobTests
             var row = window.ControlList.First(r => r.IPAddress == ControlIP);
             Assert.Equal("JobControl", row.Name);
             Assert.Equal("Linux SSH", row.Protocol);
-            // Repeat beacons of the listed control do not select its row (another control's first
-            // beacon, such as the shared stand-in control's, selects that new row).
+            // Repeat beacons of the listed control leave the row the user selected selected. A newly
+            // found control's row is selected, so every beaconing control (the shared stand-in
+            // control's beacon comes every 2 s) is listed first.
+            ControlInterfaceTests.WaitFor(() => false, 3);
             bool added = false;
             var grid = window.FindControl<DataGrid>("ControlsGrid")!;
             var other = window.AddControlToList(false, "", "", "Other", "", "127.0.66.9", "Linux SSH", ref added);
             grid.SelectedItem = other;
-            Assert.False(ControlInterfaceTests.WaitFor(() => grid.SelectedItem == row, 3));
+            Assert.False(ControlInterfaceTests.WaitFor(() => grid.SelectedItem != other, 3));
             window.ControlList.Remove(other!);
         }
         finally

@@ -289,13 +289,14 @@ namespace FileCollector
             });
 
             // If needed, increase the number to purge for the next check
-            if (PurgeRequired(ref displayDiskSpaceEvent))
+            bool displayDiskSpaceEventAfterPurge = false;
+            if (PurgeRequired(ref displayDiskSpaceEventAfterPurge))
             {
                 // Example: with a cap of 5, successive low-space checks purge 1, 2, 3, 4, 5, 5,
                 // and so on.
                 _numToPurge = Math.Min(_numToPurge + 1, DefaultConfiguration.PurgeMaxBatchSize);
 
-                if (displayDiskSpaceEvent) // Path is so  short, event will not be written to a separate log file so don't need multiple writes
+                if (displayDiskSpaceEvent || displayDiskSpaceEventAfterPurge) // Path is so  short, event will not be written to a separate log file so don't need multiple writes
                 {
                     FileCollectorService.LogSystemEvent($"Low disk space for datalog files!",
                                                         FileCollectorService.MyEventLogEntryType.Warning,

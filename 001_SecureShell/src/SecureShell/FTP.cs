@@ -356,7 +356,9 @@ namespace SecureShell
                                         // date exists, using the UTC setting captured at connect.
                                         if (!FileWithMatchingNameAndDateExists(localFqpn, fileDate, _controlTimeIsUtc, false)) {
                                             bGetDidSucceed = _ftp.GetFile(remoteOriginalFqpn, localFqpn);
-                                            File.SetLastWriteTime(localFqpn, fileDate);
+                                            if (bGetDidSucceed) {
+                                                File.SetLastWriteTime(localFqpn, fileDate);
+                                            }
                                             _curFolderNode = _curFolderNode.NextSibling;
                                             return true;
                                         }
@@ -603,7 +605,11 @@ namespace SecureShell
                                                                   _ControlName);
                         }
                         // Returns the result of the first PutFile attempted on a live connection.
-                        return _ftp.PutFile(localFqpn, remoteDestFqpn);
+                        bool bTransferred = _ftp.PutFile(localFqpn, remoteDestFqpn);
+                        if (_showProgress) {
+                            MainWindow.CloseFileTransferProgress(bTransferred, "");
+                        }
+                        return bTransferred;
                     }
                 }
                 return false;

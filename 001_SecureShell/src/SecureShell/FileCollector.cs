@@ -96,6 +96,7 @@ namespace SecureShell
                 {
                     _browseFolders.Add(name, path);
                     _browseBytes.Add(name, availableBytes);
+                    _initialized = true;
                     return true;
                 }
             }
@@ -133,13 +134,15 @@ namespace SecureShell
         }
 
         /// <summary>
-        /// This is a plain prefix test, so "/data" also matches "/database".
+        /// The path must equal a browse folder or lie beneath it, and may not contain parent-directory segments.
         /// </summary>
         public static bool WithinBrowsePath(string path)
         {
             foreach (string browsePath in _browseFolders.Values)
             {
-                if (path.StartsWith (browsePath))
+                string root = browsePath.TrimEnd('/', '\\');
+                if ((path == root || path.StartsWith (root + "/") || path.StartsWith (root + "\\"))
+                    && !path.Split('/', '\\').Contains(".."))
                 {
                     return true;
                 }
@@ -245,16 +248,16 @@ namespace SecureShell
 		/// </summary>
 		static long RegisterConversation(EthernetType conversation)
 		{
-			long key = DateTime.Now.Ticks;
-			while (_conversations.ContainsKey(key)) key++;
-
 			try 
 			{
 				lock (_conversationsMutex)
 				{
+					long key = DateTime.Now.Ticks;
+					while (_conversations.ContainsKey(key)) key++;
+
 					_conversations.Add (key, conversation);
+					return key;
 				}
-				return key;
 			} 
 			catch
 			{ }
@@ -296,15 +299,14 @@ namespace SecureShell
 
 		public static void Disconnect(long key)
 		{
-			if (_conversations.ContainsKey(key))
+			EthernetType conversation;
+			lock (_conversationsMutex)
 			{
-				EthernetType conversation = _conversations[key];
-				conversation.DoDisconnect();
-                lock (_conversationsMutex)
-                {
-                    _conversations.Remove (key);
-                }
-            }
+				if (!_conversations.TryGetValue(key, out conversation))
+				{ return; }
+				_conversations.Remove (key);
+			}
+			conversation.DoDisconnect();
 		}
 
 		public static bool Communicating (long key) 
@@ -319,7 +321,12 @@ namespace SecureShell
 
 		public static bool Send (long key, byte[] data, ref string message)
 		{
-			return _conversations.ContainsKey (key) && _conversations[key].DoSend (data, ref message);
+			EthernetType conversation;
+			lock (_conversationsMutex)
+			{
+				_conversations.TryGetValue (key, out conversation);
+			}
+			return conversation != null && conversation.DoSend (data, ref message);
 		}
 
 		/// <summary>

@@ -171,7 +171,8 @@ namespace SecureShell
               FileCollector.MainWindow.CloseFileTransferProgress(false, "");
           }
 
-          return success;
+          if (success)
+            return true;
         }
       }
       finally
@@ -286,7 +287,8 @@ namespace SecureShell
           {
             string reason = MessageFromLastErrorText(ChilkatFileTransfer.FileTransferErrorContexts.RetrieveFile, remotePath);
           }
-          return success;
+          if (success)
+            return true;
         }
       }
       finally
@@ -363,8 +365,9 @@ namespace SecureShell
           _directoryIndex++;
         }
       }
-      catch (Exception)
+      catch (Exception e)
       {
+        reason = e.Message;
       }
       return false;
     }

@@ -163,6 +163,7 @@ public class Shell
 
         _Account = account;
         _Password = password;
+        _iVxServicePort = VxServicePort;
        
         if (!_shell.AuthenticatePw(account, password))
         {

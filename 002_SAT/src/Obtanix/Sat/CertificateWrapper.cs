@@ -104,11 +104,11 @@ namespace Obtanix.Sat
 
                 ECDiffieHellman ecdh = Certificate.PublicKey.GetECDiffieHellmanPublicKey();
                 if (ecdh != null)
-                    return ecdh.ToXmlString(false);
+                    return Convert.ToBase64String(ecdh.ExportSubjectPublicKeyInfo());
 
                 ECDsa ecdsa = Certificate.PublicKey.GetECDsaPublicKey();
                 if (ecdsa != null)
-                    return ecdsa.ToXmlString(false);
+                    return Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo());
 
                 return "Unknown public key algorithm";
             }

@@ -38,7 +38,10 @@ namespace Obtanix.Sat
             {
                 // ':' and '\\' are replaced with '_' so a stored name cannot form a drive or
                 // subfolder path inside the archive.
-                var newFN = Path.Combine(tempDirDev, cert.FileName.Replace(':', '_').Replace('\\', '_'));
+                var baseName = cert.FileName.Replace(':', '_').Replace('\\', '_');
+                var newFN = Path.Combine(tempDirDev, baseName);
+                for (int n = 1; File.Exists(newFN); n++)
+                    newFN = Path.Combine(tempDirDev, Path.GetFileNameWithoutExtension(baseName) + "_" + n + Path.GetExtension(baseName));
                 File.Copy(cert.FullFileName, newFN, true);
             }
             foreach (CertificateWrapper cert in trustedCertList)

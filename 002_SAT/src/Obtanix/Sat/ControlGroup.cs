@@ -34,7 +34,10 @@ namespace Obtanix.Sat
 
             foreach (CertificateWrapper cw in deviceCertList)
             {
-                string destFile = Path.Combine(deviceCertsDir, cw.FileName.Replace(':', '_').Replace('\\', '_'));
+                string baseName = cw.FileName.Replace(':', '_').Replace('\\', '_');
+                string destFile = Path.Combine(deviceCertsDir, baseName);
+                for (int n = 1; File.Exists(destFile); n++)
+                    destFile = Path.Combine(deviceCertsDir, Path.GetFileNameWithoutExtension(baseName) + "_" + n + Path.GetExtension(baseName));
                 File.Copy(cw.FullFileName, destFile, true);
             }
 

@@ -105,13 +105,13 @@ namespace Obtanix.Sat
                 ECDiffieHellman? ecdh = Certificate.PublicKey.GetECDiffieHellmanPublicKey();
                 if (ecdh != null)
                 {
-                    return ecdh.ToXmlString(false);
+                    return Convert.ToBase64String(ecdh.ExportSubjectPublicKeyInfo());
                 }
 
                 ECDsa? ecdsa = Certificate.PublicKey.GetECDsaPublicKey();
                 if (ecdsa != null)
                 {
-                    return ecdsa.ToXmlString(false);
+                    return Convert.ToBase64String(ecdsa.ExportSubjectPublicKeyInfo());
                 }
 
                 // Indicate an error. At this point, no other PublicKey 

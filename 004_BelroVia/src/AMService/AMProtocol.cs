@@ -63,7 +63,7 @@ namespace AMService
             // Elapsed runs on thread-pool threads, so CheckRequests runs on a different thread
             // from the callers of SendRequest.
             _requestTimer = new System.Timers.Timer();
-            _requestTimer.Elapsed += CheckRequests;
+            _requestTimer.Elapsed += CheckRequestsLocked;
             _requestTimer.Interval = CHECK_INTERVAL_MS;
             _requestTimer.Enabled = true;
             _requestTimer.Start();
@@ -319,6 +319,21 @@ namespace AMService
                 {
                     _requestListMutex.ReleaseMutex();
                 }
+            }
+        }
+
+        private void CheckRequestsLocked(object source, ElapsedEventArgs args)
+        {
+            // Skip this tick while another tick or a sender holds the pending state
+            if (!_sendMutex.WaitOne(0))
+                return;
+            try
+            {
+                CheckRequests(source, args);
+            }
+            finally
+            {
+                _sendMutex.ReleaseMutex();
             }
         }
 

@@ -628,7 +628,11 @@ namespace BelroVia.Views
             {
                 var errorMessage = "";
                 if (!_controlInterface.UploadCertificate(filePath, destinationFolder, ref errorMessage))
-                    FinishedFileUpload(false, filePath, destinationFolder, errorMessage);
+                {
+                    _waitingForFileUploadResult = true;
+                    _uploadSourceFolder = Utility.GetDirectoryName(filePath) ?? "";
+                    FinishedFileUpload(false, Path.GetFileName(filePath), destinationFolder, errorMessage);
+                }
                 else
                 {
                     _waitingForFileUploadResult = true;

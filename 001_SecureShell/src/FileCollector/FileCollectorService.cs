@@ -291,7 +291,10 @@ namespace FileCollector
                 // The message is cleared before loading so an earlier load's error does not fail
                 // this one.
                 _schemaViolationMessage = "";
-                xmlDoc.Load(XmlReader.Create(Path.GetFullPath(sidFilePath), xmlSettings));
+                using (XmlReader xmlReader = XmlReader.Create(Path.GetFullPath(sidFilePath), xmlSettings))
+                {
+                    xmlDoc.Load(xmlReader);
+                }
 
                 // Validate against schema
                 xmlDoc.Validate(new ValidationEventHandler(SchemaValidationEventHandler));

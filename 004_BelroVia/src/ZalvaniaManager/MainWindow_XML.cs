@@ -239,7 +239,10 @@ namespace ZalvaniaManager
                     settings.ValidationEventHandler += new System.Xml.Schema.ValidationEventHandler(SchemaValidationEventHandler);
 
                     _schemaViolationMessage = "";
-                    document.Load(XmlReader.Create(Path.GetFullPath(filePath), settings));
+                    using (XmlReader reader = XmlReader.Create(Path.GetFullPath(filePath), settings))
+                    {
+                        document.Load(reader);
+                    }
 
                     int addedEntriesCount = 0;
                     int updatedEntriesCount = 0;

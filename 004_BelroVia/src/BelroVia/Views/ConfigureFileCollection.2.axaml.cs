@@ -480,7 +480,10 @@ namespace BelroVia.Views
 
                     // The file is opened by its full path, so a relative path resolves against the
                     // current directory.
-                    xmlDocument.Load(XmlReader.Create(System.IO.Path.GetFullPath(filePath), readerSettings));
+                    using (XmlReader xmlReader = XmlReader.Create(System.IO.Path.GetFullPath(filePath), readerSettings))
+                    {
+                        xmlDocument.Load(xmlReader);
+                    }
                     int numRowsLoaded = 0;
 
                     XmlNode? fileCollectionConfiguration = null;

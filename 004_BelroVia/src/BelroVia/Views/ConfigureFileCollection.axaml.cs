@@ -37,6 +37,7 @@ public partial class ConfigureFileCollection : Window
     private const string CONNECTING_STATUS = "Connecting. Please wait...";
     private readonly System.Timers.Timer _formLoadedTimer;
     private bool _closeConfirmed = false;
+    private bool _connectCancelled = false;
     
     public static List<string> FileCollectorHiddenColumns
     {
@@ -214,6 +215,7 @@ public partial class ConfigureFileCollection : Window
                 MainWindow.DoDisconnect(_controlInterface, false, false);
             }
             
+            _connectCancelled = true;
             ConnectionFailed();
             return;
         }
@@ -253,6 +255,7 @@ public partial class ConfigureFileCollection : Window
         // Cleared before the await so that a cancel pressed during the attempt, or a failure
         // callback, sees no half-made connection.
         _controlInterface = null;
+        _connectCancelled = false;
 
         // The connection may also finish through the static OnFinishedInitializingControlInterface
         // and OnConnectionFailed callbacks, which reach this window through Instance.
@@ -261,6 +264,18 @@ public partial class ConfigureFileCollection : Window
         if (result == MessageBox.MessageBoxResult.Ok)
         {
             MainWindow.GetConnectedControlInterface(out _controlInterface);
+        }
+
+        // The user cancelled while the attempt was pending: drop any connection it produced.
+        if (_connectCancelled)
+        {
+            if (_controlInterface != null)
+            {
+                MainWindow.DoDisconnect(_controlInterface, false, false);
+            }
+
+            _controlInterface = null;
+            return;
         }
 
         // Covers both a non-Ok result and an Ok result that still yielded no connected interface.

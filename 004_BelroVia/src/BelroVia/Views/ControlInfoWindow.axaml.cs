@@ -83,7 +83,8 @@ namespace BelroVia.Views
         }
 
         private void CascadeWindowPosition(object? source, ElapsedEventArgs args) =>
-            Position = new PixelPoint(Position.X + C_INDENT * _iNum, Position.Y + C_INDENT * _iNum);
+            ZalvaniaManager.MainWindow.DoInvoke(new Action(() =>
+                Position = new PixelPoint(Position.X + C_INDENT * _iNum, Position.Y + C_INDENT * _iNum)));
 
         public string ControlName
         {
@@ -126,8 +127,7 @@ namespace BelroVia.Views
                     }
                 };
                 process.Start();
-                // Blocks the calling thread until the started process exits.
-                process.WaitForExit();
+                process.Dispose();
             }
         }
 

@@ -122,7 +122,8 @@ namespace BelroVia.Views
         // offset this window from earlier instances
         void CascadeWindowPosition(object? source, ElapsedEventArgs? args)
         {
-            Position = new PixelPoint(Position.X + (C_INDENT * _iNum), this.Position.Y + (C_INDENT * _iNum));
+            ZalvaniaManager.MainWindow.DoInvoke(new Action(() =>
+                Position = new PixelPoint(Position.X + (C_INDENT * _iNum), this.Position.Y + (C_INDENT * _iNum))));
         }
 
         // =====================================================================

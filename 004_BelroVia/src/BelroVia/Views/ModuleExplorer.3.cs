@@ -186,7 +186,7 @@ namespace BelroVia.Views
                                     
                                     if(firstStyle)
                                     {
-                                        messageRun = new Run(s.Substring(1, s.Length - 1));
+                                        messageRun = new Run(s.Length > 0 ? s.Substring(1, s.Length - 1) : s);
 
                                         switch (s.FirstOrDefault())
                                         {

@@ -198,7 +198,7 @@ namespace BelroVia.Views
             // primary screen was available.
             return 0;
         }
-        private double ScreenWidth => _discoveredScreenWidth > 0 ? ScreenWidth : GetScreenWidth();
+        private double ScreenWidth => _discoveredScreenWidth > 0 ? _discoveredScreenWidth : GetScreenWidth();
 
         private int NumDoubleWideSlots
         {

@@ -759,6 +759,7 @@ namespace BelroVia.Views
                 return false;
             }
 
+            string exceptionMessage = "";
             // indicate scope of common processing - disable Close and Apply buttons until done
             using (var scope = new ApplyingChangesScope(this))
             {
@@ -815,6 +816,10 @@ namespace BelroVia.Views
                             else
                             {
                                 _controlInterface.SetIPAddress(i, _ipAddresses[i]);
+                                if (!string.IsNullOrEmpty(_subnetMasks?[i]) && _subnetMasks[i] != _controlInterface.SubnetMasks[i])
+                                {
+                                    _controlInterface.SetSubnetMask(i, _subnetMasks[i]);
+                                }
                             }
                         }
                         else if (_adapterModes[i] == ControlInterface.ADAPTER_MODE.Configurable)
@@ -841,10 +846,12 @@ namespace BelroVia.Views
                 catch (Exception ex)
                 {
                     MainWindow.AddTabWindowMessage($"Threw exception when transferring network configuration changes to {_controlInterface.ControlName}: {ex.Message}{Environment.NewLine}", MainWindow.DisplayMessageType.Replace, MainWindow.TargetWindow.Both, MainWindow.TextColorType.Error);
+                    exceptionMessage = string.IsNullOrEmpty(ex.Message) ? ex.GetType().Name : ex.Message;
                 }
             }
 
-            OnAllChangesPerformed(_controlInterface.NetworkChangeErrors);
+            string networkChangeErrors = _controlInterface.NetworkChangeErrors;
+            OnAllChangesPerformed(string.IsNullOrEmpty(networkChangeErrors) ? exceptionMessage : networkChangeErrors);
             return true;
         }
         /// <summary>
@@ -1497,6 +1504,7 @@ namespace BelroVia.Views
                     return;
                 }
 
+                bool ntpLoaded = false;
                 foreach (XmlNode node in rootNode.ChildNodes)   // <Configuration>
                 {
                     // <Adapters>
@@ -1562,6 +1570,7 @@ namespace BelroVia.Views
                     // <NTP>
                     else if (node.Name == XmlNames.NTP) 
                     {
+                        ntpLoaded = true;
                         foreach (XmlNode aci in node.ChildNodes)
                         {
                             switch (aci.Name)
@@ -1596,7 +1605,7 @@ namespace BelroVia.Views
                 }
 
                 // verify NTP server has been provided
-                if (string.IsNullOrEmpty(_ntpAddress) || _ntpAddress.Equals(EMPTY_IP_ADDRESS))
+                if (!ntpLoaded || string.IsNullOrEmpty(_ntpAddress) || _ntpAddress.Equals(EMPTY_IP_ADDRESS))
                 {
                     _ntpEnabled = false;
                     EnableNTP.IsChecked = false;

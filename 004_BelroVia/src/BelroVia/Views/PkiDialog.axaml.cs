@@ -52,15 +52,15 @@ namespace BelroVia.Views
 			AddHandler(InputElement.KeyDownEvent,OnKeyPressed,Avalonia.Interactivity.RoutingStrategies.Tunnel,false);
 			}
 		//-------------------------------------------------------------------------------------------------------------
-		private static ZalvaniaManager.MessageBox.MessageBoxResult _result=ZalvaniaManager.MessageBox.MessageBoxResult.Cancel;
+		private ZalvaniaManager.MessageBox.MessageBoxResult _result=ZalvaniaManager.MessageBox.MessageBoxResult.Cancel;
 		public static Task<ZalvaniaManager.MessageBox.MessageBoxResult> Show(Window parent
 									,PkiDialog dialog
 									,string messageText,bool preparingForNonInteractiveConnection=false)
 			{
 			// Preset the window, prepare to invoke the dialog
 			//
-			_result=ZalvaniaManager.MessageBox.MessageBoxResult.Cancel;
-			// Show resets the shared static result to Cancel first, so closing the window any way
+			dialog._result=ZalvaniaManager.MessageBox.MessageBoxResult.Cancel;
+			// Show resets the dialog's own result to Cancel first, so closing the window any way
 			// other than Accept reports Cancel.
 			dialog.PrepareDialog(messageText,preparingForNonInteractiveConnection);
 			// Launch the dialog, capturing completion callback
@@ -70,7 +70,7 @@ namespace BelroVia.Views
 				{
 				// The result is read when the window closes, so it reflects whichever button last
 				// set it.
-				tcs.TrySetResult(_result);
+				tcs.TrySetResult(dialog._result);
 				};
 			// With no parent the dialog is modeless, but the task still completes only on Closed.
 			if(parent!=null)

@@ -56,6 +56,7 @@ public partial class RequestPasswordDialog : Window
  public static Task<MessageBoxResult> Show(Window? parent, RequestPasswordDialog dialog, string prompt, bool creatingPassword)
  {
   dialog.PrepareDialog(prompt, creatingPassword);
+  _result = MessageBoxResult.Cancel;
   var tcs = new TaskCompletionSource<MessageBoxResult>();
   dialog.Closed += (_, _) =>
   {

@@ -698,7 +698,7 @@ internal partial class Module1
             uint timeoutMS;
             // The delay is the value at 0x29a0 minus 500, with a floor of 1000. 3000 gives 2500,
             // and 1200 gives 1000.
-            if ((uint)0x000003e8 > (uint)(*(int*)(((nint)c) + 0x29a0) - 
+            if ((int)0x000003e8 > (int)(*(int*)(((nint)c) + 0x29a0) - 
                     0x000001f4))
             {
                 timeoutMS = (uint)0x000003e8;

@@ -49,11 +49,30 @@ namespace SecureShell
 
         public static bool WithinBrowsePath(string path)
         {
+            string normalizedPath = NormalizeBrowsePath(path);
             foreach (string pathCandidate in _browseFolders.Values) {
-                if (path.StartsWith(pathCandidate))
+                string normalizedCandidate = NormalizeBrowsePath(pathCandidate);
+                if (normalizedPath == normalizedCandidate ||
+                    normalizedPath.StartsWith(normalizedCandidate.TrimEnd('/') + "/", StringComparison.Ordinal))
                     return true;
             }
             return false;
+        }
+
+        private static string NormalizeBrowsePath(string p)
+        {
+            var parts = new List<string>();
+            foreach (string seg in p.Split('/', '\\')) {
+                if (seg.Length == 0 || seg == ".")
+                    continue;
+                if (seg == "..") {
+                    if (parts.Count > 0)
+                        parts.RemoveAt(parts.Count - 1);
+                    continue;
+                }
+                parts.Add(seg);
+            }
+            return (p.StartsWith('/') || p.StartsWith('\\') ? "/" : "") + string.Join("/", parts);
         }
 
         public static bool Path(string name, nint pResult)

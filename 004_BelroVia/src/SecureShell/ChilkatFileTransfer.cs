@@ -119,14 +119,13 @@ namespace SecureShell
             // 0 is left free as the "no connection" value returned on failure.
             long  key=DateTime.Now.Ticks;
             // Skips forward on a collision, e.g. two registrations in the same tick get ticks and
-            // ticks+1. This probe runs outside the lock.
-            while(_conversations.ContainsKey(key))
-                key++;
-
+            // ticks+1. This probe runs inside the lock.
             try
             {
                 lock (_conversationsMutex)
                 {
+                    while(_conversations.ContainsKey(key))
+                        key++;
                     _conversations.Add(key,conversation);
                 }
                 return key;
@@ -991,27 +990,25 @@ namespace SecureShell
             var message="";
             bool failed = false;
 
+            // Stays true until the outer call ends or any level fails, for callers polling
+            // MoreFilesToTransfer.
             if (rootCall)
-            {
-                // Stays true until the outer call ends or any level fails, for callers polling
-                // MoreFilesToTransfer.
                 _moreFilesToTransfer = true;
-                if (!RemoteFolderExists(remoteFolder, ref message))
+            if (!RemoteFolderExists(remoteFolder, ref message))
+            {
+                string? parentFolder = Utility.GetDirectoryName(remoteFolder);
+                if (!string.IsNullOrEmpty(parentFolder))
                 {
-                    string? parentFolder = Utility.GetDirectoryName(remoteFolder);
-                    if (!string.IsNullOrEmpty(parentFolder))
+                    // Creates only the last path segment, so the parent must already exist on
+                    // the control.
+                    if (!CreateFolder(parentFolder, Path.GetFileName(remoteFolder), ref message))
                     {
-                        // Creates only the last path segment, so the parent must already exist on
-                        // the control.
-                        if (!CreateFolder(parentFolder, Path.GetFileName(remoteFolder), ref message))
-                        {
-                            ZalvaniaManager.MainWindow.AddTabWindowMessage(
-                                $"Unable to create remote folder '{remoteFolder}': {message}{Environment.NewLine}",
-                                ZalvaniaManager.MainWindow.DisplayMessageType.Append,
-                                ZalvaniaManager.MainWindow.TargetWindow.Both,
-                                ZalvaniaManager.MainWindow.TextColorType.Error, true);
-                            return false;
-                        }
+                        ZalvaniaManager.MainWindow.AddTabWindowMessage(
+                            $"Unable to create remote folder '{remoteFolder}': {message}{Environment.NewLine}",
+                            ZalvaniaManager.MainWindow.DisplayMessageType.Append,
+                            ZalvaniaManager.MainWindow.TargetWindow.Both,
+                            ZalvaniaManager.MainWindow.TextColorType.Error, true);
+                        return false;
                     }
                 }
             }
@@ -1060,9 +1057,9 @@ namespace SecureShell
                     // "Compatibility" folders, in any letter case, are never uploaded.
                     if (!name.Equals("Compatibility", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // Subfolders are passed rootCall=true, so each one checks and creates its
-                        // remote folder and closes the progress window when it finishes.
-                        if (!TransferFolderTree(Utility.CombinePath(localFolder, name, ""), Utility.CombinePath(remoteFolder, name, ""), true))
+                        // Subfolders are passed rootCall=false: each creates its remote folder, and only the
+                        // outer call closes the progress window on success.
+                        if (!TransferFolderTree(Utility.CombinePath(localFolder, name, ""), Utility.CombinePath(remoteFolder, name, ""), false))
                         {
                             failed = true;
                         }
@@ -1097,9 +1094,9 @@ namespace SecureShell
                 bool result = true;
                 Task.Run(() =>
                 {
-                    // The outer call is made with rootCall=false, so the top remote folder is not
-                    // created and is assumed to exist.
-                    result = _conversations[key].TransferFolderTree(localFolder, remoteFolder, false);
+                    // The outer call is made with rootCall=true, so the top remote folder is
+                    // created if missing.
+                    result = _conversations[key].TransferFolderTree(localFolder, remoteFolder, true);
                 });
                 // Returns before the task finishes, so this is almost always the initial true;
                 // failures are only shown in the window.

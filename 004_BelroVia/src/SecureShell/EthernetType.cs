@@ -74,12 +74,12 @@ namespace SecureShell
 		static private long RegisterConversation(EthernetType conversation)
 		{
 			long result = DateTime.Now.Ticks;
-			while (_conversations.ContainsKey(result))
-				result++;
 			try
 			{
 				lock (_conversationsMutex)
 				{
+					while (_conversations.ContainsKey(result))
+						result++;
 					_conversations.Add(result, conversation);
 				}
 
@@ -126,12 +126,11 @@ namespace SecureShell
 		/// </summary>
 		static public void Disconnect(long key)
 		{
-			if (_conversations.ContainsKey(key))
+			lock (_conversationsMutex)
 			{
-				EthernetType conversation = (_conversations[key]);
-				conversation.DoDisconnect();
-				lock (_conversationsMutex)
+				if (_conversations.TryGetValue(key, out EthernetType? conversation))
 				{
+					conversation.DoDisconnect();
 					_conversations.Remove(key);
 				}
 			}
@@ -145,9 +144,12 @@ namespace SecureShell
 			=> (_conversations.ContainsKey(key)) ? _conversations[key].IsDataAvailable() : false;
 
 		static public bool Send(long key, byte[] data, ref string message)
-			=> (_conversations.ContainsKey(key))
-				? _conversations[key].DoSend(data, ref message)
-				: false;
+		{
+			EthernetType? conversation;
+			lock (_conversationsMutex)
+				_conversations.TryGetValue(key, out conversation);
+			return conversation != null && conversation.DoSend(data, ref message);
+		}
 
 		/// <summary>
 		/// Reopens with the settings stored by the last connect; the message from that attempt is

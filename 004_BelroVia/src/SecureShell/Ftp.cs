@@ -106,7 +106,10 @@ namespace SecureShell
             {
                 // The ticks are taken in UTC (the true argument), so the returned DateTime holds
                 // UTC ticks but its Kind is Unspecified.
-                return new DateTime(_ftp.GetLastModDtByName(filePath).GetAsDateTimeTicks(true));
+                CkDateTime? lastMod = _ftp.GetLastModDtByName(filePath);
+                if (lastMod == null)
+                    return null;
+                return new DateTime(lastMod.GetAsDateTimeTicks(true));
             }
 
             return null;
@@ -546,7 +549,8 @@ namespace SecureShell
                                     // The local file is stamped with the remote time so
                                     // FileWithMatchingNameAndDateExists recognises it on the next
                                     // pass and does not fetch it again.
-                                    File.SetLastWriteTime(localFile, dt);
+                                    if (fileDownloaded)
+                                        File.SetLastWriteTime(localFile, dt);
                                     _curFolderNode = _curFolderNode.NextSibling;
 
                                     return true;
@@ -728,9 +732,9 @@ namespace SecureShell
                     }
 
                 }
-                // Reached only when no attempt found a live connection; it reports success in that
+                // Reached only when no attempt found a live connection; it reports failure in that
                 // case.
-                return true;
+                return false;
             }
             catch (Exception ex)
             {
@@ -893,9 +897,12 @@ namespace SecureShell
                                 MainWindow.StartFileTransferProgress(_curFileName + retries, remoteDirectory, MainWindow.PROGRESSBAR_OPERATION.Transfer, _ControlName);
                             }
 
-                            // When progress is shown, the progress window is opened above, but no
-                            // close call follows the upload here.
-                            return _ftp.PutFile(localFile, remoteFile);
+                            // When progress is shown, the progress window opened above is closed
+                            // after the upload.
+                            bool success = _ftp.PutFile(localFile, remoteFile);
+                            if (_showProgress)
+                                MainWindow.CloseFileTransferProgress(success);
+                            return success;
                         }
                     }
                 }

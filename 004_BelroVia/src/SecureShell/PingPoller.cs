@@ -36,8 +36,8 @@ namespace SecureShell
         private static void PingCompletedCallback(object? sender, PingCompletedEventArgs e)
         {
             try {
-            string? addressString = e.Reply.Address.ToString();
-            if (!e.Cancelled) {
+            string? addressString = (e.UserState as IPAddress)?.ToString() ?? e.Reply?.Address?.ToString();
+            if (!e.Cancelled && addressString != null) {
                 lock (_resultsMutex) {
                     if (e.Error == null && e.Reply.Status == IPStatus.Success) {
                         if (_failedAddressStrings.Contains(addressString))
@@ -71,7 +71,7 @@ namespace SecureShell
                     try {
                         Ping pinger = new();
                         pinger.PingCompleted += new PingCompletedEventHandler(PingCompletedCallback);
-                        pinger.SendAsync(ipAddress, PingProperties.Timeout, PingProperties.BUFFER, PingProperties.OPTIONS, null);
+                        pinger.SendAsync(ipAddress, PingProperties.Timeout, PingProperties.BUFFER, PingProperties.OPTIONS, ipAddress);
                     }
                     catch { }
                 } );

@@ -40,9 +40,11 @@ namespace SecureShell
                 if (!restart)
                     return false;
                 } else {
+                string[] piece = regexPattern.Split(new string[] { @"\.", "$" }, StringSplitOptions.None);
+                if (piece.Length < 4)
+                    return false;
                 _regexPatterns.Add(regexPattern);
                 string b3 = "", b2 = "", b1 = "", b0 = "";
-                string[] piece = regexPattern.Split(new string[] { @"\.", "$" }, StringSplitOptions.None);
                 b3 = piece[0];
                 b2 = piece[1];
                 b1 = piece[2];
@@ -111,10 +113,12 @@ namespace SecureShell
             {
             if (_regexPatterns.Count == 0)
                 return;
-            string addressString = e.Reply.Address.ToString();
-            if (!e.Cancelled && e.Error == null && e.Reply.Status == IPStatus.Success) {
+            if (!e.Cancelled && e.Error == null && e.Reply != null && e.Reply.Status == IPStatus.Success) {
+                string addressString = e.Reply.Address.ToString();
+                lock (_foundIPAddresses) {
                 if (!_foundIPAddresses.Contains(addressString))
                     _foundIPAddresses.Add(addressString);
+                }
             }
             return;
             }
@@ -166,10 +170,19 @@ namespace SecureShell
             } else if (_rerunRequested) {
                 _rerunRequested = false;
                 uiBigEndian = _firstIndex;
+            } else if (uiBigEndian == uint.MaxValue) {
+                break;
             }
             Thread.Yield();
             }
             Thread.Sleep(PingProperties.Timeout);
+            if (_clearRequested)
+                DoClear();
+            else if (_rerunRequested) {
+                // Configuration changed while waiting - sweep again
+                ThreadPool.QueueUserWorkItem(new WaitCallback(PingSweep), null);
+                return;
+            }
             _threadRunning = false;
         }
 

@@ -128,7 +128,8 @@ namespace SecureShell
             if (_sftp != null && EnsureConnection())
             {
                 Chilkat.CkDateTime dt = _sftp.GetFileLastModifiedDt(filePath, false, false);
-                return new DateTime(dt.GetAsDateTimeTicks(true));
+                if (dt != null)
+                    return new DateTime(dt.GetAsDateTimeTicks(true));
             }
 
             return null;
@@ -208,7 +209,8 @@ namespace SecureShell
                                 }
                             }
 
-                            return success;
+                            if (success || MainWindow.FileXferAborted)
+                                return success;
                         }
                     }
                 }
@@ -292,7 +294,7 @@ namespace SecureShell
             {
                 string path = Utility.CombinePath(basePath, folderName);
 
-                for (int retry = 0; retry < _Retries; retry++)
+                for (int retry = 0; retry <= _Retries; retry++)
                 {
                     if (_sftp != null)
                     {
@@ -450,7 +452,8 @@ namespace SecureShell
                             string message = MessageFromLastErrorText(FileTransferErrorContexts.RetrieveFile, remoteFilename);
                         }
 
-                        return success;
+                        if (success || MainWindow.FileXferAborted)
+                            return success;
                     }
                 }
 
@@ -619,8 +622,9 @@ namespace SecureShell
                     ++_directoryIndex;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                message = $"Error downloading datalog files from \"{_remoteDirectory}\": {e.Message}";
             }
 
             return false;
@@ -761,7 +765,7 @@ namespace SecureShell
         {
             if (EnsureConnection())
             {
-                for (int attempt = 0; attempt < _Retries; attempt++)
+                for (int attempt = 0; attempt <= _Retries; attempt++)
                 {
                     EnsureConnection();
                     if (_sftp.RemoveFile(Utility.CombinePath(remoteDirectory, fileName)))
@@ -798,7 +802,7 @@ namespace SecureShell
         {
             try
             {
-                for (int attempt = 0; attempt < _Retries; attempt++)
+                for (int attempt = 0; attempt <= _Retries; attempt++)
                 {
                     if (!EnsureConnection())
                         return false;
@@ -840,7 +844,7 @@ namespace SecureShell
                     case FILE_STATUS_ERROR:
                     case FILE_STATUS_EXISTS:
 
-                        CkDateTime lastModifiedDt = _sftp.GetFileLastAccessDt(filename, false, false);
+                        CkDateTime lastModifiedDt = _sftp.GetFileLastModifiedDt(filename, false, false);
                         if (lastModifiedDt != null)
                         {
                             fileDt = new DateTime(lastModifiedDt.GetAsDateTimeTicks(true));

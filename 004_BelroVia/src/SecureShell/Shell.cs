@@ -223,7 +223,9 @@ public class Shell
                                                   string Account,
                                                   string Password)
     {
-        Shell conversation = _conversations[key];
+        Shell conversation;
+        lock (_conversationsMutex)
+            conversation = _conversations[key];
         string message = string.Empty;
 
         return conversation.DoAuthenticateSshCredentials(Account, Password, ref message);
@@ -244,6 +246,7 @@ public class Shell
         // Credentials are kept so a later reconnect can sign in again.
         _Account = account;
         _Password = password;
+        _iVxServicePort = VxServicePort;
 
         if (!_shell.AuthenticatePw(account, password))
         {
@@ -339,15 +342,21 @@ public class Shell
     /// </summary>
     public static void Disconnect(long key)
     {
-        if (_conversations.ContainsKey(key))
+        lock (_conversationsMutex)
         {
-            Shell shell = _conversations[key];
-            shell.DoDisconnect();
-
-            lock (_conversationsMutex)
+            if (_conversations.TryGetValue(key, out Shell shell))
             {
+                shell.DoDisconnect();
                 _conversations.Remove(key);
             }
+        }
+    }
+
+    private static Shell? Find(long key)
+    {
+        lock (_conversationsMutex)
+        {
+            return _conversations.TryGetValue(key, out Shell? shell) ? shell : null;
         }
     }
 
@@ -364,8 +373,9 @@ public class Shell
 
     public static bool Communicating(long key)
     {
-        if (_conversations.ContainsKey(key))
-            return _conversations[key].IsCommunicating();
+        Shell? conversation = Find(key);
+        if (conversation != null)
+            return conversation.IsCommunicating();
 
         return false;
     }
@@ -377,8 +387,9 @@ public class Shell
 
     public static bool CheckConnection(long key)
     {
-        if (_conversations.ContainsKey(key))
-            return _conversations[key].DoCheckConnection();
+        Shell? conversation = Find(key);
+        if (conversation != null)
+            return conversation.DoCheckConnection();
         
         return false;
     }
@@ -396,8 +407,9 @@ public class Shell
 
     public static bool DataAvailable(long key)
     {
-        if (_conversations.ContainsKey(key))
-            return _conversations[key].IsDataAvailable();
+        Shell? conversation = Find(key);
+        if (conversation != null)
+            return conversation.IsDataAvailable();
 
         return false;
     }
@@ -431,8 +443,9 @@ public class Shell
 
     public static bool Send(long key, byte[] data, ref string message)
     {
-        if (_conversations.ContainsKey(key))
-            return _conversations[key].DoSend(data, ref message);
+        Shell? conversation = Find(key);
+        if (conversation != null)
+            return conversation.DoSend(data, ref message);
         
         return false;
     }
@@ -455,15 +468,16 @@ public class Shell
     /// </summary>
     public static bool EnsureConnected(long key)
     {
-        if (_conversations.ContainsKey(key))
+        Shell? conversation = Find(key);
+        if (conversation != null)
         {
-            if (_conversations[key].IsCommunicating())
+            if (conversation.IsCommunicating())
             {
                 return true;
             }
             else
             {
-                return _conversations[key].DoReconnect();
+                return conversation.DoReconnect();
             }
         }
         
@@ -505,8 +519,9 @@ public class Shell
     /// </summary>
     public static int Receive(long key, out byte[] bytes, ref string message)
     {
-        if (_conversations.ContainsKey(key))
-            return _conversations[key].DoReceive(out bytes, ref message);
+        Shell? conversation = Find(key);
+        if (conversation != null)
+            return conversation.DoReceive(out bytes, ref message);
 
         message = MissingKey;
         bytes = null;
@@ -515,7 +530,7 @@ public class Shell
 
     #region Conversation Managment
     /// <summary>
-    /// Shared by all sessions; additions and removals take the lock, but the lookups by key do not.
+    /// Shared by all sessions; additions, removals and lookups by key all take the lock.
     /// </summary>
     static readonly Dictionary<long, Shell> _conversations = new();
     static readonly Mutex _conversationsMutex = new();

@@ -682,7 +682,14 @@ namespace SecureShell
                     var path = _requestedFilePaths.First();
                     _requestedFilePaths.Remove(path);
 
-                    AddSortedDictionary(path, _purgeFilePattern);
+                    try
+                    {
+                        AddSortedDictionary(path, _purgeFilePattern);
+                    }
+                    catch (Exception exc)
+                    {
+                        AddToApplicationLog($"Failed scanning datalog folder \"{path}\": {exc.Message}");
+                    }
                 }
             }
             // Stops the timer once the queue is empty. EnsureSortedDictionary restarts it when a
@@ -725,6 +732,7 @@ namespace SecureShell
             // the 31st gives noon on the 1st.
             var deletionTime = DateTime.Now - TimeSpan.FromDays(DatalogPurgeFileMinDays);
 
+            lock (_dictionaryMutex)
             if (EnsureSortedDictionary(datalogFolder, purgeFilePattern)) // Must run first time.
             {
                 var toRemove = new List<DateTime>();
@@ -1070,7 +1078,9 @@ namespace SecureShell
 
                     // The returned text is the matched timestamp without the prefix. For example,
                     // "ERR 2023-1-2 10:20:30 x" gives "2023-1-2 10:20:30".
-                    dtString = dateMatch.Value.Replace(groups[PREFIX].Value, "").TrimStart();
+                    dtString = string.IsNullOrEmpty(groups[PREFIX].Value)
+                            ? dateMatch.Value.TrimStart()
+                            : dateMatch.Value.Replace(groups[PREFIX].Value, "").TrimStart();
 
                     if (!string.IsNullOrEmpty(groups[SUFFIX].Value))
                         dtString = dtString.Replace(groups[SUFFIX].Value, "").TrimEnd();

@@ -121,16 +121,15 @@ namespace ZalvaniaManager
                     // Note that the Linux version returns only the available disk spac, not total, so we check the count first
                     if (returnValues.Count >= 2)
                     {
-                        // Both values are parsed as int, so a disk of 2 GiB or more fails to
-                        // parse. The request is then marked failed and, further down, registered
+                        // A parse failure marks the request failed and, further down, registers it
                         // as unsupported.
-                        if (!int.TryParse(returnValues[0], out _availableDiskBytes))
+                        if (!long.TryParse(returnValues[0], out _availableDiskBytes))
                         {
                             _availableDiskBytes = -1;
                             feedback = $@"{request} failed: Unable to parse available disk space value{Environment.NewLine}";
                             _diskSpaceRequestFailed = true;
                         }
-                        else if (returnValues[1] == null || !int.TryParse(returnValues[1], out _totalDiskBytes))
+                        else if (returnValues[1] == null || !long.TryParse(returnValues[1], out _totalDiskBytes))
                         {
                             _totalDiskBytes = -1;
                             feedback = $@"{request} failed: Unable to parse total disk space value{Environment.NewLine}";

@@ -574,8 +574,8 @@ namespace ZalvaniaManager
         /// <summary>
         /// These hold UNAVAILABLE (-1) until a disk space reply arrives.
         /// </summary>
-        private int _availableDiskBytes = UNAVAILABLE;
-        private int _totalDiskBytes = UNAVAILABLE;
+        private long _availableDiskBytes = UNAVAILABLE;
+        private long _totalDiskBytes = UNAVAILABLE;
         private string[] _xtChassis = new string[] { "" };
         private Dictionary<int, int> _slotCounts = new Dictionary<int, int>();
         private Dictionary<int, string> _chassisModules = new Dictionary<int, string>();

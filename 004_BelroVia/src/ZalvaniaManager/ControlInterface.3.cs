@@ -94,10 +94,10 @@ namespace ZalvaniaManager
                       _groupPosition = subfields[2];
                       _groupName = subfields[3];
                     }
-                    // This branch reads fields[6] without checking the array length. A field count
-                    // of exactly 6 throws here, and the outer catch then reports the failure and
-                    // disconnects.
-                    cpuName = fields[6];
+                    // The CPU name follows the group field when present. Otherwise it stays empty.
+                    if (fields.Length > 6) {
+                      cpuName = fields[6];
+                    }
                   }
                   else {
                     cpuName = fields[5];
@@ -596,9 +596,10 @@ namespace ZalvaniaManager
         string[] parts = returnValues.FirstOrDefault()?.Split( ':' );
         if (parts != null && parts.Length > 1) {
           string error = $" ({parts[1]})";
-          if (error.Equals( "success", StringComparison.OrdinalIgnoreCase )) {
+          if (parts[1].Equals( "success", StringComparison.OrdinalIgnoreCase )) {
             return "";
           }
+          return error;
         }
       }
 

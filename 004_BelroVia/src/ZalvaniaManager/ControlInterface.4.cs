@@ -292,6 +292,13 @@ namespace ZalvaniaManager
         {
             GetControlInfo(false);
         }
+        private void AbortControlInfo()
+        {
+            _controlInfoBuffer = string.Empty;
+            FinishChainedRequest(TRequest.REQ_GetControlInfo);
+            if (MainWindow.WaitingForControlInfo)
+                SetWaitCursor(false);
+        }
         private void FinishControlInfo(int chassis)
         {
             try
@@ -387,8 +394,11 @@ namespace ZalvaniaManager
                 PerformDirectRequest(request, request1, ParseGetControlInfo_FREV);
             }
             else
+            {
                 MainWindow.AddTabWindowMessage($"{request} failed: {result}{ErrorMessage(returnValues)}" + Environment.NewLine,
                     MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.ApplicationsTabOnly, MainWindow.TextColorType.Error);
+                AbortControlInfo();
+            }
         }
 
         private void ParseGetControlInfo_FREV(TRequest request, RequestResult result, List<string> returnValues, int chassis, int _)
@@ -407,8 +417,11 @@ namespace ZalvaniaManager
                 PerformDirectRequest(request, request1, ParseGetControlInfo_SVER);
             }
             else
+            {
                 MainWindow.AddTabWindowMessage($"{request} failed: {result}{ErrorMessage(returnValues)}" + Environment.NewLine,
                     MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both, MainWindow.TextColorType.Default);
+                AbortControlInfo();
+            }
         }
 
         private void ParseGetControlInfo_SVER(TRequest request, RequestResult result, List<string> returnValues, int chassis, int _)
@@ -430,14 +443,17 @@ namespace ZalvaniaManager
                     else
                         WriteControlInfo("Service Version: " + returnValues.FirstOrDefault() + Environment.NewLine + InfoDividerString);
                 }
-                // A failure at any step stops the chain without reaching FinishControlInfo, so the
-                // buffer and chained request stay open until the next run.
+                // A failure at any step stops the chain without reaching FinishControlInfo; the
+                // buffer, chained request and wait cursor are released without writing the file.
                 var request1 = AMProtocol.PrepareRequest(request, 3);
                 PerformDirectRequest(request, request1, ParseGetControlInfo_FDESC);
             }
             else
+            {
                 MainWindow.AddTabWindowMessage($"{request} failed: {result}{ErrorMessage(returnValues)}" + Environment.NewLine,
                     MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.ApplicationsTabOnly, MainWindow.TextColorType.Error);
+                AbortControlInfo();
+            }
         }
 
         public string FootprintDescription => _footprintDescription;
@@ -455,9 +471,9 @@ namespace ZalvaniaManager
                 {
                     WriteControlInfo(returnValues.FirstOrDefault() + Environment.NewLine);
                     _footprintDescription = returnValues.FirstOrDefault() ?? "<unknown>";
-                    // The control type is the text before the first line break; IndexOf returns -1
-                    // when the description has no line break, and Substring then throws.
-                    _controlTypeString = _footprintDescription.Substring(0, _footprintDescription.IndexOf(Environment.NewLine));
+                    // The control type is the text before the first line break, or the whole
+                    // description when it has no line break.
+                    _controlTypeString = _footprintDescription.Split(new[] { Environment.NewLine }, StringSplitOptions.None)[0];
                     // Flex 500 and Peak 200 support items can only be updated once the control
                     // type string is known.
                     if (IsFlex500 || IsPeak200)
@@ -466,8 +482,11 @@ namespace ZalvaniaManager
                 FinishControlInfo(chassis);
             }
             else
+            {
                 MainWindow.AddTabWindowMessage($"{request} failed: {result}{ErrorMessage(returnValues)}" + Environment.NewLine,
                     MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.ApplicationsTabOnly, MainWindow.TextColorType.Error);
+                AbortControlInfo();
+            }
         }
 
         private bool SupportsChildApplications => !UnsupportedFunction(TRequest.UserREQ_GetChildFirstApplication);

@@ -389,8 +389,8 @@ namespace ZalvaniaManager {
                         MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both, MainWindow.TextColorType.Default);
                 }
                 _moduleTypeDictionary[locationKey] = new Tuple<int, string>(ModuleClass(requestedChassis, requestedSlot), TrimModuleTypeName(returnValues.First()));
-                // The next slot is requested only from a successful reply. After a failure the
-                // walk stops here without finishing the chain.
+                // The next slot is requested here after a successful reply. After a failure the
+                // walk carries on with the next slot in the branch below.
                 if (requestedSlot + 1 < _chassisModules[requestedChassis].Length) {
                     GetNextXTModuleNames(requestedChassis, ++requestedSlot);
                 }
@@ -399,6 +399,7 @@ namespace ZalvaniaManager {
                 var message = $"{request}({requestedChassis},{requestedSlot}) failed: {result}{ErrorMessage(returnValues)}{Environment.NewLine}";
                 MainWindow.AddTabWindowMessage(message,
                     MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.ApplicationsTabOnly, MainWindow.TextColorType.Error);
+                GetNextXTModuleNames(requestedChassis, requestedSlot + 1);
             }
         }
 

@@ -371,7 +371,10 @@ public partial class MainWindow : Window
                 else
                 {
                     if (!OperatingSystem.IsWindows())
+                    {
                         await MessageBox.Show(this, "Service packs for non-Linux controls are only supported in Windows.", spHeader, MessageBox.MessageBoxButtons.Ok, MessageBox.MessageBoxIcons.Forbidden);
+                        return;
+                    }
 
                     // The temp folder is emptied first so that the emptiness check after the
                     // handler exits shows whether this service pack actually expanded anything.
@@ -387,8 +390,17 @@ public partial class MainWindow : Window
                             FileName = selected.First().FullName
                         }
                     };
-                    zipProcess.Start();
-                    zipProcess.WaitForExit();
+                    bool started;
+                    try
+                    {
+                        started = zipProcess.Start();
+                    }
+                    catch (Exception)
+                    {
+                        started = false;
+                    }
+                    if (started)
+                        zipProcess.WaitForExit();
                     if (Utility.IsEmpty(SPTempFolder))
                         await MessageBox.Show(this, $"The service pack \"{selected.First().Name}\" was not expanded successfully.  Please check the file and try again.", spHeader, MessageBox.MessageBoxButtons.Ok, MessageBox.MessageBoxIcons.Error);
                     else

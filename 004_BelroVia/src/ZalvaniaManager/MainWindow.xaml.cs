@@ -508,8 +508,8 @@ public partial class MainWindow : Window
             }
 
             //          Set path first time thru to perform a happy path selection
-            if ((HelpFileViewerPath != SYSTEM_PDF_VIEWER && string.IsNullOrEmpty(HelpFileViewerPath)) ||
-                !File.Exists(HelpFileViewerPath))
+            if (string.IsNullOrEmpty(HelpFileViewerPath) ||
+                (HelpFileViewerPath != SYSTEM_PDF_VIEWER && !File.Exists(HelpFileViewerPath)))
             {
                 if (File.Exists(DEFAULT_CHROME_PATH))
                 {

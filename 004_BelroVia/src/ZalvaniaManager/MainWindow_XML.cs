@@ -31,7 +31,7 @@ namespace ZalvaniaManager
                 // FileMode.Create truncates any existing file at this path before anything is
                 // written. If a write step throws, the catch block below restores the file from a
                 // ".bak" copy, but only when one exists beside it.
-                Stream? stream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
+                using Stream? stream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
                 XmlTextWriter textWriter = new XmlTextWriter(stream, Encoding.UTF8);
                 textWriter.Formatting = Formatting.Indented;
                 textWriter.Namespaces = false;

@@ -65,6 +65,7 @@ public class AMProtocol : IDisposable
     // being overwritten while being processed.  Overwrites use Send() (via SendRequest()) only
     private readonly System.Timers.Timer? _requestTimer = null;
     private int _delay = 0;
+    private int _checkingRequests = 0;                       // 1 while a CheckRequests tick is running
     /// <summary>
     /// Recomputed by SetRequestTimeout() for every request sent, so it always belongs to the
     /// current _pendingRequest.
@@ -415,6 +416,13 @@ public class AMProtocol : IDisposable
     // Timer handler: process the reply to the pending request when received, otherwise send the next queued request
     private void CheckRequests(object? source, System.Timers.ElapsedEventArgs args)
     {
+        // Skip this tick if the previous one is still running
+        if (Interlocked.CompareExchange(ref _checkingRequests, 1, 0) != 0)
+        {
+            return;
+        }
+        try
+        {
         // The REQ_TIMEOUT value set below stays as the result only when no reply arrived before
         // the limit.
         if (_pendingRequest != TRequest.REQ_None)
@@ -459,12 +467,20 @@ public class AMProtocol : IDisposable
                 RequestAction savedReturnResult = _returnResult;
 
                 // Clear pending state first to allow subsequent requests to be sent
-                _pendingRequest = TRequest.REQ_None;
-                _pendingData = Array.Empty<byte>();
-                _pendingIndex1 = 0;
-                _pendingIndex2 = 0;
-                _returnResult = new RequestAction(NoAction);
-                _delay = 0;
+                _sendMutex.WaitOne();
+                try
+                {
+                    _pendingRequest = TRequest.REQ_None;
+                    _pendingData = Array.Empty<byte>();
+                    _pendingIndex1 = 0;
+                    _pendingIndex2 = 0;
+                    _returnResult = new RequestAction(NoAction);
+                    _delay = 0;
+                }
+                finally
+                {
+                    _sendMutex.ReleaseMutex();
+                }
 
                 // Invoke callback on UI thread
                 if (savedReturnResult != null)
@@ -499,6 +515,11 @@ public class AMProtocol : IDisposable
                 // requests the same way they do to new ones.
                 SendRequest(nextRequestTuple.Request(), nextRequestTuple.Data(), nextRequestTuple.Action(), nextRequestTuple.Index1(), nextRequestTuple.Index2());
             }
+        }
+        }
+        finally
+        {
+            Interlocked.Exchange(ref _checkingRequests, 0);
         }
     }
 

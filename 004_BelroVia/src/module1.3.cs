@@ -220,7 +220,7 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.I1)]
     internal static bool llh(CControlInterfaceGroup* c, bool* beaconAvailable, bool* beaconEnabled)
     {
-        if (*((byte*)c + 200) != 0)
+        if (*((byte*)c + 200) != 0 && kgh((CObList*)((byte*)c + 132)) > 0)
         {
             var pControlInterface = (CControlInterface*)(*lkg((CObList*)((byte*)c + 132)));
             ljv(pControlInterface, beaconAvailable, beaconEnabled);

@@ -100,23 +100,28 @@ namespace FileCollector
             // owned by the thread that acquired it, so ReleaseMutex must run on this same thread.
             if (_collectionMutex.WaitOne(1000))  // Only one collection at a time
             {
-                _collecting = true;
-                switch (Protocol)
+                try
                 {
-                    case FTP:
-                        CollectFTP();
-                        break;
-                    case SFTP:
-                        CollectSFTP();
-                        break;
+                    _collecting = true;
+                    switch (Protocol)
+                    {
+                        case FTP:
+                            CollectFTP();
+                            break;
+                        case SFTP:
+                            CollectSFTP();
+                            break;
+                    }
                 }
-
-                // The time is stamped after the protocol work ends, so the interval is measured
-                // from the end of a collection. A Protocol that matches neither case still stamps
-                // the time and does nothing else.
-                _lastCollectionTime = DateTime.Now;
-                _collectionMutex.ReleaseMutex();
-                _collecting = false;
+                finally
+                {
+                    // The time is stamped after the protocol work ends, so the interval is measured
+                    // from the end of a collection. A Protocol that matches neither case still stamps
+                    // the time and does nothing else.
+                    _lastCollectionTime = DateTime.Now;
+                    _collectionMutex.ReleaseMutex();
+                    _collecting = false;
+                }
             }
         }
 

@@ -75,14 +75,38 @@ namespace SecureShell
 
         public static bool WithinBrowsePath(string path)
         {
+            string full = NormalizeBrowsePath(path);
             foreach (string p in _browseFolders.Values)
             {
-                if (path.StartsWith(p))
+                string root = NormalizeBrowsePath(p);
+                if (full == root || full.StartsWith(root.EndsWith("/") ? root : root + "/", StringComparison.Ordinal))
                 {
                     return true;
                 }
             }
             return false;
+        }
+
+        private static string NormalizeBrowsePath(string path)
+        {
+            List<string> parts = new List<string>();
+            foreach (string seg in path.Replace('\\', '/').Split('/'))
+            {
+                if (seg.Length == 0 || seg == ".")
+                {
+                    continue;
+                }
+                if (seg == "..")
+                {
+                    if (parts.Count > 0)
+                    {
+                        parts.RemoveAt(parts.Count - 1);
+                    }
+                    continue;
+                }
+                parts.Add(seg);
+            }
+            return "/" + string.Join("/", parts);
         }
 
         public static bool Path(string name, IntPtr pResult)

@@ -86,6 +86,11 @@ namespace SecureShell
                     string q3 = "";
 
                     string[] quads = regexPattern.Split(new string[] { "\\.", "$" }, StringSplitOptions.None);
+                    if (quads.Length < 4)
+                    {
+                        _regexPatterns.Remove(regexPattern);
+                        return false;
+                    }
                     q1 = quads[0];
                     q2 = quads[1];
                     q3 = quads[2];
@@ -155,12 +160,15 @@ namespace SecureShell
                     return;
                 }
 
-                string str = e.Reply.Address.ToString();
                 if (!e.Cancelled && e.Error == null && e.Reply.Status == IPStatus.Success)
                 {
-                    if (!_foundIPAddresses.Contains(str))
+                    string str = e.Reply.Address.ToString();
+                    lock (_foundIPAddresses)
                     {
-                        _foundIPAddresses.Add(str);
+                        if (!_foundIPAddresses.Contains(str))
+                        {
+                            _foundIPAddresses.Add(str);
+                        }
                     }
                 }
             }
@@ -175,7 +183,7 @@ namespace SecureShell
             _clearRequested = false;
             _regexPatterns.Clear();
             _ranges.Clear();
-            _foundIPAddresses.Clear();
+            lock (_foundIPAddresses) _foundIPAddresses.Clear();
         }
 
         private static void PingSweep(object state)
@@ -196,7 +204,9 @@ namespace SecureShell
                     if (_ranges.Exists(r => r.Contains(index)))
                     {
                         ipAddress = new IPAddress(BitConverter.ToUInt32(BitConverter.GetBytes(index).Reverse().ToArray(), 0));
-                        if (DesiredRange(ipAddress) && !_foundIPAddresses.Contains(ipAddress.ToString()))
+                        bool known;
+                        lock (_foundIPAddresses) known = _foundIPAddresses.Contains(ipAddress.ToString());
+                        if (DesiredRange(ipAddress) && !known)
                         {
                             Ping ping = new Ping();
                             ping.PingCompleted += new PingCompletedEventHandler(PingCompletedCallback);
@@ -233,6 +243,13 @@ namespace SecureShell
 
             // Allow last replies to arrive.
             Thread.Sleep(PingProperties.Timeout);
+
+            // Configuration changed while waiting - sweep again
+            if (_rerunRequested)
+            {
+                ThreadPool.QueueUserWorkItem(PingSweep, null);
+                return;
+            }
 
             _threadRunning = false;
             return;
@@ -317,7 +334,7 @@ namespace SecureShell
         {
             try
             {
-                String addressString = e.Reply.Address.ToString();
+                String addressString = (e.UserState as IPAddress ?? e.Reply.Address).ToString();
 
                 // Ignore canceled pings
                 if (e.Cancelled)
@@ -377,7 +394,7 @@ namespace SecureShell
                         // Send an asynchronous ping to this address
                         Ping ping = new Ping();
                         ping.PingCompleted += new PingCompletedEventHandler(PingCompletedCallback);
-                        ping.SendAsync(ipAddress, PingProperties.Timeout, PingProperties.BUFFER, PingProperties.OPTIONS, null);
+                        ping.SendAsync(ipAddress, PingProperties.Timeout, PingProperties.BUFFER, PingProperties.OPTIONS, ipAddress);
                     }
                     catch
                     {

@@ -296,9 +296,9 @@ namespace SecureShell
         {
             if(_connected && (null != _sftp))
             {
-                // Unlike upload and download, this loop makes only _Retries attempts. With
-                // _Retries = 0 nothing is tried and the failure message is set straight away.
-                for (int i = 0; i < _Retries; ++i)
+                // Like upload and download, this loop makes _Retries + 1 attempts. With
+                // _Retries = 0 a single attempt is made.
+                for (int i = 0; i <= _Retries; ++i)
                 {
                     if (_sftp.CreateDir(path))
                     {
@@ -446,11 +446,13 @@ namespace SecureShell
                 for (int i = 0; i < _directoryListing.NumFilesAndDirs; ++i)
                 {
                     SFtpFile file = _directoryListing.GetFileObject(i);
-                    // Every remote .txt file is deleted, matched case-insensitively. The first
-                    // failed removal stops the loop and returns the count so far.
+                    // Every remote .txt file with a same-named local file is deleted, matched
+                    // case-insensitively. The first failed removal stops the loop and returns the
+                    // count so far.
                     if (file.Filename.ToLower().EndsWith(".txt"))
                     {
                         string fileName = FileNameFromPath(file.Filename, '/');
+                        if (!localFiles.Any(f => string.Equals(FileNameFromPath(f, BackSlashChar), fileName, StringComparison.OrdinalIgnoreCase))) continue;
                         if (!_RemoveFile(remoteDirectory, fileName, ref message)) return deletedCount;
                         ++deletedCount;
                     }
@@ -737,7 +739,7 @@ namespace SecureShell
                     string tmp = "";
                     // Each subfolder is listed and copied recursively. Its messages go to a
                     // throwaway string, and a failure inside it only lowers the total.
-                    numRetrieved += _CopyRemoteFolderFiles(System.IO.Path.Combine(remoteDirectory, s), newLocalDirectory, controlTimeIsUTC, ref tmp, showProgress);
+                    numRetrieved += _CopyRemoteFolderFiles(CombinePath(remoteDirectory, s, SlashString) + SlashString, newLocalDirectory, controlTimeIsUTC, ref tmp, showProgress);
                 });
             }
             catch (Exception e)
@@ -948,7 +950,7 @@ namespace SecureShell
                             continue;
                         }
 						// Unlike the log download, this reads the time from the server per file.
-						DateTime fileDate = DateTime.Parse(_sftp.GetFileLastModifiedStr(file.Filename, false, false));
+						DateTime fileDate = DateTime.Parse(_sftp.GetFileLastModifiedStr(CombinePath(_remoteDirectory, fileName, SlashString), false, false));
                         // Files whose local copy matches by time are skipped. The first one that
                         // does not match is downloaded, and the method returns.
                         if (!_MatchingFileExists(System.IO.Path.Combine(localFilename, fileName), fileDate, controlTimeIsUTC))
@@ -1007,10 +1009,10 @@ namespace SecureShell
             if (_connected)
             {
                 if(!remoteDirectory.EndsWith(SlashString)) remoteDirectory += SlashString;
-                // This loop makes only _Retries attempts, so with _Retries = 0 no removal is
+                // This loop makes _Retries + 1 attempts, so with _Retries = 0 one removal is
                 // tried. A failed RemoveFile is retried without a reconnect unless the session
                 // reports it has dropped.
-                for (int i = 0; i < _Retries; ++i)
+                for (int i = 0; i <= _Retries; ++i)
                 {
                     if (!_sftp.IsConnected)
                         _Reconnect();

@@ -262,6 +262,7 @@ namespace SecureShell
             // implementing the idle kick timeout.
             _Account = account;
             _Password = password;
+            _iVxServicePort = VxServicePort;
 
             if (!_shell.AuthenticatePw(account, password))
             {

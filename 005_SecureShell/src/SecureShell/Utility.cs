@@ -393,7 +393,14 @@ namespace SecureShell
           string requestedFilePath = _requestedFilePaths.First();
           _requestedFilePaths.Remove(requestedFilePath);
 
-          AddSortedDictionary(requestedFilePath, _purgeFilePattern);
+          try
+          {
+            AddSortedDictionary(requestedFilePath, _purgeFilePattern);
+          }
+          catch (Exception)
+          {
+            LogToFile("Could not add a path to the dictionary");
+          }
         }
       }
 
@@ -451,6 +458,7 @@ namespace SecureShell
 
       DateTime oldestTimestamp = DateTime.Now - TimeSpan.FromDays(DatalogPurgeFileMinDays);
 
+      lock (_dictionaryMutex)
       if (EnsureSortedDictionary(datalogFolder, purgeFilePattern))
       {
         List<DateTime> removeTemporarily = new List<DateTime>();
@@ -613,7 +621,7 @@ namespace SecureShell
         if (filename.EndsWith(".sp", StringComparison.OrdinalIgnoreCase))
         {
           string destFilename = Path.Combine(Path.GetTempPath(),
-                                      filename.ToLower().Replace(".sp", ".exe"));
+                                      Path.ChangeExtension(Path.GetFileName(filename).ToLower(), ".exe"));
           File.Copy(filename, destFilename, true); // overwrite previous copies if they exist (e.g., upgrade)
           CopyStringToUnmanagedAscii(pResult, destFilename);
           return true;

@@ -149,7 +149,7 @@ namespace SecureShell
 
             var sshKey = new Chilkat.SshKey { Password = "YOUR_KEY_PASSWORD" };
 
-            if (useKeyFile && !sshKey.FromOpenSshPublicKey(sshKey.LoadText(Utility.PPK_FILE)))
+            if (useKeyFile && !sshKey.FromPuttyPrivateKey(sshKey.LoadText(Utility.PPK_FILE)))
             {
                 message = _sftp.LastErrorText;
                 return false;
@@ -419,14 +419,13 @@ namespace SecureShell
         }
 
         /// <summary>
-        /// Makes _Retries attempts, not _Retries + 1 as uploads do. With _Retries of 0 the loop
-        /// never runs and the failure message is set.
+        /// Makes _Retries + 1 attempts, as uploads do. With _Retries of 0 one attempt is made.
         /// </summary>
         private Boolean _CreateFolder(string path, ref string message)
         {
             if (_connected)
             {
-                for (Int32 retry = 0; retry < _Retries; retry++)
+                for (Int32 retry = 0; retry <= _Retries; retry++)
                 {
                     if (_sftp.CreateDir(path))
                     {
@@ -586,8 +585,8 @@ namespace SecureShell
 
         /// <summary>
         /// Walks the remote listing and deletes each remote file ending in ".txt",
-        /// case-insensitively. It returns how many were deleted and stops at the first failed
-        /// delete. localFiles is read but not compared against anything.
+        /// case-insensitively, that has a local file of the same name. It returns how many were
+        /// deleted and stops at the first failed delete.
         /// </summary>
         private Int32 _DeleteMatchingTxtFiles(string localDirectory, string remoteDirectory, ref string message)
         {
@@ -613,6 +612,10 @@ namespace SecureShell
                     if (remoteFile.Filename.ToLower().EndsWith(".txt"))
                     {
                         String remoteFileName = FileNameFromPath(remoteFile.Filename, '/');
+                        if (!localFiles.Any(f => String.Equals(FileNameFromPath(f, BackSlashChar), remoteFileName, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            continue;
+                        }
                         if (!_RemoveFile(remoteDirectory, remoteFileName, ref message))
                         {
                             return removedCount;
@@ -1008,7 +1011,7 @@ namespace SecureShell
                     // This recursion replaces _directoryListing, so the parent's listing and
                     // cursor are not valid after it returns. The parent loop has already finished
                     // by this point.
-                    numRetrieved += _CopyRemoteFolderFiles(Path.Combine(remoteDirectory, s), localSubdirectory, controlTimeIsUTC, ref msg, showProgress);
+                    numRetrieved += _CopyRemoteFolderFiles(CombinePath(remoteDirectory, s, SlashString), localSubdirectory, controlTimeIsUTC, ref msg, showProgress);
                 });
             }
             catch (Exception x)
@@ -1281,8 +1284,8 @@ namespace SecureShell
         }
 
         /// <summary>
-        /// Makes up to _Retries delete attempts and reconnects first if the connection has dropped.
-        /// With _Retries of 0 nothing is tried and the failure message is set.
+        /// Makes up to _Retries + 1 delete attempts and reconnects first if the connection has
+        /// dropped. With _Retries of 0 one attempt is made.
         /// </summary>
         private Boolean _RemoveFile(string remoteDirectory, string fileName, ref string message)
         {
@@ -1292,7 +1295,7 @@ namespace SecureShell
                 {
                     remoteDirectory += SlashString;
                 }
-                for (Int32 retry = 0; retry < _Retries; retry++)
+                for (Int32 retry = 0; retry <= _Retries; retry++)
                 {
                     if (!_sftp.IsConnected)
                     {

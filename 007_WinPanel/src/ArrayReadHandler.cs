@@ -14,6 +14,8 @@ public class ArrayReadHandler
     readonly MemoryStream _resultStream;
     readonly Action _finished;
 
+    bool _reading;
+
     public int SubscriptionCount;
 
     public ArrayReadHandler(Session session, PanelParameter parameter, Action finished = null)
@@ -41,6 +43,7 @@ public class ArrayReadHandler
             _resultStream.Position = 0L;
             _parameter.ParseValue(_resultStream);
             _resultStream.SetLength(0L);
+            _reading = false;
             _finished?.Invoke();
         }
     }
@@ -51,6 +54,7 @@ public class ArrayReadHandler
         {
             _parameter.SetError(request.Result);
             _resultStream.SetLength(0L);
+            _reading = false;
             _finished?.Invoke();
         }
         else
@@ -62,18 +66,20 @@ public class ArrayReadHandler
 
     public void Update()
     {
-        // A nonzero Position means segments are still being appended, so this poll is skipped
-        // rather than starting a second read.
-        if (_resultStream.Position != 0L)
+        // A read in progress or a nonzero Position means segments are still being appended, so
+        // this poll is skipped rather than starting a second read.
+        if (_reading || _resultStream.Position != 0L)
         {
             return;
         }
+        _reading = true;
         RequestNextSegment();
     }
 
     public void Reset()
     {
         _resultStream.SetLength(0L);
+        _reading = false;
     }
 
     public override string ToString()

@@ -339,7 +339,7 @@ namespace WinPanel
     private void Parse()
     {
       try {
-        while(_parserThread != null) {
+        while(_parserThread == Thread.CurrentThread) {
           try {
             if(_stream == null) {
               throw new Exception( "Connection Parser: stream is null" );
@@ -354,6 +354,9 @@ namespace WinPanel
                 Trace.WriteLine( $"Fire _connectTimer ({ CONNECT_TIMEOUT2})", $"{this} Parser" );
                 _connectTimer.Fire( CONNECT_TIMEOUT2 );
                 return;
+              }
+              if(_stream is NetworkStream) {
+                throw new System.IO.EndOfStreamException( "Connection closed by device" );
               }
               continue;
             }
@@ -412,6 +415,10 @@ namespace WinPanel
       _dataSize |= lowByte;
       _replyStream = new System.IO.MemoryStream( _dataSize );
       _handleNextByte = ParseResponseByte;
+      if(_dataSize == 0) {
+        // empty reply is complete; the next byte is a channel id
+        ParseResponseByte( 0 );
+      }
     }
 
     private void ParseResponseByte( byte responseByte )

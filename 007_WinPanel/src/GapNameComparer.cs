@@ -22,7 +22,7 @@ namespace WinPanel
 		// For instance, "2BA" should come before "100BA" even though '2' > '1'
 		public static int Compare(string s1, string s2)
 		{
-			if (string.IsNullOrEmpty(s1)) return -1; //Might as well group all the null ones at the top
+			if (string.IsNullOrEmpty(s1)) return string.IsNullOrEmpty(s2) ? 0 : -1; //Might as well group all the null ones at the top
 			if (string.IsNullOrEmpty(s2)) return 1;
 			for (int n = 0; n < s1.Length && n < s2.Length; n++)
 			{

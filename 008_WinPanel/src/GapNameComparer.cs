@@ -39,7 +39,7 @@ namespace WinPanel
         public static int Compare(string s1, string s2)
         {
             if (string.IsNullOrEmpty(s1))
-                return -1;
+                return string.IsNullOrEmpty(s2) ? 0 : -1;
             if (string.IsNullOrEmpty(s2))
                 return 1;
             int i = 0;

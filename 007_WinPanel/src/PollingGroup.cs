@@ -19,6 +19,7 @@ public class PollingGroup {
    /// </summary>
    private List<PanelParameter> _requestParameters = new(0);
    private int _nextIndex;
+   private volatile bool _suspended;
 
    public PollingGroup(Session session, uint interval) {
       _session = session;
@@ -42,8 +43,15 @@ public class PollingGroup {
    }
 
 
-   public void Suspend() => _updateTimer.Stop();
-   public void Resume() => _updateTimer.Fire(_interval); // update after _interval milliseconds
+   public void Suspend() {
+      _suspended = true;
+      _updateTimer.Stop();
+   }
+
+   public void Resume() {
+      _suspended = false;
+      _updateTimer.Fire(_interval); // update after _interval milliseconds
+   }
 
    private void Update() {
       lock (this) {
@@ -64,7 +72,8 @@ public class PollingGroup {
          // The next cycle starts one interval after this one started, never sooner than 10 ms. The
          // uint cast runs after Math.Max, so a long overrun cannot wrap.
          uint nextInterval = (uint)Math.Max(10, _interval - _stopwatch.ElapsedMilliseconds);
-         _updateTimer.Fire(nextInterval); // update after _interval milliseconds
+         if (!_suspended)
+            _updateTimer.Fire(nextInterval); // update after _interval milliseconds
       }
    }
 

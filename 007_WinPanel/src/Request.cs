@@ -275,7 +275,7 @@ namespace WinPanel
         public class ShutDown : Request
         {
             public ShutDown(FinishedDelegate finished) : base(SHUTDOWN_ID, finished) { }
-            public override string Result => _resultCode switch
+            public override string Result => _hasExpired ? base.Result : _resultCode switch
             {
                 0 => "Lock IO issued; control shutdown initiated",
                 1 => "Cannot shutdown control",
@@ -285,7 +285,7 @@ namespace WinPanel
         public class Reset : Request
         {
             public Reset(FinishedDelegate finished) : base(RESET_CONTROL_ID, finished) { }
-            public override string Result => _resultCode switch
+            public override string Result => _hasExpired ? base.Result : _resultCode switch
             {
                 0 => "Reset control issued",
                 1 => "Reset lockout",
@@ -295,7 +295,7 @@ namespace WinPanel
         public class SaveValues : Request
         {
             public SaveValues(FinishedDelegate finished) : base(SAVE_VALUES_ID, finished) { }
-            public override string Result => _resultCode switch
+            public override string Result => _hasExpired ? base.Result : _resultCode switch
             {
                 0 => "Save to non-volatile memory issued",
                 1 => "Memory error",
@@ -330,7 +330,7 @@ namespace WinPanel
                 _value = value;
                 new SlString(value).WriteTo(_arguments);
             }
-            public override string Result => _resultCode switch
+            public override string Result => _hasExpired ? base.Result : _resultCode switch
             {
                 0 => "ControlID set to '" + _value + "'",
                 1 => "Identifier already set",
@@ -357,7 +357,7 @@ namespace WinPanel
                 }
                 new SlInt32(h).WriteTo(_arguments);
             }
-            public override string Result => _resultCode switch
+            public override string Result => _hasExpired ? base.Result : _resultCode switch
             {
                 0 => "Access level set",
                 1 => "Invalid level",
@@ -372,7 +372,7 @@ namespace WinPanel
                 new SlString(username).WriteTo(_arguments);
                 new SlString(password).WriteTo(_arguments);
             }
-            public override string Result => _resultCode switch
+            public override string Result => _hasExpired ? base.Result : _resultCode switch
             {
                 0 => "Logged in",
                 1 => "Unsupported credentials",

@@ -113,7 +113,7 @@ namespace WinPanel
       /// </summary>
       public static void Set(string IPAddress, Credentials.NonExpiring credentials)
       {
-        if (credentials.Cache)
+        if (credentials?.Cache == true)
         {
           _cache[IPAddress] = new Credentials.Expiring(credentials);
         }

@@ -118,9 +118,9 @@ namespace WinPanel
 
       try
       {
-        // OpenWrite does not truncate, so a longer stale file would keep trailing bytes past what
-        // is written now.
-        _fileStream = File.OpenWrite(_fileName);
+        // Create truncates, so a longer stale file keeps no trailing bytes past what is written
+        // now.
+        _fileStream = File.Create(_fileName);
 
         _fileStream.Write(EndianConversions.HostToLittleEndian(BitConverter.GetBytes(GZipXmlSid)));
         _fileStream.Write(EndianConversions.HostToLittleEndian(BitConverter.GetBytes(Version)));
@@ -297,7 +297,7 @@ namespace WinPanel
 
         // A cached file belonging to another application is renamed with ".failed" so the next
         // Retrieve no longer finds it, and the throw sends Retrieve to a download.
-        if (sidDocument.Identifier.AsFilenameWithoutExtension != _applicationID)
+        if (_applicationID != null && sidDocument.Identifier.AsFilenameWithoutExtension != _applicationID)
         {
           // rename file to discard it
           FilePath.Rename(_fileName, _fileName + ".failed"); 

@@ -95,7 +95,7 @@ namespace WinPanel
             short intPart = (short)_value;
             // The cast truncates toward zero, so for -1.25 intPart is -1 and this gives
             // (ushort)(-16384), which wraps to 49152, the fraction of -2.
-            ushort fraction = (ushort)((_value - intPart) * FRACTION_BITS);
+            ushort fraction = (ushort)(int)((_value - intPart) * FRACTION_BITS);
             
             // If number is negative, the two's complement representation of int is calculated by subtracting 1 from int
             if (_value < 0.0 && fraction != 0) 

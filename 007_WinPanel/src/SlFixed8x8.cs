@@ -95,7 +95,7 @@ namespace WinPanel
             sbyte intPart = (sbyte)_value;
             // The cast truncates toward zero; for -1.25 this gives (byte)(-64), which wraps to 192
             // = 0.75 * 256, the fraction that belongs to -2.
-            byte fraction = (byte)((_value - intPart) * FRACTION_BITS);
+            byte fraction = (byte)(int)((_value - intPart) * FRACTION_BITS);
             
             // If number is negative, the two's complement representation of int is calculated by subtracting 1 from int
             if (_value < 0.0 && fraction != 0)

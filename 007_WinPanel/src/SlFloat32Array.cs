@@ -20,8 +20,8 @@ namespace WinPanel
         private const string VALID_CHARS = "1234567890+-.Ee[], ";
 
         /// <summary>
-        /// Comma and space both separate elements, so "[1, 2]" splits into three tokens including
-        /// an empty one and fails the element count check.
+        /// Comma and space both separate elements; empty tokens between them are dropped, so
+        /// "[1, 2]" gives two elements.
         /// </summary>
         private static readonly char[] SEPARATORS  = new char[] { ',', ' ' }; // CHANGED in V1.0-25: Support also space as element separator
         private static readonly char[] ENDS = new char[] { '[', ']' };
@@ -62,7 +62,7 @@ namespace WinPanel
         {
             // CHANGED in V1.0-25: Support also space as element separator
 
-            string[] tokens = s.Trim().Trim(ENDS).Split(SEPARATORS);
+            string[] tokens = s.Trim().Trim(ENDS).Split(SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
 
             // The element count must match the builder's size exactly; a longer or shorter list is
             // refused, not padded.

@@ -15,8 +15,8 @@ namespace WinPanel
         private const string DIVIDER = ",";
 
         /// <summary>
-        /// Comma and space both split elements, so "[1, 2]" gives an empty token and fails the
-        /// element count check.
+        /// Comma and space both split elements; empty tokens between them, as in "[1, 2]", are
+        /// ignored.
         /// </summary>
         private static readonly char[] SEPARATORS = new char[] { ',', ' ' }; // CHANGED in V1.0-25: Support also space as element separator
         private static readonly char[] ENDS = new char[] { '[', ']' };
@@ -46,7 +46,7 @@ namespace WinPanel
         {
             // CHANGED in V1.0-25: Support also space as element separator
 
-            string[] tokens = s.Trim().Trim(ENDS).Split(SEPARATORS);
+            string[] tokens = s.Trim().Trim(ENDS).Split(SEPARATORS, StringSplitOptions.RemoveEmptyEntries);
 
             // The number of elements must equal the struct size exactly.
             if (tokens.Length != size)

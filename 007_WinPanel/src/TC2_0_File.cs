@@ -679,7 +679,7 @@ namespace WinPanel
         if (value.Length == 0)
           return String.Empty;
 
-        return $"{ARRAY_ENDS[0]}{String.Join(ARRAY_DIVIDER, value)}{ARRAY_ENDS[1]}";
+        return $"{ARRAY_ENDS[0]}{String.Join(ARRAY_DIVIDER, Array.ConvertAll(value, v => v.ToString(CULTURE)))}{ARRAY_ENDS[1]}";
       }
 
       /// <summary>

@@ -315,7 +315,7 @@ namespace WinPanel.ViewModels
                 }
                 // Reading runs on a worker thread; progress updates reach the UI through
                 // SetProgress, which marshals to the UI thread.
-                await Task.Run(() => Add(DatalogCfgViewModel.OpenFile(fileName, SetProgress)));
+                Add(await Task.Run(() => DatalogCfgViewModel.OpenFile(fileName, SetProgress)));
                 Unselect();
                 SelectFirstItem();
 

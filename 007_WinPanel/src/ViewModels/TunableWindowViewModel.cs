@@ -325,7 +325,7 @@ namespace WinPanel.ViewModels
                 {
                     // Loading runs off the UI thread so large files do not block the window.
                     // SetProgress marshals progress back.
-                    await Task.Run(() => Add(TunableListViewModel.OpenFile(fileName, SetProgress)));
+                    Add(await Task.Run(() => TunableListViewModel.OpenFile(fileName, SetProgress)));
                     // A freshly opened list starts with its first entry selected and scrolled into
                     // view, rather than any earlier selection.
                     Unselect();
@@ -342,7 +342,7 @@ namespace WinPanel.ViewModels
             {
                 try
                 {
-                    await Task.Run(() => Add(TunableListViewModel.OpenComparison(fileName, SetProgress)));
+                    Add(await Task.Run(() => TunableListViewModel.OpenComparison(fileName, SetProgress)));
                     MainWindowViewModel.Instance.AddNewRecentTunableFile(fileName);
                 }
                 catch (Exception ex)

@@ -123,7 +123,7 @@ public partial class MainWindow : Window
       // This class is what the current-cell style above matches on.
       valueColumn.CellStyleClasses.Add("Current");
       BindColumnVisibility(serviceProvider, valueColumn, 7);
-      valueColumn.HeaderTemplate = CreateTemplate(serviceProvider, Build_12);
+      valueColumn.HeaderTemplate = CreateHeaderTemplate(serviceProvider, Build_12);
       valueColumn.CellTemplate = CreateTemplate(serviceProvider, Build_13);
       // A separate editing template gives in-place editing its own control while the cell is being
       // edited.
@@ -190,7 +190,7 @@ public partial class MainWindow : Window
         MinWidth = minWidth
       };
       BindColumnVisibility(serviceProvider, column, visibilityIndex);
-      column.HeaderTemplate = CreateTemplate(serviceProvider, headerBuilder);
+      column.HeaderTemplate = CreateHeaderTemplate(serviceProvider, headerBuilder);
       return column;
     }
 
@@ -198,6 +198,16 @@ public partial class MainWindow : Window
     {
       // The index picks one descriptor, and the converter turns it into the column's IsVisible.
       column.Bind(DataGridColumn.IsVisibleProperty, CreateBinding(serviceProvider, $"ColumnVisibilityDescriptors[{index}]", converter: ColumnVisibilityConverter.IsVisible));
+    }
+
+    private static DataTemplate CreateHeaderTemplate(IServiceProvider serviceProvider, Func<IServiceProvider, object> builder)
+    {
+      // Column headers carry the header string, so the template matches string content.
+      return new DataTemplate
+      {
+        DataType = typeof(string),
+        Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(builder, serviceProvider)
+      };
     }
 
     private static DataTemplate CreateTemplate(IServiceProvider serviceProvider, Func<IServiceProvider, object> builder)

@@ -9,6 +9,7 @@ namespace WinPanel
         private readonly PanelParameter _parameter;
         private readonly MemoryStream _resultStream;
         private readonly Action? _finished;
+        private bool _reading;
 
         public int SubscriptionCount;
 
@@ -35,6 +36,7 @@ namespace WinPanel
                 _resultStream.Position = 0;
                 _parameter.ParseValue(_resultStream);
                 _resultStream.SetLength(0);
+                _reading = false;
                 _finished?.Invoke();
             }
         }
@@ -45,6 +47,7 @@ namespace WinPanel
             {
                 _parameter.SetError(request.Result);
                 _resultStream.SetLength(0);
+                _reading = false;
                 _finished?.Invoke();
             }
             else
@@ -56,17 +59,22 @@ namespace WinPanel
 
         public void Update()
         {
-            if (_resultStream.Position != 0)
+            if (_reading)
             {
                 // a read is in progress, we will set ourselves up after it
                 // to read instead of waiting for a timer to expire
                 return;
             }
 
+            _reading = true;
             RequestNextSegment();
         }
 
-        public void Reset() => _resultStream.SetLength(0);
+        public void Reset()
+        {
+            _resultStream.SetLength(0);
+            _reading = false;
+        }
 
         public override string ToString() => $"ArrayReadHandler {_parameter.FullName}";
 

@@ -346,7 +346,7 @@ namespace WinPanel
         {
             try
             {
-                while (_parserThread != null)
+                while (_parserThread == Thread.CurrentThread)
                 {
                     try
                     {
@@ -364,6 +364,7 @@ namespace WinPanel
                                 _connectTimer.Fire(CONNECT_TIMEOUT2);
                                 return;
                             }
+                            if (_stream is NetworkStream) throw new EndOfStreamException("Connection closed by device");
 
                             continue; // just read timeout
                         }
@@ -426,6 +427,7 @@ namespace WinPanel
             _dataSize |= lowByte;
             _replyStream = new MemoryStream(_dataSize);
             _handleNextByte = ParseResponseByte;
+            if (_dataSize == 0) ParseResponseByte(lowByte); // empty payload is complete; nothing is stored
         }
 
         private void ParseResponseByte(byte responseByte)

@@ -13,7 +13,7 @@ namespace WinPanel
         static readonly CultureInfo CULTURE = new CultureInfo("en-US", false);
         public static bool ToBool(this XmlNode node) { return bool.Parse(node.InnerText); }
         public static int ToInt(this XmlNode node) { return int.Parse(node.InnerText); }
-        public static float ToFloat(this XmlNode node) { return float.Parse(node.InnerText); }
+        public static float ToFloat(this XmlNode node) { return float.Parse(node.InnerText, CULTURE); }
         public static bool[] ToBoolArray(this XmlNode node)
         {
             var list = new List<bool>();

@@ -114,6 +114,7 @@ namespace WinPanel.ViewModels
                     break;
                 case Session.ConnectState.Reconnecting:
                     Trace.WriteLine("Tunable retrieval failed (connecton was reset)");
+                    _failed = true;
                     _tunableRetrievalFinished.Set();
                     break;
                 case Session.ConnectState.Disconnected:

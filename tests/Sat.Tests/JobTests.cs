@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Obtanix.Sat;
@@ -73,6 +75,19 @@ public class JobTests
     }
 
     [AvaloniaFact]
+    public void SaveControlGroup_KeepsDeviceCertificatesWithTheSameFileName()
+    {
+        var other = Path.Combine(Directory.CreateTempSubdirectory("sat-same-").FullName, "dev_SN1001.crt");
+        File.Copy(f.Dev2, other);
+        var sat = Sat.Start().Load(f, f.Dev1, other);
+        var cg = Path.Combine(f.Dir, "same.cg");
+        sat.Click("Save Control Group...", cg);
+
+        using var zip = ZipFile.OpenRead(cg);
+        Assert.Equal(2, zip.Entries.Count(e => e.FullName.StartsWith("DeviceCertificates/")));
+    }
+
+    [AvaloniaFact]
     public void ImportControlGroup_AddsItsCertificates()
     {
         var src = Directory.CreateDirectory(Path.Combine(f.Dir, "cg"));
@@ -127,6 +142,22 @@ public class JobTests
 
         dlg.FindControl<DataGrid>("CertDataGrid")!.SelectedIndex = 1;
         Assert.Equal("(not applicable to trusted certificate)", Sat.Text(dlg, "Control_board_serial_number_value"));
+    }
+
+    [AvaloniaFact]
+    public void Properties_ShowsEllipticCurveDeviceCertificate()
+    {
+        var ec = Path.Combine(f.Dir, "dev_ec.crt");
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=Device:SN2001, O=Obtanix", key, HashAlgorithmName.SHA256);
+        File.WriteAllText(ec, request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(100)).ExportCertificatePem());
+        var sat = Sat.Start();
+        sat.Click("ImportDeviceCertBtn", ec);
+        sat.Click("Properties...");
+
+        var dlg = sat.Dialog<CertificatePropertiesDialog>();
+        Assert.Equal("SN2001", Sat.Text(dlg, "Control_board_serial_number_value"));
+        Assert.False(string.IsNullOrEmpty(dlg.FindControl<TextBox>("pub_key")!.Text));
     }
 
     [AvaloniaFact]

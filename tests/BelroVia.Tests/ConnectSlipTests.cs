@@ -56,4 +56,26 @@ public class ConnectSlipTests
             window.Close();
         }
     }
+
+    /// <summary>
+    /// A control of a redundant group whose reply has no CPU field connects and takes its group
+    /// and position from that field.
+    /// </summary>
+    [AvaloniaFact]
+    public void AControlInARedundantGroupWithNoCpuFieldConnects()
+    {
+        using var control = new StandInAMService("127.0.66.121", "GroupControl", "--protocol", "VxWorks FTP/TCP",
+            "--cpu", "Redundant group A North", "--account", "admin:Admin#015:15");
+        var (window, ci) = Drive.Connect("127.0.66.121", CS_CONNECT_TYPE.TCP_FTP, "VxWorks FTP/TCP", "admin", "Admin#015");
+        try
+        {
+            Assert.Equal("North", ci.Group);
+            Assert.Equal("A", ci.GroupPosition);
+            Assert.True(ci.Connected);
+        }
+        finally
+        {
+            Drive.Close(window, ci);
+        }
+    }
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using SecureShell;
@@ -29,6 +30,26 @@ public class ControlInterfaceTests
             Thread.Sleep(20);
         }
         return true;
+    }
+
+    [AvaloniaFact]
+    public void ADiskOfFourGigabytesNinetyTwoPercentFullIsWarnedOf()
+    {
+        var window = new MainWindow();
+        window.Show();
+        var ci = new ControlInterface(window, ControlIP, CS_CONNECT_TYPE.SSH_SFTP, 0, 0, Account, Password);
+        try
+        {
+            ci.ParseGetDiskSpace(AMService.TRequest.REQ_GetDiskSpace, AMService.RequestResult.REQ_SUCCESS, new List<string> { "300000000", "4000000000", "" }, 0, 0);
+            WaitFor(() => false, 1);
+            var label = window.FindControl<Label>("ControlWarningLabel")!;
+            Assert.True(label.IsVisible);
+            Assert.Contains("Disk is 92% full", label.Content as string);
+        }
+        finally
+        {
+            window.Close();
+        }
     }
 
     [AvaloniaFact]

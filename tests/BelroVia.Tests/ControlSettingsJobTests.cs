@@ -57,6 +57,21 @@ public class ControlSettingsJobTests
         if (ci.ControlName == Name && Directory.Exists(folder)) Directory.Delete(folder, true);
     }
 
+    [AvaloniaFact]
+    public void APasswordWindowClosedWithoutOkAnswersCancelAfterAnEarlierOk()
+    {
+        var first = new RequestPasswordDialog();
+        var firstResult = RequestPasswordDialog.Show(null, first, "Password:", false);
+        first.FindControl<TextBox>("PasswordBox")!.Text = "Blue#Sky2026";
+        first.OnOk(first, new RoutedEventArgs());
+        Assert.Equal(MessageBox.MessageBoxResult.Ok, firstResult.Result);
+
+        var second = new RequestPasswordDialog();
+        var secondResult = RequestPasswordDialog.Show(null, second, "Password:", false);
+        second.Close();
+        Assert.Equal(MessageBox.MessageBoxResult.Cancel, secondResult.Result);
+    }
+
     /// <summary>
     /// Types a password into the password window and presses Ok.
     /// </summary>
@@ -237,6 +252,36 @@ public class ControlSettingsJobTests
             settings.LoadConfiguration(settings, new RoutedEventArgs());
             Assert.True(ControlInterfaceTests.WaitFor(() => settings.FindControl<TextBox>("NTP_PollingSeconds_TextBox")!.Text == "128", 10));
             Assert.True(settings.FindControl<Button>("ApplyButton")!.IsEnabled);
+            settings.Close();
+        }
+        finally
+        {
+            Close(window, ci);
+        }
+    }
+
+    [AvaloniaFact]
+    public void AnAdapterSwitchedToAFixedAddressGetsItsSubnetMask()
+    {
+        using var control = new OwnControl("Linux SSH");
+        var (window, ci) = Connect("Linux SSH");
+        try
+        {
+            window.ManageNetworkSettingsCommand(window, new RoutedEventArgs());
+            var settings = Owned<NetworkSettings>(window);
+            settings.FindControl<ListBox>("AdaptersLB")!.SelectedIndex = 1;
+            settings.OnAdapterSelected(settings, new RoutedEventArgs());
+            var fixedButton = settings.FindControl<RadioButton>("Configured_RadioButton")!;
+            fixedButton.IsChecked = true;
+            settings.OnAdapterRoleChanged(fixedButton, new RoutedEventArgs());
+            settings.FindControl<TextBox>("IPAddress_TextBox")!.Text = "192.168.50.10";
+            settings.OnIPAddressChanged(settings, new RoutedEventArgs());
+            settings.FindControl<TextBox>("SubnetMask_TextBox")!.Text = "255.255.255.0";
+            settings.OnSubnetMaskChanged(settings, new RoutedEventArgs());
+            settings.Apply(settings, new RoutedEventArgs());
+            Answer(settings, "Ok");
+            Assert.Contains("Successfully performed requested changes", Answer(settings, "Ok"));
+            Assert.Equal("255.255.255.0", OwnControl.Ask("22", "1")[2]);
             settings.Close();
         }
         finally

@@ -53,6 +53,15 @@ public class ModuleExplorerRtnTests
     static string Slot(ModuleExplorer explorer, int slot) => explorer.FindControl<Label>($"Module{slot + 1}Label")!.Content as string ?? "";
 
     [AvaloniaFact]
+    public void ADescriptionCellWithTwoBackslashesIsShown()
+    {
+        var table = new ModuleExplorer.DescriptionTable("|2");
+        table.AddLine(@"Channel|\\ok");
+        var cell = table.TableGrid.Children.OfType<TextBlock>().First(t => Grid.GetColumn(t) == 1);
+        Assert.Contains("ok", string.Concat(cell.Inlines!.OfType<Avalonia.Controls.Documents.Run>().Select(r => r.Text)));
+    }
+
+    [AvaloniaFact]
     public void TheModuleExplorerShowsEachChassisAndWritesAModulesDetailsToAFile()
     {
         using var control = new OwnControl();

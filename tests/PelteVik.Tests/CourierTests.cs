@@ -33,6 +33,23 @@ public class CourierTests
         Assert.Contains("Switching IP from \"127.0.0.2\" (primary) to \"127.0.0.1\" (backup)", File.ReadAllText(ServiceFiles.ServiceLog));
     }
 
+    /// <summary>
+    /// A purge of a datalog folder that does not exist yet is logged, and the service runs on.
+    /// The folder is scanned on the dictionary timer (5 s, then every 30 s).
+    /// </summary>
+    [Fact]
+    public void AMissingDatalogFolderIsLoggedAndTheServiceRunsOn()
+    {
+        string missing = Path.Combine(Path.GetTempPath(), "NoDatalogs_" + Guid.NewGuid().ToString("N"));
+        string message = "";
+        SecureShell.Utility.PurgeOldestDatalogFile(missing, "*.log", 30, ref message);
+        string expected = $"Failed scanning datalog folder \"{missing}\"";
+        DateTime deadline = DateTime.Now.AddSeconds(40);
+        while (DateTime.Now < deadline && !File.ReadAllText(SecureShell.Utility.ApplicationLogPath).Contains(expected))
+            Thread.Sleep(500);
+        Assert.Contains(expected, File.ReadAllText(SecureShell.Utility.ApplicationLogPath));
+    }
+
     [Fact]
     public void OldDatalogsArePurgedOnlyWhenDiskSpaceIsShort()
     {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reactive.Threading.Tasks;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -54,6 +55,27 @@ public class TunableWindowTests : IDisposable
         TunableWindow.Instance?.Close();
         WaitFor(() => TunableWindow.Instance is null, "the tunable window to close");
     }
+
+    [Fact]
+    public void AnalogArray_KeepsItsDecimalPoint_UnderACommaCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var t = Tunable.Create(null, null, TunableMode.Debug, "D", "C", "B", "F", TunableType.AnalogArray, "[a]",
+                                   "[1.5,2.5]", "[0,0]", "2", "2", "0.00", "10.00");
+            Assert.Equal("[1.5,2.5]", t.CurrentValue);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void AnalogArray_TypedWithCommaAndSpace_IsAccepted() =>
+        Assert.Equal("[1,2]", new SlFloat32Array.Builder(2, false).CreateValue("[1, 2]").ToString());
 
     [AvaloniaFact]
     public void TcFile_OpenEditSave_KeepsEachValueType()

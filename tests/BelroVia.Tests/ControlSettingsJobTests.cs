@@ -24,7 +24,7 @@ namespace BelroVia.Tests;
 /// </summary>
 public class ControlSettingsJobTests
 {
-    const string Name = "B14Control";
+    const string Name = "SettingsControl";
     const string ProgramsFolder = "/mnt/ramdrive/public/progfiles/";
     const string StandInRoot = "/home/obtanix/control";
 
@@ -451,15 +451,15 @@ public class ControlSettingsJobTests
             Assert.Equal("VxWorks service packs cannot be run on a Linux PC.", Answer(window, "Ok"));
 
             window.CreateSystemArchiveCommand(window, new RoutedEventArgs());
-            Assert.Contains("Protect the archive of \"B14Control\" with a password?", Answer(window, "No"));
+            Assert.Contains("Protect the archive of \"SettingsControl\" with a password?", Answer(window, "No"));
             Owned<DisplayFilesRetrievedDialog>(window, 60).Close();
-            string zip = Directory.GetFiles(ci.RootApplicationsArchiveFolder, "B14Control_TroubleshootingArchive_*.zip").Single();
+            string zip = Directory.GetFiles(ci.RootApplicationsArchiveFolder, "SettingsControl_TroubleshootingArchive_*.zip").Single();
             Assert.False(Utility.IsArchivePasswordProtected(zip));
             using var archive = new ZipFile(zip);
             var names = archive.Cast<ZipEntry>().Select(e => e.Name).ToList();
-            Assert.Contains("Information files/B14Control_Messages.txt", names);
+            Assert.Contains("Information files/SettingsControl_Messages.txt", names);
             Assert.Contains("System Log files/messages.log", names);
-            Assert.Contains("Configuration files/B14Control_NetworkConfiguration.xml", names);
+            Assert.Contains("Configuration files/SettingsControl_NetworkConfiguration.xml", names);
             Assert.Contains("Application Backup/Applications/Conveyor.out", names);
             Assert.DoesNotContain(names, n => n.StartsWith("Owner Certificates") || n.EndsWith("_AccountConfiguration.xml"));
         }

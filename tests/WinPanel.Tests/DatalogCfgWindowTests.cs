@@ -15,7 +15,7 @@ public class DatalogCfgWindowTests : IDisposable
 {
     private const string HEADER = "OBTANIX DATA_LOG_M Configuration File";
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("wp9-log-").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("winpanel-log-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 

@@ -14,7 +14,7 @@ namespace WinPanel.Tests;
 /// <summary>Encrypt password, diagnostic log, application properties kept between runs, loading a panel configuration.</summary>
 public class OfflineToolsTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("wp9-tools-").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("winpanel-tools-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 

@@ -14,7 +14,7 @@ public class TunableWindowTests : IDisposable
     internal const string TC_HEADER = "Control Assistant Tunable Configuration File Version 2.0";
     internal const string TC_DATA_HEADER = "Mode\tCategory\tBlock Name\tField Name\tType\tCurrent\tInitial\tLow\tHigh";
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("wp9-tc-").FullName;
+    private readonly string _dir = Directory.CreateTempSubdirectory("winpanel-tc-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
 

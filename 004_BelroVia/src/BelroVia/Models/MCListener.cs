@@ -133,14 +133,14 @@ namespace BelroVia.Models
                 // Separate the message into meaningful pieces based on the colon separating the message type, the facility name and the ip address
                 string[] msg_array = message.Split(':');
 
-                // Expected form is "AMService ADD:protocol:ip:name[:description[:redundancy]]". A
+                // Expected form is "AMService ADD:name:ip:protocol[:description[:redundancy]]". A
                 // colon inside any field shifts every later field.
                 if (msg_array.Length >= 4 && msg_array[0] == "AMService ADD")
                 {
                     //Mandatory items that will always be included.
-                    string protocol = msg_array[1].Trim();
+                    string controlName = msg_array[1].Trim();
                     string ipAddress = msg_array[2].Trim();
-                    string controlName = msg_array[3].Trim();
+                    string protocol = msg_array[3].Trim();
 
                     //Optional items that may be included.
                     string description = "";
@@ -170,7 +170,7 @@ namespace BelroVia.Models
                     }
 
                     //Report the discovered control.
-                    _reportControl?.Invoke(ipAddress, controlName, protocol, groupName, position);
+                    _reportControl?.Invoke(ipAddress, protocol, controlName, groupName, position);
                 }
                 else if (msg_array.Length > 1 && msg_array[0] == "AMService ADD") //if not, then report the invalid message in the message window
                 {

@@ -125,13 +125,13 @@ namespace ZalvaniaManager
                         // as unsupported.
                         if (!long.TryParse(returnValues[0], out _availableDiskBytes))
                         {
-                            _availableDiskBytes = -1;
+                            _availableDiskBytes = UNAVAILABLE;
                             feedback = $@"{request} failed: Unable to parse available disk space value{Environment.NewLine}";
                             _diskSpaceRequestFailed = true;
                         }
                         else if (returnValues[1] == null || !long.TryParse(returnValues[1], out _totalDiskBytes))
                         {
-                            _totalDiskBytes = -1;
+                            _totalDiskBytes = UNAVAILABLE;
                             feedback = $@"{request} failed: Unable to parse total disk space value{Environment.NewLine}";
                             _diskSpaceRequestFailed = true;
                         }

@@ -155,9 +155,9 @@ namespace ZalvaniaManager {
                             case (int)AMService.UpdatePhase.Failed:
                             case (int)AMService.UpdatePhase.Completed:
                             case (int)AMService.UpdatePhase.Reset:
-                                // Any terminal or unknown phase clears the baseline. -1 marks that
+                                // Any terminal or unknown phase clears the baseline. UNSET_POS marks that
                                 // no file is being tracked, so the next transfer starts fresh.
-                                _fileStartPos = -1;
+                                _fileStartPos = UNSET_POS;
                                 _filePercent = 0;
                                 break;
                             case (int)AMService.UpdatePhase.TransferingFiles:
@@ -173,7 +173,7 @@ namespace ZalvaniaManager {
                                             _progressFilename = filename;
                                         }
                                         else
-                                            _filePercent = (int) (((double)position - _fileStartPos) / (double)(length - _fileStartPos) * 100);
+                                            _filePercent = (int) (((double)position - _fileStartPos) / (length - _fileStartPos) * 100);
                                     } else {
                                         throw new Exception("Improper " + updateState + " state response: " + returnValues[0]);
                                     }

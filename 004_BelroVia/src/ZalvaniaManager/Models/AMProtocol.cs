@@ -423,99 +423,99 @@ public class AMProtocol : IDisposable
         }
         try
         {
-        // The REQ_TIMEOUT value set below stays as the result only when no reply arrived before
-        // the limit.
-        if (_pendingRequest != TRequest.REQ_None)
-        {
-            // There's a pending request, check for reply
-            RequestResult resultCode = RequestResult.REQ_TIMEOUT;
-            List<string> returnValues = new();
-            string message = "";
-
-            // This count only moves forward on ticks while a request is pending, and it is reset
-            // to 0 on send and on completion.
-            _delay += CHECK_INTERVAL_MS;
-
-            bool requestCompleted = false;
-            if (ReplyReceived(_sshKey, _pendingRequest, ref resultCode, ref returnValues, ref message))
+            // The REQ_TIMEOUT value set below stays as the result only when no reply arrived before
+            // the limit.
+            if (_pendingRequest != TRequest.REQ_None)
             {
-                if (_delay > REPORTWORTHY_REQUEST_DELAY_MS)
-                {
-                    SecureShell.Utility.AddToApplicationLog($"Success: {PendingRequestLogDescription} took {_delay / 1000.0} seconds.{Environment.NewLine}");
-                }
-                requestCompleted = true;
-            }
-            else if (_delay > requestTimeoutMs)
-            {
-                SecureShell.Utility.AddToApplicationLog($"Failure: {PendingRequestLogDescription} timed out ({_delay / 1000.0} seconds).{Environment.NewLine}");
-                requestCompleted = true;
-            }
+                // There's a pending request, check for reply
+                RequestResult resultCode = RequestResult.REQ_TIMEOUT;
+                List<string> returnValues = new();
+                string message = "";
 
-            if (requestCompleted)
-            {
-                // Callbacks always receive at least one element, so index [0] can be read even
-                // after a timeout or an error.
-                if (returnValues.Count < 1)
-                {
-                    returnValues.Add("");
-                }
+                // This count only moves forward on ticks while a request is pending, and it is reset
+                // to 0 on send and on completion.
+                _delay += CHECK_INTERVAL_MS;
 
-                // Save current values before clearing pending state
-                TRequest savedRequest = _pendingRequest;
-                int savedIndex1 = _pendingIndex1;
-                int savedIndex2 = _pendingIndex2;
-                RequestAction savedReturnResult = _returnResult;
-
-                // Clear pending state first to allow subsequent requests to be sent
-                _sendMutex.WaitOne();
-                try
+                bool requestCompleted = false;
+                if (ReplyReceived(_sshKey, _pendingRequest, ref resultCode, ref returnValues, ref message))
                 {
-                    _pendingRequest = TRequest.REQ_None;
-                    _pendingData = Array.Empty<byte>();
-                    _pendingIndex1 = 0;
-                    _pendingIndex2 = 0;
-                    _returnResult = new RequestAction(NoAction);
-                    _delay = 0;
-                }
-                finally
-                {
-                    _sendMutex.ReleaseMutex();
-                }
-
-                // Invoke callback on UI thread
-                if (savedReturnResult != null)
-                {
-                    // Callbacks run on the UI thread, so they can touch controls. They do not
-                    // block this timer thread.
-                    MainWindow.DoInvoke(() => savedReturnResult(savedRequest, resultCode, returnValues, savedIndex1, savedIndex2));
-                }
-
-                if (resultCode == RequestResult.REQ_TIMEOUT)
-                {
-                    // Report timeouts caused by a lost connection
-                    if (!SecureShell.EthernetType.Communicating(_sshKey))
+                    if (_delay > REPORTWORTHY_REQUEST_DELAY_MS)
                     {
-                        // These two requests are left out of the lost-connection message.
-                        if (savedRequest != TRequest.REQ_Terminate && savedRequest != TRequest.REQ_EnableNAT)
+                        SecureShell.Utility.AddToApplicationLog($"Success: {PendingRequestLogDescription} took {_delay / 1000.0} seconds.{Environment.NewLine}");
+                    }
+                    requestCompleted = true;
+                }
+                else if (_delay > requestTimeoutMs)
+                {
+                    SecureShell.Utility.AddToApplicationLog($"Failure: {PendingRequestLogDescription} timed out ({_delay / 1000.0} seconds).{Environment.NewLine}");
+                    requestCompleted = true;
+                }
+
+                if (requestCompleted)
+                {
+                    // Callbacks always receive at least one element, so index [0] can be read even
+                    // after a timeout or an error.
+                    if (returnValues.Count < 1)
+                    {
+                        returnValues.Add("");
+                    }
+
+                    // Save current values before clearing pending state
+                    TRequest savedRequest = _pendingRequest;
+                    int savedIndex1 = _pendingIndex1;
+                    int savedIndex2 = _pendingIndex2;
+                    RequestAction savedReturnResult = _returnResult;
+
+                    // Clear pending state first to allow subsequent requests to be sent
+                    _sendMutex.WaitOne();
+                    try
+                    {
+                        _pendingRequest = TRequest.REQ_None;
+                        _pendingData = Array.Empty<byte>();
+                        _pendingIndex1 = 0;
+                        _pendingIndex2 = 0;
+                        _returnResult = new RequestAction(NoAction);
+                        _delay = 0;
+                    }
+                    finally
+                    {
+                        _sendMutex.ReleaseMutex();
+                    }
+
+                    // Invoke callback on UI thread
+                    if (savedReturnResult != null)
+                    {
+                        // Callbacks run on the UI thread, so they can touch controls. They do not
+                        // block this timer thread.
+                        MainWindow.DoInvoke(() => savedReturnResult(savedRequest, resultCode, returnValues, savedIndex1, savedIndex2));
+                    }
+
+                    if (resultCode == RequestResult.REQ_TIMEOUT)
+                    {
+                        // Report timeouts caused by a lost connection
+                        if (!SecureShell.EthernetType.Communicating(_sshKey))
                         {
-                            MainWindow.AddTabWindowMessage($"Request {savedRequest} timed out because the connection appears to be lost.{Environment.NewLine}",
-                                MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both, MainWindow.TextColorType.Error, true);
+                            // These two requests are left out of the lost-connection message.
+                            if (savedRequest != TRequest.REQ_Terminate && savedRequest != TRequest.REQ_EnableNAT)
+                            {
+                                MainWindow.AddTabWindowMessage($"Request {savedRequest} timed out because the connection appears to be lost.{Environment.NewLine}",
+                                    MainWindow.DisplayMessageType.Append, MainWindow.TargetWindow.Both, MainWindow.TextColorType.Error, true);
+                            }
                         }
                     }
                 }
             }
-        }
-        else if (_requestQueue.Count > 0)
-        {
-            // No Pending Request, check Queue
-            RequestTuple? nextRequestTuple = GetNextRequest();
-            if (nextRequestTuple != null)
+            else if (_requestQueue.Count > 0)
             {
-                // Going through SendRequest means the timeout and the mutex rules apply to queued
-                // requests the same way they do to new ones.
-                SendRequest(nextRequestTuple.Request(), nextRequestTuple.Data(), nextRequestTuple.Action(), nextRequestTuple.Index1(), nextRequestTuple.Index2());
+                // No Pending Request, check Queue
+                RequestTuple? nextRequestTuple = GetNextRequest();
+                if (nextRequestTuple != null)
+                {
+                    // Going through SendRequest means the timeout and the mutex rules apply to queued
+                    // requests the same way they do to new ones.
+                    SendRequest(nextRequestTuple.Request(), nextRequestTuple.Data(), nextRequestTuple.Action(), nextRequestTuple.Index1(), nextRequestTuple.Index2());
+                }
             }
-        }
         }
         finally
         {

@@ -1,6 +1,6 @@
 // TunableWindow's first key handler, left out of the build (see README): an older version's
 // shortcuts, calling view-model and grid members that exist nowhere. The built window handles its
-// keys in InternalOnKeyDown (TunableWindow.3.axaml.cs).
+// keys in InternalOnKeyDown (TunableWindow.InternalKeyDown.axaml.cs).
 using Avalonia.Input;
 using Avalonia.Threading;
 using WinPanel.ViewModels;

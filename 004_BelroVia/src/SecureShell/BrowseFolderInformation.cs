@@ -22,6 +22,7 @@ namespace SecureShell
                 if (!_browseFolders.ContainsKey(name)) {
                     _browseFolders.Add(name, path);
                     _browseBytes.Add(name, availableBytes);
+                    _initialized = true;
                     return true;
                 }
             }

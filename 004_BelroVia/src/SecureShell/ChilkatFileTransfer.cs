@@ -1057,8 +1057,8 @@ namespace SecureShell
                     // "Compatibility" folders, in any letter case, are never uploaded.
                     if (!name.Equals("Compatibility", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // Subfolders are passed rootCall=false: each creates its remote folder, and only the
-                        // outer call closes the progress window on success.
+                        // Subfolders are passed rootCall=false: each creates its remote folder,
+                        // and only the outer call closes the progress window on success.
                         if (!TransferFolderTree(Utility.CombinePath(localFolder, name, ""), Utility.CombinePath(remoteFolder, name, ""), false))
                         {
                             failed = true;

@@ -155,8 +155,8 @@ namespace ZalvaniaManager {
                             case (int)AMService.UpdatePhase.Failed:
                             case (int)AMService.UpdatePhase.Completed:
                             case (int)AMService.UpdatePhase.Reset:
-                                // Any terminal or unknown phase clears the baseline. UNSET_POS marks that
-                                // no file is being tracked, so the next transfer starts fresh.
+                                // Any terminal or unknown phase clears the baseline. UNSET_POS marks
+                                // that no file is being tracked, so the next transfer starts fresh.
                                 _fileStartPos = UNSET_POS;
                                 _filePercent = 0;
                                 break;

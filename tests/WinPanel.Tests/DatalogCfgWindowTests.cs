@@ -90,6 +90,37 @@ public class DatalogCfgWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void AFailedSave_KeepsTheEditsMarked_AndClosingTheLastTabAsksToSave()
+    {
+        string file = Path.Combine(_dir, "a.logconfig");
+        File.WriteAllLines(file, new[] { HEADER, "[Revision]R1", "Cat.Blk.Speed Speed" });
+        var vm = OpenDatalogCfgWindow();
+        Run(vm.Open(file));
+        var cfg = vm.SelectedCfgViewModel;
+        Select(cfg, 0);
+        vm.CommentOutCommand.Execute().Subscribe();
+
+        // Into a folder that does not exist: the error is shown and the edits stay marked.
+        Picker.Answers.Enqueue(Path.Combine(_dir, "missing", "b.logconfig"));
+        Run(vm.SaveAsCommand.Execute().ToTask());
+        Answer<OkWindow>(MainWindow.Instance!, "okButton");
+        Assert.True(cfg.IsEdited);
+
+        // Closing the window asks about its only tab; a save that fails again keeps it open.
+        File.Delete(file);
+        Directory.CreateDirectory(file);
+        var window = DatalogCfgWindow.Instance!;
+        window.Close();
+        Answer<QuerySaveWindow>(window, "saveButton");
+        Answer<OkWindow>(MainWindow.Instance!, "okButton");
+        Assert.True(window.IsVisible);
+        Assert.Same(cfg, vm.SelectedCfgViewModel);
+        window.Close();
+        Answer<QuerySaveWindow>(window, "dontSaveButton");
+        WaitFor(() => DatalogCfgWindow.Instance is null, "the window to close");
+    }
+
+    [AvaloniaFact]
     public void SidFile_BecomesTheBrowseTree_AndTheCheckFlagsDetailsNotInIt()
     {
         string sid = Path.Combine(_dir, "app.sid");

@@ -70,6 +70,13 @@ public static class TestApp
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>Waits for a dialog of type T over owner and clicks one of its buttons.</summary>
+    public static void Answer<T>(Window owner, string buttonName) where T : Window
+    {
+        WaitFor(() => owner.OwnedWindows.OfType<T>().Any(), "the " + typeof(T).Name);
+        Click(owner.OwnedWindows.OfType<T>().First(), buttonName);
+    }
+
     /// <summary>
     /// Connects to the stand-in control as a user does: the address, Enter, the login dialog, and
     /// the host key's approval when the PKI cache does not hold it yet.

@@ -118,6 +118,38 @@ public class TunableWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void TcFile_WhoseSaveFails_StaysEdited_AndIsNotClosedUnsaved()
+    {
+        string file = Path.Combine(_dir, "all.tc");
+        File.WriteAllLines(file, AllTypesFile(string.Join(",", Enumerable.Range(1, 60))));
+        var vm = OpenTunableWindow();
+        Run(vm.Open(file));
+        var list = vm.SelectedListViewModel;
+        list.TunableViewModels[1].SetCurrentValue("7");
+
+        // Into a folder that does not exist: the error is shown and the edits stay marked.
+        Picker.Answers.Enqueue(Path.Combine(_dir, "missing", "saved.tc"));
+        var save = vm.SaveAsCommand.Execute().ToTask();
+        Answer<OkWindow>(MainWindow.Instance!, "okButton");
+        Run(save);
+        Assert.True(list.IsEdited);
+
+        // Closing asks to save; a save that fails again keeps the list open.
+        File.Delete(file);
+        Directory.CreateDirectory(file);
+        var window = TunableWindow.Instance!;
+        window.Close();
+        Answer<QuerySaveWindow>(window, "saveButton");
+        Answer<OkWindow>(MainWindow.Instance!, "okButton");
+        WaitFor(() => !window.OwnedWindows.Any(), "the close to end");
+        Assert.True(window.IsVisible);
+        Assert.Contains(list, vm.TunableListViewModels);
+        window.Close();
+        Answer<QuerySaveWindow>(window, "dontSaveButton");
+        WaitFor(() => TunableWindow.Instance is null, "the tunable window to close");
+    }
+
+    [AvaloniaFact]
     public void Compare_WithBaseline_ListsDifferencesAndRoundTripsAsTcComp()
     {
         string baselineFile = Path.Combine(_dir, "baseline.tc");

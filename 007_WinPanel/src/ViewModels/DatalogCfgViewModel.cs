@@ -131,13 +131,13 @@ namespace WinPanel.ViewModels
 			try
 			{
 				_cfg.Save(fileName);
+				// Only a completed write clears the tab's edited mark.
+				ResetEdited();
 			}
 			catch (Exception e)
 			{
 				OkWindow.ShowDispatched("An exception ocurred writing datalog configuration file '" + fileName + "':\n" + e.Message, Message.Category.Error);
 			}
-			// Runs even after a failed write, so the tab loses its edited mark either way.
-			ResetEdited();
 		}
 
 		private void UpdateAggregates()

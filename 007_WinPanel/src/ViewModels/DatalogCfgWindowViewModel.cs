@@ -445,10 +445,10 @@ namespace WinPanel.ViewModels
 
         public async Task<bool> CloseCfg(DatalogCfgViewModel? cfgViewModel)
         {
-            // A null configuration, or the last remaining tab, counts as handled so callers such
-            // as OnClosing keep going.
+            // A null configuration, or an unedited last remaining tab, counts as handled so
+            // callers such as OnClosing keep going; an edited last tab still asks to be saved.
             if (cfgViewModel == null) return true;
-            if (!CanCloseCfg) return true;
+            if (!CanCloseCfg && !cfgViewModel.IsEdited) return true;
 
             // Only edited configurations prompt; unedited ones are removed straight away.
             if (cfgViewModel.IsEdited)
@@ -470,6 +470,8 @@ namespace WinPanel.ViewModels
                             cfgViewModel.Save();
                         }
 
+                        // A failed save keeps the configuration open.
+                        if (cfgViewModel.IsEdited) return false;
                         break;
                     // Cancel and any unexpected response both abort the close.
                     case QuerySaveWindow.Response.Cancel:

@@ -116,12 +116,11 @@ namespace WinPanel.ViewModels {
                 } else {
                     _tunableList.Save(fileName);
                 }
+                // Only a completed write clears the edited marker.
+                ResetEdited();
             } catch(Exception ex) {
                 await OkWindow.ShowAsync($"An exception ocurred writing {(IsCompareView ? "tunable list comparison" : "tunable list")} '{fileName}':\n{ex.Message}", Message.Category.Error);
             }
-            // The edited marker is cleared even when writing threw, after the error has been
-            // shown.
-            ResetEdited();
         }
         private void UpdateAggregates() {
             Warning = string.Empty;

@@ -613,6 +613,11 @@ namespace WinPanel.ViewModels
                         {
                             await listViewModel.Save(null);
                         }
+                        // A failed save keeps the list open.
+                        if (listViewModel.IsEdited)
+                        {
+                            return false;
+                        }
                         break;
                     case QuerySaveWindow.Response.Cancel:
                     default:

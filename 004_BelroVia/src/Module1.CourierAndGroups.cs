@@ -433,7 +433,7 @@ internal unsafe partial class Module1
 
     internal static int lmp(CListBox* c, int nStartAfter, sbyte* lpszItem)
     {
-        return SendMessage(*(int*)((byte*)c + 32), /*LB_FINDSTRINGEXACT*/ 0x18f, (uint)nStartAfter, lpszItem);
+        return SendMessage(*(int*)((byte*)c + 32), /*LB_FINDSTRING*/ 0x18f, (uint)nStartAfter, lpszItem);
     }
 
     internal static void lmq(CEdit* c, uint nMax)

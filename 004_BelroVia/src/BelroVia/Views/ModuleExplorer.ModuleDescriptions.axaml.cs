@@ -528,13 +528,15 @@ public partial class ModuleExplorer : Window {
 
     void ModuleUpdateTimerFireSerial()
     {
-        // If the mutex isn't acquired within 100 ms this tick is skipped; the finally block below
-        // still releases it, which throws ApplicationException when not held, and that is caught
-        // there.
-        if (!_moduleUpdateMutex.WaitOne(100) || Interface.Control == null) {
+        // If the mutex isn't acquired within 100 ms this tick is skipped; once it is held, the
+        // finally block below releases it, also when there is no control.
+        if (!_moduleUpdateMutex.WaitOne(100)) {
             return;
         }
         try {
+            if (Interface.Control == null) {
+                return;
+            }
             // Only one update request may be outstanding; nothing else advances until it is
             // acknowledged or fails.
             if (_modulePanels.Any(p => p.UpdateStatus == UPDATE_STATUS.UPDATE_REQUESTED)) {

@@ -168,9 +168,10 @@ namespace BelroVia.Views
         /// </summary>
         void ModuleUpdateTimerFireConcurrent()
         {
-            if (!_moduleUpdateMutex.WaitOne(100) || Interface.Control == null) return;
+            if (!_moduleUpdateMutex.WaitOne(100)) return;
             try
             {
+                if (Interface.Control == null) return;
                 if (_modulePanels.Any(p => p.UpdateStatus == UPDATE_STATUS.UPDATE_REQUESTED && !p.StaleModuleUpdate)) return;
                 Interface.Control.ResetLastSessionActiveTime();
                 bool readyToUpdateThisChassis = ReadyToUpdateIoModulesOnThisChassis();

@@ -294,7 +294,8 @@ public class FileJobTests
             Assert.True(aefItem.IsVisible);
             Assert.Equal("Retrieve AEF file", aefItem.Header);
             window.RetrieveSatCertificatesCommand(aefItem, new RoutedEventArgs());
-            Assert.True(ControlInterfaceTests.WaitFor(() => File.Exists(retrieved) && File.ReadAllText(retrieved) == "aef", 20), Messages(window));
+            // Read once the download has let go of the file (missing or still open: not yet).
+            Assert.True(ControlInterfaceTests.WaitFor(() => { try { return File.ReadAllText(retrieved) == "aef"; } catch (IOException) { return false; } }, 20), Messages(window));
         }
         finally
         {

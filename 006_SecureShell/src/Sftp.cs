@@ -63,7 +63,7 @@ namespace SecureShell
         /// <summary>
         /// Progress and abort only take effect when progress is shown and a progress form exists.
         /// Setting _aborted also stops later steps of folder transfers and reconnects, not just the
-        /// current transfer.
+        /// current transfer. Each new transfer or retrieval clears it again.
         /// </summary>
         private void Sftp_OnPercentDone(object sender, Chilkat.PercentDoneEventArgs args)
         {
@@ -287,6 +287,7 @@ namespace SecureShell
             String remoteDirectory, String localDirectory, String fileName, 
             ref String message, bool dummy)
         {
+            _aborted = false;
             if (_connected)
             {
                 if (!_sftp.IsConnected)
@@ -726,6 +727,7 @@ namespace SecureShell
                 _TransferFileDateTimeFunction = (TransferFileDateTimeDelegate)Marshal.GetDelegateForFunctionPointer(
                     pTransferFileDateTimeFunction, typeof(TransferFileDateTimeDelegate));
                 String message = "";
+                _conversations[key]._aborted = false;
                 Boolean result = _conversations[key]._TransferFolderFiles(localDirectory, remoteDirectory, ref message, isLinux != 0);
                 Utility.CopyStringToUnmanagedAscii(pMessage, message);
                 return result;
@@ -861,6 +863,7 @@ namespace SecureShell
             {
                 return false;
             }
+            _aborted = false;
 
             String remoteFilePath = CombinePath(remoteDirectory, sourceFileName, SlashString);
             String localFilePath = CombinePath(localDirectory, destinationFileName, BackSlashString);
